@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using System.Threading.Tasks;
+
+namespace OblaVan {
+    public sealed partial class RemoteForm : Form {
+        private async Task SetLocalUpdateStateAsync(string stateValue, string message, int progress, bool remoteRequest) {
+            SetLocalUpdateState(stateValue, message);
+            WriteUpdateDiagnostic(stateValue.ToUpperInvariant(), message);
+            if (!remoteRequest || !connected || !isHost) return;
+            try {
+                await SendJson(new Dictionary<string, object> { { "type", "update-status" }, { "state", stateValue }, { "message", message }, { "progress", Math.Max(0, Math.Min(100, progress)) }, { "clientVersion", JaldeLiaVersion } });
+            } catch (Exception ex) {
+                WriteUpdateDiagnostic("STATUS_SEND_FAILED", ex.Message);
+            }
+        }
+        private async void PollJaldeLiaLaunchNowAsync() { await PollJaldeLiaLaunch(); await PollJaldeLiaUpdateRequest(); }
+        private async void PollJaldeLiaAlertsNow() { await PollJaldeLiaAlerts(); }
+
+        protected override async void OnShown(EventArgs e) {
+            base.OnShown(e);
+            if (JaldeLiaApiConfigured()) {
+                try { await RefreshTechnicianIdentityFromJaldeLia(); jaldeLiaLaunchTimer.Start(); jaldeLiaAlertTimer.Start(); await PollJaldeLiaAlerts(); }
+                catch { BeginInvoke(new MethodInvoker(ShowJaldeLiaLogin)); }
+            } else { BeginInvoke(new MethodInvoker(ShowJaldeLiaLogin)); }
+        }
+        private async Task TestJaldeLiaApiAccess(string server, string key, Button button) {
+            string validationMessage;
+            if (!ValidJaldeLiaApiSettings(server, key, out validationMessage)) { ShowModernMessage("JALDELIA API", validationMessage, true); return; }
+            string previousServerUrl = jaldeLiaServerUrl;
+            string previousProgramKey = jaldeLiaProgramKey;
+            jaldeLiaServerUrl = NormalizeJaldeLiaServer(server);
+            jaldeLiaProgramKey = key.Trim();
+            button.Enabled = false;
+            button.Text = "Prüfe …";
+            Dictionary<string, object> identity = null;
+            string failureMessage = null;
+            try {
+                identity = await Task.Run(() => RequestJaldeLiaIdentityForTest());
+            } catch (Exception ex) { failureMessage = ex.Message; }
+            jaldeLiaServerUrl = previousServerUrl;
+            jaldeLiaProgramKey = previousProgramKey;
+            button.Enabled = true;
+            button.Text = "Zugang prüfen";
+            if (failureMessage != null) { ShowModernMessage("JALDELIA API nicht erreichbar", failureMessage, true); }
+            else {
+                ApplyJaldeLiaIdentity(identity);
+                SaveSettings();
+                ShowModernMessage("JALDELIA API verbunden", "Angemeldet als " + Get(identity, "technician") + " · " + Get(identity, "company") + "\r\nDer persönliche, widerrufbare Gerätezugang ist aktiv.", false);
+            }
+        }
+        private async Task RefreshTechnicianIdentityFromJaldeLia() {
+            if (!JaldeLiaApiConfigured() || supportMode) return;
+            try {
+                Dictionary<string, object> identity = await Task.Run(() => RequestJaldeLiaIdentity());
+                ApplyJaldeLiaIdentity(identity);
+                technicianName = Get(identity, "technician");
+                SaveSettings();
+            } catch { }
+        }
+        private async Task<bool> AuthorizeJaldeLiaTechnician(string deviceId) {
+            if (supportMode) return true;
+            if (!JaldeLiaApiConfigured()) { ShowModernMessage("JALDELIA-Anmeldung erforderlich", "Vor jeder Fernwartung wird geprüft, ob der Techniker noch vorhanden und freigeschaltet ist. Bitte zuerst sicher bei JALDELIA anmelden.", true); return false; }
+            try {
+                Dictionary<string, object> result = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "authorize-connection", new Dictionary<string, object> { { "device_id", deviceId ?? "" } }));
+                return BoolValue(result, "authorized");
+            } catch (Exception ex) { ShowModernMessage("Technikerzugang nicht freigegeben", "Die Verbindung zum Client wurde nicht aufgebaut. Der Technikerzugang wurde gelöscht, gesperrt oder der App-Zugang ist nicht mehr gültig.\r\n\r\n" + ex.Message, true); return false; }
+        }
+
+        // JALDELIA 1.0.0.3: Optionales serverseitig gespeichertes Gerätepasswort synchronisieren.
+        private async Task StoreRemoteDevicePasswordIfConfigured(string deviceId, string deviceNameValue, string passwordValue) {
+            if (!JaldeLiaApiConfigured() || supportMode || string.IsNullOrWhiteSpace(deviceId)) return;
+            try {
+                await Task.Run(() => JaldeLiaPostJson("remote-api.php", "device-credential", new Dictionary<string, object> { { "device_id", deviceId }, { "device_name", deviceNameValue ?? "" }, { "password", passwordValue ?? "" } }));
+            } catch (Exception ex) { ShowModernMessage("Gerätepasswort nur lokal gespeichert", "Die lokale DPAPI-Speicherung war erfolgreich. Die verschlüsselte Speicherung im JALDELIA-Websystem ist fehlgeschlagen:\r\n" + ex.Message, true); }
+        }
+        private async Task NotifyCatalogNameRemote(KnownDevice device) {
+            if (!JaldeLiaApiConfigured() || supportMode || device == null || string.IsNullOrWhiteSpace(device.Id)) return;
+            try { await Task.Run(() => JaldeLiaPostJson("remote-api.php", "catalog-update", new Dictionary<string, object> { { "operation", "save-device" }, { "device_id", device.Id }, { "display_name", device.Name ?? "" }, { "group_name", device.Group ?? "" } })); }
+            catch (Exception ex) { ShowModernMessage("Gruppe nur lokal gespeichert", "Die zentrale Gruppensynchronisierung ist fehlgeschlagen:\r\n" + ex.Message, true); }
+        }
+        private async Task SyncCatalogToJaldeLia() {
+            if (!JaldeLiaApiConfigured() || supportMode) return;
+            try {
+                List<Dictionary<string, object>> observed = new List<Dictionary<string, object>>();
+                HashSet<string> ignoredNames = new HashSet<string>(ignoredDefaultDevices, StringComparer.OrdinalIgnoreCase);
+                foreach (NativeDevice device in GetNativeDevices()) {
+                    if (ignoredNames.Contains(device.Name)) continue;
+                    observed.Add(new Dictionary<string, object> { { "agent_id", agentId }, { "native_id", device.Id ?? "" }, { "name", device.Name }, { "type", device.Type }, { "detail", device.Detail ?? "" }, { "status", device.Status ?? "" }, { "product", device.Product ?? "" }, { "serial", device.Serial ?? "" }, { "mac", device.Hardware ?? "" }, { "port", device.Port ?? "" }, { "monitored", true } });
+                    if (observed.Count >= 1000) break;
+                }
+                Dictionary<string, object> result = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "catalog-sync", new Dictionary<string, object> { { "devices", observed } }));
+                BeginInvoke(new MethodInvoker(RenderDevices));
+            } catch (Exception ex) { ShowModernMessage("Katalog nur lokal gespeichert", "Die zentrale Geräteerfassung ist fehlgeschlagen. Der lokale klickbare Katalog bleibt verfügbar.\r\n\r\n" + ex.Message, true); }
+        }
+    }
+}

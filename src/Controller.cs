@@ -1,0 +1,814 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Net.Security;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.VisualBasic;
+
+namespace OblaVan
+{
+    public sealed partial class RemoteForm : Form
+    {
+        #region JALDELIA Programmschnittstelle
+
+        private void OpenJaldeLiaApiSettings()
+        {
+            using (Form dialog = ModernDialog("JALDELIA API", new Size(660, 745)))
+            using (TextBox server = new TextBox())
+            using (TextBox key = new TextBox())
+            using (CheckBox showOffline = new CheckBox())
+            using (TextBox email = new TextBox())
+            using (TextBox password = new TextBox())
+            using (TextBox enrollment = new TextBox())
+            {
+                dialog.Controls.Add(ModernDialogTitle("Ticketsystem mit der Fernwartung verbinden"));
+                dialog.Controls.Add(ModernDialogLabel("JALDELIA Web-Adresse", 22, 68));
+                server.Text = jaldeLiaServerUrl;
+                server.Location = new Point(22, 92);
+                server.Width = 608;
+                dialog.Controls.Add(server);
+
+                dialog.Controls.Add(ModernDialogLabel("App-Zugang (wird automatisch erzeugt)", 22, 132));
+                key.Text = jaldeLiaProgramKey;
+                key.Location = new Point(22, 156);
+                key.Width = 608;
+                key.UseSystemPasswordChar = true;
+                key.ReadOnly = true;
+                key.TabStop = false;
+                dialog.Controls.Add(key);
+
+                Label loginNote = new Label
+                {
+                    Text = "Mit Web-Benutzer und Passwort anmelden. Der 2FA-Code wird erst nach erfolgreicher Prüfung abgefragt. JALDELIA speichert nur einen widerrufbaren App-Zugang im Windows-DPAPI – niemals Ihr Web-Passwort.",
+                    Location = new Point(22, 194), Size = new Size(608, 42), ForeColor = ModernMuted
+                };
+                dialog.Controls.Add(loginNote);
+
+                dialog.Controls.Add(ModernDialogLabel("E-Mail / Benutzer", 22, 242));
+                email.Location = new Point(22, 266);
+                email.Width = 608;
+                dialog.Controls.Add(email);
+
+                dialog.Controls.Add(ModernDialogLabel("Web-Passwort", 22, 306));
+                password.Location = new Point(22, 330);
+                password.Width = 608;
+                password.UseSystemPasswordChar = true;
+                dialog.Controls.Add(password);
+
+                Button login = ModernPrimaryButton("Sicher anmelden", 22, 372, 150);
+                dialog.Controls.Add(login);
+
+                dialog.Controls.Add(ModernDialogLabel("Oder einmaligen Einrichtungstoken einlösen", 22, 420));
+                enrollment.Location = new Point(22, 444);
+                enrollment.Width = 438;
+                enrollment.UseSystemPasswordChar = true;
+                dialog.Controls.Add(enrollment);
+                Button enroll = ModernSecondaryButton("Einrichten", 472, 442, 158);
+                dialog.Controls.Add(enroll);
+
+                showOffline.Text = "Offline-Geräte anzeigen (Gruppe standardmäßig geschlossen)";
+                showOffline.Checked = jaldeLiaShowOfflineDevices;
+                showOffline.Location = new Point(22, 492);
+                showOffline.AutoSize = true;
+                dialog.Controls.Add(showOffline);
+
+                Label enrollmentNote = new Label
+                {
+                    Text = "Der Token ist nur einmal und zehn Minuten gültig. Er ersetzt eine Kennwortanmeldung auf diesem Gerät. Ticketautomatik und Start-Screenshot legt der Administrator je Computer fest.",
+                    Location = new Point(42, 520), Size = new Size(580, 34), ForeColor = ModernMuted
+                };
+                dialog.Controls.Add(enrollmentNote);
+                Button test = ModernSecondaryButton("Zugang prüfen", 22, 574, 135);
+                Button disconnect = ModernSecondaryButton("Abmelden", 169, 574, 120);
+                Button save = ModernPrimaryButton("Speichern", 380, 680, 120);
+                Button cancel = ModernSecondaryButton("Abbrechen", 510, 680, 120);
+                dialog.Controls.Add(test); dialog.Controls.Add(disconnect); dialog.Controls.Add(save); dialog.Controls.Add(cancel);
+
+                login.Click += async delegate
+                {
+                    try
+                    {
+                        var response = await Task.Run(() => JaldeLiaPostJson("program-login.php", "", new Dictionary<string, object> { { "email", email.Text.Trim() }, { "password", password.Text } }));
+                        if (Truthy(Obj(response, "needs_2fa")))
+                        {
+                            string code = PromptText("Zwei-Faktor-Anmeldung", "Geben Sie Ihren aktuellen Authenticator- oder E-Mail-Code ein. Der Code stammt aus Ihrem Web-Konto; JALDELIA speichert ihn nicht.", "");
+                            if (string.IsNullOrWhiteSpace(code)) return;
+                            string pending = Get(response, "pending_token");
+                            response = await Task.Run(() => JaldeLiaPostJson("program-login.php", "", new Dictionary<string, object> { { "pending_token", pending }, { "code", code.Trim() } }));
+                        }
+                        string intended = Get(response, "return_path");
+                        string url = Get(response, "login_url");
+                        if (Truthy(Obj(response, "new_device_code_required")))
+                        {
+                            MessageBox.Show("Diese Anmeldung wurde separat geprüft, bevor das Programm freigegeben wird. Bitte öffnen Sie JALDELIA zunächst im Browser. Nach erfolgreicher Prüfung erscheint die normale Kennwort- und 2FA-Anmeldung.", "Weitere Bestätigung erforderlich", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            OpenJaldeLiaWebPath(intended);
+                            return;
+                        }
+                        if (!Truthy(Obj(response, "app_access_active")) && !string.IsNullOrWhiteSpace(url))
+                        {
+                            OpenJaldeLiaWebPath(intended);
+                            await Task.Delay(1500);
+                            response = await Task.Run(() => JaldeLiaPostJson("program-login.php", "", new Dictionary<string, object> { { "status_only", "1" } }));
+                        }
+                        server.Text = jaldeLiaServerUrl;
+                        key.UseSystemPasswordChar = true;
+                        Config.Save();
+                        showOffline.Checked = Truthy(Obj(response, "program_show_offline"));
+                        key.Text = Get(response, "program_key");
+                        UpdateJaldeLiaCaption();
+                        email.Clear(); password.Clear(); enrollment.Clear();
+                        ShowModernMessage("JALDELIA", "Anmeldung erfolgreich. Der App-Zugang ist jetzt geschützt gespeichert." + (intended.Length > 0 ? "\r\n\r\nDer Browser öffnet anschließend " + intended + "." : ""), false);
+                    }
+                    catch (Exception exception)
+                    {
+                        ShowModernMessage("JALDELIA Anmeldung", exception.Message, true);
+                    }
+                };
+                enroll.Click += async delegate
+                {
+                    try
+                    {
+                        string serverUrl = JaldeLiaNormalizeServerUrl(server.Text);
+                        string serverKey = key.Text.Trim();
+                        string oneTimeToken = enrollment.Text.Trim();
+                        if (string.IsNullOrWhiteSpace(oneTimeToken)) throw new InvalidOperationException("Bitte zuerst den einmaligen Inhalt des Einrichtungstokens einfügen.");
+                        var result = await Task.Run(() => JaldeLiaPostJson("program-enroll.php", "", new Dictionary<string, object> { { "token", oneTimeToken }, { "server_url", serverUrl }, { "program_key", serverKey } }));
+                        jaldeLiaServerUrl = JaldeLiaNormalizeServerUrl(serverUrl);
+                        jaldeLiaProgramKey = Get(result, "program_key");
+                        server.Text = jaldeLiaServerUrl;
+                        key.Text = jaldeLiaProgramKey;
+                        key.UseSystemPasswordChar = true;
+                        showOffline.Checked = Truthy(Obj(result, "program_show_offline"));
+                        enrollment.Clear();
+                        Config.Save();
+                        UpdateJaldeLiaCaption();
+                        ShowModernMessage("JALDELIA", "Die Fernwartung wurde mit JALDELIA verbunden. Der Einrichtungstoken wurde nur einmalig verwendet und nicht gespeichert.", false);
+                    }
+                    catch (Exception exception)
+                    {
+                        ShowModernMessage("JALDELIA Einrichtung", exception.Message, true);
+                    }
+                };
+                test.Click += async delegate
+                {
+                    try
+                    {
+                        var result = await Task.Run(() => JaldeLiaPostJson("program-heartbeat.php", "", new Dictionary<string, object>()));
+                        jaldeLiaShowOfflineDevices = Truthy(Obj(result, "program_show_offline"));
+                        showOffline.Checked = jaldeLiaShowOfflineDevices;
+                        key.Text = Get(result, "program_key");
+                        await RefreshAvailableTargetsAsync();
+                        ShowModernMessage("JALDELIA Zugang", "Anmeldung, verbundenes Gerät, Status und Programmschlüssel sind gültig.", false);
+                    }
+                    catch (Exception exception)
+                    {
+                        ShowModernMessage("JALDELIA Zugang", exception.Message, true);
+                    }
+                };
+                disconnect.Click += async delegate
+                {
+                    try
+                    {
+                        await PollJaldeLiaUpdateRequest();
+                        jaldeLiaProgramKey = "";
+                        jaldeLiaShowOfflineDevices = false;
+                        key.Clear();
+                        Config.Save();
+                        UpdateJaldeLiaCaption();
+                        ShowModernMessage("JALDELIA", "Dieses Programm wurde abgemeldet und der geschützte App-Zugang lokal gelöscht.", false);
+                    }
+                    catch (Exception exception)
+                    {
+                        ShowModernMessage("JALDELIA Abmeldung", exception.Message, true);
+                    }
+                };
+                save.Click += delegate
+                {
+                    jaldeLiaServerUrl = server.Text.Trim();
+                    jaldeLiaProgramKey = key.Text.Trim();
+                    jaldeLiaShowOfflineDevices = showOffline.Checked;
+                    Config.Save();
+                    UpdateJaldeLiaCaption();
+                    ShowModernMessage("JALDELIA", "Programmverbindung wurde gespeichert.", false);
+                    dialog.DialogResult = DialogResult.OK;
+                    dialog.Close();
+                };
+                cancel.DialogResult = DialogResult.Cancel;
+                dialog.AcceptButton = save;
+                dialog.CancelButton = cancel;
+                dialog.ShowDialog(Form.ActiveForm ?? (technicianSessionWindow != null && !technicianSessionWindow.IsDisposed ? (IWin32Window)technicianSessionWindow : this));
+            }
+        }
+
+        async Task PollJaldeLiaLaunch()
+        {
+            if (supportMode || isHost || activeJaldeLiaSession || !topmost.Checked || !JaldeLiaApiConfigured()) return;
+            try
+            {
+                var response = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "launch-poll", new Dictionary<string, object>()));
+                int pending = Convert.ToInt32(Obj(response, "count"), CultureInfo.InvariantCulture);
+                if (pending <= 0) return;
+                var launch = Obj(response, "launch") as Dictionary<string, object>;
+                if (launch == null) return;
+                long ticketId = Convert.ToInt64(launch["id"], CultureInfo.InvariantCulture);
+                Dictionary<string, object> ticket = null;
+                if (ticketId > 0)
+                {
+                    var ticketResponse = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "ticket", new Dictionary<string, object> { { "ticket_id", ticketId } }));
+                    ticket = Obj(ticketResponse, "ticket") as Dictionary<string, object>;
+                }
+                if (ticket == null) ticket = new Dictionary<string, object>();
+                string pc = Get(ticket, "pc_id");
+                if (pc.Length == 0) pc = Get(launch, "pc_id");
+                string pin = Get(ticket, "pc_pin");
+                if (pin.Length == 0) pin = Get(launch, "pc_pin");
+                string user = Get(ticket, "pc_user");
+                if (user.Length == 0) user = Get(launch, "pc_user");
+                string serverDeviceIdentifier = Get(ticket, "pc_device_identifier");
+                if (serverDeviceIdentifier.Length == 0) serverDeviceIdentifier = Get(launch, "device_identifier");
+                string updateRelease = Get(ticket, "pc_update_release");
+                if (updateRelease.Length == 0) updateRelease = Get(launch, "update_release");
+                bool touchedTicket = false;
+                if (ticketId > 0 && pin.Length == 0)
+                {
+                    string cached = JaldeLiaCachedPin(pc);
+                    if (cached.Length > 0) pin = cached;
+                }
+                if (ticketId > 0 && pin.Length == 0)
+                {
+                    string entered = await PromptJaldeLiaPinAsync(Get(ticket, "ticket_no") + " · " + pc);
+                    if (entered == null) { pendingJaldeLiaTicketId = ticketId; return; }
+                    var pinResponse = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "ticket-pin", new Dictionary<string, object> { { "ticket_id", ticketId }, { "pc_pin", entered } }));
+                    pin = Get(Obj(pinResponse, "ticket") as Dictionary<string, object> ?? new Dictionary<string, object>(), "pc_pin");
+                    if (pin.Length == 0) pin = entered;
+                    touchedTicket = true;
+                }
+                ticket["pc_pin"] = pin;
+                if (!JaldeLiaFillTicketRemote(ticket)) return;
+                if (ticketId > 0 && touchedTicket) await Task.Run(() => JaldeLiaPostJson("remote-api.php", "launch-touch", new Dictionary<string, object> { { "ticket_id", ticketId } }));
+                pendingJaldeLiaTicketId = ticketId;
+                string launchMethod = Get(launch, "method");
+                if (string.IsNullOrWhiteSpace(launchMethod)) launchMethod = Get(launch, "launch_method");
+                bool automaticAction = Truthy(Obj(launch, "automatic")) || launchMethod == "plan";
+                KnownDevice planDevice = FindKnownDevice(pc);
+                if (planDevice != null)
+                {
+                    LinkKnownDeviceHardware(planDevice, serverDeviceIdentifier, updateRelease);
+                    planDevice.Method = launchMethod.Length > 0 ? launchMethod : "plan";
+                    Config.Save();
+                    ApplyRemoteLaunchPlan(planDevice);
+                    if (ticketId > 0 && automaticAction)
+                    {
+                        pendingKnownDevice = planDevice;
+                        try { await Task.Run(() => JaldeLiaPostJson("remote-api.php", "session-note", new Dictionary<string, object> { { "ticket_id", ticketId }, { "event", "plan.evaluated" }, { "message", "" } })); }
+                        catch { }
+                        string planPin = Get(ticket, "pc_pin");
+                        bool launched = planPin.Length > 0
+                            ? ConnectWithPin(planDevice.Session, planPin)
+                            : ActivateKnownDevicePassword(planDevice);
+                        if (!launched) return;
+                    }
+                    else if (!automaticAction) ShowModernMessage("Fernwartungsplan vorbereitet", "Schlüsselkennung, aktualisierter Updatestand, gerätespezifische Methode, Datei- und Blockierplan wurden übernommen.", false);
+                    return;
+                }
+                string label = Get(ticket, "ticket_no") + " · " + Get(ticket, "company_name") + "\r\n" + pc + (user.Length > 0 ? " · " + user : "");
+                bool confirmed = DevicePromptHelper.PromptForReady(serverDeviceIdentifier, 645, "JALDELIA-Ziel wartet: " + label, false);
+                if (!confirmed) return;
+                pendingKnownDevice = new KnownDevice
+                {
+                    Session = pc,
+                    Pin = pin,
+                    Method = launchMethod.Length > 0 ? launchMethod : "plan",
+                    HardwareIdentifier = serverDeviceIdentifier,
+                    InstalledUpdateRelease = updateRelease,
+                    GrantedFolders = new List<string>(),
+                    BlockedFolders = new List<string>()
+                };
+                if (ticketId > 0) await Task.Run(() => JaldeLiaPostJson("remote-api.php", "session-note", new Dictionary<string, object> { { "ticket_id", ticketId }, { "event", "plan.evaluated" }, { "message", "" } }));
+                if (!ConnectWithPin(pc, pin)) return;
+                if (touchedTicket) await Task.Run(() => JaldeLiaPostJson("remote-api.php", "launch-complete", new Dictionary<string, object> { { "ticket_id", ticketId }, { "client_version", JaldeLiaVersion }, { "hardware_fingerprint", JaldeLiaHardwareFingerprint() }, { "device_identifier", serverDeviceIdentifier }, { "update_release", updateRelease } }));
+            }
+            catch (Exception exception)
+            {
+                ShowModernMessage("Fernwartungs-Auftrag prüfen", exception.Message, true);
+            }
+        }
+
+        async Task PollJaldeLiaUpdateRequest()
+        {
+            if (supportMode || isHost || !topmost.Checked || !JaldeLiaApiConfigured()) return;
+            try
+            {
+                var response = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "update-poll", new Dictionary<string, object>()));
+                int pending = Convert.ToInt32(Obj(response, "count"), CultureInfo.InvariantCulture);
+                if (pending <= 0) return;
+                var update = Obj(response, "update") as Dictionary<string, object>;
+                if (update == null) return;
+                long requestId = Convert.ToInt64(update["id"], CultureInfo.InvariantCulture);
+                string currentRelease = Get(response, "current_release");
+                if (currentRelease.Length == 0) currentRelease = JaldeLiaVersion;
+                string requestedRelease = Get(update, "target_release");
+                if (requestedRelease.Length == 0) requestedRelease = currentRelease;
+                string updateUrl = Get(update, "download_url");
+                if (updateUrl.Length == 0) updateUrl = Get(update, "asset_url");
+                string installerUrl = Get(update, "installer_asset_url");
+                string installerSha = Get(update, "installer_sha256");
+                string installerAccess = Get(update, "installer_stable_access_release");
+                bool canInstall = installerUrl.Length > 0 && (installerSha.Length > 0 || !installerAccess.StartsWith("0.", StringComparison.Ordinal));
+                DialogResult choice;
+                using (Form dialog = ModernDialog("JALDELIA-Updatefreigabe", new Size(650, 357)))
+                {
+                    dialog.Controls.Add(ModernDialogTitle("Neue JALDELIA-Fernwartung verfügbar"));
+                    dialog.Controls.Add(new Label { Text = "Dieser Freigabecode wurde nur als unveränderliche Update-Vorschau bereitgestellt. Er enthält keinen festen Ziel-PC und keine Sitzungsdaten.", Location = new Point(22, 66), Size = new Size(590, 46), ForeColor = ModernDark, Font = new Font("Segoe UI", 9f, FontStyle.Bold) });
+                    dialog.Controls.Add(new Label { Text = "Empfänger: " + (Get(response, "computer_name").Length == 0 ? "dieser Windows-Client" : Get(response, "computer_name")), Location = new Point(22, 111), Size = new Size(590, 22), ForeColor = ModernDark });
+                    dialog.Controls.Add(new Label { Text = "Wirksam: " + (Get(update, "effective_at").Length == 0 ? "sofort" : Get(update, "effective_at")), Location = new Point(22, 133), Size = new Size(590, 22), ForeColor = ModernMuted });
+                    string targetDisplay = requestedRelease + (canInstall ? (Get(update, "installer_stable_access_release").Length > 0 ? " · gezielte Nachinstallation" : " · Installation") : " · nur anzeigen");
+                    dialog.Controls.Add(new Label { Text = "Aktuell: " + currentRelease + "    Freigebbarer Stand: " + targetDisplay, Location = new Point(22, 166), Size = new Size(590, 24), ForeColor = ModernDark, Font = new Font("Segoe UI", 9f, FontStyle.Bold) });
+                    Button show = ModernSecondaryButton("Freigabecode anzeigen", 22, 215, 235);
+                    Button entry = ModernSecondaryButton("Freigabecode eingeben", 275, 215, 225);
+                    Button open = ModernPrimaryButton("Browser öffnen", 516, 215, 112);
+                    Button later = ModernSecondaryButton("Später", 270, 272, 125);
+                    dialog.Controls.Add(show); dialog.Controls.Add(entry); dialog.Controls.Add(open); dialog.Controls.Add(later);
+                    show.Click += delegate { ShowModernMessage("JALDELIA-Freigabecode", "DEVICE-ID: " + Get(response, "current_device_identifier") + "\r\n\r\nBitte ausschließlich über einen manuellen Anruf bei der freigebenden Person eintragen. Dieser Code kann nicht auf einen anderen Computer oder einen späteren Windows-Client übertragen werden.", false); };
+                    entry.Click += delegate
+                    {
+                        string typed = PromptText("JALDELIA-Freigabecode", "Bitte geben Sie den mündlich genannten adminweiten Freigabecode ein. JALDELIA prüft, ob er wirklich für diesen festen Client bestimmt ist.", "");
+                        typed = (typed ?? "").Trim().ToUpperInvariant();
+                        if (typed.Length > 0 && !string.Equals(typed, Get(response, "current_device_identifier"), StringComparison.Ordinal))
+                        {
+                            ShowModernMessage("Falscher Freigabecode", "Dieser Code stimmt nicht mit der sichtbaren DEVICE-ID dieses Clients überein. Bitte keinen Code von einem anderen PC, Mitarbeiter oder Freigabeeintrag verwenden.", true);
+                            return;
+                        }
+                        if (string.Equals(typed, Get(response, "current_device_identifier"), StringComparison.Ordinal)) { dialog.DialogResult = DialogResult.No; dialog.Close(); }
+                    };
+                    open.Click += delegate { try { Process.Start("index.php?action=remoteaccess-devices"); } catch { } };
+                    later.Click += delegate { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); };
+                    dialog.CancelButton = later;
+                    choice = dialog.ShowDialog(Form.ActiveForm);
+                }
+                if (choice != DialogResult.No) return;
+                if (!canInstall)
+                {
+                    ShowModernMessage("Update kann hier nicht installiert werden", "JALDELIA signiert dieses Paket feinabgestuft. Ein Stand ohne gültigen Minimalstand benötigt zunächst ein bereits kompatibles Client-Paket; das aktuelle Programm wurde deshalb nicht geändert.", true);
+                    return;
+                }
+                DateTime started = DateTime.UtcNow;
+                Version accessMinimum = null;
+                if (installerAccess.Length > 0)
+                {
+                    try { accessMinimum = new Version(installerAccess); }
+                    catch { accessMinimum = new Version("99.0"); }
+                }
+                bool criticalRecoveryPackage = accessMinimum != null && WindowsIsVersionLess(JaldeLiaVersion, accessMinimum);
+                string carotMutexName = criticalRecoveryPackage ? "Global\\JaldeLiaSupport.Native.v2" : "Local\\JaldeLiaSupport.Native.v2";
+                using (Mutex existing = new Mutex(false, carotMutexName))
+                {
+                    string gate = Environment.GetEnvironmentVariable("BrareVioJaldeLiaSupportAcceptUpdateReleaseV2", EnvironmentVariableTarget.User);
+                    if (string.IsNullOrWhiteSpace(gate)) gate = Guid.NewGuid().ToString("N");
+                    try { Environment.SetEnvironmentVariable("BrareVioJaldeLiaSupportAcceptUpdateReleaseV2", gate, EnvironmentVariableTarget.User); } catch { }
+                    Process replacement = Process.Start(new ProcessStartInfo
+                    {
+                        FileName = installerUrl,
+                        Arguments = "--self-update-to=\"" + requestedRelease + "\" --minimum-access-release=\"" + installerAccess + "\" --minimum-from=\"" + JaldeLiaVersion + "\" --expected-sha256=\"" + installerSha + "\" --jaldelia-update-release-gate=\"" + gate + "\"",
+                        UseShellExecute = true
+                    });
+                    bool released;
+                    try { released = existing.WaitOne(TimeSpan.FromSeconds(90)); }
+                    finally { try { existing.ReleaseMutex(); } catch { } }
+                    if (!released)
+                    {
+                        try { if (replacement != null && !replacement.HasExited) replacement.Kill(); } catch { }
+                        ShowModernMessage("Update abgebrochen", "Das aktuelle Programm wurde nicht geschlossen. Bitte Support-Risiko beenden und den Auftrag erneut starten.", true);
+                        return;
+                    }
+                }
+                try { if (requestId > 0) await Task.Run(() => JaldeLiaPostJson("remote-api.php", "update-complete", new Dictionary<string, object> { { "request_id", requestId }, { "status", "accepted" }, { "result_release", requestedRelease }, { "duration_seconds", Math.Max(0, (int)(DateTime.UtcNow - started).TotalSeconds) } })); } catch { }
+                Environment.Exit(0);
+            }
+            catch (Exception exception)
+            {
+                ShowModernMessage("Expertenfreigabe prüfen", exception.Message, true);
+            }
+        }
+
+        async Task PollJaldeLiaAlerts()
+        {
+            if (supportMode || isHost || !topmost.Checked || !JaldeLiaApiConfigured()) return;
+            try
+            {
+                var response = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "alert-poll", new Dictionary<string, object>()));
+                var alert = Obj(response, "alert") as Dictionary<string, object>;
+                if (alert == null) return;
+                long alertId = Convert.ToInt64(alert["id"], CultureInfo.InvariantCulture);
+                string ticketNo = Get(alert, "ticket_no");
+                DialogResult approved;
+                using (Form dialog = ModernDialog("JALDELIA-Ticketbenachrichtigung", new Size(620, 318)))
+                {
+                    dialog.Controls.Add(ModernDialogTitle("Dieses JALDELIA-Ticket ist bei Ihnen gemeint"));
+                    string source = Get(alert, "source");
+                    dialog.Controls.Add(new Label { Text = "Von " + (source.Length == 0 ? "JALDELIA" : source) + "          Ticket " + (ticketNo.Length == 0 ? "#" + alert["ticket_id"] : ticketNo) + " · " + ModernPublicPrefix(Get(alert, "priority_label")), Location = new Point(22, 66), Size = new Size(560, 22), ForeColor = ModernMuted });
+                    dialog.Controls.Add(new Label { Text = Get(alert, "subject"), Location = new Point(22, 94), Size = new Size(560, 30), ForeColor = ModernDark, Font = new Font("Segoe UI", 10.3f, FontStyle.Bold) });
+                    dialog.Controls.Add(new Label { Text = Get(alert, "body"), Location = new Point(22, 130), Size = new Size(560, 72), ForeColor = ModernMuted });
+                    Button open = ModernPrimaryButton("Ticket öffnen", 22, 236, 126);
+                    Button later = ModernSecondaryButton("Später erinnern", 166, 236, 136);
+                    dialog.Controls.Add(open); dialog.Controls.Add(later);
+                    open.Click += delegate { dialog.DialogResult = DialogResult.Yes; dialog.Close(); };
+                    later.Click += delegate { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); };
+                    dialog.CancelButton = later;
+                    approved = dialog.ShowDialog(Form.ActiveForm ?? (technicianSessionWindow != null && !technicianSessionWindow.IsDisposed ? (IWin32Window)technicianSessionWindow : this));
+                }
+                if (approved != DialogResult.Yes) return;
+                long ticketId = Convert.ToInt64(alert["ticket_id"]);
+                var completed = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "alert-complete", new Dictionary<string, object> { { "alert_id", alertId }, { "ticket_id", ticketId } }));
+                var ticketResponse = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "ticket", new Dictionary<string, object> { { "ticket_id", ticketId } }));
+                JaldeLiaPublishAlertLocally(ticketResponse, JaldeLiaScanLocal(), "");
+            }
+            catch (Exception exception)
+            {
+                ShowModernMessage("Ticketbenachrichtigung prüfen", exception.Message, true);
+            }
+        }
+
+        void StartJaldeLiaSessionIntegration()
+        {
+            KnownDevice kd = pendingKnownDevice ?? FindKnownDevice(session.Text.Trim());
+            bool plannedAutoTicket = kd == null || kd.AutoTicketEnabled;
+            if (supportMode || isHost || activeJaldeLiaSession || (!plannedAutoTicket && pendingJaldeLiaTicketId <= 0)) return;
+            if (!JaldeLiaApiConfigured())
+            {
+                if (pendingJaldeLiaTicketId > 0) ShowModernMessage("JALDELIA-Verknüpfung fehlt", "Die Fernwartung wurde gestartet, aber das Ticket kann ohne eingerichteten API-Zugang nicht protokolliert werden.", true);
+                return;
+            }
+            AvailableTarget activeJaldeLiaTarget = dedicatedTechnicianTarget ?? FindAvailableTarget(session.Text.Trim());
+            string computerName = activeJaldeLiaTarget != null ? activeJaldeLiaTarget.ComputerName : (kd == null ? "" : kd.ComputerName);
+            string windowsUser = activeJaldeLiaTarget != null ? activeJaldeLiaTarget.WindowsUser : (kd == null ? "" : kd.WindowsUser);
+            activeJaldeLiaSessionKey = Guid.NewGuid().ToString("N");
+            activeJaldeLiaStartedUtc = DateTime.UtcNow;
+            try
+            {
+                UpdateTechnicianTargetCaption();
+                technicianToolbarState.Text = "● JALDELIA-Ticket wird vorbereitet …";
+                var payload = new Dictionary<string, object>
+                {
+                    { "session_key", activeJaldeLiaSessionKey },
+                    { "ticket_id", pendingJaldeLiaTicketId },
+                    { "pc_id", session.Text.Trim().ToUpperInvariant() },
+                    { "computer_name", computerName },
+                    { "windows_user", windowsUser },
+                    { "technician_name", technicianName },
+                    { "client_version", JaldeLiaVersion }
+                };
+                var result = JaldeLiaPostJson("remote-api.php", "session-start", payload);
+                long.TryParse(Get(result, "ticket_id"), out activeJaldeLiaTicketId);
+                activeJaldeLiaTicketNo = Get(result, "ticket_no");
+                activeJaldeLiaSession = true;
+                technicianToolbarState.Text = "● Fernwartung aktiv · Ticket " + activeJaldeLiaTicketNo;
+                FlushJaldeLiaScreenshots();
+                FlushJaldeLiaTransferEvents();
+            }
+            catch (Exception exception)
+            {
+                activeJaldeLiaSessionKey = "";
+                activeJaldeLiaStartedUtc = DateTime.MinValue;
+                ShowModernMessage("Ticket konnte nicht angelegt werden", exception.Message + "\r\n\r\nDie Fernwartungsverbindung bleibt aktiv; das lokale Verbindungsprotokoll wird weiterhin geführt.", true);
+            }
+        }
+
+        void QueueJaldeLiaScreenshot(string path, bool automatic)
+        {
+            if (!JaldeLiaApiConfigured() || String.IsNullOrWhiteSpace(path)) return;
+            if (!activeJaldeLiaSession)
+            {
+                jaldeLiaPendingScreenshots.Add(new JaldeLiaPendingScreenshot { Path = path, Automatic = automatic });
+                return;
+            }
+            StartJaldeLiaScreenshotUpload(path, automatic);
+        }
+
+        void FlushJaldeLiaScreenshots()
+        {
+            foreach (var pending in new List<JaldeLiaPendingScreenshot>(jaldeLiaPendingScreenshots)) StartJaldeLiaScreenshotUpload(pending.Path, pending.Automatic);
+            jaldeLiaPendingScreenshots.Clear();
+        }
+
+        void StartJaldeLiaScreenshotUpload(string path, bool automatic)
+        {
+            Task upload = UploadJaldeLiaScreenshot(path, automatic);
+            upload.ContinueWith(delegate { }, TaskScheduler.Default);
+        }
+
+        async Task UploadJaldeLiaScreenshot(string path, bool automatic)
+        {
+            if (!JaldeLiaApiConfigured() || String.IsNullOrWhiteSpace(path) || !activeJaldeLiaSession) return;
+            string sessionKey = activeJaldeLiaSessionKey;
+            Uri uri = JaldeLiaApiUri("remote-api.php");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
+            request.Method = "POST";
+            string boundary = "----JaldeLia" + Guid.NewGuid().ToString("N");
+            request.ContentType = "multipart/form-data; boundary=" + boundary;
+            request.Timeout = 30000;
+            request.ReadWriteTimeout = 30000;
+            request.Headers["Authorization"] = "Bearer " + jaldeLiaProgramKey;
+            byte[] content = BuildJaldeLiaMultipart(boundary, sessionKey, path, automatic);
+            request.ContentLength = content.Length;
+            using (Stream stream = request.GetRequestStream()) await stream.WriteAsync(content, 0, content.Length);
+            using (var response = (HttpWebResponse)await Task.Factory.FromAsync(request.BeginGetResponse, request.EndGetResponse, null)) { }
+        }
+
+        static byte[] BuildJaldeLiaMultipart(string boundary, string sessionKey, string path, bool automatic)
+        {
+            using (MemoryStream stream = new MemoryStream())
+            {
+                Action<string> write = value => { byte[] bytes = Encoding.UTF8.GetBytes(value); stream.Write(bytes, 0, bytes.Length); };
+                write("--" + boundary + "\r\nContent-Disposition: form-data; name=\"session_key\"\r\n\r\n" + sessionKey + "\r\n");
+                write("--" + boundary + "\r\nContent-Disposition: form-data; name=\"automatic\"\r\n\r\n" + (automatic ? "1" : "0") + "\r\n");
+                write("--" + boundary + "\r\nContent-Disposition: form-data; name=\"attachment\"; filename=\"" + Path.GetFileName(path).Replace("\"", "") + "\"\r\nContent-Type: image/png\r\n\r\n");
+                byte[] image = File.ReadAllBytes(path);
+                stream.Write(image, 0, image.Length);
+                write("\r\n--" + boundary + "--\r\n");
+                return stream.ToArray();
+            }
+        }
+
+        void FinishJaldeLiaSessionIntegration()
+        {
+            if (!activeJaldeLiaSession)
+            {
+                jaldeLiaPendingScreenshots.Clear();
+                jaldeLiaPendingTransfers.Clear();
+                return;
+            }
+            bool closeTicket;
+            string notes;
+            if (!ShowJaldeLiaFinishDialog(out closeTicket, out notes)) { closeTicket = false; notes = ""; }
+            int duration = Math.Max(0, (int)(DateTime.UtcNow - activeJaldeLiaStartedUtc).TotalSeconds);
+            try
+            {
+                JaldeLiaPostJson("remote-api.php", "session-finish", new Dictionary<string, object>
+                {
+                    { "session_key", activeJaldeLiaSessionKey },
+                    { "duration_seconds", duration },
+                    { "notes", notes },
+                    { "close_ticket", closeTicket }
+                });
+            }
+            catch (Exception exception)
+            {
+                ShowModernMessage("Ticketabschluss fehlgeschlagen", exception.Message + "\r\n\r\nDas Ticket bleibt im Websystem unverändert; die lokale Sitzungszeit wurde gespeichert.", true);
+            }
+            activeJaldeLiaSession = false;
+            pendingJaldeLiaTicketId = 0;
+            jaldeLiaPendingScreenshots.Clear();
+            jaldeLiaPendingTransfers.Clear();
+            technicianToolbarState.Text = closeTicket ? "● Ticket abgeschlossen" : "● Ticket bleibt offen";
+        }
+
+        void LogJaldeLiaTransfer(string direction, string fileName, long size, string result)
+        {
+            if (supportMode || isHost || !JaldeLiaApiConfigured()) return;
+            var pending = new JaldeLiaPendingTransfer { Direction = direction ?? "", FileName = fileName ?? "", Size = size, Result = result ?? "" };
+            if (!activeJaldeLiaSession) { jaldeLiaPendingTransfers.Add(pending); return; }
+            LogJaldeLiaRemoteEvent("remote.file_transfer", "Dateiübertragung · " + pending.Direction + " · " + pending.FileName + " · " + FormatBytes(pending.Size) + " · " + pending.Result);
+        }
+
+        void FlushJaldeLiaTransferEvents()
+        {
+            foreach (var pending in new List<JaldeLiaPendingTransfer>(jaldeLiaPendingTransfers))
+                LogJaldeLiaRemoteEvent("remote.file_transfer", "Dateiübertragung · " + pending.Direction + " · " + pending.FileName + " · " + FormatBytes(pending.Size) + " · " + pending.Result);
+            jaldeLiaPendingTransfers.Clear();
+        }
+
+        void LogJaldeLiaRemoteEvent(string eventName, string message)
+        {
+            if (!activeJaldeLiaSession || !JaldeLiaApiConfigured()) return;
+            Task.Run(delegate
+            {
+                try
+                {
+                    JaldeLiaPostJson("remote-api.php", "log-event", new Dictionary<string, object>
+                    {
+                        { "event", eventName },
+                        { "message", message ?? "" },
+                        { "ticket_id", activeJaldeLiaTicketId },
+                        { "session_key", activeJaldeLiaSessionKey },
+                        { "client_version", JaldeLiaVersion }
+                    });
+                }
+                catch { }
+            });
+        }
+
+        bool ShowJaldeLiaFinishDialog(out bool closeTicket, out string notes)
+        {
+            closeTicket = false; notes = "";
+            using (Form dialog = ModernDialog("Fernwartung beenden", new Size(640, 532)))
+            using (ComboBox reason = new ComboBox())
+            using (TextBox work = new TextBox())
+            {
+                dialog.ControlBox = false;
+                dialog.Controls.Add(ModernDialogTitle("Ticket " + activeJaldeLiaTicketNo + " abschließen"));
+                dialog.Controls.Add(new Label { Text = TechnicianTargetContext(null), Location = new Point(22, 65), Size = new Size(590, 24), ForeColor = ModernDark, Font = new Font("Segoe UI", 9f, FontStyle.Bold) });
+                dialog.Controls.Add(new Label { Text = "Grund auswählen", Location = new Point(22, 92), Size = new Size(590, 22), ForeColor = ModernMuted });
+                reason.DropDownStyle = ComboBoxStyle.DropDownList;
+                reason.Location = new Point(22, 116);
+                reason.Size = new Size(590, 30);
+                reason.Items.AddRange(new object[]
+                {
+                    "Grund auswählen …",
+                    "Grund: nur Kontrolle",
+                    "Grund: Fehler TA nach Anruf",
+                    "Grund: Fehler TA durch Kontrolle gesehen",
+                    "Grund: Fehler nach Anruf",
+                    "Grund: Wartung / Update",
+                    "Grund: Netzwerk- oder Verbindungsproblem",
+                    "Grund: Benutzerunterstützung",
+                    "Grund: Fehler konnte nicht nachvollzogen werden",
+                    "Grund: Problem behoben"
+                });
+                reason.SelectedIndex = 0;
+                dialog.Controls.Add(reason);
+                dialog.Controls.Add(new Label { Text = "Was wurde geprüft oder durchgeführt?", Location = new Point(22, 161), Size = new Size(590, 22), ForeColor = ModernMuted });
+                work.Location = new Point(22, 187);
+                work.Size = new Size(590, 205);
+                work.Multiline = true;
+                work.ScrollBars = ScrollBars.Vertical;
+                dialog.Controls.Add(work);
+                dialog.Controls.Add(new Label { Text = "Beim Offenlassen sind Grund und Text optional. Zum Schließen ist mindestens eine Angabe erforderlich.", Location = new Point(22, 401), Size = new Size(590, 35), ForeColor = ModernMuted });
+                Button cancel = ModernSecondaryButton("Abbrechen", 22, 452, 125);
+                Button keep = ModernSecondaryButton("Ticket offen lassen", 250, 452, 165);
+                Button finish = ModernPrimaryButton("Ticket schließen", 427, 452, 165);
+                dialog.Controls.Add(cancel); dialog.Controls.Add(keep); dialog.Controls.Add(finish);
+                cancel.Click += delegate { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); };
+                keep.Click += delegate { dialog.DialogResult = DialogResult.No; dialog.Close(); };
+                finish.Click += delegate
+                {
+                    string selectedReason = reason.SelectedIndex > 0 ? Convert.ToString(reason.SelectedItem) : "";
+                    if (String.IsNullOrWhiteSpace(selectedReason) && String.IsNullOrWhiteSpace(work.Text))
+                    {
+                        ShowModernMessage("Dokumentation fehlt", "Bitte einen Grund auswählen oder kurz eintragen, was geprüft oder durchgeführt wurde.", true);
+                        return;
+                    }
+                    dialog.DialogResult = DialogResult.Yes; dialog.Close();
+                };
+                DialogResult result = dialog.ShowDialog(technicianSessionWindow != null && !technicianSessionWindow.IsDisposed ? (IWin32Window)technicianSessionWindow : this);
+                if (result != DialogResult.Yes && result != DialogResult.No) return false;
+                closeTicket = result == DialogResult.Yes;
+                string selected = reason.SelectedIndex > 0 ? Convert.ToString(reason.SelectedItem) : "";
+                notes = String.Join("\r\n\r\n", new[] { selected, work.Text.Trim() }.Where(x => !String.IsNullOrWhiteSpace(x)).ToArray());
+                return true;
+            }
+        }
+
+        void OpenJaldeLiaWeb(long ticketId)
+        {
+            if (!JaldeLiaApiConfigured())
+            {
+                ShowModernMessage("JALDELIA API", "Bitte zuerst in den Einstellungen Web-Adresse und Programmschlüssel eintragen.", true);
+                return;
+            }
+            try
+            {
+                string path = ticketId > 0 ? "index.php?action=ticket&id=" + ticketId : "index.php?action=tickets";
+                var payload = JaldeLiaPostJson("program-login.php", "", new Dictionary<string, object> { { "return", path } });
+                string url = Get(payload, "login_url");
+                Uri parsedUrl;
+                if (!Uri.TryCreate(url, UriKind.Absolute, out parsedUrl) || !String.Equals(parsedUrl.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("JALDELIA lieferte keine sichere Anmeldeadresse.");
+                Process.Start(url);
+            }
+            catch (Exception exception)
+            {
+                ShowModernMessage("JALDELIA Web konnte nicht geöffnet werden", exception.Message, true);
+            }
+        }
+
+        #endregion
+
+        private async void connectButton_Click(object s, EventArgs e)
+        {
+            bool remoteAccessLink = IsRemoteAccessLink(session.Text);
+            string detail = RemoteAccessLinkSchedulingDetail(session.Text);
+            if (RemoteAccessLinkScheduledBeforeDisplay(detail))
+            {
+                MessageBox.Show("Dieser Fernzugriff ist noch nicht freigegeben.\r\n\r\n" + detail, RemoteAccessLinkMessageTitle(detail), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            if (RemoteAccessLinkExpiredFromDisplay(detail))
+            {
+                MessageBox.Show("Dieser freigegebene Fernzugriff ist abgelaufen.\r\n\r\n" + detail, RemoteAccessLinkMessageTitle(detail), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            await ResolveRemoteAccessLinkAsync();
+            if (!remoteAccessLink && String.IsNullOrWhiteSpace(pin.Text) && availableTargets != null && availableTargets.SelectedItem is AvailableTarget selected)
+                session.Text = selected.Session;
+            if (!isHost && pin.Text.Trim().Length == 0)
+                ApplyManualPasswordConnection(DeviceIdentifierFromConnect(session.Text), pin.Text.Trim());
+            bool directHost = !supportMode && isHost;
+            AvailableTarget directTarget = null;
+            if (directHost)
+            {
+                if (!TryParseDirectTargetEndpoint(session.Text, out directTarget, "Bitte die normale Sitzungsnummer oder die PC-, IPv4- oder IPv6-Adresse des freigegebenen Zielcomputers eintragen."))
+                    return;
+            }
+            if (supportMode || !directHost)
+                EnsureAvailableTargets();
+            if (!supportMode && directHost && directTarget.Session != session.Text.Trim().ToUpperInvariant())
+            {
+                session.Text = directTarget.Session;
+                MainForm.Restart(new[] { "--connect=" + directTarget.Session, "--nocache", "--silent" }, false);
+                return;
+            }
+            if (directHost && manualPasswordConnection && JaldeLiaApiConfigured())
+            {
+                try
+                {
+                    var context = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "client-context", new Dictionary<string, object> { { "session_id", directTarget.Session } }));
+                    if (Truthy(Obj(context, "found")))
+                    {
+                        var ticket = Obj(context, "ticket") as Dictionary<string, object>;
+                        if (JaldeLiaFillTicketRemote(ticket))
+                        {
+                            manualPasswordConnection = false;
+                            return;
+                        }
+                    }
+                }
+                catch { }
+            }
+            if (directHost && manualPasswordConnection)
+            {
+                string detected = DeviceIdentifierFromConnect(session.Text);
+                DevicePromptHelper.ShowCurrent("Kennwortgeschützter Zugang", 100, detected.Length > 0 ? "Schlüsselkennung " + detected + " aus Startadresse erkannt." : "Kein abweichendes oder bestätigtes Gerät erkannt.");
+                KnownDevice manualDevice = FindKnownDevice(session.Text.Trim());
+                if (manualDevice != null)
+                {
+                    ApplyRemoteLaunchPlan(manualDevice);
+                    manualPasswordConnection = false;
+                }
+            }
+            manualPasswordConnection = false;
+            if (!supportMode || start.Visible)
+            {
+                if (!isHost) SetConfigCollapsed(true);
+                if (String.IsNullOrWhiteSpace(session.Text) || String.IsNullOrWhiteSpace(pin.Text))
+                    MessageBox.Show("Bitte eine PC-ID, IP-Adresse oder Sitzungs-ID sowie das PIN-Passwort eintragen.", AppVersion.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                else if (!isHost && !TryValidateSessionCredentials(session.Text, pin.Text, "Start des Fernwartungsclients"))
+                    return;
+                else StartConfiguredSession(session.Text, pin.Text);
+            }
+            else
+            {
+                if (!supportMode)
+                    MessageBox.Show("Es wartet derzeit kein freigegebener Technikercomputer.\r\n\r\nBitte warten, bis ein Technikercomputer als Für den Aufbau bereit angezeigt wird.", AppVersion.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                else
+                    Start(null, null);
+            }
+        }
+
+        private void copySessionButton_Click(object s, EventArgs e)
+        {
+            CopyValue(session.Text, "Sitzungscode");
+        }
+
+        private void copyPinButton_Click(object s, EventArgs e)
+        {
+            CopyValue(pin.Text, "PIN");
+        }
+
+        private void toggleConfigButton_Click(object s, EventArgs e)
+        {
+            SetConfigCollapsed(config.Visible);
+        }
+
+        private void availableTargets_SelectedIndexChanged(object s, EventArgs e)
+        {
+            AvailableTarget target = availableTargets.SelectedItem as AvailableTarget;
+            if (target != null)
+            {
+                manualPasswordConnection = false;
+                session.Text = target.Session;
+            }
+        }
+
+        private void stopButton_Click(object s, EventArgs e)
+        {
+            StopSession("Sitzung wurde lokal beendet.");
+        }
+
+        private void topmost_CheckedChanged(object s, EventArgs e)
+        {
+            TopMost = topmost.Checked;
+        }
+    }
+}
