@@ -95,11 +95,13 @@ namespace OblaVan
                 Button save = ModernPrimaryButton("Speichern", 380, 680, 120);
                 Button cancel = ModernSecondaryButton("Abbrechen", 510, 680, 120);
                 dialog.Controls.Add(test); dialog.Controls.Add(disconnect); dialog.Controls.Add(save); dialog.Controls.Add(cancel);
+                this.server = server; this.key = key; this.email = email; this.password = password; this.enrollment = enrollment; this.login = login; this.enroll = enroll; this.test = test;
 
                 login.Click += async delegate
                 {
                     try
                     {
+                        jaldeLiaServerUrl = JaldeLiaNormalizeServerUrl(server.Text);
                         var response = await Task.Run(() => JaldeLiaPostJson("program-login.php", "", new Dictionary<string, object> { { "email", email.Text.Trim() }, { "password", password.Text } }));
                         if (Truthy(Obj(response, "needs_2fa")))
                         {
@@ -122,9 +124,10 @@ namespace OblaVan
                             await Task.Delay(1500);
                             response = await Task.Run(() => JaldeLiaPostJson("program-login.php", "", new Dictionary<string, object> { { "status_only", "1" } }));
                         }
+                        jaldeLiaProgramKey = Get(response, "program_key");
                         server.Text = jaldeLiaServerUrl;
                         key.UseSystemPasswordChar = true;
-                        Config.Save();
+                        SaveSettings();
                         showOffline.Checked = Truthy(Obj(response, "program_show_offline"));
                         key.Text = Get(response, "program_key");
                         UpdateJaldeLiaCaption();
@@ -152,7 +155,7 @@ namespace OblaVan
                         key.UseSystemPasswordChar = true;
                         showOffline.Checked = Truthy(Obj(result, "program_show_offline"));
                         enrollment.Clear();
-                        Config.Save();
+                        SaveSettings();
                         UpdateJaldeLiaCaption();
                         ShowModernMessage("JALDELIA", "Die Fernwartung wurde mit JALDELIA verbunden. Der Einrichtungstoken wurde nur einmalig verwendet und nicht gespeichert.", false);
                     }
@@ -185,7 +188,7 @@ namespace OblaVan
                         jaldeLiaProgramKey = "";
                         jaldeLiaShowOfflineDevices = false;
                         key.Clear();
-                        Config.Save();
+                        SaveSettings();
                         UpdateJaldeLiaCaption();
                         ShowModernMessage("JALDELIA", "Dieses Programm wurde abgemeldet und der geschützte App-Zugang lokal gelöscht.", false);
                     }
@@ -199,7 +202,7 @@ namespace OblaVan
                     jaldeLiaServerUrl = server.Text.Trim();
                     jaldeLiaProgramKey = key.Text.Trim();
                     jaldeLiaShowOfflineDevices = showOffline.Checked;
-                    Config.Save();
+                    SaveSettings();
                     UpdateJaldeLiaCaption();
                     ShowModernMessage("JALDELIA", "Programmverbindung wurde gespeichert.", false);
                     dialog.DialogResult = DialogResult.OK;
@@ -214,7 +217,7 @@ namespace OblaVan
 
         async Task PollJaldeLiaLaunch()
         {
-            if (supportMode || isHost || activeJaldeLiaSession || !topmost.Checked || !JaldeLiaApiConfigured()) return;
+            if (supportMode || isHost || activeJaldeLiaSession || !JaldeLiaApiConfigured()) return;
             try
             {
                 var response = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "launch-poll", new Dictionary<string, object>()));
@@ -267,7 +270,7 @@ namespace OblaVan
                 {
                     LinkKnownDeviceHardware(planDevice, serverDeviceIdentifier, updateRelease);
                     planDevice.Method = launchMethod.Length > 0 ? launchMethod : "plan";
-                    Config.Save();
+                    SaveKnownDevices();
                     ApplyRemoteLaunchPlan(planDevice);
                     if (ticketId > 0 && automaticAction)
                     {
@@ -276,7 +279,7 @@ namespace OblaVan
                         catch { }
                         string planPin = Get(ticket, "pc_pin");
                         bool launched = planPin.Length > 0
-                            ? ConnectWithPin(planDevice.Session, planPin)
+                            ? ConnectWithPin(planDevice.Id, planPin)
                             : ActivateKnownDevicePassword(planDevice);
                         if (!launched) return;
                     }
@@ -284,12 +287,12 @@ namespace OblaVan
                     return;
                 }
                 string label = Get(ticket, "ticket_no") + " · " + Get(ticket, "company_name") + "\r\n" + pc + (user.Length > 0 ? " · " + user : "");
-                bool confirmed = DevicePromptHelper.PromptForReady(serverDeviceIdentifier, 645, "JALDELIA-Ziel wartet: " + label, false);
+                bool confirmed = ConfirmModern("JALDELIA-Ziel wartet", "JALDELIA-Ziel wartet: " + label + (serverDeviceIdentifier.Length > 0 ? "\r\nDEVICE-ID: " + serverDeviceIdentifier : ""), "Verbinden");
                 if (!confirmed) return;
                 pendingKnownDevice = new KnownDevice
                 {
-                    Session = pc,
-                    Pin = pin,
+                    Id = pc,
+                    Password = pin,
                     Method = launchMethod.Length > 0 ? launchMethod : "plan",
                     HardwareIdentifier = serverDeviceIdentifier,
                     InstalledUpdateRelease = updateRelease,
@@ -308,7 +311,7 @@ namespace OblaVan
 
         async Task PollJaldeLiaUpdateRequest()
         {
-            if (supportMode || isHost || !topmost.Checked || !JaldeLiaApiConfigured()) return;
+            if (supportMode || isHost || !JaldeLiaApiConfigured()) return;
             try
             {
                 var response = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "update-poll", new Dictionary<string, object>()));
@@ -353,7 +356,7 @@ namespace OblaVan
                         }
                         if (string.Equals(typed, Get(response, "current_device_identifier"), StringComparison.Ordinal)) { dialog.DialogResult = DialogResult.No; dialog.Close(); }
                     };
-                    open.Click += delegate { try { Process.Start("index.php?action=remoteaccess-devices"); } catch { } };
+                    open.Click += delegate { try { OpenJaldeLiaWebPath("index.php?action=remoteaccess-devices"); } catch { } };
                     later.Click += delegate { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); };
                     dialog.CancelButton = later;
                     choice = dialog.ShowDialog(Form.ActiveForm);
@@ -371,7 +374,7 @@ namespace OblaVan
                     try { accessMinimum = new Version(installerAccess); }
                     catch { accessMinimum = new Version("99.0"); }
                 }
-                bool criticalRecoveryPackage = accessMinimum != null && WindowsIsVersionLess(JaldeLiaVersion, accessMinimum);
+                bool criticalRecoveryPackage = accessMinimum != null && IsNewerVersion(accessMinimum.ToString(), JaldeLiaVersion);
                 string carotMutexName = criticalRecoveryPackage ? "Global\\JaldeLiaSupport.Native.v2" : "Local\\JaldeLiaSupport.Native.v2";
                 using (Mutex existing = new Mutex(false, carotMutexName))
                 {
@@ -405,7 +408,7 @@ namespace OblaVan
 
         async Task PollJaldeLiaAlerts()
         {
-            if (supportMode || isHost || !topmost.Checked || !JaldeLiaApiConfigured()) return;
+            if (supportMode || isHost || !JaldeLiaApiConfigured()) return;
             try
             {
                 var response = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "alert-poll", new Dictionary<string, object>()));
@@ -693,6 +696,243 @@ namespace OblaVan
             }
         }
 
+        void OpenJaldeLiaWebPath(string path)
+        {
+            string relative = (path ?? "").Trim().TrimStart('/');
+            try
+            {
+                string url;
+                if (JaldeLiaApiConfigured())
+                {
+                    var payload = JaldeLiaPostJson("program-login.php", "", new Dictionary<string, object> { { "return", relative } });
+                    url = Get(payload, "login_url");
+                }
+                else
+                {
+                    url = JaldeLiaNormalizeServerUrl(jaldeLiaServerUrl) + "/" + relative;
+                }
+                Uri parsedUrl;
+                if (!Uri.TryCreate(url, UriKind.Absolute, out parsedUrl) || !String.Equals(parsedUrl.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("JALDELIA lieferte keine sichere Anmeldeadresse.");
+                Process.Start(url);
+            }
+            catch (Exception exception)
+            {
+                ShowModernMessage("JALDELIA Web konnte nicht geöffnet werden", exception.Message, true);
+            }
+        }
+
+        static object Obj(Dictionary<string, object> values, string key)
+        {
+            object value;
+            return values != null && key != null && values.TryGetValue(key, out value) ? value : null;
+        }
+
+        // Truthy akzeptiert wie BoolValue JSON-Booleans sowie "1", "yes" und "true".
+        static bool Truthy(object value)
+        {
+            if (value == null) return false;
+            if (value is bool) return (bool)value;
+            string text = Convert.ToString(value, CultureInfo.InvariantCulture).Trim();
+            if (text == "1" || String.Equals(text, "yes", StringComparison.OrdinalIgnoreCase)) return true;
+            bool parsed;
+            return bool.TryParse(text, out parsed) && parsed;
+        }
+
+        static string JaldeLiaNormalizeServerUrl(string value)
+        {
+            string normalized = NormalizeJaldeLiaServer(value);
+            Uri uri;
+            if (!Uri.TryCreate(normalized, UriKind.Absolute, out uri) || !String.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException("Die JALDELIA-Adresse muss eine gültige HTTPS-Adresse sein.");
+            return normalized;
+        }
+
+        Uri JaldeLiaApiUri(string script)
+        {
+            return new Uri(JaldeLiaEndpoint(script, ""));
+        }
+
+        string PromptText(string title, string prompt, string initial)
+        {
+            using (Form dialog = ModernDialog(title, new Size(540, 250)))
+            using (TextBox input = new TextBox())
+            {
+                dialog.Controls.Add(ModernDialogTitle(title));
+                dialog.Controls.Add(new Label { Text = prompt, Location = new Point(22, 62), Size = new Size(494, 58), ForeColor = ModernMuted });
+                input.Text = initial ?? "";
+                input.Location = new Point(22, 128);
+                input.Width = 494;
+                dialog.Controls.Add(input);
+                Button cancel = ModernSecondaryButton("Abbrechen", 286, 190, 110);
+                Button ok = ModernPrimaryButton("Übernehmen", 406, 190, 110);
+                cancel.DialogResult = DialogResult.Cancel;
+                ok.DialogResult = DialogResult.OK;
+                dialog.Controls.Add(cancel); dialog.Controls.Add(ok);
+                dialog.AcceptButton = ok;
+                dialog.CancelButton = cancel;
+                if (dialog.ShowDialog(ModernDialogOwner()) != DialogResult.OK) return null;
+                return input.Text;
+            }
+        }
+
+        void UpdateJaldeLiaCaption()
+        {
+            if (supportMode || dedicatedTechnicianSession) return;
+            Text = BaseTitle;
+            if (JaldeLiaApiConfigured())
+            {
+                jaldeLiaLaunchTimer.Start();
+                jaldeLiaAlertTimer.Start();
+                Task identity = RefreshTechnicianIdentityFromJaldeLia();
+            }
+            else
+            {
+                jaldeLiaLaunchTimer.Stop();
+                jaldeLiaAlertTimer.Stop();
+            }
+        }
+
+        string JaldeLiaCachedPin(string pcId)
+        {
+            KnownDevice device = String.IsNullOrWhiteSpace(pcId) ? null : FindKnownDevice(pcId.Trim());
+            return device == null || String.IsNullOrWhiteSpace(device.Password) ? "" : device.Password.Trim();
+        }
+
+        Task<string> PromptJaldeLiaPinAsync(string label)
+        {
+            string entered;
+            bool remember;
+            if (!PromptModernPassword("JALDELIA-Ticket", "PIN für " + label, "", false, false, out entered, out remember)) return Task.FromResult<string>(null);
+            return Task.FromResult(entered);
+        }
+
+        bool JaldeLiaFillTicketRemote(Dictionary<string, object> ticket)
+        {
+            if (ticket == null) return false;
+            string pc = Get(ticket, "pc_id").Trim().ToUpperInvariant();
+            string ticketPin = Get(ticket, "pc_pin").Trim();
+            if (pc.Length == 0 || ticketPin.Length == 0) return false;
+            session.Text = pc;
+            pin.Text = ticketPin;
+            long ticketId = LongValue(ticket, "id");
+            if (ticketId > 0) pendingJaldeLiaTicketId = ticketId;
+            return true;
+        }
+
+        void LinkKnownDeviceHardware(KnownDevice device, string deviceIdentifier, string updateRelease)
+        {
+            if (device == null) return;
+            if (!String.IsNullOrWhiteSpace(deviceIdentifier)) device.HardwareIdentifier = deviceIdentifier.Trim();
+            if (!String.IsNullOrWhiteSpace(updateRelease)) device.InstalledUpdateRelease = updateRelease.Trim();
+        }
+
+        void ApplyRemoteLaunchPlan(KnownDevice device)
+        {
+            if (device == null) return;
+            pendingKnownDevice = device;
+            session.Text = device.Id;
+            if (String.IsNullOrWhiteSpace(pin.Text) && !String.IsNullOrWhiteSpace(device.Password)) pin.Text = device.Password;
+            int granted = device.GrantedFolders == null ? 0 : device.GrantedFolders.Count;
+            int blocked = device.BlockedFolders == null ? 0 : device.BlockedFolders.Count;
+            status.Text = "Fernwartungsplan für " + (String.IsNullOrWhiteSpace(device.Name) ? device.Id : device.Name)
+                + " · Methode " + (String.IsNullOrWhiteSpace(device.Method) ? "plan" : device.Method)
+                + (String.IsNullOrWhiteSpace(device.HardwareIdentifier) ? "" : " · Schlüsselkennung " + device.HardwareIdentifier)
+                + (String.IsNullOrWhiteSpace(device.InstalledUpdateRelease) ? "" : " · Stand " + device.InstalledUpdateRelease)
+                + " · " + granted + " freigegebene / " + blocked + " gesperrte Ordner";
+        }
+
+        bool ConnectWithPin(string sessionId, string pinValue)
+        {
+            string id = (sessionId ?? "").Trim().ToUpperInvariant();
+            string secret = (pinValue ?? "").Trim();
+            if (supportMode || connected || id.Length == 0 || secret.Length == 0) return false;
+            session.Text = id;
+            pin.Text = secret;
+            AvailableTarget target = FindAvailableTarget(id);
+            if (target != null && target.Unattended)
+            {
+                availableTargets.SelectedItem = target;
+                manualPasswordConnection = false;
+            }
+            else
+            {
+                manualPasswordConnection = true;
+            }
+            Task starting = StartSession();
+            return true;
+        }
+
+        bool ActivateKnownDevicePassword(KnownDevice device)
+        {
+            if (device == null || String.IsNullOrWhiteSpace(device.Password)) return false;
+            return ConnectWithPin(device.Id, device.Password);
+        }
+
+        static string JaldeLiaHardwareFingerprint()
+        {
+            var addresses = new List<string>();
+            try
+            {
+                foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+                {
+                    if (adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
+                    string address = adapter.GetPhysicalAddress().ToString();
+                    if (address.Length > 0 && !addresses.Contains(address)) addresses.Add(address);
+                }
+            }
+            catch { }
+            addresses.Sort(StringComparer.Ordinal);
+            string source = Environment.MachineName + "|" + Environment.ProcessorCount.ToString(CultureInfo.InvariantCulture) + "|" + Environment.OSVersion.Platform + "|" + String.Join("|", addresses.ToArray());
+            using (SHA256 sha = SHA256.Create())
+                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(source))).Replace("-", "").ToLowerInvariant();
+        }
+
+        static string ModernPublicPrefix(string priorityLabel)
+        {
+            string label = (priorityLabel ?? "").Trim();
+            return label.Length == 0 ? "Priorität normal" : "Priorität " + label;
+        }
+
+        List<AvailableTarget> JaldeLiaScanLocal()
+        {
+            var online = new List<AvailableTarget>();
+            foreach (object item in availableTargets.Items)
+            {
+                AvailableTarget target = item as AvailableTarget;
+                if (target != null) online.Add(target);
+            }
+            return online;
+        }
+
+        void JaldeLiaPublishAlertLocally(Dictionary<string, object> ticketResponse, List<AvailableTarget> online, string note)
+        {
+            var ticket = Obj(ticketResponse, "ticket") as Dictionary<string, object> ?? new Dictionary<string, object>();
+            long ticketId = LongValue(ticket, "id");
+            string ticketNo = Get(ticket, "ticket_no");
+            string pc = Get(ticket, "pc_id").Trim();
+            KnownDevice device = pc.Length == 0 ? null : FindKnownDevice(pc);
+            if (device != null && ticketId > 0 && device.OpenTicketId != ticketId)
+            {
+                device.OpenTicketId = ticketId;
+                SaveKnownDevices();
+                RefreshModernDeviceCards();
+            }
+            bool pcOnline = pc.Length > 0 && (online ?? new List<AvailableTarget>()).Any(t => String.Equals(t.Session, pc, StringComparison.OrdinalIgnoreCase));
+            string company = Get(ticket, "company_name");
+            string title = "JALDELIA-Ticket " + (ticketNo.Length == 0 ? "#" + ticketId : ticketNo);
+            string text = (company.Length == 0 ? "" : company + "\r\n")
+                + (pc.Length == 0 ? "" : "PC " + (device != null && !String.IsNullOrWhiteSpace(device.Name) ? device.Name + " · " : "") + pc + (pcOnline ? " · online" : " · offline") + "\r\n")
+                + Get(ticket, "subject")
+                + (String.IsNullOrWhiteSpace(note) ? "" : "\r\n" + note);
+            jaldeLiaNotificationTicketId = ticketId;
+            if (jaldeLiaNotificationIcon == null)
+            {
+                ShowModernMessage(title, text, false);
+                return;
+            }
+            jaldeLiaNotificationIcon.ShowBalloonTip(15000, title, text.Trim().Length == 0 ? "Zum Öffnen des Tickets hier klicken." : text, ToolTipIcon.Info);
+        }
+
         #endregion
 
         private async void connectButton_Click(object s, EventArgs e)
@@ -749,7 +989,7 @@ namespace OblaVan
             if (directHost && manualPasswordConnection)
             {
                 string detected = DeviceIdentifierFromConnect(session.Text);
-                DevicePromptHelper.ShowCurrent("Kennwortgeschützter Zugang", 100, detected.Length > 0 ? "Schlüsselkennung " + detected + " aus Startadresse erkannt." : "Kein abweichendes oder bestätigtes Gerät erkannt.");
+                ShowModernMessage("Kennwortgeschützter Zugang", detected.Length > 0 ? "Schlüsselkennung " + detected + " aus Startadresse erkannt." : "Kein abweichendes oder bestätigtes Gerät erkannt.", false);
                 KnownDevice manualDevice = FindKnownDevice(session.Text.Trim());
                 if (manualDevice != null)
                 {
@@ -762,18 +1002,152 @@ namespace OblaVan
             {
                 if (!isHost) SetConfigCollapsed(true);
                 if (String.IsNullOrWhiteSpace(session.Text) || String.IsNullOrWhiteSpace(pin.Text))
-                    MessageBox.Show("Bitte eine PC-ID, IP-Adresse oder Sitzungs-ID sowie das PIN-Passwort eintragen.", AppVersion.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show("Bitte eine PC-ID, IP-Adresse oder Sitzungs-ID sowie das PIN-Passwort eintragen.", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 else if (!isHost && !TryValidateSessionCredentials(session.Text, pin.Text, "Start des Fernwartungsclients"))
                     return;
-                else StartConfiguredSession(session.Text, pin.Text);
+                else ConnectWithPin(session.Text, pin.Text);
             }
             else
             {
                 if (!supportMode)
-                    MessageBox.Show("Es wartet derzeit kein freigegebener Technikercomputer.\r\n\r\nBitte warten, bis ein Technikercomputer als Für den Aufbau bereit angezeigt wird.", AppVersion.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show("Es wartet derzeit kein freigegebener Technikercomputer.\r\n\r\nBitte warten, bis ein Technikercomputer als Für den Aufbau bereit angezeigt wird.", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 else
-                    Start(null, null);
+                    await StartAsync();
             }
+        }
+
+        private string remoteAccessDeviceIdentifier = "";
+        private const string RemoteAccessLinkTimeFormat = "dd.MM.yyyy HH:mm";
+
+        // Freigegebene Fernzugriffe kommen als HTTPS-Startadresse mit session, pin, key (Schlüsselkennung) und optional valid_from / valid_until.
+        static string RemoteAccessLinkValue(string text, string name)
+        {
+            Uri uri;
+            if (!Uri.TryCreate((text ?? "").Trim(), UriKind.Absolute, out uri)) return "";
+            return (System.Web.HttpUtility.ParseQueryString(uri.Query)[name] ?? "").Trim();
+        }
+
+        static bool IsRemoteAccessLink(string text)
+        {
+            Uri uri;
+            return Uri.TryCreate((text ?? "").Trim(), UriKind.Absolute, out uri)
+                && String.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
+                && RemoteAccessLinkValue(text, "session").Length > 0;
+        }
+
+        static string RemoteAccessLinkSchedulingDetail(string text)
+        {
+            if (!IsRemoteAccessLink(text)) return "";
+            DateTime from, until;
+            bool hasFrom = DateTime.TryParse(RemoteAccessLinkValue(text, "valid_from"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out from);
+            bool hasUntil = DateTime.TryParse(RemoteAccessLinkValue(text, "valid_until"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out until);
+            if (!hasFrom && !hasUntil) return "";
+            return "Freigegeben"
+                + (hasFrom ? " ab " + from.ToLocalTime().ToString(RemoteAccessLinkTimeFormat, CultureInfo.InvariantCulture) : "")
+                + (hasUntil ? " bis " + until.ToLocalTime().ToString(RemoteAccessLinkTimeFormat, CultureInfo.InvariantCulture) : "")
+                + " (Ortszeit).";
+        }
+
+        static DateTime RemoteAccessLinkDisplayTime(string detail, string marker)
+        {
+            string text = detail ?? "";
+            int index = text.IndexOf(" " + marker + " ", StringComparison.Ordinal);
+            if (index < 0 || index + marker.Length + 2 + RemoteAccessLinkTimeFormat.Length > text.Length) return DateTime.MinValue;
+            DateTime value;
+            return DateTime.TryParseExact(text.Substring(index + marker.Length + 2, RemoteAccessLinkTimeFormat.Length), RemoteAccessLinkTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out value) ? value : DateTime.MinValue;
+        }
+
+        static bool RemoteAccessLinkScheduledBeforeDisplay(string detail)
+        {
+            DateTime from = RemoteAccessLinkDisplayTime(detail, "ab");
+            return from != DateTime.MinValue && DateTime.Now < from;
+        }
+
+        static bool RemoteAccessLinkExpiredFromDisplay(string detail)
+        {
+            DateTime until = RemoteAccessLinkDisplayTime(detail, "bis");
+            return until != DateTime.MinValue && DateTime.Now > until;
+        }
+
+        static string RemoteAccessLinkMessageTitle(string detail)
+        {
+            if (RemoteAccessLinkScheduledBeforeDisplay(detail)) return "Fernzugriff noch nicht freigegeben";
+            if (RemoteAccessLinkExpiredFromDisplay(detail)) return "Fernzugriff abgelaufen";
+            return "Freigegebener Fernzugriff";
+        }
+
+        Task ResolveRemoteAccessLinkAsync()
+        {
+            string link = session.Text.Trim();
+            if (!IsRemoteAccessLink(link))
+            {
+                remoteAccessDeviceIdentifier = "";
+                return Task.FromResult(0);
+            }
+            remoteAccessDeviceIdentifier = RemoteAccessLinkValue(link, "key").ToUpperInvariant();
+            session.Text = RemoteAccessLinkValue(link, "session").ToUpperInvariant();
+            string linkPin = RemoteAccessLinkValue(link, "pin");
+            if (linkPin.Length > 0) pin.Text = linkPin;
+            return Task.FromResult(0);
+        }
+
+        string DeviceIdentifierFromConnect(string text)
+        {
+            if (IsRemoteAccessLink(text)) return RemoteAccessLinkValue(text, "key").ToUpperInvariant();
+            return remoteAccessDeviceIdentifier ?? "";
+        }
+
+        void ApplyManualPasswordConnection(string deviceIdentifier, string pinValue)
+        {
+            manualPasswordConnection = true;
+            if (!String.IsNullOrWhiteSpace(deviceIdentifier)) remoteAccessDeviceIdentifier = deviceIdentifier.Trim().ToUpperInvariant();
+            if (!String.IsNullOrEmpty(pinValue)) pin.Text = pinValue;
+        }
+
+        bool TryParseDirectTargetEndpoint(string text, out AvailableTarget target, string errorMessage)
+        {
+            target = null;
+            string value = (text ?? "").Trim();
+            if (value.Length > 0)
+            {
+                foreach (object item in availableTargets.Items)
+                {
+                    AvailableTarget candidate = item as AvailableTarget;
+                    if (candidate == null) continue;
+                    if (String.Equals(candidate.Session, value, StringComparison.OrdinalIgnoreCase)
+                        || String.Equals(candidate.Session, NormalizeClientId(value), StringComparison.OrdinalIgnoreCase)
+                        || String.Equals(candidate.ComputerName, value, StringComparison.OrdinalIgnoreCase)
+                        || String.Equals(candidate.Name, value, StringComparison.OrdinalIgnoreCase))
+                    {
+                        target = candidate;
+                        return true;
+                    }
+                }
+            }
+            ShowModernMessage("Zielcomputer nicht gefunden", errorMessage, true);
+            return false;
+        }
+
+        void EnsureAvailableTargets()
+        {
+            if (connected || availableTargets.Items.Count > 0) return;
+            Task loading = RefreshAvailableTargetsAsync();
+        }
+
+        bool TryValidateSessionCredentials(string sessionValue, string pinValue, string context)
+        {
+            string id = NormalizeClientId(sessionValue).Replace("CT-", "").Replace("-", "");
+            if (id.Length < 6)
+            {
+                ShowModernMessage(context, "Die PC-ID bzw. Sitzungs-ID ist unvollständig. Bitte die vollständige CT-ID eintragen.", true);
+                return false;
+            }
+            if ((pinValue ?? "").Trim().Length < 4)
+            {
+                ShowModernMessage(context, "Das PIN-Passwort ist zu kurz. Bitte das am Ziel-PC angezeigte Passwort eintragen.", true);
+                return false;
+            }
+            return true;
         }
 
         private void copySessionButton_Click(object s, EventArgs e)

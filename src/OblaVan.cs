@@ -249,6 +249,37 @@ namespace OblaVan
             await ToggleVideoRecording();
         }
 
+        // Verbindet mit der angegebenen bzw. der eingetragenen Sitzung (Host: eigene PC-ID).
+        private async Task StartSession(string target = null)
+        {
+            if (!string.IsNullOrWhiteSpace(target))
+            {
+                session.Text = target.Trim();
+            }
+            await connect();
+        }
+
+        // Zufälliges Sitzungspasswort aus 12 Zeichen ohne leicht verwechselbare Zeichen; Groß- und
+        // Kleinbuchstaben, Ziffern und Sonderzeichen kommen jeweils mindestens einmal vor.
+        private static string GenerateComplexPassword()
+        {
+            string[] groups = new[] { "ABCDEFGHJKLMNPQRSTUVWXYZ", "abcdefghijkmnpqrstuvwxyz", "23456789", "!#%+-=?@" };
+            char[] password = new char[12];
+            for (int i = 0; i < password.Length; i++)
+            {
+                string group = groups[i < groups.Length ? i : CreateSecurePinNumber(0, groups.Length)];
+                password[i] = group[CreateSecurePinNumber(0, group.Length)];
+            }
+            for (int i = password.Length - 1; i > 0; i--)
+            {
+                int j = CreateSecurePinNumber(0, i + 1);
+                char swap = password[i];
+                password[i] = password[j];
+                password[j] = swap;
+            }
+            return new string(password);
+        }
+
         private sealed class SupportDeviceCardActions
         {
             public KnownDevice supportDevice;

@@ -11,23 +11,6 @@ namespace OblaVan
 {
     public sealed partial class RemoteForm : Form
     {
-        private readonly bool supportMode;
-        private bool connected;
-        private bool isHost;
-        private bool unattendedEnabled;
-        private readonly object serviceMonitorLock = new object();
-        private readonly List<string> monitoredServices = new List<string>();
-        private readonly List<string> monitoredTasks = new List<string>();
-        private readonly Dictionary<string, string> serviceRestartSchedule =
-            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, string> taskRestartSchedule =
-            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private bool serviceMonitoringEnabled;
-        private bool serviceMonitoringHealthy = true;
-        private string serviceMonitoringSummary = "Dienstüberwachung ist nicht eingerichtet.";
-        private string failedMonitoredServices = "";
-        private string cachedServiceCatalog = "";
-        private string cachedTaskCatalog = "";
 
         private void AppendServiceMonitoringTelemetry(Dictionary<string, object> telemetry)
         {

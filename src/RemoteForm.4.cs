@@ -155,6 +155,51 @@ namespace OblaVan
             };
         }
 
+        private async Task RunJaldeLiaLaunchCheck()
+        {
+            if (!this.jaldeLiaLaunchPollBusy && !this.connected)
+            {
+                this.jaldeLiaLaunchPollBusy = true;
+                try
+                {
+                    await this.PollJaldeLiaLaunch();
+                }
+                finally
+                {
+                    this.jaldeLiaLaunchPollBusy = false;
+                }
+            }
+            if (!this.jaldeLiaUpdatePollBusy)
+            {
+                this.jaldeLiaUpdatePollBusy = true;
+                try
+                {
+                    await this.PollJaldeLiaUpdateRequest();
+                }
+                finally
+                {
+                    this.jaldeLiaUpdatePollBusy = false;
+                }
+            }
+        }
+
+        private async Task RefreshJaldeLiaAlerts()
+        {
+            if (this.jaldeLiaAlertPollBusy)
+            {
+                return;
+            }
+            this.jaldeLiaAlertPollBusy = true;
+            try
+            {
+                await this.PollJaldeLiaAlerts();
+            }
+            finally
+            {
+                this.jaldeLiaAlertPollBusy = false;
+            }
+        }
+
         private bool JaldeLiaApiConfigured()
         {
             Uri uri;
@@ -382,6 +427,19 @@ namespace OblaVan
             }
         }
 
+        private void ShowModernMessage(string titleValue, string textValue)
+        {
+            this.ShowModernMessage(titleValue, textValue, false);
+        }
+
+        private string BaseTitle
+        {
+            get
+            {
+                return (this.supportMode ? "JaldeLia Support v" : "JaldeLia Fernwartung v") + JaldeLiaVersion;
+            }
+        }
+
         private async Task RefreshTechnicianIdentityFromJaldeLia()
         {
             if (!this.JaldeLiaApiConfigured() || this.supportMode)
@@ -428,6 +486,21 @@ namespace OblaVan
                 this.ShowModernMessage("Fernwartung gesperrt", exception.Message + Environment.NewLine + "Für dieses Gerät besteht keine aktuelle Zuordnung zu Ihrem Programm.", true);
                 return false;
             }
+        }
+
+        private void ActivityLogText(string message)
+        {
+            if (string.IsNullOrWhiteSpace(message) || this.IsDisposed)
+            {
+                return;
+            }
+            System.Diagnostics.Trace.WriteLine("[JALDELIA] " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + message);
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new Action(delegate { this.status.Text = message; }));
+                return;
+            }
+            this.status.Text = message;
         }
 
         private Dictionary<string, object> JaldeLiaAppLogin(string server, string email, string password, string code)
@@ -546,19 +619,30 @@ namespace OblaVan
             return !this.jaldeLiaCatalogFilterActive || string.IsNullOrWhiteSpace(deviceId) || this.jaldeLiaVisibleDeviceIds.Contains(deviceId);
         }
 
+        private static string KnownDeviceLastSeen(KnownDevice device)
+        {
+            DateTime seen;
+            string value = string.IsNullOrWhiteSpace(device.LastStatusUtc) ? device.LastConnectedUtc : device.LastStatusUtc;
+            if (string.IsNullOrWhiteSpace(value) || !DateTime.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out seen))
+            {
+                return "";
+            }
+            return seen.ToString("s") + " UTC";
+        }
+
         private async Task SaveJaldeLiaDeviceCatalog(KnownDevice device)
         {
             if (!this.JaldeLiaApiConfigured() || this.supportMode || device == null)
             {
                 return;
             }
-            string deviceId = (device.Name ?? "").Trim();
+            string deviceId = (device.Id ?? "").Trim();
             if (string.IsNullOrWhiteSpace(deviceId))
             {
                 return;
             }
-            string ip = device.DeviceId == device.Name ? "" : (device.DeviceId ?? "").Trim();
-            string lastSeen = device.LastSeenUtc == DateTime.MinValue ? "" : device.LastSeenUtc.ToString("s") + " UTC";
+            string ip = device.Id == device.Name ? "" : (device.Id ?? "").Trim();
+            string lastSeen = KnownDeviceLastSeen(device);
             try
             {
                 await Task.Run(delegate
@@ -566,9 +650,9 @@ namespace OblaVan
                     this.JaldeLiaPostJson("remote-api.php", "device-save", new Dictionary<string, object>
                     {
                         { "device_id", deviceId },
-                        { "device_name", deviceId },
+                        { "device_name", (device.Name ?? "").Trim() },
                         { "ip_address", ip },
-                        { "platform", (device.Platform ?? "").Trim() },
+                        { "platform", (device.WindowsVersion ?? "").Trim() },
                         { "last_seen", lastSeen },
                         { "sync_mode", "known_devices" }
                     });
@@ -649,7 +733,7 @@ namespace OblaVan
                     }
                 }
                 this.jaldeLiaCatalogFilterActive = true;
-                this.RefreshDevices();
+                this.RefreshModernDeviceCards();
                 this.UpdateSessionState();
                 this.ActivityLogText("Erlaubte JALDELIA-Fernwartungsgeräte wurden synchronisiert.");
             }
@@ -661,6 +745,26 @@ namespace OblaVan
             {
                 this.jaldeLiaCatalogSyncBusy = false;
             }
+        }
+
+        private void UpdateSessionState()
+        {
+            if (this.supportMode || this.connected)
+            {
+                return;
+            }
+            int visible = 0;
+            foreach (object item in this.availableTargets.Items)
+            {
+                AvailableTarget target = item as AvailableTarget;
+                if (target != null && this.IsJaldeLiaDeviceVisible(target.Session))
+                {
+                    visible++;
+                }
+            }
+            this.status.Text = visible > 0
+                ? visible + " Ziel-PC(s) verfügbar. Ziel auswählen und verbinden."
+                : "Aktuell ist kein freigegebener Ziel-PC angemeldet.";
         }
 
         private async Task<string> LoadJaldeLiaDeviceCredential(string deviceId, bool showFailure)
@@ -712,12 +816,19 @@ namespace OblaVan
                 {
                     this.JaldeLiaPostJson("remote-api.php", "offline-alert", new Dictionary<string, object>
                     {
-                        { "device_id", device.Name },
+                        { "device_id", device.Id },
                         { "device_name", device.Name },
-                        { "ip_address", device.DeviceId == device.Name ? "" : device.DeviceId },
-                        { "platform", device.Platform },
-                        { "last_seen", device.LastSeenUtc == DateTime.MinValue ? "" : device.LastSeenUtc.ToString("s") + " UTC" },
-                        { "sync_mode", "known_devices" }
+                        { "ip_address", device.Id == device.Name ? "" : device.Id },
+                        { "platform", device.WindowsVersion },
+                        { "last_seen", KnownDeviceLastSeen(device) },
+                        { "sync_mode", "known_devices" },
+                        { "auto_ticket_enabled", device.AutoTicketEnabled },
+                        { "start_screenshot_enabled", device.StartScreenshotEnabled },
+                        { "offline_alert_enabled", device.OfflineAlertEnabled },
+                        { "offline_after_minutes", device.OfflineAfterMinutes },
+                        { "offline_alert_email", device.OfflineAlertEmail ?? "" },
+                        { "offline_alert_email_enabled", device.OfflineAlertEmailEnabled },
+                        { "offline_alert_emergency_enabled", device.OfflineAlertEmergencyEnabled }
                     });
                 });
                 this.ActivityLogText("Offline-Meldung wurde für " + device.Name + " bei JALDELIA hinterlegt.");
@@ -750,9 +861,9 @@ namespace OblaVan
                     this.ShowModernMessage("JALDELIA-Tickets", "Für dieses Gerät sind in JALDELIA aktuell keine offenen Tickets vorhanden.");
                     return;
                 }
-                using (Form dialog = this.ModernDialog("JALDELIA-Tickets für " + Get(result, "device_name"), new Size(980, 590)))
+                using (Form dialog = ModernDialog("JALDELIA-Tickets für " + Get(result, "device_name"), new Size(980, 590)))
                 {
-                    dialog.Controls.Add(this.ModernDialogTitle("Bereits vorhandene oder zugeordnete Tickets"));
+                    dialog.Controls.Add(ModernDialogTitle("Bereits vorhandene oder zugeordnete Tickets"));
                     DataGridView grid = new DataGridView();
                     grid.Location = new Point(24, 62);
                     grid.Size = new Size(932, 406);
@@ -781,7 +892,7 @@ namespace OblaVan
                         {
                             continue;
                         }
-                        string number = Get(item, "ticket_number");
+                        string number = Get(item, "ticket_no");
                         if (string.IsNullOrWhiteSpace(number))
                         {
                             number = "#" + Get(item, "id");
@@ -790,7 +901,7 @@ namespace OblaVan
                         grid.Rows.Add(new object[] { number, Get(item, "status"), Get(item, "priority"), online ? "Ja" : "Nein", Get(item, "updated_at"), Get(item, "subject") });
                         grid.Rows[grid.Rows.Count - 1].Tag = item;
                         long id;
-                        if (preferredTicketId > 0 && List(item, "id", out id) && id == preferredTicketId)
+                        if (preferredTicketId > 0 && long.TryParse(Get(item, "id"), out id) && id == preferredTicketId)
                         {
                             preferredRow = grid.Rows.Count - 1;
                         }
@@ -801,19 +912,19 @@ namespace OblaVan
                         grid.CurrentCell = grid.Rows[preferredRow].Cells[0];
                     }
                     dialog.Controls.Add(grid);
-                    Button open = this.ModernSecondaryButton("Im Browser öffnen", 356, 488, 150);
+                    Button open = ModernSecondaryButton("Im Browser öffnen", 356, 488, 150);
                     open.Click += delegate
                     {
                         IList selected = grid.SelectedRows;
                         DataGridViewRow row = selected != null && selected.Count > 0 ? selected[0] as DataGridViewRow : null;
                         Dictionary<string, object> item = row == null ? null : row.Tag as Dictionary<string, object>;
                         long ticketId;
-                        if (item != null && List(item, "id", out ticketId))
+                        if (item != null && long.TryParse(Get(item, "id"), out ticketId))
                         {
                             this.OpenJaldeLiaWeb(ticketId);
                         }
                     };
-                    Button close = this.ModernPrimaryButton("OK", 782, 488, 174);
+                    Button close = ModernPrimaryButton("OK", 782, 488, 174);
                     close.DialogResult = DialogResult.OK;
                     dialog.Controls.Add(open);
                     dialog.Controls.Add(close);
@@ -827,12 +938,40 @@ namespace OblaVan
             }
         }
 
+        private DataGridViewColumn AddColumn(DataGridView grid, string header, string name, string toolTip)
+        {
+            DataGridViewTextBoxColumn column = new DataGridViewTextBoxColumn();
+            column.HeaderText = header;
+            column.Name = name;
+            column.ToolTipText = toolTip;
+            column.ReadOnly = true;
+            column.SortMode = DataGridViewColumnSortMode.Automatic;
+            grid.Columns.Add(column);
+            return column;
+        }
+
+        private void ApplyGridStyle(DataGridView grid)
+        {
+            DataGridViewAutoSizeColumnsMode sizing = grid.AutoSizeColumnsMode;
+            ConfigureLogGrid(grid);
+            grid.AutoSizeColumnsMode = sizing;
+            grid.EnableHeadersVisualStyles = false;
+            grid.ColumnHeadersDefaultCellStyle.BackColor = RemoteForm.ModernBackground;
+            grid.ColumnHeadersDefaultCellStyle.ForeColor = RemoteForm.ModernDark;
+            grid.ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
+            grid.DefaultCellStyle.Font = new Font("Segoe UI", 9F);
+            grid.DefaultCellStyle.ForeColor = RemoteForm.ModernDark;
+            grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(226, 239, 228);
+            grid.DefaultCellStyle.SelectionForeColor = RemoteForm.ModernDark;
+            grid.GridColor = RemoteForm.ModernBorder;
+        }
+
         private bool PromptJaldeLiaTwoFactorCode(out string value)
         {
             value = "";
-            using (Form dialog = this.ModernDialog("Zwei-Faktor-Code", new Size(510, 250)))
+            using (Form dialog = ModernDialog("Zwei-Faktor-Code", new Size(510, 250)))
             {
-                dialog.Controls.Add(this.ModernDialogTitle("Zwei-Faktor-Anmeldung"));
+                dialog.Controls.Add(ModernDialogTitle("Zwei-Faktor-Anmeldung"));
                 dialog.Controls.Add(new Label { Text = "Benutzername und Passwort sind korrekt. Bitte geben Sie jetzt den aktuellen sechsstelligen Code aus Ihrer Authenticator-App ein.", Location = new Point(22, 66), Size = new Size(462, 42), ForeColor = RemoteForm.ModernMuted });
                 TextBox input = new TextBox();
                 input.Location = new Point(22, 120);
@@ -848,9 +987,9 @@ namespace OblaVan
                     }
                 };
                 dialog.Controls.Add(input);
-                Button cancel = this.ModernSecondaryButton("Abbrechen", 254, 184, 110);
+                Button cancel = ModernSecondaryButton("Abbrechen", 254, 184, 110);
                 cancel.DialogResult = DialogResult.Cancel;
-                Button ok = this.ModernPrimaryButton("Anmelden", 374, 184, 110);
+                Button ok = ModernPrimaryButton("Anmelden", 374, 184, 110);
                 ok.Click += delegate
                 {
                     if (!System.Text.RegularExpressions.Regex.IsMatch(input.Text.Trim(), "^\\d{6}$"))

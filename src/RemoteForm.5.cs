@@ -75,19 +75,6 @@ namespace OblaVan
             }
         }
 
-        private async Task SendClipboardFilesForPaste()
-        {
-            StringCollection files;
-            try { files = System.Windows.Forms.Clipboard.GetFileDropList(); }
-            catch { return; }
-            List<string> paths = new List<string>();
-            foreach (string item in files) paths.Add(item);
-            if (paths.Count == 0) { return; }
-            transferStatus.Text = "Dateien aus der Zwischenablage werden übertragen …";
-            lastClipboardFiles = ClipboardFileKey(files);
-            await PrepareAndSend(paths.ToArray(), true, true);
-        }
-
         private async Task SendClipboardFilesIfChanged()
         {
             if (!isHost) { return; }

@@ -125,10 +125,10 @@ namespace OblaVan
             const int standardClientHeight = 860;
             const int containerDeviceHeight = 1178;
             const int remoteDeviceHeight = 1086;
-            bool adminSettings = string.Equals((CurrentParams.GetValueOrDefault("role") ?? "").Trim(), "ADMIN", StringComparison.OrdinalIgnoreCase);
+            bool adminSettings = string.Equals((jaldeLiaRole ?? "").Trim(), "ADMIN", StringComparison.OrdinalIgnoreCase);
             int dialogHeight = adminSettings ? clientDeviceHeight : (isContainer && !isTicketCenterMode ? containerDeviceHeight : (isContainer || isJaldeLiaMode ? remoteDeviceHeight : (withCredentials ? standardClientHeight : compactDeviceHeight)));
             ModernMessageDialog dlg = new ModernMessageDialog("device-settings", "Gerät bearbeiten", "Anzeigename, Organisationseinheit und Sicherheitsoptionen.", dialogHeight, new Size(1040, dialogHeight));
-            dlg.BackColor = BgAlt;
+            dlg.BackColor = ModernBackground;
             ModernDeviceSettingsActions actions = new ModernDeviceSettingsActions();
             actions.form = this;
             actions.device = device;
@@ -151,16 +151,16 @@ namespace OblaVan
             header.Controls.Add(dlg.MakeLabel("Bezeichnung der Organisationseinheit (OE), unter der dieses Gerät ausgewählt werden kann.", new Rectangle(dlg.ScaleValue(172), dlg.ScaleValue(62), panel.Width - dlg.ScaleValue(196), dlg.ScaleValue(24)), 8.8f, true));
             dlg.AddStandardCloseButton();
             Panel body = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Bg };
-            panel.Controls.Add(body); panel.Controls.Add(header); dlg.Controls.Add(panel);
+            panel.Controls.Add(body); panel.Controls.Add(header); header.SendToBack(); dlg.Controls.Add(panel);
             int grid = dlg.ScaleValue(14);
             Panel availability = ModernCard(dlg.ScaleValue(20), dlg.ScaleValue(20), dlg.ScaleValue(660), dlg.ScaleValue(154), body);
             availability.Controls.Add(dlg.MakeLabel("Organisationseinheit (OE):", new Rectangle(dlg.ScaleValue(20), dlg.ScaleValue(18), dlg.ScaleValue(280), dlg.ScaleValue(24)), 9.8f, true));
             controls.group = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", dlg.ScaleFloat(11.2f)), Location = new Point(dlg.ScaleValue(20), dlg.ScaleValue(52)), Width = dlg.ScaleValue(620) };
             controls.group.Items.Add("— Nicht zugeordnet —");
-            foreach (string group in availableGroups) controls.group.Items.Add(group);
+            foreach (string group in technicianGroups) controls.group.Items.Add(group);
             string selectedGroup = string.IsNullOrWhiteSpace(device.Group) ? "" : device.Group.Trim();
-            bool deviceHasSelectedGroup = !string.IsNullOrWhiteSpace(selectedGroup) && availableGroups.Any(group => string.Equals(group, selectedGroup, StringComparison.OrdinalIgnoreCase));
-            if (deviceHasSelectedGroup) controls.group.SelectedItem = availableGroups.First(group => string.Equals(group, selectedGroup, StringComparison.OrdinalIgnoreCase));
+            bool deviceHasSelectedGroup = !string.IsNullOrWhiteSpace(selectedGroup) && technicianGroups.Any(group => string.Equals(group, selectedGroup, StringComparison.OrdinalIgnoreCase));
+            if (deviceHasSelectedGroup) controls.group.SelectedItem = technicianGroups.First(group => string.Equals(group, selectedGroup, StringComparison.OrdinalIgnoreCase));
             else controls.group.SelectedIndex = 0;
             availability.Controls.Add(controls.group);
             string helpText = deviceHasSelectedGroup
@@ -215,7 +215,7 @@ namespace OblaVan
 
             bool changed = false;
             string stateToken = storedPassword ?? string.Empty;
-            AvailableTarget settingsTarget = availableTargets.FirstOrDefault(item => string.Equals(item.Id, device.Id, StringComparison.OrdinalIgnoreCase));
+            AvailableTarget settingsTarget = FindAvailableTarget(device.Id);
             bool initialTaSetting = device.TaEnabled;
             bool revertingTaSetting = false;
             Action markChanged = () => changed = true;
@@ -385,12 +385,87 @@ namespace OblaVan
                 dlg.Controls.Add(serviceRestart);
             }
             if (dlg.ShowDialog(this) == DialogResult.OK) return;
-            if (!string.Equals(device.Password ?? string.Empty, pendingPassword ?? string.Empty, StringComparison.Ordinal)) { storedPassword = pendingPassword; LoadConfiguration(); SaveKnownDevices(); }
+            if (!string.Equals(device.Password ?? string.Empty, pendingPassword ?? string.Empty, StringComparison.Ordinal)) { storedPassword = pendingPassword; LoadSettings(); SaveKnownDevices(); }
         }
 
         private async void ShowJaldeLiaDeviceSettings(KnownDevice device)
         {
             ShowModernDeviceSettings(device);
+        }
+
+        private void ShowDeviceSettings(KnownDevice device)
+        {
+            ShowModernDeviceSettings(device);
+        }
+
+        private void ShowSupportClientSettings(KnownDevice supportDevice)
+        {
+            if (supportDevice == null)
+                return;
+            KnownDevice known = FindKnownDevice(supportDevice.Id);
+            if (known == null)
+            {
+                knownDevices.Add(supportDevice);
+                SaveKnownDevices();
+                known = supportDevice;
+            }
+            ShowModernDeviceSettings(known);
+        }
+
+        private async Task<bool> ConfigureRemoteTaAnalysis(AvailableTarget target, bool enabled, bool pinAlreadyConfirmed)
+        {
+            if (target == null)
+                return false;
+            if (!pinAlreadyConfirmed && !PromptTankMaintenancePin())
+                return false;
+
+            try
+            {
+                string message = await SendServiceMonitorRelayRequest(target, "ta-config", new Dictionary<string, object>
+                {
+                    { "requestId", Guid.NewGuid().ToString("N") },
+                    { "enabled", enabled },
+                    { "installTankService", enabled }
+                });
+                ShowModernMessage("TA-Betrieb", string.IsNullOrWhiteSpace(message) ? (enabled ? "TA-Betrieb wurde am Ziel-PC aktiviert." : "TA-Betrieb wurde am Ziel-PC deaktiviert.") : message, false);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ShowModernMessage("TA-Betrieb nicht geändert", ex.Message, true);
+                return false;
+            }
+        }
+
+        // Betriebsarten, nach denen sich die Höhe des Gerätedialogs richtet.
+        private bool isContainer { get { return dedicatedTechnicianSession; } }
+        private bool isTicketCenterMode { get { return activeJaldeLiaSession; } }
+        private bool isJaldeLiaMode { get { return JaldeLiaApiConfigured(); } }
+        private bool withCredentials { get { return !string.IsNullOrWhiteSpace(jaldeLiaProgramKey); } }
+
+        private static readonly Color Bg = Color.White;
+        private string storedPassword = "";
+
+        private static Label Lbl(string textValue)
+        {
+            return new Label { Text = textValue, AutoSize = true, ForeColor = ModernDark, BackColor = Color.Transparent, Font = new Font("Segoe UI", 9f) };
+        }
+
+        private static void CleanClientSelection(TextBox box)
+        {
+            if (box == null)
+                return;
+            box.SelectionStart = box.Text.Length;
+            box.SelectionLength = 0;
+            box.Enter += delegate
+            {
+                box.BeginInvoke((Action)delegate
+                {
+                    if (box.IsDisposed) return;
+                    box.SelectionStart = box.Text.Length;
+                    box.SelectionLength = 0;
+                });
+            };
         }
 
         #endregion

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.ServiceProcess;
@@ -99,7 +100,7 @@ namespace OblaVan {
             Controls.Add(technicianToolbar);
             technicianToolbar.SendToBack();
             technicianToolbarSettings.Click += delegate { OpenTechnicianConnectionSettings(); };
-            technicianToolbarJaldeLiaWeb.Click += async delegate { await OpenTechnicianJaldeLiaWeb(); };
+            technicianToolbarJaldeLiaWeb.Click += async delegate { await ShowJaldeLiaDeviceTickets(session.Text.Trim().ToUpperInvariant(), activeJaldeLiaTicketId); };
             technicianToolbarPublicHash.Click += delegate {
                 if (string.IsNullOrWhiteSpace(technicianCompanyHash)) OpenJaldeLiaApiSettings();
                 if (!string.IsNullOrWhiteSpace(technicianCompanyHash)) CopyValue(technicianCompanyHash, "Firmen-Public-Hash");
@@ -107,8 +108,8 @@ namespace OblaVan {
             technicianToolbarMonitor.Click += async delegate { await SelectNextRemoteMonitor(); };
             technicianToolbarScreenshot.Click += async delegate { await SaveTechnicianScreenshot(); };
             technicianToolbarVideo.Click += async delegate { await ToggleVideoRecording(); };
-            technicianToolbarSecureAttention.Click += async delegate { await SendSecureAttentionToRemote(); };
-            technicianToolbarTa.Click += async delegate { await RestartRemoteZalmerexGasStationService(); };
+            technicianToolbarSecureAttention.Click += async delegate { await SendSupporterSecureAttention(); };
+            technicianToolbarTa.Click += async delegate { await HandleTechnicianRestartTaAsync(); };
             technicianToolbarDisconnect.Click += delegate { StopSession("Fernwartungssitzung wurde beendet."); };
             technicianQualityOverlay.AutoSize = true;
             technicianQualityOverlay.Text = "REDUZIERTE QUALITÄT";
@@ -148,7 +149,7 @@ namespace OblaVan {
             if (videoRecordingWriter != null) {
                 string savedPath = StopVideoRecording(true);
                 if (String.IsNullOrWhiteSpace(savedPath)) {
-                    ShowWarning("Die Videoaufnahme wurde beendet, konnte aber nicht vollständig gespeichert werden.");
+                    ShowModernMessage("Videoaufnahme", "Die Videoaufnahme wurde beendet, konnte aber nicht vollständig gespeichert werden.", true);
                 } else if (!IsDisposed) {
                     ShowClosableTimedNativeMessage(
                         "Videoaufnahme gespeichert",
@@ -163,13 +164,13 @@ namespace OblaVan {
             }
             bool canStart = false;
             string filter = session.Text.Trim().ToUpperInvariant();
-            lock (sessionControlLock) {
-                if (remoteTargetToken > 0 && filter == remoteTargetSession && connected) {
+            lock (controlSendLock) {
+                if (technicianLogActive && filter == technicianLogClientId && connected) {
                     canStart = true;
                 }
             }
             if (!canStart) {
-                ShowWarning("Die Videoaufnahme kann erst gestartet werden, nachdem die Fernwartung verbunden ist.");
+                ShowModernMessage("Videoaufnahme", "Die Videoaufnahme kann erst gestartet werden, nachdem die Fernwartung verbunden ist.", true);
                 return;
             }
             string recordingsFolder = "";
@@ -177,24 +178,24 @@ namespace OblaVan {
             string filePath = "";
             MjpegAviWriter writer = null;
             try {
-                recordingsFolder = SelfUpdater.RecordingsRoot();
+                recordingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "JaldeLia");
                 if (!Directory.Exists(recordingsFolder)) {
                     Directory.CreateDirectory(recordingsFolder);
                 }
                 fileName = RecordingFileBaseName() + ".avi";
                 filePath = Path.Combine(recordingsFolder, fileName);
-                RemoteScreenPayload payload = frameBuffer.TryRead(0, selectedMonitorIndex);
+                RemoteScreenPayload payload = ReadRemoteScreenPayload();
                 if (payload == null || payload.ScreenWidth <= 0 || payload.ScreenHeight <= 0) {
                     throw new InvalidOperationException("Das aktuelle Fernwartungsbild ist noch nicht verfügbar.");
                 }
-                writer = new MjpegAviWriter(filePath, session.Text.Trim().ToUpperInvariant(), payload.ScreenWidth, payload.ScreenHeight);
+                writer = new MjpegAviWriter(filePath, payload.ScreenWidth, payload.ScreenHeight, 1000 / AdaptiveCaptureIntervals[4]);
                 byte[] firstJpeg;
                 if (payload.IsEncodedFrame) {
                     firstJpeg = payload.EncodedPayload;
                 } else {
                     using (Bitmap initialSnapshot = (Bitmap)payload.Image.Clone()) {
                         initialSnapshot.SetResolution(96, 96);
-                        firstJpeg = CreateJpegBytes(initialSnapshot, 72L);
+                        using (MemoryStream jpeg = new MemoryStream()) { SaveJpeg(initialSnapshot, jpeg, 72L); firstJpeg = jpeg.ToArray(); }
                     }
                 }
                 writer.AddFrame(firstJpeg);
@@ -208,6 +209,8 @@ namespace OblaVan {
                 technicianToolbarMonitor.Enabled = false;
                 qualityPreset.Enabled = false;
                 status.Text = "Videoaufnahme läuft …";
+                MarkTechnicianVideoRecording();
+                await SendJson(new Dictionary<string, object> { { "type", "video-recording-start" } });
             } catch (Exception ex) {
                 try { if (writer != null) writer.Complete(); } catch { }
                 lock (videoRecordingLock) {
@@ -217,7 +220,7 @@ namespace OblaVan {
                         videoStopQueued = false;
                     }
                 }
-                ShowWarning("Die Videoaufnahme konnte nicht gestartet werden:\r\n\r\n" + ex.Message);
+                ShowModernMessage("Videoaufnahme", "Die Videoaufnahme konnte nicht gestartet werden:\r\n\r\n" + ex.Message, true);
             }
         }
         void AppendVideoFrame(byte[] jpegFrame) {
@@ -257,6 +260,7 @@ namespace OblaVan {
                 videoRecordingPath = "";
                 videoStopQueued = false;
             }
+            if (!String.IsNullOrWhiteSpace(filePath) && !isHost) SendJson(new Dictionary<string, object> { { "type", "video-recording-stop" } });
             if (updateUi) {
                 technicianToolbarVideo.BackColor = Color.FromArgb(48, 59, 52);
                 technicianToolbarHints.SetToolTip(technicianToolbarVideo, "Videoaufnahme starten");
@@ -265,6 +269,51 @@ namespace OblaVan {
                 status.Text = "Videoaufnahme beendet";
             }
             return filePath;
+        }
+        void HandleVideoRecordingSizeLimit() {
+            if (videoRecordingWriter == null || IsDisposed) {
+                return;
+            }
+            string savedPath = StopVideoRecording(true);
+            status.Text = "Videoaufnahme beendet · maximale Dateigröße erreicht";
+            ShowClosableTimedNativeMessage(
+                "Videoaufnahme beendet",
+                savedPath,
+                "Die Aufnahme hat die maximale Größe von " + (MaxVideoRecordingBytes / (1024L * 1024L)) + " MB erreicht und wurde als AVI gespeichert:\r\n\r\n" + savedPath,
+                false,
+                7000,
+                480,
+                190);
+        }
+        void ShowClosableTimedNativeMessage(string title, string path, string text, bool error, int timeoutMs, int width, int height) {
+            if (IsDisposed) {
+                return;
+            }
+            Form dialog = ModernDialog(title, new Size(width, height));
+            Label icon = new Label { Text = error ? "!" : "✓", Location = new Point(22, 18), Size = new Size(34, 34), TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 14F, FontStyle.Bold), BackColor = error ? Color.FromArgb(255, 232, 233) : Color.FromArgb(231, 249, 220), ForeColor = error ? ModernRed : Color.FromArgb(46, 140, 44) };
+            Label message = new Label { Text = text, Location = new Point(68, 18), Size = new Size(width - 90, height - 70), Font = new Font("Segoe UI", 9F), ForeColor = ModernDark, AutoEllipsis = true };
+            Button open = ModernSecondaryButton("Ordner öffnen", width - 240, height - 44, 120);
+            Button close = ModernPrimaryButton("Schließen", width - 110, height - 45, 90);
+            open.Enabled = !String.IsNullOrWhiteSpace(path);
+            open.Click += delegate {
+                try { System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + path + "\""); } catch (Exception ex) { Log("Ordner konnte nicht geöffnet werden: " + ex.Message); }
+                dialog.Close();
+            };
+            close.Click += delegate { dialog.Close(); };
+            dialog.Controls.Add(icon); dialog.Controls.Add(message); dialog.Controls.Add(open); dialog.Controls.Add(close);
+            dialog.AcceptButton = close; dialog.CancelButton = close;
+            System.Windows.Forms.Timer closeTimer = new System.Windows.Forms.Timer { Interval = Math.Max(1000, timeoutMs) };
+            closeTimer.Tick += delegate { closeTimer.Stop(); if (!dialog.IsDisposed) dialog.Close(); };
+            dialog.FormClosed += delegate { closeTimer.Stop(); closeTimer.Dispose(); dialog.Dispose(); };
+            Form owner = ModernDialogOwner() as Form;
+            if (owner != null && !owner.IsDisposed) {
+                dialog.StartPosition = FormStartPosition.Manual;
+                dialog.Location = new Point(owner.Left + Math.Max(0, (owner.Width - dialog.Width) / 2), owner.Top + Math.Max(0, (owner.Height - dialog.Height) / 2));
+                dialog.Show(owner);
+            } else {
+                dialog.Show();
+            }
+            closeTimer.Start();
         }
         async Task SelectNextRemoteMonitor() {
             if (supportMode || !connected) {
@@ -277,7 +326,7 @@ namespace OblaVan {
             technicianToolbarMonitor.Enabled = false;
             status.Text = "Wechsle zum Bildschirm " + (nextMonitor + 1) + " …";
             try {
-                RemoteScreenPayload payload = frameBuffer.TryRead(-1, nextMonitor);
+                RemoteScreenPayload payload = await QueueRemoteMonitorRequest(sessionPassword, nextMonitor);
                 if (payload == null) {
                     payload = await RequestRemoteScreenshotForTextInput(sessionPassword);
                 }
@@ -287,9 +336,9 @@ namespace OblaVan {
                 selectedMonitorIndex = payload.MonitorIndex;
                 remoteMonitorCount = Math.Max(payload.MonitorCount, payload.MonitorIndex + 1);
                 if (payload.Image != null) {
-                    frameBuffer.PublishScreen(payload, sessionPassword, payload.MonitorIndex);
+                    QueueLatestDecodedFrame(new Bitmap(payload.Image));
                 } else {
-                    frameBuffer.PublishState(payload, sessionPassword, selectedMonitorIndex);
+                    RequestDeltaKeyFrame();
                 }
                 UpdateMonitorToolbarHint();
                 status.Text = "Bildschirm " + (selectedMonitorIndex + 1) + " von " + availableMonitors + " wird angezeigt";
@@ -309,33 +358,80 @@ namespace OblaVan {
         }
         void UpdateMonitorToolbarHint() {
             technicianToolbarHints.SetToolTip(technicianToolbarMonitor, "Zielbildschirm wechseln · aktuell " + (selectedMonitorIndex + 1) + " von " + Math.Max(1, remoteMonitorCount));
+            TaskCompletionSource<bool> response = remoteMonitorResponse;
+            if (response != null) {
+                response.TrySetResult(true);
+            }
         }
-        async Task SaveTechnicianScreenshot() {
+        // Wartet auf die Antwort "monitor-list" des Ziel-PCs, die UpdateMonitorToolbarHint meldet.
+        TaskCompletionSource<bool> remoteMonitorResponse;
+        async Task<RemoteScreenPayload> QueueRemoteMonitorRequest(string sessionId, int monitorIndex) {
+            if (supportMode || isHost || !connected || sessionId != technicianLogClientId) {
+                return null;
+            }
+            TaskCompletionSource<bool> response = new TaskCompletionSource<bool>();
+            remoteMonitorResponse = response;
+            try {
+                await SendJson(new Dictionary<string, object> { { "type", "monitor-select" }, { "index", monitorIndex } });
+                if (await Task.WhenAny(response.Task, Task.Delay(5000)) != response.Task) {
+                    return null;
+                }
+            } finally {
+                if (remoteMonitorResponse == response) {
+                    remoteMonitorResponse = null;
+                }
+            }
+            return new RemoteScreenPayload { IsMonitorResponse = true, MonitorIndex = selectedMonitorIndex, MonitorCount = remoteMonitorCount };
+        }
+        // Das aktuell angezeigte Fernwartungsbild; gilt nur bis zum nächsten Bild und wird deshalb vom Aufrufer sofort kopiert.
+        RemoteScreenPayload ReadRemoteScreenPayload() {
+            Image current = screen.IsDisposed ? null : screen.Image;
+            if (current == null) {
+                return null;
+            }
+            return new RemoteScreenPayload { Image = current, ScreenWidth = current.Width, ScreenHeight = current.Height, MonitorIndex = selectedMonitorIndex, MonitorCount = remoteMonitorCount };
+        }
+        async Task<RemoteScreenPayload> RequestRemoteScreenshotForTextInput(string sessionId) {
+            if (supportMode || isHost || !connected || sessionId != technicianLogClientId) {
+                return null;
+            }
+            Image previous = screen.Image;
+            await SendJson(new Dictionary<string, object> { { "type", "refresh-screen" } });
+            DateTime until = DateTime.UtcNow.AddSeconds(5);
+            while (connected && DateTime.UtcNow < until && !screen.IsDisposed) {
+                if (screen.Image != null && !ReferenceEquals(screen.Image, previous)) {
+                    break;
+                }
+                await Task.Delay(100);
+            }
+            return connected ? ReadRemoteScreenPayload() : null;
+        }
+        async Task SaveTechnicianScreenshot(bool automatic = false) {
             if (supportMode) {
                 return;
             }
             string sessionPassword = session.Text.Trim().ToUpperInvariant();
             bool canOperateRemoteSession = false;
-            lock (sessionControlLock) {
-                if (remoteTargetToken > 0 && sessionPassword == remoteTargetSession && connected) {
+            lock (controlSendLock) {
+                if (technicianLogActive && sessionPassword == technicianLogClientId && connected) {
                     canOperateRemoteSession = true;
                 }
             }
             if (!canOperateRemoteSession) {
-                ShowWarning("Es ist keine gültige Fernwartungssitzung aktiv.");
+                ShowModernMessage("Screenshot", "Es ist keine gültige Fernwartungssitzung aktiv.", true);
                 return;
             }
             technicianToolbarScreenshot.Enabled = false;
             try {
                 status.Text = "Screenshot wird gespeichert …";
-                RemoteScreenPayload payload = frameBuffer.TryRead();
+                RemoteScreenPayload payload = ReadRemoteScreenPayload();
                 if (payload == null) {
                     payload = await RequestRemoteScreenshotForTextInput(sessionPassword);
                 }
                 if (payload == null || payload.ScreenWidth <= 0 || payload.ScreenHeight <= 0) {
                     throw new InvalidOperationException("Der Screenshot konnte vom Ziel-PC nicht abgerufen werden.");
                 }
-                string recordingsFolder = SelfUpdater.RecordingsRoot();
+                string recordingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "JaldeLia", automatic ? "Startfotos" : "");
                 if (!Directory.Exists(recordingsFolder)) {
                     Directory.CreateDirectory(recordingsFolder);
                 }
@@ -354,6 +450,9 @@ namespace OblaVan {
                     screenshot.Save(filePath, ImageFormat.Png);
                 }
                 status.Text = "Screenshot gespeichert";
+                MarkTechnicianScreenshot(automatic);
+                QueueJaldeLiaScreenshot(filePath, automatic);
+                await SendJson(new Dictionary<string, object> { { "type", "screenshot-notice" }, { "automatic", automatic } });
                 ShowClosableTimedNativeMessage(
                     "Screenshot gespeichert",
                     filePath,
@@ -365,7 +464,7 @@ namespace OblaVan {
             } catch (Exception ex) {
                 Log("Screenshot konnte nicht gespeichert werden: " + ex);
                 status.Text = "Screenshot konnte nicht gespeichert werden";
-                ShowWarning("Der Screenshot konnte nicht auf dem Techniker-PC gespeichert werden:\r\n\r\n" + ex.Message);
+                ShowModernMessage("Screenshot", "Der Screenshot konnte nicht auf dem Techniker-PC gespeichert werden:\r\n\r\n" + ex.Message, true);
             } finally {
                 if (connected) {
                     status.Text = "Verbindung hergestellt, Vollbild wird geprüft";
@@ -388,7 +487,16 @@ namespace OblaVan {
             if (!technicianToolbar.Visible || !technicianToolbarScreenshot.Enabled) {
                 return;
             }
-            await SaveTechnicianScreenshot();
+            if (!automaticStartScreenshotPending || automaticStartScreenshotSaving) {
+                return;
+            }
+            automaticStartScreenshotPending = false;
+            automaticStartScreenshotSaving = true;
+            try {
+                await SaveTechnicianScreenshot(true);
+            } finally {
+                automaticStartScreenshotSaving = false;
+            }
         }
         string RecordingFileBaseName() {
             string deviceId = session.Text.Trim().ToUpperInvariant();
@@ -420,20 +528,40 @@ namespace OblaVan {
             return string.IsNullOrWhiteSpace(text) ? "Unbekannt" : text;
         }
         async void ShowSupportActivity(string message) {
-            if (!supportMode || !socketHelperStarted) { return; }
+            if (!supportMode || !connected) { return; }
             if (fullLogo.InvokeRequired) { try { BeginInvoke((Action)delegate { ShowSupportActivity(message); }); } catch (InvalidOperationException ex) { Log("Support-Statusanzeige konnte nicht eingeplant werden: " + ex.Message); } return; }
             supportActivityToken++;
             int currentToken = supportActivityToken;
             status.Text = message;
             int elapsed = 0;
-            while (elapsed < 2600 && currentToken == supportActivityToken && socketHelperStarted && !IsDisposed) {
+            while (elapsed < 2600 && currentToken == supportActivityToken && connected && !IsDisposed) {
                 await Task.Delay(150);
-                if (fullLogo.IsDisposed || IsDisposed || !socketHelperStarted) { return; }
+                if (fullLogo.IsDisposed || IsDisposed || !connected) { return; }
                 elapsed += 150;
             }
-            if (currentToken == supportActivityToken && socketHelperStarted && !fullLogo.IsDisposed && !IsDisposed) {
+            if (currentToken == supportActivityToken && connected && !fullLogo.IsDisposed && !IsDisposed) {
                 status.Text = GetSupportReadyStatusTextWithLocalSource();
             }
+        }
+        int supportActivityToken;
+        string GetSupportReadyStatusTextWithLocalSource() {
+            string ready = String.IsNullOrWhiteSpace(modernSupportSessionState.Text) ? "Bereit · wartet auf Techniker" : modernSupportSessionState.Text;
+            if (serviceSystemAgent) {
+                return ready + " · JALDELIA Dienst (Anmeldebildschirm)";
+            }
+            if (serviceUserAgent) {
+                return ready + " · JALDELIA Dienst (Benutzersitzung " + serviceSessionUser + ")";
+            }
+            return ready;
+        }
+        void Log(string message) {
+            try {
+                string path = Path.Combine(Path.GetDirectoryName(TechnicianConnectionLogPath()), "Diagnose.log");
+                lock (connectionLogSync) {
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " · " + (supportMode ? "Support" : "Techniker") + " · " + (message ?? "").Replace("\r", " ").Replace("\n", " ") + Environment.NewLine, new System.Text.UTF8Encoding(false));
+                }
+            } catch { }
         }
         void ConfigureTechnicianToolbarButton(Button button, string symbol, string hint) {
             button.Text = symbol;

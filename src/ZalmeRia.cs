@@ -65,7 +65,7 @@ namespace OblaVan
             connectionLogNav.Click += delegate { OpenTechnicianConnectionLog(); };
             webNav.Click += delegate { OpenJaldeLiaWeb(0); };
             settingsNav.Click += delegate { OpenTechnicianConnectionSettings(); };
-            technicianUpdateIndicator.Click += async delegate { await RunTechnicianUpdateFlow(); };
+            technicianUpdateIndicator.Click += async delegate { await CheckForUpdatesFromCardAsync(false); };
             sidebar.Controls.Add(technicianUpdateIndicator);
             sidebar.Controls.Add(settingsNav); sidebar.Controls.Add(webNav); sidebar.Controls.Add(connectionLogNav); sidebar.Controls.Add(startScreenshotsNav); sidebar.Controls.Add(videosNav); sidebar.Controls.Add(screenshotsNav); sidebar.Controls.Add(devicesNav); sidebar.Controls.Add(connectNav); sidebar.Controls.Add(logoPanel);
 
@@ -84,7 +84,7 @@ namespace OblaVan
             modernQuickPassword.Width=100; modernQuickPassword.Font=new Font("Segoe UI",10); modernQuickPassword.UseSystemPasswordChar=true;
             Button go = ModernPrimaryButton("Verbinden", 0,0,85); go.Click += async delegate { await ConnectModernFromHeader(); };
             StyleExistingButton(technicianUpdateAll, "Alle Clients updaten", 145, Color.White, ModernDark);
-            technicianUpdateAll.Click += async delegate { await UpdateAllKnownDevices(); };
+            technicianUpdateAll.Click += async delegate { await UpdateAllTechnicianDevicesAsync(); };
             connectBox.Controls.Add(modernConnectId); connectBox.Controls.Add(modernQuickPassword); connectBox.Controls.Add(go); connectBox.Controls.Add(technicianUpdateAll);
             status.Controls.Add(modernTechnicianServerDot); status.Controls.Add(modernTechnicianServerText);
             header.Controls.Add(connectBox); header.Controls.Add(status); header.Controls.Add(title);
@@ -151,7 +151,7 @@ namespace OblaVan
         private async Task ConnectModernFromHeader()
         {
             string id = Clean(modernConnectId.Text).ToUpperInvariant();
-            List<KnownDevice> matching = KnownDevices.Where(d => string.Equals(d.DeviceId, id, StringComparison.OrdinalIgnoreCase)).ToList();
+            List<KnownDevice> matching = knownDevices.Where(d => string.Equals(d.Id, id, StringComparison.OrdinalIgnoreCase)).ToList();
             if (matching.Count > 0) { await ConnectKnownDevice(matching[0]); return; }
             await ConnectModernById();
         }
@@ -160,29 +160,43 @@ namespace OblaVan
             string id = Clean(modernConnectId.Text).ToUpperInvariant();
             if (id.Length == 0) { WarnModern("Fehlende Eingabe", "Bitte geben Sie zuerst die ID des Clients ein.", modernConnectId); return; }
             if (!ValidateTechnicianId(id)) return;
-            await ConnectKnownDevice(new KnownDevice{ DeviceId=id, ComputerName="Manuell eingegebener Client", AccessPassword=Clean(modernQuickPassword.Text), HasPassword=Clean(modernQuickPassword.Text).Length > 0 });
+            await ConnectKnownDevice(new KnownDevice{ Id=id, ComputerName="Manuell eingegebener Client", Password=Clean(modernQuickPassword.Text) });
         }
-        private async Task ConnectKnownDevice(KnownDevice device)
+        private static string Clean(string value)
         {
-            host.Text = device.DeviceId; technicianPasswordBox.Text = device.AccessPassword ?? ""; modernConnectId.Text = device.DeviceId; modernQuickPassword.Text = device.AccessPassword ?? "";
-            NetworkCredential credential = await EnsureKnownDevicePassword(device);
-            if (credential == null) return;
-            connectButton.PerformClick();
+            return (value ?? "").Trim();
+        }
+        private void WarnModern(string title, string text, Control focus = null)
+        {
+            ShowModernMessage(title, text, true);
+            if (focus != null && !focus.IsDisposed) focus.Focus();
+        }
+        private bool ValidateTechnicianId(string id)
+        {
+            // Client-IDs haben die Form CT-XXX-XXX oder CT-XXX-XXX-XXX (siehe NormalizeClientId).
+            if (System.Text.RegularExpressions.Regex.IsMatch(id ?? "", "^CT-[A-Z0-9]{3}-[A-Z0-9]{3}(-[A-Z0-9]{3})?$")) return true;
+            WarnModern("Ungültige ID", "Die ID „" + id + "“ ist unvollständig. Bitte die ID des Clients vollständig eingeben, z. B. CT-123-456-789.", modernConnectId);
+            return false;
+        }
+        private bool IsJaldeLiaFormRemoteTarget(string id)
+        {
+            KnownDevice device = FindKnownDevice(Clean(id).ToUpperInvariant()) ?? pendingKnownDevice;
+            return device != null && device.AutoRecording;
         }
         private async Task HandleModernConnectionFailure(string message)
         {
-            SetModernTechnicianSessionState(false); SetModernServerState(false, "Verbindung nicht möglich"); host.Enabled=true; host.Focus();
+            SetModernTechnicianSessionState(false); SetModernServerState(false, "Verbindung nicht möglich"); session.Enabled=true; session.Focus();
             WarnModern("Verbindung nicht möglich", message ?? "Der Client konnte nicht erreicht werden.");
         }
         private async Task OnModernConnectionEstablished()
         {
-            pendingModernAutoRecording = !isHost && IsJaldeLiaFormRemoteTarget(host.Text);
+            pendingModernAutoRecording = !isHost && IsJaldeLiaFormRemoteTarget(session.Text);
             SetModernTechnicianSessionState(true);
-            SetLive(true);
+            SetUi(true, status.Text);
             SaveSettings();
-            await LoadClientSettingsIfNeeded();
-            if (!isHost) ApplyClientSettingsToTechnicianForm();
-            if (captureTimer.Enabled) RefreshScreenImage();
+            await OnModernRelayConnected();
+            if (!isHost) UpdateTechnicianTargetCaption();
+            if (captureTimer.Enabled) QueuePriorityFrame();
         }
         private void OnModernPeerReady()
         {
@@ -197,10 +211,10 @@ namespace OblaVan
         }
         private async Task HandleLastTechnicianLeft()
         {
-            isHost=false; captureTimer.Stop(); SetLive(false); SetModernTechnicianSessionState(false); SetModernServerState(false, "JALDELIA Server getrennt"); Disconnect(); status.Text="Keine Verbindung";
+            isHost=false; captureTimer.Stop(); SetUi(false, "Keine Verbindung"); SetModernTechnicianSessionState(false); SetModernServerState(false, "JALDELIA Server getrennt"); StopSession("Keine Verbindung"); status.Text="Keine Verbindung";
             if (supportMode) {
                 modernPeerWasPresent=false; supportEnd.Text="Fernwartung beenden"; modernSupportSessionState.Text="Serververbindung wird neu aufgebaut …"; modernSupportSessionState.ForeColor=ModernMuted; HideSupportInTray();
-                while(!IsDisposed && !connected) { await Task.Delay(5000); if (!connected) await ConnectAsync(true); }
+                while(!IsDisposed && !connected) { await Task.Delay(5000); if (!connected) await StartSession(); }
                 SetModernServerState(true, "JALDELIA Server verbunden"); modernSupportSessionState.Text="Fernwartung ist bereit. Die ID und das Passwort entsprechen Ihren AnyDesk-Einstellungen."; modernSupportSessionState.ForeColor=ModernGreen;
             }
         }
@@ -225,19 +239,19 @@ namespace OblaVan
             if (!modernProgramClosing && !supportReconnectScheduled && !supportFailureHandling) {
                 if (ShouldUseSupportTray()) HideSupportInTray();
                 supportReconnectScheduled = true;
-                BeginInvoke(new Action(async () => await ReconnectSupportAfterSessionStop()));
+                BeginInvoke(new Action(RestartSupportSessionAfterDelay));
             }
         }
         private void StartSupportUserAccessLock()
         {
             supportUserEndedAccessLockUntilUtc = DateTime.UtcNow.AddMinutes(5);
             ShowSupportActivity("Fernwartung wurde beendet. Neue Techniker-Verbindungen sind für fünf Minuten gesperrt.");
-            if (connected && isHost) PublishSupportUserAccessLock();
+            if (connected && isHost) SendRemoteAccessLock();
         }
         private void ClearSupportUserAccessLock()
         {
             supportUserEndedAccessLockUntilUtc = DateTime.MinValue;
-            if (connected && isHost) PublishSupportUserAccessLock();
+            if (connected && isHost) SendRemoteAccessLock();
         }
         private bool IsSupportUserAccessLocked()
         {

@@ -19,7 +19,7 @@ namespace OblaVan
             try
             {
                 ServiceMonitorSnapshot snapshot = await Task.Run<ServiceMonitorSnapshot>(
-                    delegate { return CaptureServiceHealth(); });
+                    delegate { return CheckMonitoredServices(); });
                 lock (serviceMonitorLock)
                 {
                     serviceMonitoringHealthy = snapshot.Healthy;

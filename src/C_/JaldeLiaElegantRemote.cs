@@ -129,7 +129,7 @@ namespace OblaVan
                     status.Text = "Aktuell ist kein freigegebener Ziel-PC angemeldet.";
                 }
                 TrackCompletedRemoteUpdates();
-                BeginInvoke((Action)DrawDashboard);
+                BeginInvoke((Action)RefreshModernDeviceCards);
             }
         }
 
@@ -185,7 +185,7 @@ namespace OblaVan
             select.Items.Clear();
             foreach (Dictionary<string, object> ticket in tickets)
             {
-                select.Items.Add(Get(ticket, "ticket_no") + " · " + Get(ticket, "status") + " · " + WindowsDateString(ticket, "updated_at"));
+                select.Items.Add(Get(ticket, "ticket_no") + " · " + Get(ticket, "status") + " · " + FormatDeviceTimestamp(Get(ticket, "updated_at"), ""));
             }
             if (select.Items.Count > 0) select.SelectedIndex = 0;
             else detail.Text = "Für diesen verbundenen Computer liegt noch kein JALDELIA vor.";

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 namespace OblaVan {
     public sealed partial class RemoteForm : Form {
@@ -71,14 +72,14 @@ namespace OblaVan {
                     }
                     bool taCall = target.TaEnabled && target.TaNullToday > 8 &&
                         !IsTaAlertAcknowledged(target.Session, null, target.TaNullToday);
-                    bool taError = target.TaEnabled && target.TaErrorActive;
+                    bool supportTaError = target.TaEnabled && target.TaErrorActive;
                     bool serviceDown = target.ServiceMonitoringEnabled && !target.ServiceMonitoringHealthy;
-                    int cardHeight = target.TaEnabled ? 236 : (target.ServiceMonitoringEnabled ? 184 : 140);
-                    if (binding.Card.Height != cardHeight) {
-                        binding.Card.Height = cardHeight;
+                    int supportCardHeight = target.TaEnabled ? 236 : (target.ServiceMonitoringEnabled ? 184 : 140);
+                    if (binding.Card.Height != supportCardHeight) {
+                        binding.Card.Height = supportCardHeight;
                         resizedCard = true;
                     }
-                    SetCardBlinking(binding.Card, taCall || serviceDown, taError || taCall || serviceDown ? ModernRed : Color.FromArgb(48, 181, 68));
+                    SetCardBlinking(binding.Card, taCall || serviceDown, supportTaError || taCall || serviceDown ? ModernRed : Color.FromArgb(48, 181, 68));
                     if (serviceDown) {
                         ShowServiceMonitoringAlert(target);
                     }
@@ -93,7 +94,7 @@ namespace OblaVan {
                     SetLabelText(binding.Activity, TankServiceCardText(target) + " · Letzter Status: " + FormatDeviceTimestamp(target.LastStatusUtc, "keine Meldung"));
                     SetLabelColor(binding.Activity, target.TankServiceActive ? Color.FromArgb(45, 145, 49) : ModernMuted);
                     SetLabelText(binding.TaState, TaSummary(target.TaEnabled, target.TaStatus, target.TaLastFuelingAtUtc, target.TaProduct, target.TaLiters, target.TaAmount));
-                    SetLabelColor(binding.TaState, taError ? ModernRed : ModernDark);
+                    SetLabelColor(binding.TaState, supportTaError ? ModernRed : ModernDark);
                     SetLabelVisible(binding.TaState, target.TaEnabled);
                     SetLabelText(binding.TaNull, "Nulltankungen: heute " + target.TaNullToday + " · Vortag " + target.TaNullYesterday);
                     SetLabelColor(binding.TaNull, target.TaNullToday > 8 ? ModernRed : ModernMuted);
@@ -347,7 +348,7 @@ namespace OblaVan {
             button.Size = new Size(width, 28);
             button.Font = new Font("Segoe UI", 7.5F, FontStyle.Bold);
             button.AccessibleName = textValue;
-            button.Click += delegate {
+            button.Click += async delegate {
                 bool confirmed = MessageBox.Show(target.Name + "\r\n\r\n" + textValue + "\r\n\r\nJetzt starten?", "JALDELIA", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK;
                 if (!confirmed) {
                     return;
@@ -355,14 +356,14 @@ namespace OblaVan {
                 int beforeId = LoadLastTechnicianLogId();
                 string result = SendTargetCommand(target, isTask ? "monitor-restart-task " + name : "monitor-restart-service " + name);
                 string summary = textValue + "\r\n\r\nAntwort:\r\n" + result;
-                List<string> results = WaitForComponentResultLog(beforeId, name, "neu starten", TimeSpan.FromSeconds(55));
+                List<string> results = await WaitForComponentResultLog(beforeId, name, "neu starten", TimeSpan.FromSeconds(55));
                 if (results.Count > 0) {
                     string unexpected = ComponentResultsWithout(results, "ERFOLG", "läuft");
                     summary = textValue + "\r\n\r\nErgebnis vom Kunden-PC:\r\n" + String.Join("\r\n", results.ToArray());
-                    CurrentStatus.Text = unexpected.Length == 0 ? textValue + ": Erfolg vom Kunden-PC bestätigt." : "Rückmeldung vom Kunden-PC: " + unexpected;
+                    status.Text = unexpected.Length == 0 ? textValue + ": Erfolg vom Kunden-PC bestätigt." : "Rückmeldung vom Kunden-PC: " + unexpected;
                 } else {
                     summary = textValue + "\r\n\r\nDer Befehl wurde gesendet. Unter Fernhilfe-Log → Technikerlog wird noch auf die Ergebnisrückmeldung des Kunden-PC gewartet.";
-                    CurrentStatus.Text = textValue + ": Befehl gesendet.";
+                    status.Text = textValue + ": Befehl gesendet.";
                 }
                 MessageBox.Show(summary, "JALDELIA", MessageBoxButtons.OK, MessageBoxIcon.Information);
             };
@@ -497,6 +498,75 @@ namespace OblaVan {
                 return emptyText;
             }
             return value.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss");
+        }
+        private readonly List<string> componentResultLog = new List<string>();
+        private int LoadLastTechnicianLogId() {
+            lock (componentResultLog) {
+                return componentResultLog.Count;
+            }
+        }
+        private string SendTargetCommand(AvailableTarget target, string command) {
+            string commandText = (command ?? "").Trim();
+            int split = commandText.IndexOf(' ');
+            string verb = split < 0 ? commandText : commandText.Substring(0, split);
+            string name = split < 0 ? "" : commandText.Substring(split + 1).Trim();
+            bool isTask = String.Equals(verb, "monitor-restart-task", StringComparison.Ordinal);
+            if (target == null || name.Length == 0 || (!isTask && !String.Equals(verb, "monitor-restart-service", StringComparison.Ordinal))) {
+                return "Unbekannter Befehl: " + commandText;
+            }
+            string actionText = (isTask ? "Aufgabe: " : "Dienst: ") + name + " neu starten";
+            Dictionary<string, object> values = new Dictionary<string, object>();
+            values[isTask ? "task" : "service"] = name;
+            values["requestId"] = Guid.NewGuid().ToString("N");
+            SendServiceMonitorRelayRequest(target, isTask ? "task-restart" : "service-restart", values).ContinueWith(delegate(Task<string> request) {
+                string entry;
+                if (request.IsCanceled) {
+                    entry = "FEHLER · " + actionText + " · Der Kunden-PC hat nicht rechtzeitig geantwortet.";
+                } else if (request.IsFaulted) {
+                    entry = "FEHLER · " + actionText + " · " + request.Exception.GetBaseException().Message;
+                } else {
+                    entry = "ERFOLG · " + actionText + " · " + (String.IsNullOrWhiteSpace(request.Result) ? (isTask ? "Die Aufgabe wurde auf dem Ziel-PC neu gestartet." : "Der Dienst wurde auf dem Ziel-PC neu gestartet.") : request.Result);
+                }
+                lock (componentResultLog) {
+                    componentResultLog.Add(entry);
+                }
+                Log("Technikerlog · " + (String.IsNullOrWhiteSpace(target.Name) ? target.Session : target.Name) + " · " + entry);
+            }, TaskScheduler.FromCurrentSynchronizationContext());
+            return "Befehl an " + (String.IsNullOrWhiteSpace(target.Name) ? target.Session : target.Name) + " übermittelt: " + commandText;
+        }
+        private async Task<List<string>> WaitForComponentResultLog(int afterId, string componentName, string actionText, TimeSpan timeout) {
+            DateTime until = DateTime.UtcNow + timeout;
+            while (true) {
+                List<string> found = new List<string>();
+                lock (componentResultLog) {
+                    for (int i = Math.Max(0, afterId); i < componentResultLog.Count; i++) {
+                        string entry = componentResultLog[i];
+                        if (entry.IndexOf(componentName ?? "", StringComparison.OrdinalIgnoreCase) >= 0 && entry.IndexOf(actionText ?? "", StringComparison.OrdinalIgnoreCase) >= 0) {
+                            found.Add(entry);
+                        }
+                    }
+                }
+                if (found.Count > 0 || DateTime.UtcNow >= until || IsDisposed) {
+                    return found;
+                }
+                await Task.Delay(500);
+            }
+        }
+        private static string ComponentResultsWithout(List<string> results, params string[] okWords) {
+            List<string> unexpected = new List<string>();
+            foreach (string result in results) {
+                bool ok = false;
+                foreach (string word in okWords) {
+                    if (result.IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0) {
+                        ok = true;
+                        break;
+                    }
+                }
+                if (!ok) {
+                    unexpected.Add(result);
+                }
+            }
+            return String.Join("; ", unexpected.ToArray());
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 #pragma warning disable CS0414
 #pragma warning disable CA1416
@@ -12,7 +14,7 @@ namespace OblaVan
             using (Form dialog = ModernDialog("Bekanntes Gerät", new Size(640, 895)))
             {
                 string pendingPassword = device.Password;
-                TechnicianTarget settingsTarget = FindAvailableTarget(device.Id);
+                AvailableTarget settingsTarget = FindAvailableTarget(device.Id);
                 bool initialTaSetting = settingsTarget != null ? settingsTarget.TaEnabled : device.TaEnabled;
                 dialog.ClientSize = new Size(640, 895);
                 dialog.Controls.Add(ModernDialogTitle(device.Id));
@@ -160,7 +162,7 @@ namespace OblaVan
                     RemoveKnownDevice(device);
                     dialog.DialogResult = DialogResult.OK;
                 };
-                save.Click += delegate
+                save.Click += async delegate
                 {
                     if (!RequireOnlineAdmin()) return;
                     int groupTimeout = adminSettings ? (int)offlineMinutes.Value : device.OfflineAfterMinutes;
@@ -175,18 +177,18 @@ namespace OblaVan
                         device.ServiceMonitorProfile = "OFF";
                         device.ServiceMonitoredServices = ""; device.ServiceMonitoredTasks = "";
                     }
-                    SaveDevices();
-                    TechnicianTarget target = FindAvailableTarget(device.Id);
+                    SaveKnownDevices();
+                    AvailableTarget target = FindAvailableTarget(device.Id);
                     if (target != null && taAnalysis.Checked != target.TaEnabled)
                     {
-                        if (SendTechnicianControl("setTaEnabled", "taEnabled", taAnalysis.Checked))
+                        if (await SendTechnicianControl(target, "setTaEnabled", "taEnabled", taAnalysis.Checked))
                         {
                             lock (deviceLock)
                             {
-                                foreach (KnownDevice known in devices)
+                                foreach (KnownDevice known in knownDevices)
                                     if (string.Equals(known.Id, device.Id, StringComparison.OrdinalIgnoreCase)) known.TaEnabled = taAnalysis.Checked;
                             }
-                            SaveDevices();
+                            SaveKnownDevices();
                         }
                         else
                         {
@@ -195,10 +197,84 @@ namespace OblaVan
                         }
                     }
                     LogSettingAudit("Gerät konfiguriert", "" , device.Id);
-                    RenderKnownDevices(); Log("Bekanntes Gerät gespeichert: " + device.Id); dialog.DialogResult = DialogResult.OK;
+                    RefreshModernDeviceCards(); Log("Bekanntes Gerät gespeichert: " + device.Id); dialog.DialogResult = DialogResult.OK;
                 };
                 dialog.ShowDialog(this);
             }
+        }
+
+        private readonly object deviceLock = new object();
+
+        private void RemoveKnownDevice(KnownDevice device)
+        {
+            if (device == null) return;
+            lock (deviceLock)
+            {
+                knownDevices.Remove(device);
+            }
+            SaveKnownDevices();
+            RefreshModernDeviceCards();
+        }
+
+        private bool RequireOnlineAdmin()
+        {
+            if (!JaldeLiaApiConfigured())
+            {
+                ShowModernMessage("JALDELIA-Anmeldung erforderlich", "Geräteeinstellungen können nur mit einer aktiven JALDELIA-Anmeldung gespeichert werden.", true);
+                return false;
+            }
+            try
+            {
+                ApplyJaldeLiaIdentity(JaldeLiaPostJson("remote-api.php", "program-handshake", new Dictionary<string, object>
+                {
+                    { "program_version", Application.ProductVersion },
+                    { "role", "technician" }
+                }));
+            }
+            catch (Exception ex)
+            {
+                ShowModernMessage("JALDELIA nicht erreichbar", FriendlyJaldeLiaError(ex), true);
+                return false;
+            }
+            if (!string.Equals(jaldeLiaRole, "admin", StringComparison.OrdinalIgnoreCase))
+            {
+                ShowModernMessage("Administratorrechte erforderlich", "Nur JALDELIA-Administratoren dürfen die Einstellungen bekannter Geräte ändern.", true);
+                return false;
+            }
+            return true;
+        }
+
+        private async Task<bool> SendTechnicianControl(AvailableTarget target, string action, string key, bool value)
+        {
+            if (target == null) return false;
+            if (action == "setTaEnabled" && key == "taEnabled")
+                return await ConfigureRemoteTaAnalysis(target, value, false);
+            Log("Techniker-Steuerbefehl wird nicht unterstützt: " + action + " (" + key + ")");
+            return false;
+        }
+
+        private void LogSettingAudit(string action, string detail, string deviceId)
+        {
+            string message = action + " · " + deviceId + (string.IsNullOrWhiteSpace(detail) ? "" : " · " + detail);
+            if (!JaldeLiaApiConfigured())
+            {
+                Log("Einstellungsprotokoll: " + message);
+                return;
+            }
+            Task.Run(delegate
+            {
+                try
+                {
+                    JaldeLiaPostJson("remote-api.php", "log-event", new Dictionary<string, object>
+                    {
+                        { "event", "settings.device" },
+                        { "message", message },
+                        { "device_id", deviceId ?? "" },
+                        { "client_version", JaldeLiaVersion }
+                    });
+                }
+                catch { }
+            });
         }
     }
 }

@@ -372,6 +372,14 @@ namespace OblaVan
             public string TaNullByPump = "";
             public string TaStatusAtUtc = "";
             public string TaAcknowledgedDate = "";
+            public string ServiceMonitorProfile = "";
+            public string ServiceMonitoredServices = "";
+            public string ServiceMonitoredTasks = "";
+            public string Method = "";
+            public string HardwareIdentifier = "";
+            public string InstalledUpdateRelease = "";
+            public List<string> GrantedFolders = new List<string>();
+            public List<string> BlockedFolders = new List<string>();
         }
 
         private sealed class ModernDeviceCardBinding
@@ -536,26 +544,6 @@ namespace OblaVan
 
         private async void ConnectButton_Click(object s, EventArgs e) { await StartSession(); }
 
-        private async void Screen_MouseMove(object sender, MouseEventArgs e)
-        {
-            if (!IsDisposed && isHost && ShouldDeferToActiveTechnician("Remote-Maus"))
-                return;
-            await SendMouse("move", e, null);
-        }
-        private async void Screen_MouseDown(object sender, MouseEventArgs e)
-        {
-            if (e.Button == MouseButtons.Left) MarkSupportActivity();
-            if (!IsDisposed && isHost && ShouldDeferToActiveTechnician("Remote-Maus"))
-                return;
-            screen.Focus();
-            await SendMouse("down", e, e.Button);
-        }
-        private async void Screen_MouseUp(object sender, MouseEventArgs e)
-        {
-            if (!IsDisposed && isHost && ShouldDeferToActiveTechnician("Remote-Maus"))
-                return;
-            await SendMouse("up", e, e.Button);
-        }
         private void Screen_MouseEnter(object sender, EventArgs e)
         {
             if (!isHost && connected) screen.Focus();
@@ -564,14 +552,14 @@ namespace OblaVan
         {
             if (!IsDisposed && isHost && ShouldDeferToActiveTechnician("Remote-Tastatur"))
                 return;
-            await SendKey("down", e);
+            await SendKey("key-down", e.KeyValue);
             e.Handled = e.SuppressKeyPress = true;
         }
         private async void Screen_KeyUp(object sender, KeyEventArgs e)
         {
             if (!IsDisposed && isHost && ShouldDeferToActiveTechnician("Remote-Tastatur"))
                 return;
-            await SendKey("up", e);
+            await SendKey("key-up", e.KeyValue);
             e.Handled = e.SuppressKeyPress = true;
         }
 
@@ -613,6 +601,20 @@ namespace OblaVan
         private Dictionary<string, object> CreateHostTelemetry()
         {
             return CreateHardwareTelemetry("host-telemetry");
+        }
+
+        private Dictionary<string, object> CreateHardwareTelemetry(string type)
+        {
+            Dictionary<string, object> message = System.Threading.Tasks.Task.Run(CollectHostTelemetry).GetAwaiter().GetResult();
+            message["type"] = type;
+            return message;
+        }
+
+        private bool ShouldDeferToActiveTechnician(string inputKind)
+        {
+            if (!supportMode || !connected || activeSupportTechnicians.Count == 0) return false;
+            ShowSupportActivity(inputKind + " bleibt gesperrt, solange ein Techniker diesen PC steuert.");
+            return true;
         }
 
         private void CloseForm()

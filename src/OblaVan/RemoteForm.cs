@@ -319,101 +319,308 @@ namespace OblaVan
             InitializeJaldeLiaIntegration();
         }
 
-        private async Task SendHostTelemetry()
+        // Eigene Kennung dieses PCs anlegen und sofort speichern: PC-ID und Passwort im Support-Modus,
+        // eigene ID, Passwort (für "PC freigeben") und Supporter-ID im Technikermodus.
+        private void EnsureModeIdentity()
         {
+            bool changed = false;
+            if (supportMode)
+            {
+                if (string.IsNullOrWhiteSpace(supportDeviceId))
+                {
+                    supportDeviceId = NormalizeClientId(CreateSecurePinNumber(100000000, 999999999).ToString());
+                    changed = true;
+                }
+                if (string.IsNullOrWhiteSpace(supportAccessPassword))
+                {
+                    supportAccessPassword = GenerateComplexPassword();
+                    changed = true;
+                }
+            }
+            else
+            {
+                if (string.IsNullOrWhiteSpace(technicianDeviceId))
+                {
+                    technicianDeviceId = NormalizeClientId(CreateSecurePinNumber(100000000, 999999999).ToString());
+                    changed = true;
+                }
+                if (string.IsNullOrWhiteSpace(technicianAccessPassword))
+                {
+                    technicianAccessPassword = GenerateComplexPassword();
+                    changed = true;
+                }
+                if (string.IsNullOrWhiteSpace(technicianSupporterId))
+                {
+                    technicianSupporterId = "SUP-" + RandomCode().Substring(3);
+                    changed = true;
+                }
+            }
+            if (changed)
+            {
+                SaveSettings();
+            }
+        }
+
+        private void InitializeModernRemoteUi()
+        {
+            if (supportMode)
+            {
+                InitializeModernSupportUi();
+            }
+            else
+            {
+                InitializeModernTechnicianUi();
+            }
+        }
+
+        // Gegenstück zu InitializeModernTechnicianUi für den Support-Client: Serverstatus, Sitzungsstatus,
+        // verbundene Techniker, Programmversion und Update-Hinweis im Support-Fenster.
+        private void InitializeModernSupportUi()
+        {
+            modernSupportServerDot.Text = "●";
+            modernSupportServerDot.AutoSize = true;
+            modernSupportServerDot.Font = new Font("Segoe UI", 10);
+            modernSupportServerDot.Margin = new Padding(0, 0, 3, 0);
+            modernSupportServerText.AutoSize = true;
+            modernSupportServerText.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+            modernSupportServerText.ForeColor = ModernDark;
+            modernSupportServerText.Margin = new Padding(0, 3, 12, 0);
+            modernSupportSessionState.AutoSize = true;
+            modernSupportSessionState.Font = new Font("Segoe UI", 8.5f);
+            modernSupportSessionState.ForeColor = ModernMuted;
+            modernSupportSessionState.Margin = new Padding(0, 3, 0, 0);
+            FlowLayoutPanel serverRow = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 24, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Padding = new Padding(3, 2, 3, 0) };
+            serverRow.Controls.Add(modernSupportServerDot);
+            serverRow.Controls.Add(modernSupportServerText);
+            serverRow.Controls.Add(modernSupportSessionState);
+
+            modernSupportTechnicians.AutoSize = true;
+            modernSupportTechnicians.Font = new Font("Segoe UI", 8.5f);
+            modernSupportTechnicians.ForeColor = ModernDark;
+            modernSupportTechnicians.Margin = new Padding(0, 5, 12, 0);
+            supportUpdateIndicator.AutoSize = true;
+            supportUpdateIndicator.FlatStyle = FlatStyle.Flat;
+            supportUpdateIndicator.FlatAppearance.BorderSize = 0;
+            supportUpdateIndicator.ForeColor = ModernDark;
+            supportUpdateIndicator.Font = new Font("Segoe UI", 8f, FontStyle.Bold);
+            supportUpdateIndicator.Cursor = Cursors.Hand;
+            supportUpdateIndicator.Margin = new Padding(0);
+            supportUpdateIndicator.Click += async delegate { await CheckForUpdatesFromCardAsync(true); };
+            FlowLayoutPanel technicianRow = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 28, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Padding = new Padding(3, 0, 3, 0) };
+            technicianRow.Controls.Add(modernSupportTechnicians);
+            technicianRow.Controls.Add(supportUpdateIndicator);
+
+            // Direkt unter der Statuszeile einordnen (angedockte Steuerelemente werden in umgekehrter Reihenfolge angeordnet).
+            int stateIndex = supportPanel.Controls.GetChildIndex(supportState);
+            supportPanel.Controls.Add(technicianRow);
+            supportPanel.Controls.Add(serverRow);
+            supportPanel.Controls.SetChildIndex(serverRow, stateIndex);
+            supportPanel.Controls.SetChildIndex(technicianRow, stateIndex);
+
+            modernSupportBrandInfo.Dock = DockStyle.Bottom;
+            modernSupportBrandInfo.Height = 14;
+            modernSupportBrandInfo.TextAlign = ContentAlignment.MiddleRight;
+            modernSupportBrandInfo.Font = new Font("Segoe UI", 7f);
+            modernSupportBrandInfo.ForeColor = ModernMuted;
+            modernSupportBrandInfo.BackColor = Color.White;
+            if (fullLogo.Parent != null)
+            {
+                fullLogo.Parent.Controls.Add(modernSupportBrandInfo);
+            }
+
+            SetModernServerState(false, "");
+            UpdateSupportTechnicianDisplay();
+            RefreshLocalUpdateIndicators();
+        }
+
+        private string TechnicianIdentityText()
+        {
+            return (string.IsNullOrWhiteSpace(technicianName) ? "" : technicianName + " · ")
+                + "Supporter-ID: " + technicianSupporterId
+                + " · Firma: " + technicianCompanyName;
+        }
+
+        private async Task<Dictionary<string, object>> CollectHostTelemetry()
+        {
+            ComputerInfo info = new ComputerInfo();
+            double total = Math.Max(1, (double)info.AvailablePhysicalMemory + info.TotalPhysicalMemory - info.AvailablePhysicalMemory);
+            double usedMemory = Math.Max(0, info.TotalPhysicalMemory - info.AvailablePhysicalMemory);
+            double memoryPercent = 100.0 * usedMemory / total;
+            string systemRoot = Path.GetPathRoot(Environment.SystemDirectory);
+            if (string.IsNullOrEmpty(systemRoot)) systemRoot = Path.GetPathRoot(Path.GetTempPath()); // Mono/Linux: kein Windows-Systemverzeichnis
+            DriveInfo drive = new DriveInfo(systemRoot);
+            double diskPercent = drive.TotalSize > 0 ? 100.0 * (drive.TotalSize - drive.AvailableFreeSpace) / drive.TotalSize : 0;
+            double cpuPercent = await JaldeLiaApp.CatalogClient.GetCpuPercent();
+            double batteryPercent = -1;
+            bool batteryCharging = false;
             try
             {
-                ComputerInfo info = new ComputerInfo();
-                double total = Math.Max(1, (double)info.AvailablePhysicalMemory + info.TotalPhysicalMemory - info.AvailablePhysicalMemory);
-                double usedMemory = Math.Max(0, info.TotalPhysicalMemory - info.AvailablePhysicalMemory);
-                double memoryPercent = 100.0 * usedMemory / total;
-                DriveInfo drive = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory));
-                double diskPercent = drive.TotalSize > 0 ? 100.0 * (drive.TotalSize - drive.AvailableFreeSpace) / drive.TotalSize : 0;
-                double cpuPercent = await JaldeLiaApp.CatalogClient.GetCpuPercent();
-                double batteryPercent = -1;
-                bool batteryCharging = false;
                 PowerStatus powerStatus = SystemInformation.PowerStatus;
                 if (powerStatus.BatteryChargeStatus != BatteryChargeStatus.NoSystemBattery && powerStatus.BatteryLifePercent >= 0)
                 {
                     batteryPercent = Math.Max(0, Math.Min(100, powerStatus.BatteryLifePercent * 100.0));
                     batteryCharging = powerStatus.BatteryChargeStatus == BatteryChargeStatus.Charging || powerStatus.PowerLineStatus == PowerLineStatus.Online;
                 }
-
-                List<Dictionary<string, object>> disks = new List<Dictionary<string, object>>();
-                foreach (DriveInfo candidate in DriveInfo.GetDrives())
-                {
-                    if (!candidate.IsReady || candidate.TotalSize <= 0)
-                    {
-                        continue;
-                    }
-                    disks.Add(new Dictionary<string, object>
-                    {
-                        {"drive", candidate.Name.TrimEnd('\\')},
-                        {"label", candidate.VolumeLabel},
-                        {"format", candidate.DriveFormat},
-                        {"totalBytes", candidate.TotalSize},
-                        {"freeBytes", candidate.AvailableFreeSpace},
-                        {"usedBytes", candidate.TotalSize - candidate.AvailableFreeSpace},
-                        {"usedPercent", (100.0 * (candidate.TotalSize - candidate.AvailableFreeSpace) / candidate.TotalSize)},
-                        {"systemDrive", string.Equals(candidate.Name, Path.GetPathRoot(Environment.SystemDirectory), StringComparison.OrdinalIgnoreCase)}
-                    });
-                }
-
-                List<string> warnings = new List<string>();
-                if (cpuPercent >= 100)
-                {
-                    warnings.Add("CPU-Last aktuell 100 %");
-                }
-                if (memoryPercent >= 90)
-                {
-                    warnings.Add("Arbeitsspeicher zu " + memoryPercent.ToString("0") + " % belegt");
-                }
-                if (diskPercent >= 90)
-                {
-                    warnings.Add("Systemlaufwerk zu " + diskPercent.ToString("0") + " % belegt");
-                }
-
-                List<Dictionary<string, object>> failedServices = new List<Dictionary<string, object>>();
-                foreach (Dictionary<string, object> service in serviceSnapshot)
-                {
-                    string currentState = Convert.ToString(service["Status"]);
-                    string startupType = Convert.ToString(service["StartType"]);
-                    bool failed = startupType == "Automatic" && currentState != "Running" && currentState != "StartPending";
-                    if (!failed)
-                    {
-                        continue;
-                    }
-
-                    failedServices.Add(new Dictionary<string, object>
-                    {
-                        {"name", Convert.ToString(service["Name"])},
-                        {"displayName", Convert.ToString(service["DisplayName"])},
-                        {"status", StatusText(currentState)},
-                        {"startup", StartupText(startupType)}
-                    });
-                }
-                if (failedServices.Count > 0)
-                {
-                    warnings.Add(failedServices.Count + " automatische Dienste nicht aktiv");
-                }
-
-                Dictionary<string, object> message = new Dictionary<string, object>();
-                message["type"] = "host-telemetry";
-                message["cpuPercent"] = cpuPercent;
-                message["memoryPercent"] = memoryPercent;
-                message["diskPercent"] = diskPercent;
-                if (batteryPercent >= 0)
-                {
-                    message["batteryPercent"] = batteryPercent;
-                    message["batteryCharging"] = batteryCharging;
-                }
-                message["disks"] = disks;
-                message["failedServices"] = failedServices;
-                message["warnings"] = warnings;
-                SendJson(message);
             }
-            catch
+            catch (NotImplementedException)
             {
+                // Mono liefert den Akkustand nur unter Windows; die übrige Telemetrie geht trotzdem hinaus.
+            }
+
+            List<Dictionary<string, object>> disks = new List<Dictionary<string, object>>();
+            foreach (DriveInfo candidate in DriveInfo.GetDrives())
+            {
+                if (!candidate.IsReady || candidate.TotalSize <= 0)
+                {
+                    continue;
+                }
+                disks.Add(new Dictionary<string, object>
+                {
+                    {"drive", candidate.Name.TrimEnd('\\')},
+                    {"label", candidate.VolumeLabel},
+                    {"format", candidate.DriveFormat},
+                    {"totalBytes", candidate.TotalSize},
+                    {"freeBytes", candidate.AvailableFreeSpace},
+                    {"usedBytes", candidate.TotalSize - candidate.AvailableFreeSpace},
+                    {"usedPercent", (100.0 * (candidate.TotalSize - candidate.AvailableFreeSpace) / candidate.TotalSize)},
+                    {"systemDrive", string.Equals(candidate.Name, Path.GetPathRoot(Environment.SystemDirectory), StringComparison.OrdinalIgnoreCase)}
+                });
+            }
+
+            List<string> warnings = new List<string>();
+            if (cpuPercent >= 100)
+            {
+                warnings.Add("CPU-Last aktuell 100 %");
+            }
+            if (memoryPercent >= 90)
+            {
+                warnings.Add("Arbeitsspeicher zu " + memoryPercent.ToString("0") + " % belegt");
+            }
+            if (diskPercent >= 90)
+            {
+                warnings.Add("Systemlaufwerk zu " + diskPercent.ToString("0") + " % belegt");
+            }
+
+            List<Dictionary<string, object>> failedServices = new List<Dictionary<string, object>>();
+            foreach (Dictionary<string, object> service in serviceSnapshot)
+            {
+                string currentState = Convert.ToString(service["Status"]);
+                string startupType = Convert.ToString(service["StartType"]);
+                bool failed = startupType == "Automatic" && currentState != "Running" && currentState != "StartPending";
+                if (!failed)
+                {
+                    continue;
+                }
+
+                failedServices.Add(new Dictionary<string, object>
+                {
+                    {"name", Convert.ToString(service["Name"])},
+                    {"displayName", Convert.ToString(service["DisplayName"])},
+                    {"status", StatusText(currentState)},
+                    {"startup", StartupText(startupType)}
+                });
+            }
+            if (failedServices.Count > 0)
+            {
+                warnings.Add(failedServices.Count + " automatische Dienste nicht aktiv");
+            }
+
+            Dictionary<string, object> message = new Dictionary<string, object>();
+            message["type"] = "host-telemetry";
+            message["cpuPercent"] = cpuPercent;
+            message["memoryPercent"] = memoryPercent;
+            message["diskPercent"] = diskPercent;
+            if (batteryPercent >= 0)
+            {
+                message["batteryPercent"] = batteryPercent;
+                message["batteryCharging"] = batteryCharging;
+            }
+            message["disks"] = disks;
+            message["failedServices"] = failedServices;
+            message["warnings"] = warnings;
+
+            // Felder, aus denen der Techniker seine Ziel-Karte (AvailableTarget) und die Gerätedetails füllt.
+            List<string> driveList = new List<string>();
+            foreach (Dictionary<string, object> disk in disks)
+            {
+                driveList.Add(disk["drive"] + "|" + disk["totalBytes"] + "|" + disk["freeBytes"]);
+            }
+            message["clientVersion"] = JaldeLiaVersion;
+            message["windowsVersion"] = info.OSFullName;
+            message["computerName"] = Environment.MachineName;
+            message["windowsUser"] = CurrentSupportUserName();
+            message["freeDiskPercent"] = drive.TotalSize > 0 ? (int)(100L * drive.AvailableFreeSpace / drive.TotalSize) : 0;
+            message["drives"] = string.Join(";", driveList.ToArray());
+            message["totalRamBytes"] = (long)info.TotalPhysicalMemory;
+            message["freeRamBytes"] = (long)info.AvailablePhysicalMemory;
+            message["processor"] = Convert.ToString(Registry.GetValue(@"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString", "")).Trim();
+            message["lastStatusUtc"] = DateTime.UtcNow.ToString("o");
+            AppendServiceMonitoringTelemetry(message);
+            AppendTaTelemetry(message);
+            AppendTankServiceTelemetry(message);
+            return message;
+        }
+
+        // Windows-Dienste dieses PCs mit Name, Anzeigename, Status und Starttyp (für die Telemetrie).
+        private IEnumerable<Dictionary<string, object>> serviceSnapshot
+        {
+            get
+            {
+                List<Dictionary<string, object>> services = new List<Dictionary<string, object>>();
+                try
+                {
+                    foreach (ServiceController controller in ServiceController.GetServices())
+                    {
+                        using (controller)
+                        {
+                            try
+                            {
+                                services.Add(new Dictionary<string, object>
+                                {
+                                    {"Name", controller.ServiceName},
+                                    {"DisplayName", controller.DisplayName},
+                                    {"Status", controller.Status.ToString()},
+                                    {"StartType", controller.StartType.ToString()}
+                                });
+                            }
+                            catch (InvalidOperationException)
+                            {
+                            }
+                        }
+                    }
+                }
+                catch
+                {
+                }
+                return services;
+            }
+        }
+
+        private static string StatusText(string status)
+        {
+            switch (status)
+            {
+                case "Running": return "Läuft";
+                case "Stopped": return "Beendet";
+                case "StartPending": return "Wird gestartet";
+                case "StopPending": return "Wird beendet";
+                case "Paused": return "Angehalten";
+                case "PausePending": return "Wird angehalten";
+                case "ContinuePending": return "Wird fortgesetzt";
+                default: return status ?? "";
+            }
+        }
+
+        private static string StartupText(string startType)
+        {
+            switch (startType)
+            {
+                case "Automatic": return "Automatisch";
+                case "Manual": return "Manuell";
+                case "Disabled": return "Deaktiviert";
+                case "Boot": return "Beim Systemstart (Treiber)";
+                case "System": return "Systemtreiber";
+                default: return startType ?? "";
             }
         }
 
@@ -568,7 +775,7 @@ namespace OblaVan
                 {
                     return;
                 }
-                session.Text = availableTargets.SelectedValue == null ? "" : Convert.ToString(availableTargets.SelectedValue);
+                session.Text = availableTargets.SelectedItem is AvailableTarget ? ((AvailableTarget)availableTargets.SelectedItem).Session : "";
                 pinField.Select();
                 if (!string.IsNullOrWhiteSpace(session.Text))
                 {
@@ -580,10 +787,7 @@ namespace OblaVan
             {
                 await LoadAvailableTargets();
             };
-            Shown += async delegate
-            {
-                await LoadAvailableTargets();
-            };
+            Shown += RemoteForm_Shown;
         }
     }
 }

@@ -167,7 +167,7 @@ namespace OblaVan
             if (type == "frame-key-request" && isHost)
             {
                 ResetDeltaEncoder();
-                BeginInvoke((Action)(async () => await StreamFrameAsync()));
+                BeginInvoke((Action)(async () => await SendFrameAsync()));
                 return true;
             }
             return false;
@@ -424,13 +424,13 @@ namespace OblaVan
                     {
                         string hidden = value.ClientId + " " + value.Alias + " " + value.ComputerName + " " +
                             value.WindowsUser + " " + value.TechnicianId + " " + value.TechnicianName + " " +
-                            value.CompanyName + " " + value.Video + " " + value.Screenshots + " " + value.StartScreenshot + " " + value.EndReason;
+                            value.CompanyName + " " + value.Video + " " + value.ScreenshotCount + " " + value.StartScreenshot + " " + value.EndReason;
                         if (!WildcardMatch(hidden, search.Text)) continue;
                         grid.Rows.Add(value.StartedUtc == DateTime.MinValue ? "–" : value.StartedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"),
                             value.EndedUtc == DateTime.MinValue ? "–" : value.EndedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"),
                             TimeSpan.FromSeconds(value.DurationSeconds).ToString("hh\\:mm\\:ss"), value.Alias, value.ComputerName,
-                            value.ClientId, value.WindowsUser, value.TechnicianName, value.CompanyName, value.Screenshots,
-                            value.VideoRecorded ? "Ja" : "Nein", value.StartScreenshot ? "Ja" : "Nein", value.EndReason);
+                            value.ClientId, value.WindowsUser, value.TechnicianName, value.CompanyName, value.ScreenshotCount,
+                            value.Video ? "Ja" : "Nein", value.StartScreenshot ? "Ja" : "Nein", value.EndReason);
                     }
                 };
                 Action refreshUpdates = () => {
@@ -454,7 +454,7 @@ namespace OblaVan
                             if (value == null) continue;
                             string technician = ""+value["technicianUsername"];
                             if (!string.Equals(jaldeLiaRole, "admin", StringComparison.OrdinalIgnoreCase) &&
-                                !string.Equals(technician, jaldeLiaTechnician, StringComparison.OrdinalIgnoreCase)) continue;
+                                !string.Equals(technician, technicianName, StringComparison.OrdinalIgnoreCase)) continue;
                             string hidden = value["ticketId"] + " " + value["monitAnyIp"] + " " + technician + " " + value["event"] + " " + value["details"];
                             if (!WildcardMatch(hidden, search.Text)) continue;
                             DateTime at; string time = DateTime.TryParse(""+value["createdAt"], out at) ? at.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss") : ""+value["createdAt"];
@@ -466,10 +466,32 @@ namespace OblaVan
                 search.TextChanged += (s, e) => { refresh(); refreshUpdates(); };
                 openFolder.Click += (s, e) => { try { string folder = Path.GetDirectoryName(TechnicianConnectionLogPath()); Directory.CreateDirectory(folder); System.Diagnostics.Process.Start("explorer.exe", "\"" + folder + "\""); } catch (Exception error) { ShowModernMessage("Logverzeichnis konnte nicht geöffnet werden", error.Message, true); } };
                 reload.Click += async (s, e) => await refreshServer();
-                technicians.Click += (s, e) => OpenActiveTechniciansDialog();
+                technicians.Click += (s, e) => openActiveTechnicians();
                 refresh(); refreshUpdates(); dialog.Shown += async (s, e) => await refreshServer();
                 dialog.ShowDialog(this);
             }
+        }
+
+        // Serverprotokoll der Techniker aus dem JALDELIA-Ticketsystem (remote-api.php?action=logs).
+        private async Task<Dictionary<string, object>> ReadTicketServerInfoAsync()
+        {
+            if (!JaldeLiaApiConfigured()) throw new InvalidOperationException("Die JALDELIA-Anbindung ist noch nicht eingerichtet.");
+            Dictionary<string, object> response = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "logs", new Dictionary<string, object>()));
+            var technicianLog = new List<object>();
+            var logs = response.ContainsKey("logs") ? response["logs"] as System.Collections.IEnumerable : null;
+            if (logs != null)
+            {
+                foreach (object raw in logs)
+                {
+                    var log = raw as Dictionary<string, object>;
+                    if (log == null) continue;
+                    technicianLog.Add(new Dictionary<string, object>(){{"technicianUsername", Get(log, "technician")}, {"technicianRole", Get(log, "role")},
+                        {"ticketId", Get(log, "ticket_no")}, {"monitAnyIp", Get(log, "ip_address")}, {"event", Get(log, "action")},
+                        {"details", Get(log, "details_json")}, {"createdAt", Get(log, "created_at")}});
+                }
+            }
+            response["technicianLog"] = technicianLog.ToArray();
+            return response;
         }
 
         private static void ConfigureLogGrid(DataGridView value)

@@ -105,74 +105,6 @@ namespace OblaVan
             }
         }
 
-        private async Task PollClipboard()
-        {
-            while (connected && !IsDisposed)
-            {
-                try
-                {
-                    if (!syncClipboard.Checked
-                        || isHost && !allowControl.Checked)
-                    {
-                        await Task.Delay(650);
-                        continue;
-                    }
-                    if (Clipboard.ContainsFileDropList())
-                    {
-                        await SendClipboardFilesIfChanged();
-                        await Task.Delay(650);
-                        continue;
-                    }
-                    if (!Clipboard.ContainsText())
-                    {
-                        lastClipboardFiles = "";
-                        await Task.Delay(650);
-                        continue;
-                    }
-                    lastClipboardFiles = "";
-                    string value = Clipboard.GetText();
-                    if (value != lastClipboardText
-                        && Encoding.UTF8.GetByteCount(value)
-                        <= MaxClipboardBytes)
-                    {
-                        lastClipboardText = value;
-                        await SendJson(new Dictionary<string, object> {
-                            {"type", "clipboard-text"},
-                            {"text", value},
-                            {"force", false}
-                        });
-                    }
-                }
-                catch
-                {
-                }
-                await Task.Delay(650);
-            }
-        }
-
-        private async Task SendClipboardFilesIfChanged()
-        {
-            StringCollection files = Clipboard.GetFileDropList();
-            string key = ClipboardFileKey(files);
-            if (key == lastClipboardFiles || files.Count == 0)
-            {
-                return;
-            }
-            string[] paths = new string[files.Count];
-            for (int i = 0; i < files.Count; i++)
-            {
-                paths[i] = files[i];
-            }
-            try
-            {
-                await PrepareAndSend(paths, true, true);
-                lastClipboardFiles = key;
-            }
-            catch
-            {
-            }
-        }
-
         private static string ClipboardFileKey(StringCollection files)
         {
             List<string> sorted = new List<string>();
@@ -181,47 +113,6 @@ namespace OblaVan
                 sorted.Add(item);
             }
             return String.Join("\n", sorted.ToArray());
-        }
-
-        private async Task SendClipboardNow(bool force)
-        {
-            if (!connected || !syncClipboard.Checked
-                || isHost && !allowControl.Checked)
-            {
-                return;
-            }
-            try
-            {
-                if (Clipboard.ContainsFileDropList())
-                {
-                    if (syncClipboard.Checked)
-                    {
-                        await SendClipboardFilesForPaste();
-                    }
-                    return;
-                }
-                string value = Clipboard.ContainsText()
-                    ? Clipboard.GetText() : "";
-                if (!force && value == lastClipboardText)
-                {
-                    return;
-                }
-                if (Encoding.UTF8.GetByteCount(value) > MaxClipboardBytes)
-                {
-                    transferStatus.Text =
-                        "Clipboard-Text ist größer als 1 MiB.";
-                    return;
-                }
-                lastClipboardText = value;
-                await SendJson(new Dictionary<string, object> {
-                    {"type", "clipboard-text"},
-                    {"text", value},
-                    {"force", true}
-                });
-            }
-            catch
-            {
-            }
         }
 
         private bool ProcessFeatureMessage(
@@ -428,6 +319,7 @@ namespace OblaVan
                     }
                     request = outgoingTransferQueue.Dequeue();
                     activeOutgoingTransfer = request;
+                    activeTransferStartedUtc = DateTime.UtcNow;
                 }
                 UpdateTransferQueueDialog();
                 try
@@ -541,12 +433,12 @@ namespace OblaVan
             long total = 0;
             foreach (var item in items)
             {
-                if (item.Length < 0 || item.Length > MaxTransferBytes)
+                if (item.Size < 0 || item.Size > MaxTransferBytes)
                 {
                     throw new InvalidOperationException(
                         "Eine Datei überschreitet das Transferlimit.");
                 }
-                checked { total += item.Length; }
+                checked { total += item.Size; }
                 if (total > MaxTransferBytes)
                 {
                     throw new InvalidOperationException(
@@ -606,7 +498,7 @@ namespace OblaVan
                         {"relativePath", item.RelativePath.Replace(
                             Path.AltDirectorySeparatorChar,
                             Path.DirectorySeparatorChar)},
-                        {"size", item.Length.ToString()}
+                        {"size", item.Size.ToString()}
                     });
                     if (await Task.WhenAny(
                         ready.Task, Task.Delay(TimeSpan.FromSeconds(30), token)) != ready.Task)
@@ -642,7 +534,7 @@ namespace OblaVan
                     {
                         byte[] chunk = new byte[FileChunkSize];
                         long offset = 0;
-                        while (offset < item.Length)
+                        while (offset < item.Size)
                         {
                             token.ThrowIfCancellationRequested();
                             await WaitForTransferPeer(token);
@@ -667,7 +559,7 @@ namespace OblaVan
                         {"type", "file-end"},
                         {"id", batchId.ToString("N")},
                         {"fileId", fileId.ToString("N")},
-                        {"actualSize", item.Length.ToString()}
+                        {"actualSize", item.Size.ToString()}
                     });
                 }
                 await SendJson(new Dictionary<string, object> {
@@ -831,14 +723,28 @@ namespace OblaVan
 
         private async Task SendDataJson(object value)
         {
-            string canonical = Json.Serialize(value);
-            byte[] payload = Encoding.UTF8.GetBytes(String.Concat(
-                SignalMagic, Convert.ToBase64String(
-                    Encoding.UTF8.GetBytes(canonical))));
-            byte[] encrypted = DataCipher.Encrypt(DataKey, payload);
-            await socket.SendAsync(new ArraySegment<byte>(encrypted),
-                WebSocketMessageType.Binary,
-                true, CancellationToken.None);
+            string canonical = json.Serialize(value);
+            await SendBytes(Encoding.UTF8.GetBytes(canonical));
+        }
+
+        private async Task SendBinary(byte[] packet)
+        {
+            if (!connected)
+            {
+                return;
+            }
+            try
+            {
+                await Send(packet, WebSocketMessageType.Binary);
+            }
+            catch (WebSocketException)
+            {
+                StopSession("Verbindung wurde beendet.");
+            }
+            catch (ObjectDisposedException)
+            {
+                StopSession("Verbindung wurde beendet.");
+            }
         }
 
         private async Task CancelOutgoingTransfer()

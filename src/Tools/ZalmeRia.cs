@@ -16,6 +16,43 @@ namespace OblaVan
 #region Remote form
 public sealed partial class RemoteForm : Form
 {
+// Bedienelemente des Dialogs "JALDELIA API" (OpenJaldeLiaApiSettings), solange er geöffnet ist.
+RemoteForm app { get { return this; } }
+TextBox email, password, server, key, enrollment;
+Button login, enroll, test;
+
+// Wie JaldeLiaPostJson, meldet aber eine verlangte Zwei-Faktor-Anmeldung als JaldeLiaTwoFactorRequiredException.
+Dictionary<string, object> JaldeLiaRequest(string script, string action, Dictionary<string, object> body)
+{
+string response;
+try
+{
+using (JaldeLiaWebClient client = CreateJaldeLiaWebClient())
+{
+client.Headers[System.Net.HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
+client.Headers[System.Net.HttpRequestHeader.Accept] = "application/json";
+response = client.UploadString(JaldeLiaEndpoint(script, action), "POST", json.Serialize(body ?? new Dictionary<string, object>()));
+}
+}
+catch (System.Net.WebException exception)
+{
+string detail = ReadJaldeLiaWebError(exception);
+Dictionary<string, object> parsed = null;
+try { parsed = json.Deserialize<Dictionary<string, object>>(detail); } catch { }
+if (parsed != null && (string.Equals(Get(parsed, "error"), "two_factor_required", StringComparison.OrdinalIgnoreCase) || BoolValue(parsed, "needs_2fa")))
+throw new JaldeLiaTwoFactorRequiredException(string.IsNullOrWhiteSpace(Get(parsed, "message")) ? "Bitte den aktuellen 2FA-Code eingeben." : Get(parsed, "message"));
+throw new InvalidOperationException(JaldeLiaFriendlyError(exception, detail));
+}
+Dictionary<string, object> result = json.Deserialize<Dictionary<string, object>>(response);
+if (result == null)
+throw new InvalidOperationException("Das JALDELIA-System lieferte eine leere Antwort.");
+if (string.Equals(Get(result, "error"), "two_factor_required", StringComparison.OrdinalIgnoreCase) || BoolValue(result, "needs_2fa"))
+throw new JaldeLiaTwoFactorRequiredException(string.IsNullOrWhiteSpace(Get(result, "message")) ? "Bitte den aktuellen 2FA-Code eingeben." : Get(result, "message"));
+if (result.ContainsKey("ok") && !BoolValue(result, "ok"))
+throw new InvalidOperationException(Get(result, "message") == "" ? "Die JALDELIA-Aktion wurde abgelehnt." : Get(result, "message"));
+return result;
+}
+
 async void Login()
 {
 if (email.Text.Trim().Length < 3 || password.Text.Length < 1)
@@ -132,7 +169,7 @@ jaldeLiaLaunchPollBusy = true;
 string failure = null;
 try
 {
-Dictionary<string, object> data = await Task.Run(() => FetchJaldeLiaLaunchRequest());
+Dictionary<string, object> data = await Task.Run(() => FetchNextLaunch());
 object requestObject;
 if (!data.TryGetValue("request", out requestObject) || requestObject == null)
 return;

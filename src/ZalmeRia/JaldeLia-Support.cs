@@ -21,6 +21,9 @@ namespace OblaVan
             Point previousScrollPosition = modernDeviceCards.AutoScrollPosition;
             int previousScroll = Math.Max(0, -previousScrollPosition.Y);
             taCardBlinkTimer.Stop();
+            taCardBlinkTimer.Interval = 650;
+            taCardBlinkTimer.Tick -= TaCardBlinkTimerTick;
+            taCardBlinkTimer.Tick += TaCardBlinkTimerTick;
             taBlinkCards.Clear();
             modernDeviceCardBindings.Clear();
             modernDeviceCards.SuspendLayout();
@@ -103,7 +106,7 @@ namespace OblaVan
                 supportUpdate.Click += delegate(object updateSender, EventArgs updateEvent)
                 {
                     RunTargetUpdate(FindAvailableTarget(supportDevice.Id));
-                    RefreshTargetList();
+                    ReloadAvailableTargets();
                 };
                 EventHandler openSupportDetails = delegate(object detailsSender, EventArgs detailsEvent) { ShowSupportClientDetails(FindAvailableTarget(supportDevice.Id)); };
                 Label dot = new Label { Text = "●", Location = new Point(16, 33), Size = new Size(20, 24), Font = new Font("Segoe UI", 12.0f), ForeColor = Color.FromArgb(48, 181, 68) };
@@ -199,8 +202,8 @@ namespace OblaVan
                 openTicketButton.Visible = device.OpenTicketId > 0;
                 settings.Click += delegate { ShowDeviceSettings(device); };
                 details.Click += delegate { ShowDeviceDetails(device); };
-                update.Click += delegate(object updateSender, EventArgs updateEvent) { AvailableTarget onlineForUpdate = FindAvailableTarget(device.Id); if (RunTargetUpdate(onlineForUpdate)) RefreshDeviceDisplay(); };
-                openTicketButton.Click += delegate(object ticketSender, EventArgs ticketEvent) { if (!IsDisposed && !Disposing) { BeginInvoke(new Action(delegate { OpenTicketById(device.OpenTicketId); })); } };
+                update.Click += delegate(object updateSender, EventArgs updateEvent) { AvailableTarget onlineForUpdate = FindAvailableTarget(device.Id); if (RunTargetUpdate(onlineForUpdate)) RefreshModernDeviceCards(); };
+                openTicketButton.Click += delegate(object ticketSender, EventArgs ticketEvent) { if (!IsDisposed && !Disposing) { BeginInvoke(new Action(delegate { OpenJaldeLiaWeb(device.OpenTicketId); })); } };
                 EventHandler openDeviceDetails = delegate { ShowDeviceDetails(device); };
                 card.DoubleClick += openDeviceDetails; dot.DoubleClick += openDeviceDetails; name.DoubleClick += openDeviceDetails;
                 detail.DoubleClick += openDeviceDetails; updateState.DoubleClick += openDeviceDetails; activity.DoubleClick += openDeviceDetails;
@@ -222,6 +225,46 @@ namespace OblaVan
             modernDeviceCards.AutoScrollPosition = new Point(0, previousScroll);
             modernDeviceListFingerprint = BuildModernDeviceStructureFingerprint();
             UpdateModernDeviceCardContents();
+        }
+
+        // Alarmkarten (TA-Alarm, Dienstausfall) blinken zwischen Rot und Weiß.
+        private void TaCardBlinkTimerTick(object sender, EventArgs e)
+        {
+            taCardBlinkState = !taCardBlinkState;
+            foreach (StatusBorderPanel card in taBlinkCards)
+            {
+                if (!card.IsDisposed) SetModernCardBorder(card, taCardBlinkState ? Color.White : ModernRed);
+            }
+        }
+
+        private void ShowSupportClientDetails(AvailableTarget target)
+        {
+            if (target == null) return;
+            KnownDevice supportDevice = new KnownDevice { Id = target.Session, Name = target.Name, ComputerName = target.ComputerName, WindowsUser = target.WindowsUser, ClientVersion = target.ClientVersion, WindowsVersion = target.WindowsVersion };
+            ShowHardwareDetails(target.Name, target, null, delegate { return ConnectKnownDevice(supportDevice); }, true);
+        }
+
+        private void ShowDeviceDetails(KnownDevice device)
+        {
+            if (device == null) return;
+            AvailableTarget target = FindAvailableTarget(device.Id);
+            ShowHardwareDetails(device.Name, target, device, delegate { return ConnectKnownDevice(device); }, target != null);
+        }
+
+        // Startet den Updateauftrag an den Client (Rückfrage und Meldungen wie RequestRemoteSupportUpdate); true = Auftrag gestartet.
+        private bool RunTargetUpdate(AvailableTarget target)
+        {
+            if (target == null)
+            {
+                ShowModernMessage("Gerät offline", "Das Update kann nur an einen online erreichbaren Client gesendet werden.", true);
+                return false;
+            }
+            if (TargetUpdateBusy(target)) return false;
+            RequestRemoteSupportUpdate(target, null, true, true).ContinueWith(delegate (System.Threading.Tasks.Task<bool> request)
+            {
+                if (request.Status == System.Threading.Tasks.TaskStatus.RanToCompletion && request.Result && !IsDisposed) RefreshModernDeviceCards();
+            }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
+            return true;
         }
     }
 }

@@ -288,12 +288,37 @@ namespace OblaVan
                     catch (Exception ex)
                     {
                         // Ein einzelner Rahmen darf die Sitzung nicht stillschweigend beenden.
-                        DiagnoseLog("Aktiver Rahmen übersprungen: " + ex.Message);
+                        Log("Aktiver Rahmen übersprungen: " + ex.Message);
                     }
                     finally { priorityFrameQueued = false; }
                 }));
             }
             catch { priorityFrameQueued = false; }
+        }
+
+        // Aktiver Rahmen nach einer Eingabe (priority) bzw. ein sofortiger Rahmen außerhalb des
+        // Aufnahmetakts. Der Takt hält sendLock bereits selbst und ruft SendFrameAsync direkt auf.
+        private async Task SendFrame(bool priority)
+        {
+            if (!connected || !isHost) return;
+            if (priority)
+            {
+                if ((DateTime.UtcNow - lastPriorityFrameUtc).TotalMilliseconds < 40) return;
+                lastPriorityFrameUtc = DateTime.UtcNow;
+            }
+            await sendLock.WaitAsync();
+            try { await SendFrameAsync(); }
+            finally { sendLock.Release(); }
+        }
+
+        private async Task<string> RunWindowsSecureAttentionAsync()
+        {
+            // HandleSecureAttention übergibt Strg+Alt+Entf an den Dienst und meldet
+            // secure-attention-result an den Techniker.
+            await HandleSecureAttention();
+            return allowControl.Checked
+                ? "Strg+Alt+Entf wurde vom Techniker angefordert; das Ergebnis wurde an den Techniker gemeldet."
+                : "Strg+Alt+Entf wurde abgelehnt: Die Fernsteuerung ist an diesem PC nicht freigegeben.";
         }
 
         private async Task SendMouseWheel(MouseEventArgs e)
@@ -362,9 +387,52 @@ namespace OblaVan
             await SendControl(payload);
         }
 
+        // Eingaben laufen über den Steuerkanal. Mausbewegungen werden zusammengefasst:
+        // Solange eine Bewegung unterwegs ist, wird nur die jeweils letzte Position nachgesendet.
+        private async Task SendControl(Dictionary<string, object> payload)
+        {
+            if (!connected || controlSocket == null) return;
+            if (Get(payload, "type") != "move")
+            {
+                // Klicks und Rad mit Position ersetzen eine noch ausstehende ältere Bewegung.
+                if (payload.ContainsKey("x")) pointerMovePending = false;
+                await SendControlPayload(payload);
+                return;
+            }
+            pendingPointerX = Num(payload, "x");
+            pendingPointerY = Num(payload, "y");
+            if (pointerMoveSending)
+            {
+                pointerMovePending = true;
+                return;
+            }
+            pointerMoveSending = true;
+            try
+            {
+                do
+                {
+                    pointerMovePending = false;
+                    await SendControlPayload(new Dictionary<string, object> { { "type", "move" }, { "x", pendingPointerX }, { "y", pendingPointerY } });
+                }
+                while (pointerMovePending && connected);
+            }
+            finally
+            {
+                pointerMoveSending = false;
+            }
+        }
+
+        private async Task SendControlPayload(Dictionary<string, object> payload)
+        {
+            if (!connected || controlSocket == null) return;
+            try { await SendDirect(controlSocket, controlSendLock, controlCancel.Token, Encoding.UTF8.GetBytes(json.Serialize(payload)), WebSocketMessageType.Text); }
+            catch (WebSocketException) { StopSession("Verbindung wurde beendet."); }
+            catch (ObjectDisposedException) { StopSession("Verbindung wurde beendet."); }
+        }
+
         private async Task SendJson(object value)
         {
-            await SendBytes(encoding.GetBytes(json.Serialize(value)));
+            await SendBytes(Encoding.UTF8.GetBytes(json.Serialize(value)));
         }
 
         private async Task SendBytes(byte[] value)
@@ -402,6 +470,7 @@ namespace OblaVan
                 FinishTechnicianConnectionLog(message);
             }
             connected = false;
+            completedRemoteStart = false;
             captureTimer.Stop();
             peerReconnectGraceTimer.Stop();
             waitingForPeerReconnect = false;
@@ -482,12 +551,12 @@ namespace OblaVan
             AddTransferControl(row, openTransfers, 6);
             transferPanel.Controls.Add(row);
 
-            sendFiles.Click += async delegate(object sender, EventArgs args) { await PickAndSendFilesAsync(); };
-            sendFolder.Click += async delegate(object sender, EventArgs args) { await PickAndSendFolderAsync(); };
-            cancelTransfer.Click += async delegate(object sender, EventArgs args) { await CancelCurrentTransferAsync(); };
+            sendFiles.Click += async delegate(object sender, EventArgs args) { await SelectFilesAndSend(); };
+            sendFolder.Click += async delegate(object sender, EventArgs args) { await SelectFolderAndSend(); };
+            cancelTransfer.Click += async delegate(object sender, EventArgs args) { await CancelOutgoingTransfer(); };
             openTransfers.Click += delegate(object sender, EventArgs args) { ShowTransferQueueDialog(); };
             clipboardTimer.Interval = 650;
-            clipboardTimer.Tick += async delegate(object sender, EventArgs args) { await CheckLocalClipboardAsync(); };
+            clipboardTimer.Tick += async delegate(object sender, EventArgs args) { await PollClipboard(); };
             screen.AllowDrop = true;
             screen.DragEnter += delegate(object sender, DragEventArgs e)
             {
@@ -497,7 +566,7 @@ namespace OblaVan
             {
                 if (!connected || e.Data == null) return;
                 string[] paths = e.Data.GetData(DataFormats.FileDrop) as string[];
-                if (paths != null) await SendDroppedItemsAsync(paths);
+                if (paths != null) await PrepareAndSend(paths);
             };
         }
 
@@ -570,6 +639,32 @@ namespace OblaVan
                     QueuePriorityFrame();
                 }
             }
+        }
+
+        // true, wenn ein lokales Textfeld den Fokus hat und es sich um eines seiner eigenen
+        // Tastenkürzel handelt (Kopieren, Einfügen, Ausschneiden, Alles markieren, Rückgängig).
+        private bool KeyShouldSuppress(KeyEventArgs e)
+        {
+            Form active = Form.ActiveForm;
+            Control focused = active == null ? null : active.ActiveControl;
+            while (focused is ContainerControl && ((ContainerControl)focused).ActiveControl != null)
+            {
+                focused = ((ContainerControl)focused).ActiveControl;
+            }
+            bool textField = focused is TextBoxBase || (focused is ComboBox && ((ComboBox)focused).DropDownStyle != ComboBoxStyle.DropDownList);
+            if (!textField) return false;
+            if (e.Control && !e.Alt && (e.KeyCode == Keys.A || e.KeyCode == Keys.C || e.KeyCode == Keys.V || e.KeyCode == Keys.X
+                || e.KeyCode == Keys.Y || e.KeyCode == Keys.Z || e.KeyCode == Keys.Insert)) return true;
+            return e.Shift && !e.Control && !e.Alt && (e.KeyCode == Keys.Insert || e.KeyCode == Keys.Delete);
+        }
+
+        // Windows-Tastencode (VK 1-255) für key-down/key-up; 0 für Tasten, die nicht gesendet werden.
+        private static int ResolveKeyboardKey(KeyEventArgs e)
+        {
+            Keys key = e.KeyCode;
+            if (key == Keys.None || key == Keys.ProcessKey || key == Keys.Packet) return 0;
+            int code = (int)key;
+            return code >= 1 && code <= 255 ? code : 0;
         }
     }
 }

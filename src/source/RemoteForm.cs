@@ -20,6 +20,7 @@ namespace OblaVan
             }
 
             connectionAttemptInProgress = true;
+            relayJoinRejected = false;
             isHost = supportMode;
             if (!isHost)
             {
@@ -64,6 +65,7 @@ namespace OblaVan
                 await RequireJoinAck(controlSocket, controlCancel.Token);
 
                 connected = true;
+                completedRemoteStart = true;
                 allowControl.Enabled = isHost;
                 stop.Enabled = true;
                 start.Enabled = false;
@@ -80,6 +82,11 @@ namespace OblaVan
                 if (!isHost)
                 {
                     await SendJson(new Dictionary<string, object> { { "type", "monitor-list-request" } });
+                }
+                if (!isHost)
+                {
+                    // Der Host überträgt danach CTD1-Deltabilder, die ProcessDeltaScreenPacket zusammensetzt.
+                    await SendJson(new Dictionary<string, object> { { "type", "screen-mode" }, { "delta", true } });
                 }
                 if (!isHost)
                 {
@@ -119,6 +126,10 @@ namespace OblaVan
                 if (isHost)
                 {
                     await HandleSupportConnectionFailure(failure);
+                }
+                else if (relayJoinRejected)
+                {
+                    await HandleModernConnectionRejected(failure);
                 }
                 else
                 {
@@ -195,11 +206,190 @@ namespace OblaVan
                 var answer = json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(stream.ToArray()));
                 if (Get(answer, "type") == "error")
                 {
+                    relayJoinRejected = Get(answer, "code") == "wrong-pin";
                     throw new InvalidOperationException(Get(answer, "message"));
                 }
                 if (Get(answer, "type") != "joined")
                 {
                     throw new InvalidOperationException("Der Server hat die Verbindung nicht bestätigt.");
+                }
+            }
+        }
+
+        // Gesetzt, wenn das Relay Passwort bzw. Zugriffsnachweis abgelehnt hat ({"type":"error","code":"wrong-pin"}),
+        // im Unterschied zu Netzwerkfehlern oder einem nicht erreichbaren Ziel-PC.
+        private bool relayJoinRejected;
+
+        private Dictionary<string, object> CreateJoinMessage(string channel)
+        {
+            var message = new Dictionary<string, object>();
+            message["type"] = "join";
+            message["channel"] = channel;
+            message["role"] = isHost ? "host" : "technician";
+            message["clientVersion"] = JaldeLiaVersion;
+            message["name"] = deviceName.Text.Trim();
+            message["computerName"] = Environment.MachineName;
+            message["windowsUser"] = Environment.UserName;
+            message["windowsVersion"] = Environment.OSVersion.VersionString;
+            if (isHost)
+            {
+                message["session"] = NormalizeClientId(supportDeviceId);
+                message["pin"] = supportAccessPassword;
+                message["unattended"] = unattendedEnabled && !string.IsNullOrWhiteSpace(unattendedVerifier);
+                message["unattendedSalt"] = unattendedSalt;
+                message["unattendedVerifier"] = unattendedVerifier;
+                message["allowedCompanyHashes"] = allowedCompanyHashes;
+                message["allowedSupporterIds"] = allowedSupporterIds;
+                message["accessLockUntilUtc"] = SupportUserAccessLockUntilUtc();
+                message["technicianShare"] = transientTechnicianShare;
+                return message;
+            }
+            message["session"] = NormalizeClientId(session.Text);
+            // Mit Nachweis für den unbeaufsichtigten Zugriff wird das Passwort selbst nicht übertragen.
+            message["pin"] = string.IsNullOrWhiteSpace(pendingUnattendedProof) ? pin.Text.Trim() : "";
+            message["proof"] = pendingUnattendedProof;
+            message["requestId"] = approvalRequestId;
+            message["technicianId"] = technicianSupporterId;
+            message["technicianName"] = technicianName;
+            message["companyHash"] = technicianCompanyHash;
+            message["companyName"] = technicianCompanyName;
+            message["deviceId"] = technicianDeviceId;
+            message["apiToken"] = jaldeLiaProgramKey;
+            return message;
+        }
+
+        private void PrepareIdentityForSession()
+        {
+            EnsureModeIdentity();
+            if (isHost)
+            {
+                return;
+            }
+            pendingUnattendedProof = "";
+            // Daten- und Steuerkanal derselben Technikerverbindung melden sich mit derselben Kennung an.
+            if (string.IsNullOrWhiteSpace(approvalRequestId))
+            {
+                approvalRequestId = Guid.NewGuid().ToString("N");
+            }
+        }
+
+        private bool PrepareTechnicianTargetAccess()
+        {
+            string targetId = NormalizeClientId(session.Text);
+            if (targetId.Length <= 3)
+            {
+                ShowModernMessage("Verbindung nicht möglich", "Bitte zuerst die PC-ID des Ziel-PCs eingeben.", true);
+                return false;
+            }
+            AvailableTarget target = dedicatedTechnicianTarget != null && string.Equals(dedicatedTechnicianTarget.Session, targetId, StringComparison.OrdinalIgnoreCase)
+                ? dedicatedTechnicianTarget
+                : FindAvailableTarget(targetId);
+            string password = pin.Text.Trim();
+            if (target == null || !target.Unattended || manualPasswordConnection || password.Length == 0)
+            {
+                return true;
+            }
+            if (string.IsNullOrWhiteSpace(target.UnattendedSalt) || string.IsNullOrWhiteSpace(target.Challenge))
+            {
+                ShowModernMessage("Unbeaufsichtigter Zugriff", "Der Ziel-PC hat keine gültige Zugriffsprüfung gemeldet. Bitte die Zielliste neu laden und erneut verbinden.", true);
+                return false;
+            }
+            // Nachweis: HMAC-SHA256 über die Relay-Challenge mit dem aus Passwort und Salt
+            // abgeleiteten Schlüssel; das Relay prüft ihn gegen den Verifier des Ziel-PCs.
+            using (var hmac = new System.Security.Cryptography.HMACSHA256(DerivePassword(password, target.UnattendedSalt)))
+            {
+                pendingUnattendedProof = Hex(hmac.ComputeHash(Encoding.UTF8.GetBytes(target.Challenge)));
+            }
+            return true;
+        }
+
+        private Task ReceiveLoop()
+        {
+            return ReceiveRelayMessages(socket, cancel.Token);
+        }
+
+        private Task ReceiveControlLoop()
+        {
+            return ReceiveRelayMessages(controlSocket, controlCancel.Token);
+        }
+
+        // Liest einen Relay-Kanal bis zum Sitzungsende; Text geht an ProcessText, Binärdaten
+        // (Bilder, Dateiblöcke) an ProcessBinaryMessage. Die Verarbeitung läuft außerhalb des UI-Threads.
+        private async Task ReceiveRelayMessages(JaldeLiaWebSocket source, CancellationToken token)
+        {
+            byte[] buffer = new byte[65536];
+            string reason = null;
+            try
+            {
+                using (var message = new MemoryStream())
+                {
+                    while (!token.IsCancellationRequested)
+                    {
+                        WebSocketReceiveResult result = await source.ReceiveAsync(new ArraySegment<byte>(buffer), token).ConfigureAwait(false);
+                        if (result.MessageType == WebSocketMessageType.Close)
+                        {
+                            reason = string.IsNullOrWhiteSpace(result.CloseStatusDescription) ? "Das Relay hat die Verbindung beendet." : result.CloseStatusDescription;
+                            break;
+                        }
+                        message.Write(buffer, 0, result.Count);
+                        if (!result.EndOfMessage)
+                        {
+                            continue;
+                        }
+                        byte[] data = message.ToArray();
+                        message.SetLength(0);
+                        DispatchRelayMessage(result.MessageType, data);
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                reason = exception.Message;
+            }
+            if (token.IsCancellationRequested || !connected || (!ReferenceEquals(source, socket) && !ReferenceEquals(source, controlSocket)))
+            {
+                return;
+            }
+            try
+            {
+                BeginInvoke(new Action(delegate
+                {
+                    if (connected && (ReferenceEquals(source, socket) || ReferenceEquals(source, controlSocket)))
+                    {
+                        StopSession("Verbindung zum Relay getrennt: " + reason);
+                    }
+                }));
+            }
+            catch (InvalidOperationException)
+            {
+            }
+        }
+
+        private void DispatchRelayMessage(WebSocketMessageType type, byte[] data)
+        {
+            string text = type == WebSocketMessageType.Text ? Encoding.UTF8.GetString(data) : null;
+            try
+            {
+                if (text != null)
+                {
+                    ProcessText(text);
+                }
+                else
+                {
+                    ProcessBinaryMessage(data);
+                }
+            }
+            catch (Exception exception)
+            {
+                // Eine einzelne Nachricht (z. B. eine Eingabe, die Windows ablehnt) beendet die Sitzung nicht.
+                string detail = text == null ? "Binärnachricht (" + data.Length + " Bytes)" : (text.Length > 240 ? text.Substring(0, 240) + " …" : text);
+                Log("Nachricht nicht verarbeitet: " + detail + " · " + exception.GetType().Name + ": " + exception.Message);
+                try
+                {
+                    BeginInvoke(new Action(delegate { status.Text = "Nachricht der Gegenstelle konnte nicht ausgeführt werden: " + exception.Message; }));
+                }
+                catch (InvalidOperationException)
+                {
                 }
             }
         }

@@ -6,10 +6,6 @@ namespace OblaVan
 {
     public sealed partial class RemoteForm : Form
     {
-        private readonly bool supportMode;
-        private readonly Panel modernContent;
-        private readonly Panel modernConnectPage;
-        private readonly Panel modernDevicesPage;
 
         private void UpdateModernAvailableDevices(bool serverOnline)
         {
@@ -21,6 +17,7 @@ namespace OblaVan
         private async void MaybeStartModernAutomaticRecording()
         {
             await System.Threading.Tasks.Task.Delay(0);
+            StartPendingAutoRecording();
         }
 
         private void ShowModernTechnicianPage(bool connectPage)

@@ -23,13 +23,6 @@ namespace OblaVan {
         private async void PollJaldeLiaLaunchNowAsync() { await PollJaldeLiaLaunch(); await PollJaldeLiaUpdateRequest(); }
         private async void PollJaldeLiaAlertsNow() { await PollJaldeLiaAlerts(); }
 
-        protected override async void OnShown(EventArgs e) {
-            base.OnShown(e);
-            if (JaldeLiaApiConfigured()) {
-                try { await RefreshTechnicianIdentityFromJaldeLia(); jaldeLiaLaunchTimer.Start(); jaldeLiaAlertTimer.Start(); await PollJaldeLiaAlerts(); }
-                catch { BeginInvoke(new MethodInvoker(ShowJaldeLiaLogin)); }
-            } else { BeginInvoke(new MethodInvoker(ShowJaldeLiaLogin)); }
-        }
         private async Task TestJaldeLiaApiAccess(string server, string key, Button button) {
             string validationMessage;
             if (!ValidJaldeLiaApiSettings(server, key, out validationMessage)) { ShowModernMessage("JALDELIA API", validationMessage, true); return; }
@@ -42,7 +35,7 @@ namespace OblaVan {
             Dictionary<string, object> identity = null;
             string failureMessage = null;
             try {
-                identity = await Task.Run(() => RequestJaldeLiaIdentityForTest());
+                identity = await Task.Run(() => TestJaldeLiaConnection());
             } catch (Exception ex) { failureMessage = ex.Message; }
             jaldeLiaServerUrl = previousServerUrl;
             jaldeLiaProgramKey = previousProgramKey;
@@ -54,15 +47,6 @@ namespace OblaVan {
                 SaveSettings();
                 ShowModernMessage("JALDELIA API verbunden", "Angemeldet als " + Get(identity, "technician") + " · " + Get(identity, "company") + "\r\nDer persönliche, widerrufbare Gerätezugang ist aktiv.", false);
             }
-        }
-        private async Task RefreshTechnicianIdentityFromJaldeLia() {
-            if (!JaldeLiaApiConfigured() || supportMode) return;
-            try {
-                Dictionary<string, object> identity = await Task.Run(() => RequestJaldeLiaIdentity());
-                ApplyJaldeLiaIdentity(identity);
-                technicianName = Get(identity, "technician");
-                SaveSettings();
-            } catch { }
         }
         private async Task<bool> AuthorizeJaldeLiaTechnician(string deviceId) {
             if (supportMode) return true;
@@ -85,6 +69,22 @@ namespace OblaVan {
             try { await Task.Run(() => JaldeLiaPostJson("remote-api.php", "catalog-update", new Dictionary<string, object> { { "operation", "save-device" }, { "device_id", device.Id }, { "display_name", device.Name ?? "" }, { "group_name", device.Group ?? "" } })); }
             catch (Exception ex) { ShowModernMessage("Gruppe nur lokal gespeichert", "Die zentrale Gruppensynchronisierung ist fehlgeschlagen:\r\n" + ex.Message, true); }
         }
+        // Standardziele, die nicht in den Katalog gehören: die Prüfsitzung des Relay-Tests.
+        private static readonly string[] ignoredDefaultDevices = { "VERBINDUNGTEST" };
+        private IEnumerable<NativeDevice> GetNativeDevices() {
+            List<NativeDevice> devices = new List<NativeDevice>();
+            HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (object item in availableTargets.Items) {
+                AvailableTarget target = item as AvailableTarget;
+                if (target == null || string.IsNullOrWhiteSpace(target.Session) || !seen.Add(target.Session)) continue;
+                devices.Add(new NativeDevice { Id = target.Session, Name = string.IsNullOrWhiteSpace(target.Name) ? target.Session : target.Name, Type = "windows", Detail = (target.ComputerName ?? "") + (string.IsNullOrWhiteSpace(target.WindowsUser) ? "" : " · " + target.WindowsUser), Status = "online", Product = (target.WindowsVersion ?? "") + (string.IsNullOrWhiteSpace(target.ClientVersion) ? "" : " · JaldeLia Support " + target.ClientVersion), Serial = "", Hardware = "", Port = "" });
+            }
+            foreach (KnownDevice device in knownDevices) {
+                if (string.IsNullOrWhiteSpace(device.Id) || !seen.Add(device.Id)) continue;
+                devices.Add(new NativeDevice { Id = device.Id, Name = string.IsNullOrWhiteSpace(device.Name) ? device.Id : device.Name, Type = "windows", Detail = (device.ComputerName ?? "") + (string.IsNullOrWhiteSpace(device.WindowsUser) ? "" : " · " + device.WindowsUser), Status = "offline", Product = (device.WindowsVersion ?? "") + (string.IsNullOrWhiteSpace(device.ClientVersion) ? "" : " · JaldeLia Support " + device.ClientVersion), Serial = "", Hardware = "", Port = "" });
+            }
+            return devices;
+        }
         private async Task SyncCatalogToJaldeLia() {
             if (!JaldeLiaApiConfigured() || supportMode) return;
             try {
@@ -92,11 +92,11 @@ namespace OblaVan {
                 HashSet<string> ignoredNames = new HashSet<string>(ignoredDefaultDevices, StringComparer.OrdinalIgnoreCase);
                 foreach (NativeDevice device in GetNativeDevices()) {
                     if (ignoredNames.Contains(device.Name)) continue;
-                    observed.Add(new Dictionary<string, object> { { "agent_id", agentId }, { "native_id", device.Id ?? "" }, { "name", device.Name }, { "type", device.Type }, { "detail", device.Detail ?? "" }, { "status", device.Status ?? "" }, { "product", device.Product ?? "" }, { "serial", device.Serial ?? "" }, { "mac", device.Hardware ?? "" }, { "port", device.Port ?? "" }, { "monitored", true } });
+                    observed.Add(new Dictionary<string, object> { { "agent_id", technicianDeviceId }, { "native_id", device.Id ?? "" }, { "name", device.Name }, { "type", device.Type }, { "detail", device.Detail ?? "" }, { "status", device.Status ?? "" }, { "product", device.Product ?? "" }, { "serial", device.Serial ?? "" }, { "mac", device.Hardware ?? "" }, { "port", device.Port ?? "" }, { "monitored", true } });
                     if (observed.Count >= 1000) break;
                 }
                 Dictionary<string, object> result = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "catalog-sync", new Dictionary<string, object> { { "devices", observed } }));
-                BeginInvoke(new MethodInvoker(RenderDevices));
+                BeginInvoke(new MethodInvoker(RefreshModernDeviceCards));
             } catch (Exception ex) { ShowModernMessage("Katalog nur lokal gespeichert", "Die zentrale Geräteerfassung ist fehlgeschlagen. Der lokale klickbare Katalog bleibt verfügbar.\r\n\r\n" + ex.Message, true); }
         }
     }

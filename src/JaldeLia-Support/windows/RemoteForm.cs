@@ -111,6 +111,69 @@ namespace OblaVan {
         void SaveSettings() { try { var values=new Dictionary<string,object>{{"relay",relay.Text.Trim()},{"pin",pin.Text},{"deviceName",deviceName.Text.Trim()},{"quality",qualityPreset.SelectedIndex},{"qualityMode",adaptiveQualityMode}}; AddModeSettings(values); byte[] clear=Encoding.UTF8.GetBytes(json.Serialize(values)); if(serviceSystemAgent){ if(serviceMachineSettingsLoaded) JaldeLiaMachineSettings.Save(clear); return; } byte[] protectedData=ProtectedData.Protect(clear,SettingsEntropy,DataProtectionScope.CurrentUser); string path=SettingsPath(); Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path,Convert.ToBase64String(protectedData),Encoding.ASCII); if(supportMode && JaldeLiaServiceManagement.IsInstalled() && JaldeLiaServiceManagement.IsAdministrator()) JaldeLiaMachineSettings.Save(clear); } catch { } }
         void LoadSettings() { try { byte[] clear; if(serviceSystemAgent){ if(!JaldeLiaMachineSettings.TryLoad(out clear, out serviceMachineSettingsError)) return; serviceMachineSettingsLoaded=true; LoadSettingsValues(clear); return; } string path=SettingsPath(); if(!File.Exists(path)) return; byte[] protectedData=Convert.FromBase64String(File.ReadAllText(path,Encoding.ASCII)); clear=ProtectedData.Unprotect(protectedData,SettingsEntropy,DataProtectionScope.CurrentUser); LoadSettingsValues(clear); } catch{}}
         void LoadSettingsValues(byte[] clear) { var values=json.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(clear)); if(!string.IsNullOrWhiteSpace(Get(values,"relay"))) relay.Text=Get(values, "relay"); if(!string.IsNullOrWhiteSpace(Get(values,"pin"))) pin.Text=Get(values, "pin"); if(!string.IsNullOrWhiteSpace(Get(values,"deviceName"))) deviceName.Text=Get(values,"deviceName"); adaptiveQualityMode=NormalizeQualityMode(Get(values,"qualityMode")); int level; if(values.ContainsKey("quality")&&int.TryParse(Get(values,"quality"),out level)&&level>=0&&level<=3) qualityPreset.SelectedIndex=level; LoadModeSettings(values); }
+        void AddModeSettings(Dictionary<string,object> values) {
+            values["tailscaleEnabled"]=tailscaleEnabled; values["tailscaleEnrollmentToken"]=tailscaleEnrollmentToken;
+            if (supportMode) {
+                values["supportDeviceId"]=supportDeviceId; values["supportAccessPassword"]=supportAccessPassword; values["supportPasswordFixed"]=supportPasswordFixed;
+                values["unattendedEnabled"]=unattendedEnabled; values["unattendedSalt"]=unattendedSalt; values["unattendedVerifier"]=unattendedVerifier;
+                values["allowedCompanyHashes"]=allowedCompanyHashes; values["allowedSupporterIds"]=allowedSupporterIds; values["supportTrayEnabled"]=supportTrayEnabled;
+                values["taAnalysisEnabled"]=taAnalysisEnabled; values["tankMaintenanceApiUrl"]=tankMaintenanceApiUrl; values["tankMaintenanceApiKey"]=tankMaintenanceApiKey;
+                values["taEmergencyTicketToken"]=taEmergencyTicketToken; values["taEmergencyTicketEndpoint"]=taEmergencyTicketEndpoint;
+                lock (serviceMonitorLock) {
+                    values["serviceMonitoringEnabled"]=serviceMonitoringEnabled;
+                    values["monitoredServices"]=string.Join(";",monitoredServices.ToArray()); values["monitoredTasks"]=string.Join(";",monitoredTasks.ToArray());
+                    values["serviceRestartSchedule"]=new Dictionary<string,string>(serviceRestartSchedule); values["taskRestartSchedule"]=new Dictionary<string,string>(taskRestartSchedule);
+                    values["serviceLastScheduledRun"]=new Dictionary<string,string>(serviceLastScheduledRun);
+                }
+                return;
+            }
+            values["technicianName"]=technicianName; values["technicianDeviceId"]=technicianDeviceId; values["technicianAccessPassword"]=technicianAccessPassword; values["technicianSupporterId"]=technicianSupporterId;
+            values["technicianCompanyHash"]=technicianCompanyHash; values["technicianCompanyName"]=technicianCompanyName;
+            values["jaldeLiaServerUrl"]=jaldeLiaServerUrl; values["jaldeLiaProgramKey"]=jaldeLiaProgramKey; values["jaldeLiaRole"]=jaldeLiaRole;
+            values["jaldeLiaAutoCreate"]=jaldeLiaAutoCreate; values["jaldeLiaStartScreenshot"]=jaldeLiaStartScreenshot; values["jaldeLiaShowOfflineDevices"]=jaldeLiaShowOfflineDevices;
+            values["knownDevices"]=knownDevicesEncoded; values["technicianGroups"]=technicianGroupsEncoded; values["collapsedDeviceGroups"]=collapsedDeviceGroupsEncoded;
+        }
+        void LoadModeSettings(Dictionary<string,object> values) {
+            if (values.ContainsKey("tailscaleEnabled")) tailscaleEnabled=BoolValue(values,"tailscaleEnabled");
+            if (values.ContainsKey("tailscaleEnrollmentToken")) tailscaleEnrollmentToken=Get(values,"tailscaleEnrollmentToken");
+            if (supportMode) {
+                if (!string.IsNullOrWhiteSpace(Get(values,"supportDeviceId"))) supportDeviceId=Get(values,"supportDeviceId");
+                if (!string.IsNullOrWhiteSpace(Get(values,"supportAccessPassword"))) supportAccessPassword=Get(values,"supportAccessPassword");
+                supportPasswordFixed=BoolValue(values,"supportPasswordFixed");
+                unattendedEnabled=BoolValue(values,"unattendedEnabled"); unattendedSalt=Get(values,"unattendedSalt"); unattendedVerifier=Get(values,"unattendedVerifier");
+                allowedCompanyHashes=Get(values,"allowedCompanyHashes"); allowedSupporterIds=Get(values,"allowedSupporterIds");
+                if (values.ContainsKey("supportTrayEnabled")) supportTrayEnabled=BoolValue(values,"supportTrayEnabled");
+                taAnalysisEnabled=BoolValue(values,"taAnalysisEnabled");
+                if (!string.IsNullOrWhiteSpace(Get(values,"tankMaintenanceApiUrl"))) tankMaintenanceApiUrl=Get(values,"tankMaintenanceApiUrl");
+                tankMaintenanceApiKey=Get(values,"tankMaintenanceApiKey");
+                taEmergencyTicketToken=Get(values,"taEmergencyTicketToken"); taEmergencyTicketEndpoint=Get(values,"taEmergencyTicketEndpoint");
+                lock (serviceMonitorLock) {
+                    if (values.ContainsKey("serviceMonitoringEnabled")) serviceMonitoringEnabled=BoolValue(values,"serviceMonitoringEnabled");
+                    monitoredServices.Clear(); monitoredServices.AddRange(Get(values,"monitoredServices").Split(new[]{';'},StringSplitOptions.RemoveEmptyEntries));
+                    monitoredTasks.Clear(); monitoredTasks.AddRange(Get(values,"monitoredTasks").Split(new[]{';'},StringSplitOptions.RemoveEmptyEntries));
+                    LoadSettingsMap(values,"serviceRestartSchedule",serviceRestartSchedule); LoadSettingsMap(values,"taskRestartSchedule",taskRestartSchedule); LoadSettingsMap(values,"serviceLastScheduledRun",serviceLastScheduledRun);
+                }
+                return;
+            }
+            if (values.ContainsKey("technicianName")) technicianName=Get(values,"technicianName");
+            if (!string.IsNullOrWhiteSpace(Get(values,"technicianDeviceId"))) technicianDeviceId=Get(values,"technicianDeviceId");
+            if (!string.IsNullOrWhiteSpace(Get(values,"technicianAccessPassword"))) technicianAccessPassword=Get(values,"technicianAccessPassword");
+            if (!string.IsNullOrWhiteSpace(Get(values,"technicianSupporterId"))) technicianSupporterId=Get(values,"technicianSupporterId");
+            technicianCompanyHash=Get(values,"technicianCompanyHash");
+            if (!string.IsNullOrWhiteSpace(Get(values,"technicianCompanyName"))) technicianCompanyName=Get(values,"technicianCompanyName");
+            if (!string.IsNullOrWhiteSpace(Get(values,"jaldeLiaServerUrl"))) jaldeLiaServerUrl=Get(values,"jaldeLiaServerUrl");
+            jaldeLiaProgramKey=Get(values,"jaldeLiaProgramKey");
+            if (!string.IsNullOrWhiteSpace(Get(values,"jaldeLiaRole"))) jaldeLiaRole=Get(values,"jaldeLiaRole");
+            if (values.ContainsKey("jaldeLiaAutoCreate")) jaldeLiaAutoCreate=BoolValue(values,"jaldeLiaAutoCreate");
+            if (values.ContainsKey("jaldeLiaStartScreenshot")) jaldeLiaStartScreenshot=BoolValue(values,"jaldeLiaStartScreenshot");
+            jaldeLiaShowOfflineDevices=BoolValue(values,"jaldeLiaShowOfflineDevices");
+            knownDevicesEncoded=Get(values,"knownDevices"); technicianGroupsEncoded=Get(values,"technicianGroups"); collapsedDeviceGroupsEncoded=Get(values,"collapsedDeviceGroups");
+        }
+        static void LoadSettingsMap(Dictionary<string,object> values, string key, Dictionary<string,string> target) {
+            target.Clear(); object raw; var map=values.TryGetValue(key,out raw) ? raw as Dictionary<string,object> : null;
+            if (map==null) return;
+            foreach (var item in map) target[item.Key]=Convert.ToString(item.Value);
+        }
         Bitmap CaptureDesktopBitmap(Rectangle bounds) {
             Func<Bitmap> capture=delegate {
                 Bitmap bitmap=new Bitmap(bounds.Width,bounds.Height,PixelFormat.Format24bppRgb);

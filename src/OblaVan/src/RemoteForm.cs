@@ -2,11 +2,17 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -38,12 +44,12 @@ namespace OblaVan
         if (technicianTest)
         {
           string password;
-          await EnsureJaldeLiaReadyAsync();
-          if (!jaldeLiaRegistered || string.IsNullOrWhiteSpace(jaldeLiaProgramKey))
+          await RefreshTechnicianIdentityFromJaldeLia();
+          if (!JaldeLiaApiConfigured() || string.IsNullOrWhiteSpace(jaldeLiaProgramKey))
             throw new InvalidOperationException("Es ist kein persönlicher JaldeLia-Login vorhanden. Bitte zuerst mit dem Benutzerkonto anmelden.");
           HttpResponse accessResponse = await JaldeLiaRequest("POST", "api/remote_access.php?action=connect-details", new
           {
-            device_uid = jaldeLiaDeviceUid,
+            device_uid = technicianDeviceId,
             program_key = jaldeLiaProgramKey
           }, true);
           if (accessResponse.Json != null
@@ -79,6 +85,113 @@ namespace OblaVan
         button.Text = oldText;
         UpdateTechnicianButtons();
       }
+    }
+
+    async Task<HttpResponse> JaldeLiaRequest(string method, string pathWithQuery, object body, bool authenticated)
+    {
+      Uri address = new Uri(NormalizeJaldeLiaServer(jaldeLiaServerUrl) + "/" + (pathWithQuery ?? "").TrimStart('/'));
+      using (JaldeLiaWebClient client = authenticated ? CreateJaldeLiaWebClient() : new JaldeLiaWebClient())
+      {
+        client.Encoding = Encoding.UTF8;
+        client.Headers[HttpRequestHeader.Accept] = "application/json";
+        HttpResponse response = new HttpResponse();
+        try
+        {
+          if (string.Equals(method, "GET", StringComparison.OrdinalIgnoreCase))
+            response.Body = await client.DownloadStringTaskAsync(address);
+          else
+          {
+            client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
+            response.Body = await client.UploadStringTaskAsync(address, method, json.Serialize(body ?? new Dictionary<string, object>()));
+          }
+        }
+        catch (WebException exception)
+        {
+          throw new InvalidOperationException(JaldeLiaFriendlyError(exception, ReadJaldeLiaWebError(exception)));
+        }
+        try
+        {
+          response.Json = new JsonNode(json.DeserializeObject(response.Body ?? ""));
+        }
+        catch (ArgumentException)
+        {
+          response.Json = null;
+        }
+        return response;
+      }
+    }
+
+    static string Esc(JsonNode node)
+    {
+      return node == null || node.Value == null ? "" : Convert.ToString(node.Value, CultureInfo.InvariantCulture);
+    }
+
+    // Meldet diesen Techniker-PC mit seiner eigenen ID beim Relay an (einmalige Anfrage wie bei
+    // SendServiceMonitorRelayRequest); das Relay bestätigt mit "register-device-result".
+    bool TryRegisterRelayDevice(string relayAddress, out string relayDeviceId, out string info)
+    {
+      relayDeviceId = null;
+      info = "";
+      try
+      {
+        using (JaldeLiaWebSocket registration = new JaldeLiaWebSocket())
+        using (CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15)))
+        {
+          registration.ConnectAsync(new Uri(relayAddress), timeout.Token).GetAwaiter().GetResult();
+          Dictionary<string, object> request = new Dictionary<string, object>
+          {
+            { "type", "register-device" },
+            { "role", "technician" },
+            { "deviceId", technicianDeviceId },
+            { "deviceName", Environment.MachineName },
+            { "apiToken", jaldeLiaProgramKey },
+            { "companyHash", technicianCompanyHash },
+            { "supporterId", technicianSupporterId },
+            { "clientVersion", JaldeLiaVersion }
+          };
+          byte[] data = Encoding.UTF8.GetBytes(json.Serialize(request));
+          registration.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, timeout.Token).GetAwaiter().GetResult();
+          byte[] buffer = new byte[4096];
+          using (MemoryStream output = new MemoryStream())
+          {
+            while (true)
+            {
+              WebSocketReceiveResult result = registration.ReceiveAsync(new ArraySegment<byte>(buffer), timeout.Token).GetAwaiter().GetResult();
+              if (result.MessageType == WebSocketMessageType.Close)
+              {
+                info = string.IsNullOrWhiteSpace(result.CloseStatusDescription)
+                  ? "Das Relay hat die Registrierung ohne Antwort beendet."
+                  : result.CloseStatusDescription;
+                return false;
+              }
+              output.Write(buffer, 0, result.Count);
+              if (result.EndOfMessage)
+                break;
+            }
+            Dictionary<string, object> answer = json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(output.ToArray()));
+            info = Get(answer, "message");
+            if (Get(answer, "type") != "register-device-result" || !BoolValue(answer, "ok"))
+              return false;
+            relayDeviceId = Get(answer, "deviceId");
+            return true;
+          }
+        }
+      }
+      catch (Exception ex)
+      {
+        info = ex.Message;
+        return false;
+      }
+    }
+
+    void UpdateTechnicianButtons()
+    {
+      if (supportMode)
+        return;
+      start.Enabled = !connected && !connectionAttemptInProgress;
+      stop.Enabled = connected;
+      refreshTargets.Enabled = !connected;
+      technicianIdentity.Text = TechnicianIdentityText();
     }
 
     string FriendlyRelayError(string raw)
@@ -179,15 +292,28 @@ namespace OblaVan
 
     async Task HandleSupportConnectionFailure(string technical)
     {
-      if (!isHost || supportMode)
+      if (!isHost || !supportMode)
         return;
 
-      connectionFailure = true;
+      supportFailureHandling = true;
       relayUrl = "";
-      connectingToRelay = false;
-      StopHostPresence();
+      connectionAttemptInProgress = false;
+      hostTelemetryTimer.Stop();
       CancelCurrentRelay();
-      UpdateSupportAccessState();
+      UpdateSupportModeState(false, "Verbindung zum Relay nicht möglich.");
+
+      // Selbstheilung: die ersten Fehlversuche werden ohne Rückfrage wiederholt (supportConsecutiveFailures
+      // wird nach einer erfolgreichen Anmeldung in OnModernRelayConnected zurückgesetzt).
+      supportConsecutiveFailures++;
+      if (supportConsecutiveFailures < 3)
+      {
+        await Task.Delay(5000);
+        lastRelayAttempt = DateTime.UtcNow;
+        supportFailureHandling = false;
+        if (!modernProgramClosing && !connected)
+          await StartSession().ConfigureAwait(true);
+        return;
+      }
 
       DialogResult decision = ShowSupportConnectionFailureModal(technical);
       if (decision == DialogResult.Abort)
@@ -200,8 +326,20 @@ namespace OblaVan
       }
 
       lastRelayAttempt = DateTime.UtcNow;
-      connectionFailure = false;
-      await ConnectAccount().ConfigureAwait(true);
+      supportFailureHandling = false;
+      await StartSession().ConfigureAwait(true);
+    }
+
+    // Stand der zuletzt gescheiterten Relay-Verbindung des Support-Clients (HandleSupportConnectionFailure).
+    string relayUrl = "";
+    DateTime lastRelayAttempt = DateTime.MinValue;
+
+    void CancelCurrentRelay()
+    {
+      if (cancel != null)
+        cancel.Cancel();
+      if (controlCancel != null)
+        controlCancel.Cancel();
     }
 
     DialogResult ShowSupportConnectionFailureModal(string technical)
@@ -258,7 +396,7 @@ namespace OblaVan
 
     async Task EnsureOptionalTailscale()
     {
-      if (supportMode || !jaldeLiaNeedsTailscale)
+      if (supportMode || !tailscaleEnabled)
         return;
       if (GetTailscaleIpv4().Length > 0)
         return;
@@ -338,6 +476,95 @@ namespace OblaVan
         return;
       tailscaleConnectedByJaldeLia = false;
       Task.Run(async delegate { await RunTailscale("down"); });
+    }
+
+    static string GetTailscaleIpv4()
+    {
+      try
+      {
+        foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+        {
+          if (adapter.OperationalStatus == OperationalStatus.Down
+            || (adapter.Name + " " + adapter.Description).IndexOf("tailscale", StringComparison.OrdinalIgnoreCase) < 0)
+            continue;
+          foreach (UnicastIPAddressInformation unicast in adapter.GetIPProperties().UnicastAddresses)
+          {
+            byte[] bytes = unicast.Address.GetAddressBytes();
+            // Tailscale vergibt IPv4-Adressen aus 100.64.0.0/10.
+            if (unicast.Address.AddressFamily == AddressFamily.InterNetwork && bytes[0] == 100 && (bytes[1] & 0xC0) == 64)
+              return unicast.Address.ToString();
+          }
+        }
+      }
+      catch {}
+      return "";
+    }
+
+    // Hält fest, ob die Fernwartung über das optionale Tailscale-APN oder direkt über das Relay läuft
+    // (tailscaleConnectionNotice erscheint im Verbindungsstatus und in Fehlermeldungen).
+    void UpdateTaskAccess()
+    {
+      tailscaleConnectionNotice = !tailscaleEnabled || GetTailscaleIpv4().Length > 0
+        ? ""
+        : "Optionales Tailscale-APN ist nicht aktiv; die Fernwartung läuft direkt über das Relay.";
+    }
+
+    DialogResult ShowModernChoice(string titleValue, string textValue, string yesText, string noText)
+    {
+      using (Form dialog = ModernDialog(titleValue, new Size(600, 300)))
+      {
+        dialog.Controls.Add(ModernDialogTitle(titleValue));
+        dialog.Controls.Add(new Label
+        {
+          Text = textValue,
+          Location = new Point(22, 66),
+          Size = new Size(550, 150),
+          Font = new Font("Segoe UI", 9f),
+          ForeColor = ModernDark
+        });
+        Button no = ModernSecondaryButton(noText, 22, 240, 200);
+        Button yes = ModernPrimaryButton(yesText, 342, 240, 230);
+        no.DialogResult = DialogResult.No;
+        yes.DialogResult = DialogResult.Yes;
+        dialog.Controls.Add(no);
+        dialog.Controls.Add(yes);
+        dialog.AcceptButton = yes;
+        dialog.CancelButton = no;
+        return dialog.ShowDialog(ModernDialogOwner()) == DialogResult.Yes ? DialogResult.Yes : DialogResult.No;
+      }
+    }
+
+    static async Task RunTailscale(string arguments)
+    {
+      await RunTailscale(arguments, false);
+    }
+
+    static async Task<string> RunTailscale(string arguments, bool captureOutput)
+    {
+      string executable = FindTailscale();
+      if (executable.Length == 0)
+        throw new FileNotFoundException("Tailscale ist auf diesem PC nicht installiert.");
+      ProcessStartInfo info = new ProcessStartInfo
+      {
+        FileName = executable,
+        Arguments = arguments,
+        WindowStyle = ProcessWindowStyle.Hidden,
+        UseShellExecute = false,
+        CreateNoWindow = true,
+        RedirectStandardOutput = true,
+        RedirectStandardError = true
+      };
+      return await Task.Run(delegate
+      {
+        using (Process process = Process.Start(info))
+        {
+          string output = process.StandardOutput.ReadToEnd();
+          string error = process.StandardError.ReadToEnd();
+          process.WaitForExit();
+          Trace.WriteLine(output + error);
+          return captureOutput ? output : "";
+        }
+      });
     }
 
     static async Task RunTailscale(string executable, string arguments)
@@ -444,6 +671,17 @@ namespace OblaVan
         child.dedicatedConnectionProgress = null;
       }
       return Task.FromResult(0);
+    }
+
+    async void AttemptConnection()
+    {
+      // Die parallele Technikersitzung bleibt unsichtbar; ihr Fenster-Handle wird für die
+      // Rückmeldungen des Relays (BeginInvoke) dennoch benötigt.
+      if (!IsHandleCreated)
+        CreateHandle();
+      if (connected || connectionAttemptInProgress)
+        return;
+      await StartSession();
     }
 
     Form CreateConnectionProgressDialog(string targetId, AvailableTarget target)
@@ -690,12 +928,22 @@ namespace OblaVan
       if (key == VK_LWIN || key == VK_RWIN)
       {
         if (socket != null)
-          await socket.Send(new { type = "input", action = down ? "keydown" : "keyup", key = key, scanCode = scanCode, extended = extended });
+          await SendKey(down ? "key-down" : "key-up", key, scanCode, extended);
         return;
       }
 
       KeyEventArgs e = new KeyEventArgs((Keys)key);
       await ForwardShortcut(e, down);
+    }
+
+    const int VK_LWIN = 0x5B, VK_RWIN = 0x5C, VK_LMENU = 0xA4, VK_RMENU = 0xA5;
+
+    async Task ForwardShortcut(KeyEventArgs e, bool down)
+    {
+      if (down)
+        await HandleRemoteKeyDown(e);
+      else
+        await HandleRemoteKeyUp(e);
     }
 
     void RemoveTechnicianKeyboardHook(bool releaseRemoteKeys)
@@ -721,7 +969,7 @@ namespace OblaVan
             BeginInvoke(new Action(async delegate
             {
               if (socket != null)
-                await socket.Send(new { type = "input", action = "keyup", key = releaseKey, scanCode = 0, extended = false });
+                await SendKey("key-up", releaseKey, 0, false);
             }));
           }
           catch {}
@@ -742,8 +990,8 @@ namespace OblaVan
         try { await RefreshTaAnalysis(); }
         catch (Exception ex)
         {
-          lock (taSnapshotLock) taSnapshot.Error = "TA-Analyse nicht verfügbar";
-          ShowSupportActivity("TA-Analyse nicht verfügbar: " + LogSafeException(ex));
+          lock (taSnapshotLock) taSnapshot.Status = "TA-Analyse nicht verfügbar";
+          ShowSupportActivity("TA-Analyse nicht verfügbar: " + SafeServiceText(ex.Message));
         }
       };
       UpdateTaAnalysisTimer();
@@ -779,10 +1027,5 @@ namespace OblaVan
         SendHostTelemetry();
     }
 
-    async Task RefreshTaAnalysis()
-    {
-      await Task.Yield();
-      return;
-    }
   }
 }

@@ -115,7 +115,7 @@ namespace OblaVan
 
                     SetTaRemotePointerLock(locked: true);
                     pointerLocked = true;
-                    BeginInvoke(new Action(OnTaRemotePointerLocked));
+                    BeginInvoke(new Action(ShowTaRestartInputLocked));
 
                     Dictionary<string, object> started = await Task.Run(() => CallTankMaintenanceApiJson("/actions/restart-tank-system/start", new Dictionary<string, object>
                     {
@@ -176,7 +176,7 @@ namespace OblaVan
                     SetTaRemotePointerLock(locked: false);
                     try
                     {
-                        BeginInvoke(new Action(OnTaRemotePointerUnlocked));
+                        BeginInvoke(new Action(ShowTaRestartInputReleased));
                     }
                     catch
                     {
@@ -185,7 +185,7 @@ namespace OblaVan
 
                 if (restoreSupportWindow && !IsDisposed)
                 {
-                    Action restore = RestoreSupportWindow;
+                    Action restore = ExpandSupportIfCollapsed;
                     if (InvokeRequired)
                     {
                         BeginInvoke(restore);

@@ -13,6 +13,28 @@ namespace OblaVan
 {
     public sealed partial class RemoteForm : Form
     {
+        private static Color NavyColor { get { return Color.FromArgb(8,32,56); } }
+
+        private DataGridView DarkGrid()
+        {
+            DataGridView grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells, BackgroundColor = PanelColor, BorderStyle = BorderStyle.None, GridColor = BorderColor, EnableHeadersVisualStyles = false, Font = Body(9f) };
+            grid.ColumnHeadersDefaultCellStyle.BackColor = SurfaceColor;
+            grid.ColumnHeadersDefaultCellStyle.ForeColor = CreamColor;
+            grid.DefaultCellStyle.BackColor = PanelColor;
+            grid.DefaultCellStyle.ForeColor = CreamColor;
+            grid.DefaultCellStyle.SelectionBackColor = PrimaryColor;
+            grid.DefaultCellStyle.SelectionForeColor = Color.White;
+            grid.AlternatingRowsDefaultCellStyle.BackColor = PanelColor2;
+            return grid;
+        }
+
+        private Button ModernButton(string text, Color back)
+        {
+            Button button = new Button { Text = text, BackColor = back, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = Body(9f), Height = 34, Cursor = Cursors.Hand, UseVisualStyleBackColor = false };
+            button.FlatAppearance.BorderSize = 0;
+            return button;
+        }
+
         private TabPage BuildTechnicianUpdateDiagnosticsTab()
         {
             TabPage tab = new TabPage("Updatediagnose lokal") { BackColor = PanelColor };
@@ -68,6 +90,8 @@ namespace OblaVan
             grid.Columns.Add("Video", "Video");
             grid.Columns.Add("StartScreenshot", "Start-Screenshot");
             grid.Columns.Add("Ende_Grund", "Ende-Grund");
+            technicianConnectionGrid = grid;
+            technicianConnectionSearch = search;
 
             Action refresh = delegate
             {
@@ -159,16 +183,11 @@ namespace OblaVan
             tabs.TabPages.Add(localTab);
             tabs.SelectedIndexChanged += delegate
             {
-                updateLiveHud();
+                UpdateInterfaceClock();
                 if (tabs.SelectedTab == localTab) RefreshTechnicianConnections();
             };
             Task.Delay(250).ContinueWith(delegate { RefreshTechnicianConnections(); }, TaskScheduler.FromCurrentSynchronizationContext());
             return tabs;
-        }
-
-        private string UpdateDiagnosticLogPath()
-        {
-            return Path.Combine(ClientAppDataFolder(), "UpdateProtokoll.txt");
         }
 
         private void AppendLocalUpdateDiagnosticEntry(string trigger, int repair, string repairText, string halfPlus, string summary)
@@ -190,24 +209,5 @@ namespace OblaVan
             }
         }
 
-        private List<string[]> ReadUpdateDiagnosticEntries()
-        {
-            List<string[]> rows = new List<string[]>();
-            try
-            {
-                string logPath = UpdateDiagnosticLogPath();
-                if (File.Exists(logPath))
-                {
-                    string[] lines = File.ReadAllLines(logPath, Encoding.UTF8);
-                    for (int index = lines.Length - 1; index >= 0; index--)
-                    {
-                        string[] parts = lines[index].Split(new string[] { " | " }, 6, StringSplitOptions.None);
-                        if (parts.Length == 6) rows.Add(parts);
-                    }
-                }
-            }
-            catch { }
-            return rows;
-        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing.Text;
 using System.IO;
 using System.Text;
@@ -8,6 +9,36 @@ namespace OblaVan
 {
     public sealed partial class RemoteForm : Form
     {
+        private readonly object protocolLock = new object();
+        private readonly List<TechnicianConnectionEntry> entries = ReadTechnicianConnectionLog();
+        private TechnicianConnectionEntry currentConnection;
+        private DataGridView technicianConnectionGrid;
+        private TextBox technicianConnectionSearch;
+        private bool suppressFinalUpdateDiagnosticForExit;
+
+        // Der verbundene Techniker auf der Support-Seite (neuester Eintrag der aktiven Techniker).
+        private ActiveSupportTechnician CurrentSupportTechnician()
+        {
+            ActiveSupportTechnician latest = null;
+            foreach (ActiveSupportTechnician item in activeSupportTechnicians.Values)
+                if (latest == null || item.StartedUtc > latest.StartedUtc) latest = item;
+            return latest;
+        }
+        private string targetTechnicianUsername { get { ActiveSupportTechnician item = CurrentSupportTechnician(); return item == null ? "" : item.TechnicianId; } }
+        private string targetTechnicianDisplayName { get { ActiveSupportTechnician item = CurrentSupportTechnician(); return item == null ? "" : item.TechnicianName; } }
+        private string targetTechnicianCompanyName { get { ActiveSupportTechnician item = CurrentSupportTechnician(); return item == null ? "" : item.CompanyName; } }
+
+        private void SendFinalUpdateDiagnosticSafe()
+        {
+            try
+            {
+                WriteUpdateDiagnostic("SESSION_FINAL", LocalUpdateSummary(supportMode) + " · " + localUpdateMessage);
+            }
+            catch
+            {
+            }
+        }
+
         private void RefreshTechnicianConnections()
         {
             if (technicianConnectionGrid == null) return;
@@ -30,8 +61,8 @@ namespace OblaVan
                 if (currentConnection != null) return currentConnection;
                 currentConnection = new TechnicianConnectionEntry();
                 currentConnection.StartedUtc = DateTime.UtcNow;
-                currentConnection.ClientId = isHost ? ownSessionId : targetSessionId;
-                currentConnection.Alias = displayName;
+                currentConnection.ClientId = isHost ? supportDeviceId : session.Text.Trim().ToUpperInvariant();
+                currentConnection.Alias = technicianLogAlias;
                 currentConnection.ComputerName = isHost ? "Technikeransicht" : Environment.MachineName;
                 currentConnection.WindowsUser = isHost ? "" : Environment.UserName;
                 currentConnection.EndReason = "Verbindung noch offen";
@@ -39,7 +70,7 @@ namespace OblaVan
                 {
                     currentConnection.TechnicianId = targetTechnicianUsername;
                     currentConnection.TechnicianName = targetTechnicianDisplayName;
-                    currentConnection.CompanyName = targetTechnicianCompanyName + " · Ticket " + targetTicketNumber;
+                    currentConnection.CompanyName = targetTechnicianCompanyName + " · Ticket " + activeJaldeLiaTicketNo;
                 }
                 entries.Add(currentConnection);
                 while (entries.Count > 500) entries.RemoveAt(0);
@@ -59,10 +90,10 @@ namespace OblaVan
                 entry.EndedUtc = DateTime.UtcNow;
                 entry.DurationSeconds = totalSeconds;
                 entry.EndReason = reason;
-                entry.Alias = displayName;
+                entry.Alias = technicianLogAlias;
                 entry.TechnicianId = isHost ? targetTechnicianUsername : "";
                 entry.TechnicianName = isHost ? targetTechnicianDisplayName : "";
-                entry.CompanyName = isHost ? targetTechnicianCompanyName + " · Ticket " + targetTicketNumber : "";
+                entry.CompanyName = isHost ? targetTechnicianCompanyName + " · Ticket " + activeJaldeLiaTicketNo : "";
                 currentConnection = null;
             }
             SaveTechnicianConnectionLog(entry);
@@ -99,8 +130,8 @@ namespace OblaVan
             {
                 string logPath = TechnicianConnectionLogPath();
                 Directory.CreateDirectory(Path.GetDirectoryName(logPath));
-                string line = entry.StartedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss") + " | Ende: " + entry.EndedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss") + " | Dauer: " + entry.DurationSeconds.ToString() + " Sek. | Kunde: " + entry.Alias + " | Computername: " + entry.ComputerName + " | Client-ID: " + entry.ClientId + " | Windows-Benutzer: " + entry.WindowsUser + " | Techniker: " + entry.TechnicianName + " · " + entry.TechnicianId + " | Firma: " + entry.CompanyName + " | Screenshots: " + entry.ScreenshotCount.ToString() + " | Video: " + (entry.Video ? "ja" : "nein") + " | Start-Screenshot: " + (entry.StartScreenshot ? "ja" : "nein") + " | Ende-Grund: " + entry.EndReason;
-                File.AppendAllText(logPath, line + Environment.NewLine, new UTF8Encoding(false));
+                string[] line = new[] { entry.StartedUtc.ToString("o"), entry.EndedUtc.ToString("o"), entry.DurationSeconds.ToString(), entry.ClientId, entry.Alias, entry.ComputerName, entry.WindowsUser, entry.TechnicianId, entry.TechnicianName, entry.CompanyName, entry.ScreenshotCount.ToString(), entry.Video ? "1" : "0", entry.StartScreenshot ? "1" : "0", entry.EndReason };
+                AppendConnectionLog(logPath, line, new[] { "BeginnUtc", "EndeUtc", "DauerSekunden", "ClientId", "Alias", "ComputerName", "WindowsUser", "TechnikerId", "TechnikerName", "Firma", "Screenshots", "Video", "Startfoto", "Endegrund" });
             }
             catch { }
         }

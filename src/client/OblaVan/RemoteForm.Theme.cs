@@ -40,6 +40,9 @@ namespace OblaVan
         private static Color BorderColor { get { return Color.FromArgb(25,72,106); } }
         private static Color VioletColor { get { return Color.FromArgb(253,166,27); } }
         private static Color PinkColor { get { return Color.FromArgb(46,139,40); } }
+        private static Color InkColor { get { return Color.FromArgb(8,32,56); } }
+        private static Color WindowColor { get { return Color.FromArgb(247,249,252); } }
+        private static Color DangerColor { get { return Color.FromArgb(203,53,60); } }
 
         private static Font UiFont(float size, FontStyle style)
         {
@@ -72,7 +75,7 @@ namespace OblaVan
 
             BrandLogoBox = new PictureBox { Left = 14, Top = 9, Width = 58, Height = 30, BackColor = Color.White, SizeMode = PictureBoxSizeMode.Zoom };
 
-            Panel roleBadge = new Panel { Left = 90, Top = 13, Width = 142, Height = 23, BackColor = Color.FromArgb(253,166,27) };
+            roleBadge = new Panel { Left = 90, Top = 13, Width = 142, Height = 23, BackColor = Color.FromArgb(253,166,27) };
             roleBadge.Paint += delegate (object sender, PaintEventArgs e)
             {
                 e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
@@ -84,6 +87,16 @@ namespace OblaVan
             technicianToolbarMenu = new ContextMenuStrip { ShowImageMargin = false, Font = Body(9.1f), BackColor = CreamColor, ForeColor = NavyColor };
             technicianToolbarMenu.Renderer = new ToolStripProfessionalRenderer(new ZalmerexMenuColors());
             technicianToolbarMenu.ShowCheckMargin = true;
+            technicianAuroraTimer.Tick += delegate
+            {
+                technicianAuroraX += 6;
+                if (technicianToolbarProduct == null || technicianToolbarProduct.IsDisposed || technicianToolbarProduct.BackgroundImage == null) { technicianAuroraTimer.Enabled = false; return; }
+                int width = Math.Max(60, technicianToolbarProduct.Width / 2);
+                int dx = technicianAuroraX % Math.Max(1, width * 4);
+                Image previous = technicianToolbarProduct.BackgroundImage;
+                technicianToolbarProduct.BackgroundImage = BrandGradient.Gradient(width, technicianToolbarProduct.Height, dx, -25, -125, -width * 2, -25, 0, width * 2, -25, 0.50f);
+                previous.Dispose();
+            };
 
             technicianToolbarProduct.MouseEnter += delegate
             {
@@ -138,7 +151,7 @@ namespace OblaVan
                 technicianHideWallpaper.Checked = !technicianHideWallpaper.Checked;
                 TechnicianHideWallpaper_CheckedChanged(wallpaperButton, EventArgs.Empty);
             };
-            technicianHideWallpaper = wallpaperButton;
+            technicianToolbarWallpaper = wallpaperButton;
             Button clientControlButton = StableToolbarButton("Startet in neuem Fenster Steuerung beim Client", Color.FromArgb(253,166,27), 482, 138);
             clientControlButton.Enabled = false;
             clientControlButton.Visible = false;
@@ -214,7 +227,7 @@ namespace OblaVan
             };
             technicianActionsMenu.Closing += delegate { animateTechnicianMonitorMenu(liveVideoButton, false, delegate { technicianActionsMenu.Close(ToolStripDropDownCloseReason.ItemClicked); }); };
             ToolStripButton toolbarCopyButton = (ToolStripButton)ToolbarAction(technicianToolbarMenu, "Erneute Übertragung der SupportAgent-Sitzung erzwingen", "59510", false, delegate { return Task.FromResult(0); });
-            toolbarCopyButton.Click += delegate { technicianRetransmitLinkButton_Click(technicianRetransmitLinkButton, EventArgs.Empty); };
+            toolbarCopyButton.Click += delegate { TechnicianRefreshScreen_Click(technicianRetransmitLinkButton, EventArgs.Empty); };
             technicianRetransmitLinkButton = toolbarCopyButton;
             technicianToolbarMenu.Items.Remove(toolbarCopyButton);
             technicianActionsMenu.Items.Add(toolbarCopyButton);
@@ -549,6 +562,175 @@ namespace OblaVan
             ZalmerexApplyRoundedShape(label, 13);
             badge.ClientSize = new Size(label.Width, label.Height);
             badge.Controls.Add(label);
+        }
+
+        // Kunden-Startseite dieser Oberfläche (ApplyBranding).
+        private Label welcomeText = new Label();
+        private Label subtitleText = new Label();
+        private Label statusText = new Label();
+        private Label agreementText = new Label();
+        private Label footerText = new Label();
+        private Button joinButton = new Button();
+        private PlaceholderTextBox pinText = new PlaceholderTextBox();
+        private TextBox customerName = new TextBox();
+
+        // Markenleiste der Technikersicht (CreateBrandedToolbar) und ihre Menüs.
+        private PictureBox BrandLogoBox;
+        private Panel roleBadge;
+        private Label technicianToolbarProduct;
+        private System.Windows.Forms.Timer technicianToolbarProductTimer;
+        private int technicianAuroraX;
+        private System.Windows.Forms.Timer technicianAuroraTimer = new System.Windows.Forms.Timer { Interval = 40 };
+        private Panel technicianActiveBadge;
+        private ContextMenuStrip technicianToolbarMenu;
+        private ContextMenuStrip technicianActionsMenu;
+        private ContextMenuStrip technicianActionsButton;
+        private ToolStripItem technicianActionsItem;
+        private ToolStripItem technicianRetransmitLinkButton;
+        private ContextMenuStrip technicianQualityMenu;
+        private Button technicianQualityButton;
+        private ToolStripItem technicianQualityButtonItem;
+        private ContextMenuStrip technicianMouseKeyboardMenu;
+        private Button technicianMouseKeyboardButton;
+        private ContextMenuStrip technicianModeMenu;
+        private Button technicianModeButton;
+        private ContextMenuStrip technicianStatusMenu;
+        private ContextMenuStrip statusMenu;
+        private ContextMenuStrip technicianConnectionMenu;
+        private TabControl tabTechnicianConnections;
+        private Label technicianDetailStatusLabel;
+        private Label technicianDetailAliasLabel;
+        private Label technicianDetailImageLabel;
+        private Dictionary<string, Label> technicianDetailFields = new Dictionary<string, Label>(StringComparer.OrdinalIgnoreCase);
+        private bool technicianMenuAnimating;
+
+        // Bilder der Oberfläche liegen als PNG neben dem Programm (z. B. "03-Techniker\Desktop.png")
+        // oder als eingebettete Ressource. Fehlt eine Datei, bleibt die Schaltfläche ohne Bild.
+        private static Image LoadBestPngFrom(string folder, string file, string fallbackFile, int size, int pad)
+        {
+            foreach (string name in new string[] { file, fallbackFile })
+            {
+                if (string.IsNullOrWhiteSpace(name)) continue;
+                string fileName = name.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? name : name + ".png";
+                try
+                {
+                    string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder ?? "", fileName);
+                    if (File.Exists(path))
+                        using (Image source = Image.FromFile(path)) return ScaleArtImage(source, size, pad);
+                    string resource = string.IsNullOrWhiteSpace(folder) ? fileName : folder + "." + fileName;
+                    using (Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resource))
+                        if (stream != null)
+                            using (Image source = Image.FromStream(stream)) return ScaleArtImage(source, size, pad);
+                }
+                catch { }
+            }
+            return null;
+        }
+
+        private static Image LoadToolbarArtImage(string name, int size, int pad)
+        {
+            return LoadBestPngFrom("03-Techniker", name, null, size, pad);
+        }
+
+        private static Image HeroIconImage(string file, int width, int height)
+        {
+            return LoadBestPngFrom("", file, null, Math.Min(width, height), 0);
+        }
+
+        // Skaliert ein Bild auf size x size Pixel; pad ist der freie Rand in Prozent.
+        private static Image ScaleArtImage(Image source, int size, int pad)
+        {
+            int edge = Math.Max(1, size);
+            int inner = Math.Max(1, edge - (int)Math.Round(edge * Math.Max(0, Math.Min(45, pad)) / 50f));
+            float scale = Math.Min(inner / (float)Math.Max(1, source.Width), inner / (float)Math.Max(1, source.Height));
+            int w = Math.Max(1, (int)Math.Round(source.Width * scale)), h = Math.Max(1, (int)Math.Round(source.Height * scale));
+            Bitmap result = new Bitmap(edge, edge);
+            using (Graphics g = Graphics.FromImage(result))
+            {
+                g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                g.DrawImage(source, new Rectangle((edge - w) / 2, (edge - h) / 2, w, h));
+            }
+            return result;
+        }
+
+        private void SetQuickButtonDown(Button button)
+        {
+            if (button == null || button.IsDisposed || !button.IsHandleCreated) return;
+            using (Graphics g = button.CreateGraphics())
+            using (SolidBrush shade = new SolidBrush(Color.FromArgb(70, 8, 32, 56)))
+                g.FillRectangle(shade, button.ClientRectangle);
+            System.Windows.Forms.Timer release = new System.Windows.Forms.Timer { Interval = 140 };
+            release.Tick += delegate { release.Stop(); release.Dispose(); if (!button.IsDisposed) button.Invalidate(); };
+            release.Start();
+        }
+
+        private void AssignTechnicianMouseKeyboardLevel(int level)
+        {
+            if (supportMode || isHost) return;
+            if (level > 0)
+            {
+                InstallTechnicianKeyboardHook();
+                technicianToolbarState.Text = "● Maus- & Tastatursteuerung aktiv";
+            }
+            else
+            {
+                RemoveTechnicianKeyboardHook(true);
+                technicianToolbarState.Text = "● Nur Ansicht · Maus & Tastatur bleiben lokal";
+            }
+            if (technicianMouseKeyboardButton != null) technicianToolbarHints.SetToolTip(technicianMouseKeyboardButton, level > 0 ? "Maus- & Tastatursteuerung ist aktiv" : "Startet in neuem Fenster Steuerung beim Client");
+        }
+
+        private void OpenTechnicianMouseKeyboardWindow()
+        {
+            if (technicianSessionWindow == null) OpenTechnicianSessionWindow();
+            Form window = technicianSessionWindow;
+            if (window == null || window.IsDisposed) return;
+            if (window.WindowState == FormWindowState.Minimized) window.WindowState = FormWindowState.Normal;
+            window.Activate();
+            window.BringToFront();
+            if (!screen.IsDisposed) screen.Focus();
+        }
+
+        private ContextMenuStrip TechnicianToolbarMenuFor(Button anchor)
+        {
+            foreach (ContextMenuStrip menu in new ContextMenuStrip[] { technicianQualityMenu, technicianActionsMenu, technicianConnectionMenu, technicianMouseKeyboardMenu, technicianModeMenu, technicianToolbarMenu })
+                if (menu != null && !menu.IsDisposed && ReferenceEquals(menu.Tag, anchor)) return menu;
+            return null;
+        }
+
+        private void showTechnicianMonitorMenu(Button anchor, ToolStripItem item, int x, int y)
+        {
+            ContextMenuStrip menu = TechnicianToolbarMenuFor(anchor);
+            if (menu == null || anchor == null || anchor.IsDisposed) return;
+            menu.Opacity = 0;
+            menu.Show(anchor, x, y);
+            if (item != null && menu.Items.Contains(item)) item.Select();
+            animateTechnicianMonitorMenu(anchor, true, delegate { });
+        }
+
+        // Blendet das zur Schaltfläche gehörende Aufklappmenü weich ein oder aus und ruft danach done auf.
+        private void animateTechnicianMonitorMenu(Button anchor, bool show, Action done)
+        {
+            if (!show && technicianMenuAnimating) return;
+            ContextMenuStrip menu = TechnicianToolbarMenuFor(anchor);
+            int step = 0;
+            System.Windows.Forms.Timer fade = new System.Windows.Forms.Timer { Interval = 15 };
+            fade.Tick += delegate
+            {
+                step++;
+                if (menu != null && !menu.IsDisposed && menu.Visible) menu.Opacity = show ? Math.Min(1.0, step / 6.0) : Math.Max(0.0, 1.0 - step / 6.0);
+                if (step < 6) return;
+                fade.Stop();
+                fade.Dispose();
+                if (menu != null && !menu.IsDisposed) menu.Opacity = 1.0;
+                if (anchor != null && !anchor.IsDisposed) anchor.Invalidate();
+                if (!show && menu != null && (menu.IsDisposed || !menu.Visible)) return;
+                technicianMenuAnimating = true;
+                try { done(); }
+                finally { technicianMenuAnimating = false; }
+            };
+            fade.Start();
         }
     }
 }

@@ -78,7 +78,10 @@ namespace OblaVan {
                         ActiveSessionTechnician = parts.Length > 40 ? DecodeKnown(parts[40]) : "",
                         ActiveSessionStartedUtc = parts.Length > 41 ? DecodeKnown(parts[41]) : "",
                         LastRemoteTechnician = parts.Length > 42 ? DecodeKnown(parts[42]) : "",
-                        LastRemoteEndedUtc = parts.Length > 43 ? DecodeKnown(parts[43]) : ""
+                        LastRemoteEndedUtc = parts.Length > 43 ? DecodeKnown(parts[43]) : "",
+                        Method = parts.Length > 44 ? DecodeKnown(parts[44]) : "",
+                        HardwareIdentifier = parts.Length > 45 ? DecodeKnown(parts[45]) : "",
+                        InstalledUpdateRelease = parts.Length > 46 ? DecodeKnown(parts[46]) : ""
                     };
                     knownDevices.Add(device);
                     AddTechnicianGroupLocal(device.Group);
@@ -89,7 +92,7 @@ namespace OblaVan {
         private void SaveKnownDevices() {
             var lines = new List<string>();
             foreach (var device in knownDevices)
-                lines.Add(EncodeKnown(device.Id) + "|" + EncodeKnown(device.Name) + "|" + EncodeKnown(device.Password) + "|" + (device.AutoRecording ? "1" : "0") + "|" + EncodeKnown(device.Group) + "|" + device.DiskWarningPercent + "|" + EncodeKnown(device.WindowsVersion) + "|" + device.LastFreeDiskPercent + "|" + EncodeKnown(device.Drives) + "|" + device.TotalRamBytes + "|" + device.FreeRamBytes + "|" + EncodeKnown(device.Processor) + "|" + EncodeKnown(device.LastConnectedUtc) + "|" + EncodeKnown(device.LastStatusUtc) + "|" + (device.TaEnabled ? "1" : "0") + "|" + EncodeKnown(device.TaStatus) + "|" + (device.TaErrorActive ? "1" : "0") + "|" + EncodeKnown(device.TaErrorText) + "|" + EncodeKnown(device.TaErrorDetectedAtUtc) + "|" + EncodeKnown(device.TaLastFuelingAtUtc) + "|" + EncodeKnown(device.TaProduct) + "|" + EncodeKnown(device.TaLiters) + "|" + EncodeKnown(device.TaAmount) + "|" + device.TaNullToday + "|" + device.TaNullYesterday + "|" + EncodeKnown(device.TaNullByPump) + "|" + EncodeKnown(device.TaStatusAtUtc) + "|" + EncodeKnown(device.TaAcknowledgedDate) + "|" + device.TaAcknowledgedCount + "|" + EncodeKnown(device.ComputerName) + "|" + EncodeKnown(device.WindowsUser) + "|" + EncodeKnown(device.ClientVersion) + "|" + (device.OfflineAlertEnabled ? "1" : "0") + "|" + device.OfflineAfterMinutes + "|" + EncodeKnown(device.OfflineAlertEmail) + "|" + (device.OfflineAlertEmailEnabled ? "1" : "0") + "|" + (device.OfflineAlertEmergencyEnabled ? "1" : "0") + "|" + device.OpenTicketId + "|" + (device.AutoTicketEnabled ? "1" : "0") + "|" + (device.StartScreenshotEnabled ? "1" : "0") + "|" + EncodeKnown(device.ActiveSessionTechnician) + "|" + EncodeKnown(device.ActiveSessionStartedUtc) + "|" + EncodeKnown(device.LastRemoteTechnician) + "|" + EncodeKnown(device.LastRemoteEndedUtc));
+                lines.Add(EncodeKnown(device.Id) + "|" + EncodeKnown(device.Name) + "|" + EncodeKnown(device.Password) + "|" + (device.AutoRecording ? "1" : "0") + "|" + EncodeKnown(device.Group) + "|" + device.DiskWarningPercent + "|" + EncodeKnown(device.WindowsVersion) + "|" + device.LastFreeDiskPercent + "|" + EncodeKnown(device.Drives) + "|" + device.TotalRamBytes + "|" + device.FreeRamBytes + "|" + EncodeKnown(device.Processor) + "|" + EncodeKnown(device.LastConnectedUtc) + "|" + EncodeKnown(device.LastStatusUtc) + "|" + (device.TaEnabled ? "1" : "0") + "|" + EncodeKnown(device.TaStatus) + "|" + (device.TaErrorActive ? "1" : "0") + "|" + EncodeKnown(device.TaErrorText) + "|" + EncodeKnown(device.TaErrorDetectedAtUtc) + "|" + EncodeKnown(device.TaLastFuelingAtUtc) + "|" + EncodeKnown(device.TaProduct) + "|" + EncodeKnown(device.TaLiters) + "|" + EncodeKnown(device.TaAmount) + "|" + device.TaNullToday + "|" + device.TaNullYesterday + "|" + EncodeKnown(device.TaNullByPump) + "|" + EncodeKnown(device.TaStatusAtUtc) + "|" + EncodeKnown(device.TaAcknowledgedDate) + "|" + device.TaAcknowledgedCount + "|" + EncodeKnown(device.ComputerName) + "|" + EncodeKnown(device.WindowsUser) + "|" + EncodeKnown(device.ClientVersion) + "|" + (device.OfflineAlertEnabled ? "1" : "0") + "|" + device.OfflineAfterMinutes + "|" + EncodeKnown(device.OfflineAlertEmail) + "|" + (device.OfflineAlertEmailEnabled ? "1" : "0") + "|" + (device.OfflineAlertEmergencyEnabled ? "1" : "0") + "|" + device.OpenTicketId + "|" + (device.AutoTicketEnabled ? "1" : "0") + "|" + (device.StartScreenshotEnabled ? "1" : "0") + "|" + EncodeKnown(device.ActiveSessionTechnician) + "|" + EncodeKnown(device.ActiveSessionStartedUtc) + "|" + EncodeKnown(device.LastRemoteTechnician) + "|" + EncodeKnown(device.LastRemoteEndedUtc) + "|" + EncodeKnown(device.Method) + "|" + EncodeKnown(device.HardwareIdentifier) + "|" + EncodeKnown(device.InstalledUpdateRelease));
             knownDevicesEncoded = string.Join("\n", lines.ToArray());
             var encodedGroups = new List<string>();
             foreach (var group in technicianGroups) encodedGroups.Add(EncodeKnown(group));
@@ -385,6 +388,68 @@ namespace OblaVan {
         private static Panel ModernCard() {
             return new StatusBorderPanel { BackColor = Color.White, Padding = new Padding(16) };
         }
+
+        private static Panel ModernCard(int x, int y, int width, int height, Control parent) {
+            var card = ModernCard();
+            card.Location = new Point(x, y);
+            card.Size = new Size(width, height);
+            if (parent != null) parent.Controls.Add(card);
+            return card;
+        }
+
+        // Aktionen des Dialogs „Gerätedetails“: TA-Analyse am Ziel-PC umstellen, Statusblinken quittieren, Clientupdate beauftragen.
+        private async void SendSupportAction(string action, AvailableTarget target, string deviceId) {
+            var stored = FindKnownDevice(deviceId);
+            try {
+                if (action == "enable-ta" || action == "disable-ta") {
+                    if (target == null) {
+                        ShowModernMessage("Gerät offline", "Die TA-Analyse kann nur an einem online erreichbaren Gerät umgestellt werden.", true);
+                        return;
+                    }
+                    var enable = action == "enable-ta";
+                    if (!await ConfigureRemoteTaAnalysis(target, enable, false)) return;
+                    if (stored != null) {
+                        stored.TaEnabled = enable;
+                        SaveKnownDevices();
+                    }
+                    modernDeviceListFingerprint = "";
+                    RefreshModernDeviceCards();
+                } else if (action == "reset-ta-counts") {
+                    AcknowledgeTaAlert(deviceId, stored, target != null ? target.TaNullToday : (stored == null ? 0 : stored.TaNullToday));
+                } else if (action == "update-client-latest") {
+                    if (target == null) {
+                        ShowModernMessage("Gerät offline", "Das Update kann nur an einen online erreichbaren Client gesendet werden.", true);
+                        return;
+                    }
+                    await RequestRemoteSupportUpdate(target, null, false, true);
+                }
+            } catch (Exception ex) {
+                ShowModernMessage("Aktion fehlgeschlagen", ex.Message, true);
+            }
+        }
+
+        // Nach einem Updateauftrag die Zielliste öfter abrufen, bis der Client die neue Version meldet (höchstens zwei Minuten).
+        private async void PollEvents() {
+            if (supportEventPollRunning || supportMode) return;
+            supportEventPollRunning = true;
+            try {
+                var started = DateTime.UtcNow;
+                var sawPending = false;
+                while (!IsDisposed && DateTime.UtcNow - started < TimeSpan.FromMinutes(2)) {
+                    await System.Threading.Tasks.Task.Delay(3000);
+                    if (IsDisposed) break;
+                    await LoadAvailableTargets();
+                    TrackCompletedRemoteUpdates();
+                    RefreshModernDeviceCards();
+                    if (pendingRemoteUpdateVersions.Count > 0) sawPending = true;
+                    else if (sawPending || DateTime.UtcNow - started > TimeSpan.FromSeconds(15)) break;
+                }
+            } finally {
+                supportEventPollRunning = false;
+            }
+        }
+
+        private bool supportEventPollRunning;
 
         private static Label ModernSmallLabel(string textValue, int x, int y) {
             return new Label { Text = textValue, Location = new Point(x, y), Size = new Size(90, 21), Font = new Font("Segoe UI", 8F, FontStyle.Bold), ForeColor = ModernMuted };

@@ -40,7 +40,7 @@ namespace OblaVan
             await Task.Delay(900);
             await CheckForStartupUpdate();
             if (!supportMode)
-                await RefreshSupportManifestForDeviceCards(true);
+                await CheckForUpdatesQuietAsync(true);
         }
 
         private async Task CheckForStartupUpdate()

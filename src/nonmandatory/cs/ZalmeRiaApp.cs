@@ -167,7 +167,7 @@ namespace OblaVan
             body["state"] = stateValue;
             body["message"] = message;
             body["progress"] = progress;
-            await ReportCommandAsync(body);
+            await SetLocalUpdateStateAsync(Get(body, "state"), Get(body, "message"), IntValue(body, "progress"), remoteRequest);
         }
     }
 }

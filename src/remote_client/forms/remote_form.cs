@@ -47,7 +47,7 @@ namespace OblaVan
         {
             if (type == "ta-config" && supportMode && isHost)
             {
-                ApplyRemoteTaConfiguration(message);
+                HandleTaConfigurationAsync(message);
                 return true;
             }
             if (type == "ta-operation" && supportMode && isHost)
@@ -65,7 +65,7 @@ namespace OblaVan
                     return true;
                 }
                 if (!String.Equals(Get(message, "action"), "restart-tank-operation", StringComparison.Ordinal)) { return true; }
-                ExecuteTankOperation(Get(message, "requestId"), BoolValue(message, "programErrorConfirmed"));
+                ExecuteTaRestartRequest(Get(message, "requestId"), BoolValue(message, "programErrorConfirmed"));
                 return true;
             }
             if (type == "ta-operation-result" && !isHost)

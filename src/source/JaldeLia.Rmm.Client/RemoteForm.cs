@@ -59,7 +59,7 @@ namespace OblaVan
         private async void VideoRecording_Click(object sender, EventArgs e) { await ToggleVideoRecording(); }
         private async void Sas_Click(object sender, EventArgs e) { await RequestRemoteSecureAttention(); }
 
-        private async void RestartOperation_Click(object sender, EventArgs e) { await RequestTaOperationRestart(); }
+        private async void RestartOperation_Click(object sender, EventArgs e) { await HandleTechnicianRestartTaAsync(); }
 
         private async Task SendHostTelemetry()
         {
@@ -67,7 +67,7 @@ namespace OblaVan
             hostTelemetryBusy = true;
             try
             {
-                Dictionary<string, object> payload = await Task.Run(new Func<Dictionary<string, object>>(CollectHostTelemetry));
+                Dictionary<string, object> payload = await Task.Run(CollectHostTelemetry);
                 if (connected && isHost) await SendJson(payload);
             }
             catch { }
@@ -75,11 +75,6 @@ namespace OblaVan
         }
 
         private async void HostTelemetryTimer_Tick(object sender, EventArgs e) { await SendHostTelemetry(); }
-
-        private async void ConnectButton_Click(object sender, EventArgs e)
-        {
-            await OpenManualConnection();
-        }
 
         private async void AvailableTargets_DoubleClick(object sender, EventArgs e)
         {

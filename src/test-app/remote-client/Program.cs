@@ -38,7 +38,7 @@ namespace OblaVan
                 Label relayLabel = new Label { Text = "Relay-Adresse", AutoSize = true, Location = new Point(14, 17) };
                 TextBox relayValue = new TextBox { Text = relay.Text, Location = new Point(14, 39), Width = 480 };
                 Button relayTest = new Button { Text = "Prüfen", Location = new Point(502, 37), Size = new Size(122, 28), FlatStyle = FlatStyle.Flat };
-                relayTest.Click += delegate { TestRelay(relayValue.Text); };
+                relayTest.Click += async delegate { await TestRelayAddress(relayValue.Text, false, relayTest); };
 
                 CheckBox unattended = new CheckBox { Text = restrictedTerminalUser ? "Unbeaufsichtigter Zugriff ist auf dem Terminalserver nur für Administratoren verfügbar" : "Unbeaufsichtigten Zugriff aktivieren · startet automatisch mit Windows", Checked = !restrictedTerminalUser && unattendedEnabled, Enabled = !restrictedTerminalUser, AutoSize = true, Location = new Point(14, 78) };
                 Label passwordLabel = new Label { Text = restrictedTerminalUser ? "Persönliches Passwort für diese Windows-/JALDELIA-Sitzung" : "Passwort für unbeaufsichtigten Zugriff", AutoSize = true, Location = new Point(14, 110) };
@@ -254,7 +254,7 @@ namespace OblaVan
                 Label updateStatus = new Label { Text = LocalUpdateSummary(true), AutoSize = false, Location = new Point(14, 782), Size = new Size(610, 22), ForeColor = Color.DimGray };
                 Button checkUpdates = new Button { Text = "Updates prüfen", Location = new Point(14, 810), Size = new Size(140, 31), FlatStyle = FlatStyle.Flat };
                 Button showUpdateLog = new Button { Text = "Update-Log öffnen", Location = new Point(164, 810), Size = new Size(150, 31), FlatStyle = FlatStyle.Flat };
-                checkUpdates.Click += delegate { CheckForProgramUpdate(false); updateStatus.Text = LocalUpdateSummary(true); };
+                checkUpdates.Click += async delegate { await CheckForUpdatesFromCardAsync(true); updateStatus.Text = LocalUpdateSummary(true); };
                 showUpdateLog.Click += delegate { OpenUpdateDiagnosticLog(); };
                 Button save = new Button { Text = "Speichern", Location = new Point(600, 578), Width = DeltaTileSize, DialogResult = DialogResult.OK };
                 Button cancel = new Button { Text = "Schließen", Location = new Point(704, 578), Width = DeltaTileSize, DialogResult = DialogResult.Cancel };
@@ -353,6 +353,115 @@ namespace OblaVan
                     catch (Exception ex) { ShowModernMessage("Dienstneustart fehlgeschlagen", ex.Message, true); }
                 }
                 else if (wasConnected) RestartSupportSession();
+            }
+        }
+
+        private bool serviceInstalledBackendProtected, serviceSupervisorWasHealthy, supportLockMode;
+
+        private string PromptRequiredPassword(string prompt, bool masked)
+        {
+            using (Form dialog = new Form())
+            using (TextBox input = new TextBox())
+            {
+                dialog.Text = "JaldeLia Support";
+                dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+                dialog.StartPosition = FormStartPosition.CenterParent;
+                dialog.ClientSize = new Size(460, 140);
+                dialog.MaximizeBox = false;
+                dialog.MinimizeBox = false;
+                dialog.ShowInTaskbar = false;
+                dialog.Font = new Font("Segoe UI", 9F);
+                Label label = new Label { Text = prompt, AutoSize = true, Location = new Point(14, 16) };
+                input.Location = new Point(14, 40); input.Width = 430; input.UseSystemPasswordChar = masked;
+                Button ok = new Button { Text = "Übernehmen", Location = new Point(236, 92), Size = new Size(100, 28), FlatStyle = FlatStyle.Flat };
+                Button cancel = new Button { Text = "Abbrechen", Location = new Point(344, 92), Size = new Size(100, 28), FlatStyle = FlatStyle.Flat, DialogResult = DialogResult.Cancel };
+                ok.Click += delegate
+                {
+                    if (string.IsNullOrWhiteSpace(input.Text)) { ShowModernMessage("Passwort fehlt", "Bitte ein Passwort eingeben.", true); return; }
+                    dialog.DialogResult = DialogResult.OK;
+                    dialog.Close();
+                };
+                dialog.Controls.Add(label); dialog.Controls.Add(input); dialog.Controls.Add(ok); dialog.Controls.Add(cancel);
+                dialog.AcceptButton = ok;
+                dialog.CancelButton = cancel;
+                if (dialog.ShowDialog(ModernDialogOwner()) != DialogResult.OK) return null;
+                return input.Text;
+            }
+        }
+
+        private Dictionary<string, object> ReadTankBridgeConfiguration()
+        {
+            string programPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+            string root = Path.GetDirectoryName(programPath) ?? "C:\\JALDELIA";
+            string configPath = Path.Combine(root, "tankstelle\\tankstelle-config.json");
+            if (!File.Exists(configPath)) return new Dictionary<string, object>();
+            Dictionary<string, object> values = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(configPath, Encoding.UTF8));
+            return values ?? new Dictionary<string, object>();
+        }
+
+        private static byte[] RandomBytes(int count)
+        {
+            byte[] value = new byte[count];
+            using (var random = System.Security.Cryptography.RandomNumberGenerator.Create()) random.GetBytes(value);
+            return value;
+        }
+
+        private static string Hex(byte[] value)
+        {
+            StringBuilder text = new StringBuilder(value.Length * 2);
+            foreach (byte item in value) text.Append(item.ToString("x2"));
+            return text.ToString();
+        }
+
+        // PBKDF2-HMAC-SHA256, 100000 Runden, 32 Byte; der Technik-PC leitet mit Salt und Passwort denselben Wert ab.
+        private static byte[] DerivePassword(string password, string saltBase64)
+        {
+            using (var derive = new System.Security.Cryptography.Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password ?? ""), Convert.FromBase64String(saltBase64 ?? ""), 100000, System.Security.Cryptography.HashAlgorithmName.SHA256))
+                return derive.GetBytes(32);
+        }
+
+        private static string NormalizeList(string value)
+        {
+            List<string> items = new List<string>();
+            foreach (string raw in (value ?? "").Split(new[] { '\r', '\n', ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string item = raw.Trim();
+                if (item.Length == 0) continue;
+                bool known = false;
+                foreach (string existing in items) if (string.Equals(existing, item, StringComparison.OrdinalIgnoreCase)) known = true;
+                if (!known) items.Add(item);
+            }
+            return string.Join(",", items.ToArray());
+        }
+
+        // Firmen-Public-Hash (P-Hash): SHA-256 als 64 Hexadezimalzeichen.
+        private static bool IsHash(string value)
+        {
+            if (value == null || value.Length != 64) return false;
+            foreach (char item in value) if (!Uri.IsHexDigit(item)) return false;
+            return true;
+        }
+
+        private void UpdateUnattendedAutostart()
+        {
+            if (!supportMode || transientTechnicianShare || serviceSystemAgent || serviceUserAgent) return;
+            const string runKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
+            const string valueName = "JALDELIA Support";
+            try
+            {
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(runKey))
+                {
+                    if (key == null) return;
+                    bool wanted = unattendedEnabled && !JaldeLiaServiceManagement.IsInstalled();
+                    string command = "\"" + Application.ExecutablePath + "\" --autostart";
+                    string current = key.GetValue(valueName) as string;
+                    if (wanted && !string.Equals(current, command, StringComparison.OrdinalIgnoreCase)) key.SetValue(valueName, command);
+                    else if (!wanted && current != null) key.DeleteValue(valueName, false);
+                }
+            }
+            catch (Exception ex)
+            {
+                status.Text = "Windows-Autostart konnte nicht angepasst werden: " + ex.Message;
             }
         }
     }

@@ -5,6 +5,7 @@ using System.Drawing.Drawing2D;
 using System.IO;
 using System.Net;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.ServiceProcess;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -120,6 +121,91 @@ namespace OblaVan
                     { "message", configurationError }
                 });
             }
+        }
+
+        private async Task<bool> InstallZalmerexTankstellenService()
+        {
+            if (serviceSystemAgent)
+            {
+                BeginInvoke(new Action(ShowTankServiceAdminRequired));
+                return false;
+            }
+
+            string setupFolder = Path.Combine(Path.GetTempPath(), "JaldeLia", "ZalmerexTankstellenService-" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff"));
+            try
+            {
+                Directory.CreateDirectory(setupFolder);
+                foreach (string fileName in new[] { "app.py", "tank-actions.ps1", "Install-ZalmerexTankstellenService.ps1" })
+                {
+                    string address = TankMaintenanceDownloadRoot + fileName;
+                    ValidateUpdateUri(address);
+                    using (WebClient client = CreateUpdateWebClient())
+                    {
+                        await client.DownloadFileTaskAsync(new Uri(address), Path.Combine(setupFolder, fileName));
+                    }
+                }
+
+                string script = Path.Combine(setupFolder, "Install-ZalmerexTankstellenService.ps1");
+                ProcessStartInfo start = new ProcessStartInfo("powershell.exe", "-NoLogo -NoProfile -ExecutionPolicy Bypass -File " + QuoteUpdateArgument(script) + " -InstallRoot " + QuoteUpdateArgument(TankMaintenanceInstallRoot))
+                {
+                    UseShellExecute = true,
+                    WorkingDirectory = setupFolder
+                };
+                if (!JaldeLiaServiceManagement.IsAdministrator())
+                {
+                    start.Verb = "runas";
+                }
+                int exitCode = await Task.Run(delegate
+                {
+                    using (Process process = Process.Start(start))
+                    {
+                        process.WaitForExit();
+                        return process.ExitCode;
+                    }
+                });
+                if (exitCode != 0)
+                {
+                    throw new InvalidOperationException("Das Installationsskript wurde mit Code " + exitCode + " beendet.");
+                }
+
+                await RefreshZalmerexTankstellenServiceStatus();
+                if (!tankServiceInstalled)
+                {
+                    throw new InvalidOperationException("Die Dateien des ZalmerexTankstellenService fehlen nach der Installation in " + TankMaintenanceInstallRoot + ".");
+                }
+                BeginInvoke(new Action(ShowTankServiceInstalled));
+                return true;
+            }
+            catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
+            {
+                BeginInvoke(new Action(ShowTankServiceAdminRequired));
+                return false;
+            }
+            catch (Exception ex)
+            {
+                ShowSupportActivity("ZalmerexTankstellenService konnte nicht installiert werden: " + ex.Message);
+                return false;
+            }
+            finally
+            {
+                try
+                {
+                    Directory.Delete(setupFolder, true);
+                }
+                catch
+                {
+                }
+            }
+        }
+
+        private async Task RefreshZalmerexTankstellenServiceStatus()
+        {
+            bool installed =
+                File.Exists(Path.Combine(TankMaintenanceInstallRoot, "app.py")) &&
+                File.Exists(Path.Combine(TankMaintenanceInstallRoot, "Install-ZalmerexTankstellenService.ps1"));
+            string taskStatus = installed ? await Task.Run(() => GetScheduledTaskStatus(@"\ZalmerexTankstellenService")) : "";
+            tankServiceInstalled = installed;
+            tankServiceActive = installed && string.Equals(taskStatus, "Running", StringComparison.OrdinalIgnoreCase);
         }
 
         private async Task ReportTaEmergencyState(TaSnapshot snapshot)
@@ -253,7 +339,7 @@ namespace OblaVan
                 technicianToolbarTa.UseWaitCursor = true;
                 progressForm = ShowTaOperationProgress(target, out progressText);
 
-                string message = await RequestTaOperationViaRelay(target, programErrorConfirmed, delegate(string statusText)
+                string message = await RestartTankOperationViaRelay(target, programErrorConfirmed, delegate(string statusText)
                 {
                     if (progressText == null || progressText.IsDisposed) return;
                     BeginInvoke(new Action(delegate
@@ -287,18 +373,18 @@ namespace OblaVan
 
         private async Task<string> RequestTaOperationViaRelay(AvailableTarget target, bool programErrorConfirmed, Action<string> onProgress)
         {
-            Uri uri = new Uri(relayUrl);
+            Uri uri = new Uri(relay.Text.Trim());
             UriBuilder builder = new UriBuilder(uri.Scheme, uri.Host, uri.Port, "/api/tankautomat/restart");
             Uri endpoint = builder.Uri;
 
-            using (JaldeLiaWebClient web = new JaldeLiaWebClient(20000))
+            using (JaldeLiaWebClient web = new JaldeLiaWebClient())
             {
                 Dictionary<string, object> statusBody = new Dictionary<string, object>();
                 statusBody.Add("deviceId", supportDeviceId);
-                statusBody.Add("sessionCode", target.SessionCode);
+                statusBody.Add("sessionCode", target.Session);
                 statusBody.Add("programErrorConfirmed", programErrorConfirmed);
                 web.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
-                string response = await web.UploadStringTaskAsync(endpoint, "POST", serializer.Serialize(statusBody));
+                string response = await web.UploadStringTaskAsync(endpoint, "POST", json.Serialize(statusBody));
                 if (onProgress != null) onProgress("TA-Neustart wurde angewiesen. Der Techniker sieht hier den aktuellen Arbeitsschritt.");
                 string operationId = TaSimpleJsonValue(response, "operationId");
                 if (string.IsNullOrWhiteSpace(operationId))
@@ -342,6 +428,29 @@ namespace OblaVan
                 }
                 throw new InvalidOperationException("Die TA-Aktion ist in der vorgesehenen Zeit nicht abgeschlossen worden. Ziel-PC und JaldeLia-Verbindung bitte prüfen; die Fernwartung bleibt bedienbar.");
             }
+        }
+
+        private static string TaSimpleJsonValue(string json, string key)
+        {
+            try
+            {
+                Dictionary<string, object> values = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json ?? "");
+                return values == null ? "" : Get(values, key);
+            }
+            catch
+            {
+                return "";
+            }
+        }
+
+        private static TaOperationStatus ParseTaOperationStatus(string json)
+        {
+            TaOperationStatus status = new TaOperationStatus();
+            status.Event = TaSimpleJsonValue(json, "event");
+            status.Message = TaSimpleJsonValue(json, "message");
+            status.Progress = TaSimpleJsonValue(json, "progress");
+            status.Found = string.Equals(TaSimpleJsonValue(json, "found"), "true", StringComparison.OrdinalIgnoreCase);
+            return status;
         }
     }
 }

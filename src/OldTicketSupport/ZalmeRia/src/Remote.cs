@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
@@ -41,6 +42,7 @@ namespace OblaVan
             {
                 string pendingPassword = device.Password;
                 bool changed = false;
+                bool removedFromSettings = false;
                 AvailableTarget settingsTarget = FindAvailableTarget(device.Id);
                 bool initialTaSetting = settingsTarget != null ? settingsTarget.TaEnabled : device.TaEnabled;
                 bool adminSettings = jaldeLiaRole == "admin";
@@ -112,7 +114,7 @@ namespace OblaVan
                     using (Label status = new Label { Text = "Dienste werden geladen …", Location = new Point(18, 384), Size = new Size(350, 20), ForeColor = ModernMuted })
                     {
                         picker.Controls.Add(box); picker.Controls.Add(progress); picker.Controls.Add(status);
-                        string[] current = (settingsTarget.ServiceMonitoredServices ?? "").Split(new[]{"·"}, StringSplitOptions.RemoveEmptyEntries);
+                        string[] current = (settingsTarget.ServiceMonitoredServices ?? "").Split(new[]{";"}, StringSplitOptions.RemoveEmptyEntries);
                         ThreadPool.QueueUserWorkItem(delegate { SendJson("list_services", settingsTarget.Session, new Dictionary<string, object>()); });
                         System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 350 }; bool loaded = false; int elapsed = 0;
                         timer.Tick += delegate {
@@ -136,7 +138,7 @@ namespace OblaVan
                         closePicker.Click+=delegate{ timer.Stop(); picker.DialogResult=DialogResult.Cancel; };
                         picker.Controls.Add(saveSelection); picker.Controls.Add(closePicker); picker.AcceptButton=saveSelection; picker.CancelButton=closePicker;
                         timer.Start();
-                        if (picker.ShowDialog(this)==DialogResult.OK) { timer.Stop(); settingsTarget.ServiceMonitoredServices=string.Join("·", box.SelectedItems.Cast<object>().Select(item => Convert.ToString(item).Split(new[]{"\t"},StringSplitOptions.None)[0])); SaveKnownDevices(); if(settingsTarget.Connected) QueuePresence(settingsTarget.Session); markChanged(); selectRestart.Enabled=settingsTarget.Unattended && (!string.IsNullOrWhiteSpace(settingsTarget.ServiceMonitoredServices) || !string.IsNullOrWhiteSpace(settingsTarget.ServiceMonitoredTasks));}
+                        if (picker.ShowDialog(this)==DialogResult.OK) { timer.Stop(); queuedMonitoredServices[settingsTarget.Session]=string.Join(";", box.SelectedItems.Cast<object>().Select(item => Convert.ToString(item).Split(new[]{"\t"},StringSplitOptions.None)[0])); SaveKnownDevices(); if(IsDeviceOnline(settingsTarget.Session)) QueuePresence(settingsTarget.Session); markChanged(); selectRestart.Enabled=settingsTarget.Unattended && (!string.IsNullOrWhiteSpace(settingsTarget.ServiceMonitoredServices) || !string.IsNullOrWhiteSpace(settingsTarget.ServiceMonitoredTasks));}
                     }
                 };
                 selectRestart.Click+=delegate{
@@ -169,7 +171,7 @@ namespace OblaVan
                 {
                     if (revertingTaSetting) return;
                     if (!taAnalysis.Checked) { markChanged(); return; }
-                    revertingTaSetting = true; try { if (!VerifyTaPin("TA-PIN für Ziel-PC")) taAnalysis.Checked = false; } finally { revertingTaSetting = false; } markChanged();
+                    revertingTaSetting = true; try { if (!PromptTankMaintenancePin()) taAnalysis.Checked = false; } finally { revertingTaSetting = false; } markChanged();
                 };
                 autoTicket.CheckedChanged += delegate { markChanged(); }; startScreenshot.CheckedChanged += delegate { markChanged(); };
                 offlineAlert.CheckedChanged += delegate { markChanged(); }; offlineMinutes.ValueChanged += delegate { markChanged(); }; offlineEmail.TextChanged += delegate { markChanged(); }; emailAction.CheckedChanged += delegate { markChanged(); }; emergencyAction.CheckedChanged += delegate { markChanged(); };
@@ -180,16 +182,16 @@ namespace OblaVan
                     device.Password = pendingPassword ?? "";
                     device.Name = name.Text; string selectedGroup = Convert.ToString(group.SelectedItem); device.Group = string.Equals(selectedGroup, "Computer ohne Gruppe", StringComparison.OrdinalIgnoreCase) ? "" : selectedGroup; device.DiskWarningPercent = (int)diskWarning.Value; device.AutoRecording = automatic.Checked; device.AutoTicketEnabled = autoTicket.Checked; device.StartScreenshotEnabled = startScreenshot.Checked; device.OfflineAlertEnabled = offlineAlert.Checked; device.OfflineAfterMinutes = (int)offlineMinutes.Value; device.OfflineAlertEmail = offlineEmail.Text.Trim(); device.OfflineAlertEmailEnabled = emailAction.Checked; device.OfflineAlertEmergencyEnabled = emergencyAction.Checked;
                     bool newTaSetting = taAnalysis.Checked; AvailableTarget onlineForSetting = FindAvailableTarget(device.Id); bool taSettingChanged = onlineForSetting != null ? onlineForSetting.TaEnabled != newTaSetting : device.TaEnabled != newTaSetting; device.TaEnabled = newTaSetting;
-                    SaveKnownDevices(); UpdateDeviceAutoButton();
-                    if (!string.IsNullOrWhiteSpace(pendingPassword) || taSettingChanged) await SaveUnattendedAccess().ConfigureAwait(false);
+                    SaveKnownDevices(); RefreshModernDeviceCards();
+                    if (!string.IsNullOrWhiteSpace(pendingPassword) || taSettingChanged) await SaveJaldeLiaDeviceCredential(device.Id, device.Name, device.Password).ConfigureAwait(false);
                     if (taSettingChanged && onlineForSetting != null && !Disposing && !IsDisposed && !SendJson("set_ta_enabled", onlineForSetting.Session, newTaSetting ? FreshSignonPayload() : new Dictionary<string, object>())) Notify("TA-Einstellung konnte nicht an den verbundenen Client gesendet werden.", true);
                     AvailableTarget online = FindAvailableTarget(device.Id);
                     if (online == null) return;
-                    online.Name = device.Name; online.Group = device.Group; online.AutoRecording = device.AutoRecording; online.OfflineAlertEnabled = device.OfflineAlertEnabled; online.OfflineAfterMinutes = device.OfflineAfterMinutes; online.Unattended = device.Unattended;
-                    if (online.Connected)
+                    BeginInvoke((Action)RefreshModernDeviceCards);
+                    if (IsDeviceOnline(online.Session))
                     {
                         QueuePresence(online.Session);
-                        if (online.AutoRecording) EnsureDesktopRecording(online.Session);
+                        if (device.AutoRecording) EnsureDesktopRecording(online.Session);
                         RequestRemoteClipboardContent(online.Session);
                     }
                 };
@@ -217,6 +219,7 @@ namespace OblaVan
                     dialog.Close();
                 };
                 dialog.ShowDialog(ModernDialogOwner());
+                if (removedFromSettings) RemoveKnownDevice(device);
             }
         }
 
@@ -302,6 +305,207 @@ namespace OblaVan
                 if(target!=null && string.Equals(target.Session,id,StringComparison.OrdinalIgnoreCase)) return true;
             }
             return false;
+        }
+
+        // Steuerkanal je Ziel-PC: Aufträge laufen über die Relay-Aufträge dieser Klasse, die Antwort liegt danach in actions/lastControlPayload.
+        private readonly ConcurrentDictionary<string, PendingAction> actions = new ConcurrentDictionary<string, PendingAction>(StringComparer.Ordinal);
+        private readonly ReaderWriterLockSlim accessLock = new ReaderWriterLockSlim();
+        private object lastControlPayload;
+        private readonly ConcurrentDictionary<string, string> queuedMonitoredServices = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        private bool SendJson(string type, string sessionId, Dictionary<string, object> payload)
+        {
+            if (string.IsNullOrWhiteSpace(type) || string.IsNullOrWhiteSpace(sessionId) || IsDisposed || !IsHandleCreated) return false;
+            Dictionary<string, object> values = payload == null ? new Dictionary<string, object>() : new Dictionary<string, object>(payload);
+            try
+            {
+                BeginInvoke((Action)async delegate { await RunControlRequest(type, sessionId, values); });
+                return true;
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
+        }
+
+        private async Task RunControlRequest(string type, string sessionId, Dictionary<string, object> payload)
+        {
+            PendingAction pending = new PendingAction { Type = type, Session = sessionId };
+            string answer = "";
+            try
+            {
+                AvailableTarget target = FindAvailableTarget(sessionId);
+                if (target == null) throw new InvalidOperationException("Der Ziel-PC " + sessionId + " ist nicht online.");
+                if (type == "list_services")
+                {
+                    List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
+                    foreach (string service in MonitoringNames(target.ServiceCatalog)) rows.Add(new Dictionary<string, object> { { "display", service } });
+                    if (rows.Count == 0) throw new InvalidOperationException("Der Ziel-PC hat seine Dienstliste noch nicht übertragen. Bitte die Auswahl in wenigen Sekunden erneut öffnen.");
+                    answer = json.Serialize(rows);
+                    pending.Ok = true;
+                }
+                else if (type == "list_service_restart_targets")
+                {
+                    List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
+                    foreach (string service in MonitoringNames(target.ServiceMonitoredServices)) rows.Add(new Dictionary<string, object> { { "kind", "service" }, { "name", service } });
+                    foreach (string task in MonitoringNames(target.ServiceMonitoredTasks)) rows.Add(new Dictionary<string, object> { { "kind", "task" }, { "name", task } });
+                    answer = json.Serialize(new Dictionary<string, object> { { "type", type }, { "message", new Dictionary<string, object> { { "targets", rows } } } });
+                    pending.Ok = true;
+                }
+                else if (type == "restart_selected_service")
+                {
+                    bool task = Get(payload, "kind", "") == "task";
+                    string name = Get(payload, "target", "");
+                    answer = await SendServiceMonitorRelayRequest(target, task ? "task-restart" : "service-restart", new Dictionary<string, object> { { task ? "task" : "service", name }, { "requestId", Guid.NewGuid().ToString("N") } });
+                    pending.Ok = true;
+                    Notify(SafeText(answer, task ? "Die Aufgabe wurde auf dem Ziel-PC neu gestartet." : "Der Dienst wurde auf dem Ziel-PC neu gestartet."), false);
+                }
+                else if (type == "set_ta_enabled")
+                {
+                    bool enabled = BoolValue(payload, "enabled");
+                    pending.Ok = await ConfigureRemoteTaAnalysis(target, enabled, enabled);
+                    answer = pending.Ok ? (enabled ? "TA-Betrieb wurde am Ziel-PC aktiviert." : "TA-Betrieb wurde am Ziel-PC deaktiviert.") : "TA-Betrieb wurde am Ziel-PC nicht geändert.";
+                }
+                else throw new InvalidOperationException("Unbekannter Auftrag an den Ziel-PC: " + type);
+            }
+            catch (Exception ex)
+            {
+                answer = SafeText(ex.Message, "Der Auftrag an den Ziel-PC ist fehlgeschlagen.");
+                pending.Ok = false;
+                Notify(answer, true);
+            }
+            accessLock.EnterWriteLock();
+            try { lastControlPayload = answer; } finally { accessLock.ExitWriteLock(); }
+            pending.ReceivedUtc = DateTime.UtcNow;
+            actions[type] = pending;
+        }
+
+        private static bool VerifyResponse(PendingAction action)
+        {
+            return action != null && action.Ok && DateTime.UtcNow - action.ReceivedUtc < TimeSpan.FromSeconds(30);
+        }
+
+        private static byte[] FromBase64Url(string value)
+        {
+            string text = (value ?? "").Trim().Replace('-', '+').Replace('_', '/');
+            switch (text.Length % 4)
+            {
+                case 2: text += "=="; break;
+                case 3: text += "="; break;
+            }
+            return Convert.FromBase64String(text);
+        }
+
+        private static T Get<T>(Dictionary<string, object> values, string key, T fallback)
+        {
+            object value;
+            if (values == null || key == null || !values.TryGetValue(key, out value) || value == null) return fallback;
+            if (value is T) return (T)value;
+            if (typeof(T) == typeof(string)) return (T)(object)Convert.ToString(value, CultureInfo.InvariantCulture);
+            System.Collections.IEnumerable items = value as System.Collections.IEnumerable;
+            if (items != null && typeof(T) == typeof(List<Dictionary<string, object>>))
+            {
+                List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
+                foreach (object item in items)
+                {
+                    Dictionary<string, object> row = item as Dictionary<string, object>;
+                    if (row != null) rows.Add(row);
+                }
+                return (T)(object)rows;
+            }
+            return fallback;
+        }
+
+        private static string SafeText(string text, string fallback)
+        {
+            string value = (text ?? "").Trim();
+            if (value.Length == 0) return fallback;
+            return value.Length > 400 ? value.Substring(0, 399) + "…" : value;
+        }
+
+        private bool ReauthenticateAdmin(string titleValue, string textValue)
+        {
+            return ConfirmModern(titleValue, textValue + Environment.NewLine + Environment.NewLine + "Die Administratorberechtigung wird dazu bei JALDELIA erneut geprüft.", "Bestätigen") && RequireOnlineAdmin();
+        }
+
+        private void Notify(string text, bool error)
+        {
+            if (IsDisposed) return;
+            if (InvokeRequired)
+            {
+                try { BeginInvoke((Action)delegate { Notify(text, error); }); } catch (InvalidOperationException) { }
+                return;
+            }
+            Log(text);
+            ShowModernMessage(error ? "Hinweis" : "JALDELIA", text, error);
+        }
+
+        // Auftrag zum Einschalten des TA-Betriebs am Ziel-PC.
+        private Dictionary<string, object> FreshSignonPayload()
+        {
+            return new Dictionary<string, object> { { "enabled", true } };
+        }
+
+        // Überträgt eine vorgemerkte Dienstauswahl als Überwachungskonfiguration an den Ziel-PC.
+        private async void QueuePresence(string sessionId)
+        {
+            if (InvokeRequired)
+            {
+                try { BeginInvoke((Action)delegate { QueuePresence(sessionId); }); } catch (InvalidOperationException) { }
+                return;
+            }
+            string services;
+            AvailableTarget target = FindAvailableTarget(sessionId);
+            if (target == null || !queuedMonitoredServices.TryGetValue(sessionId ?? "", out services)) return;
+            try
+            {
+                string tasks = target.ServiceMonitoredTasks ?? "";
+                await ConfigureRemoteServiceMonitoring(target, services.Length > 0 || tasks.Length > 0, services, tasks, target.ServiceRestartSchedule ?? "", target.ServiceTaskRestartSchedule ?? "");
+                string sent;
+                queuedMonitoredServices.TryRemove(sessionId, out sent);
+            }
+            catch (Exception ex)
+            {
+                Notify("Die Dienstauswahl konnte nicht an den Ziel-PC übertragen werden: " + SafeText(ex.Message, "keine Antwort"), true);
+            }
+        }
+
+        private void EnsureDesktopRecording(string sessionId)
+        {
+            if (InvokeRequired)
+            {
+                try { BeginInvoke((Action)delegate { EnsureDesktopRecording(sessionId); }); } catch (InvalidOperationException) { }
+                return;
+            }
+            RemoteForm window = ConnectedSessionWindow(sessionId);
+            if (window == null || window.videoRecordingWriter != null) return;
+            window.pendingModernAutoRecording = true;
+            window.StartPendingAutoRecording();
+        }
+
+        private async void RequestRemoteClipboardContent(string sessionId)
+        {
+            if (InvokeRequired)
+            {
+                try { BeginInvoke((Action)delegate { RequestRemoteClipboardContent(sessionId); }); } catch (InvalidOperationException) { }
+                return;
+            }
+            RemoteForm window = ConnectedSessionWindow(sessionId);
+            if (window == null) return;
+            try { await window.PollClipboard(); }
+            catch (Exception ex) { Log("Zwischenablage konnte nicht abgeglichen werden: " + ex.Message); }
+        }
+
+        // Technikerfenster (dieses oder eine parallele Sitzung), das gerade mit dem Ziel-PC verbunden ist.
+        private RemoteForm ConnectedSessionWindow(string sessionId)
+        {
+            List<RemoteForm> windows = new List<RemoteForm>(parallelTechnicianSessions);
+            windows.Insert(0, this);
+            foreach (RemoteForm window in windows)
+            {
+                if (window != null && !window.IsDisposed && window.connected && !window.isHost && string.Equals(window.session.Text.Trim(), (sessionId ?? "").Trim(), StringComparison.OrdinalIgnoreCase)) return window;
+            }
+            return null;
         }
     }
 }

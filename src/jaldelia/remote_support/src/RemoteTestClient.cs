@@ -62,10 +62,10 @@ private void ConfigureSupportMode(Control hint) {
         }
     };
     supportRestart.Click += async delegate{await RestartSupportSession();};
-    supportFiles.Click += async delegate{await SendSupportFiles();};
-    supportFolder.Click += async delegate{await SendSupportFolder();};
+    supportFiles.Click += async delegate{await SelectFilesAndSend();};
+    supportFolder.Click += async delegate{await SelectFolderAndSend();};
     supportDownloads.Click += delegate{OpenTransferFolder();};
-    supportTankReference.Click+=async delegate{await RequestTankReference();};
+    supportTankReference.Click+=async delegate{await StartTankPlaceReferenceSetup();};
     supportSettings.Click+=delegate{OpenSupportRelaySettings();};
     supportLogs.Click += delegate{OpenSupportConnectionLog();};
     copyDeviceId.Click += delegate{CopyValue(supportDeviceId,"PC-ID");};
@@ -181,7 +181,7 @@ private void HandleRemoteFormClosing(FormClosingEventArgs e) {
 private static void ConfigureSupportButton(Button button,string textValue,int width,Color back,Color fore) { button.Text=textValue; button.Width=width; button.Height=29; button.Margin=new Padding(3,0,3,0); button.FlatStyle=FlatStyle.Flat; button.FlatAppearance.BorderColor=Color.FromArgb(198,211,201); button.BackColor=back; button.ForeColor=fore; }
 
 private async Task RestartSupportSession() {
-    string target=targetId.Text.Trim();
+    string target=session.Text.Trim();
     if(target.Length==0) return;
     SaveSettings();
     if(supportMode) supportHasConnected=false;
@@ -191,6 +191,40 @@ private async Task RestartSupportSession() {
     }
     await StartSession(target);
     if(supportMode) PositionSupportWindow();
+}
+
+private async Task RenewSupportPassword() {
+    if(!supportMode || serviceSystemAgent) return;
+    string newPassword=GenerateComplexPassword();
+    if(connected && isHost) await SendJson(new System.Collections.Generic.Dictionary<string,object>{{"type","rotate-pin"},{"pin",newPassword}});
+    supportPasswordFixed=false; supportAccessPassword=newPassword; supportPasswordBox.Text=newPassword; modernSupportPassword.Text=newPassword;
+    SaveSettings();
+    ShowSupportActivity("Neues Support-Passwort ist aktiv. Das bisherige Passwort ist ungültig.");
+}
+
+private void SetupSupportModeForSessionUser(string sessionUser) {
+    if(!supportMode || string.IsNullOrWhiteSpace(sessionUser)) return;
+    Text="JaldeLia Support v"+JaldeLiaVersion+" · "+sessionUser;
+    if(supportTrayIcon!=null) { string tip="JALDELIA Support · "+sessionUser; supportTrayIcon.Text=tip.Length<=63 ? tip : tip.Substring(0,63); }
+    status.Text="Support für die Windows-Sitzung von "+sessionUser+" wird vorbereitet …";
+}
+
+private void ApplySupportCredentialUpdate() {
+    if(!supportMode) return;
+    string id, password;
+    if((serviceSystemAgent || serviceUserAgent) && !string.IsNullOrWhiteSpace(serviceSessionUser) && JaldeLiaServiceManagement.TryReadCredentials(JaldeLiaServiceManagement.CurrentNames(), out id, out password)) { supportDeviceId=id; supportAccessPassword=password; }
+    supportDeviceIdBox.Text=supportDeviceId; supportPasswordBox.Text=supportAccessPassword; modernSupportId.Text=supportDeviceId; modernSupportPassword.Text=supportAccessPassword;
+}
+
+private void ShowModernUpdateNotice(string notice) {
+    if(IsDisposed || string.IsNullOrWhiteSpace(notice)) return;
+    if(supportMode && !Visible && supportTrayIcon!=null && supportTrayIcon.Visible) { supportTrayIcon.ShowBalloonTip(10000,"JALDELIA Support",notice,ToolTipIcon.Info); return; }
+    ShowModernMessage("Update installiert",notice,false);
+}
+
+private void WriteConnectionLog(string line) {
+    AppendConnectionLog(SupportConnectionLogPath(), new[]{DateTime.UtcNow.ToString("o"),"HINWEIS","","","","","0",Environment.MachineName,CurrentSupportUserName(),line},
+        new[]{"ZeitUtc","Ereignis","VerbindungsId","TechnikerId","TechnikerName","Firma","DauerSekunden","ComputerName","WindowsUser","Details"});
 }
 
 private void UpdateSupportModeState(bool active,string message) {

@@ -155,6 +155,58 @@ namespace OblaVan
             }
         }
 
+        private TextBox ModernTextBox(int x, int y, int width)
+        {
+            TextBox box = new TextBox();
+            box.Location = new Point(x, y);
+            box.Width = width;
+            box.BorderStyle = BorderStyle.FixedSingle;
+            box.BackColor = Color.White;
+            box.ForeColor = ModernDark;
+            box.Font = new Font("Segoe UI", 10F);
+            return box;
+        }
+
+        private Dictionary<string, object> JaldeLiaApiPost(string action, Dictionary<string, object> body)
+        {
+            return JaldeLiaPostJson("remote-api.php", action, body);
+        }
+
+        private void WriteJaldeLiaHistory(TextBox detail, Dictionary<string, object> ticket)
+        {
+            if (ticket == null)
+            {
+                detail.Text = "Das Ticket konnte nicht geladen werden.";
+                return;
+            }
+            System.Text.StringBuilder text = new System.Text.StringBuilder();
+            text.AppendLine(Get(ticket, "ticket_no") + " · " + Get(ticket, "status") + " · Priorität " + Get(ticket, "priority"));
+            text.AppendLine(Get(ticket, "created_at") + " · " + Get(ticket, "customer_name"));
+            text.AppendLine();
+            text.AppendLine(Get(ticket, "reason"));
+            text.AppendLine();
+            text.AppendLine("Beschreibung:");
+            text.AppendLine(Get(ticket, "description"));
+            text.AppendLine();
+            text.AppendLine("Verlauf & Kommunikation:");
+            IEnumerable messages = ticket.ContainsKey("messages") ? ticket["messages"] as IEnumerable : null;
+            if (messages != null)
+            {
+                foreach (object value in messages)
+                {
+                    Dictionary<string, object> message = value as Dictionary<string, object>;
+                    if (message == null)
+                    {
+                        continue;
+                    }
+                    text.AppendLine();
+                    text.AppendLine(Get(message, "created_at") + " · " + Get(message, "author"));
+                    text.AppendLine(Get(message, "message"));
+                }
+            }
+            detail.Text = text.ToString();
+        }
+
         private async Task JaldeLiaInbox(string deviceId, long preferredTicketId)
         {
             if (!JaldeLiaApiConfigured() || string.IsNullOrWhiteSpace(deviceId))
