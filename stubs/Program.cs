@@ -20,6 +20,13 @@ builder.WebHost.ConfigureKestrel(options =>
 });
 var app = builder.Build();
 app.UseWebSockets();
+// Every stand-in is a static class in this folder with "public static void Map(WebApplication app)";
+// it limits its endpoints to its own port with RequireHost("*:<port>").
+foreach (Type standIn in typeof(Ports).Assembly.GetTypes().Where(t => t.IsClass && t.IsAbstract && t.IsSealed))
+{
+    System.Reflection.MethodInfo map = standIn.GetMethod("Map", new[] { typeof(WebApplication) });
+    if (map != null) map.Invoke(null, new object[] { app });
+}
 app.Run();
 
 namespace JaldeLiaStandIns
