@@ -147,8 +147,8 @@ namespace OblaVan
                         string serverKey = key.Text.Trim();
                         string oneTimeToken = enrollment.Text.Trim();
                         if (string.IsNullOrWhiteSpace(oneTimeToken)) throw new InvalidOperationException("Bitte zuerst den einmaligen Inhalt des Einrichtungstokens einfügen.");
-                        var result = await Task.Run(() => JaldeLiaPostJson("program-enroll.php", "", new Dictionary<string, object> { { "token", oneTimeToken }, { "server_url", serverUrl }, { "program_key", serverKey } }));
                         jaldeLiaServerUrl = JaldeLiaNormalizeServerUrl(serverUrl);
+                        var result = await Task.Run(() => JaldeLiaPostJson("program-enroll.php", "", new Dictionary<string, object> { { "token", oneTimeToken }, { "server_url", serverUrl }, { "program_key", serverKey } }));
                         jaldeLiaProgramKey = Get(result, "program_key");
                         server.Text = jaldeLiaServerUrl;
                         key.Text = jaldeLiaProgramKey;
@@ -553,6 +553,7 @@ namespace OblaVan
                 jaldeLiaPendingTransfers.Clear();
                 return;
             }
+            activeJaldeLiaSession = false;
             bool closeTicket;
             string notes;
             if (!ShowJaldeLiaFinishDialog(out closeTicket, out notes)) { closeTicket = false; notes = ""; }
@@ -571,7 +572,6 @@ namespace OblaVan
             {
                 ShowModernMessage("Ticketabschluss fehlgeschlagen", exception.Message + "\r\n\r\nDas Ticket bleibt im Websystem unverändert; die lokale Sitzungszeit wurde gespeichert.", true);
             }
-            activeJaldeLiaSession = false;
             pendingJaldeLiaTicketId = 0;
             jaldeLiaPendingScreenshots.Clear();
             jaldeLiaPendingTransfers.Clear();
@@ -848,17 +848,7 @@ namespace OblaVan
             if (supportMode || connected || id.Length == 0 || secret.Length == 0) return false;
             session.Text = id;
             pin.Text = secret;
-            AvailableTarget target = FindAvailableTarget(id);
-            if (target != null && target.Unattended)
-            {
-                availableTargets.SelectedItem = target;
-                manualPasswordConnection = false;
-            }
-            else
-            {
-                manualPasswordConnection = true;
-            }
-            Task starting = StartSession();
+            Task starting = LaunchParallelTechnicianSession(id, secret, FindAvailableTarget(id), false, false, pendingJaldeLiaTicketId);
             return true;
         }
 

@@ -58,24 +58,21 @@ namespace OblaVan
 
         private static void VerifySigner(string path, string expectedThumbprint)
         {
+            string actual;
             try
             {
                 System.Security.Cryptography.X509Certificates.X509Certificate2 certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(
                     System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(path));
-                string actual = NormalizeHash(certificate.Thumbprint);
-                string expected = NormalizeHash(expectedThumbprint);
-                if (expected.Length == 0 || !string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase))
-                {
-                    throw new System.Security.Cryptography.CryptographicException("Die Codesignatur stammt nicht vom freigegebenen JALDELIA-Herausgeber.");
-                }
-            }
-            catch (System.Security.Cryptography.CryptographicException)
-            {
-                throw;
+                actual = NormalizeHash(certificate.Thumbprint);
             }
             catch (Exception exception)
             {
                 throw new System.Security.Cryptography.CryptographicException("Die Windows-Codesignatur des Updates konnte nicht geprüft werden.", exception);
+            }
+            string expected = NormalizeHash(expectedThumbprint);
+            if (expected.Length == 0 || !string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new System.Security.Cryptography.CryptographicException("Die Codesignatur stammt nicht vom freigegebenen JALDELIA-Herausgeber.");
             }
         }
 
@@ -138,6 +135,7 @@ namespace OblaVan
                 {
                     return;
                 }
+                await this.RefreshTechnicianIdentityFromJaldeLia();
                 this.jaldeLiaLaunchTimer.Start();
                 this.jaldeLiaAlertTimer.Start();
                 await this.RefreshJaldeLiaAlerts();
@@ -719,11 +717,11 @@ namespace OblaVan
                 });
                 this.ApplyJaldeLiaIdentity(result);
                 object idsObject;
-                object[] ids = result.TryGetValue("remote_device_ids", out idsObject) ? idsObject as object[] : null;
+                IList ids = result.TryGetValue("remote_device_ids", out idsObject) ? idsObject as IList : null;
                 this.jaldeLiaVisibleDeviceIds.Clear();
                 if (ids != null)
                 {
-                    for (int i = 0; i < ids.Length; i++)
+                    for (int i = 0; i < ids.Count; i++)
                     {
                         string value = Convert.ToString(ids[i]).Trim();
                         if (!string.IsNullOrWhiteSpace(value))

@@ -334,6 +334,7 @@ namespace OblaVan
                     }
                     await SaveJaldeLiaDeviceCatalog(device);
                     await SaveJaldeLiaDeviceCredential(device.Id, device.Name, device.Password);
+                    QueueJaldeLiaDeviceCatalogSync(true);
                     device.Name = name;
                     device.Group = groupName;
                     device.Password = pendingPassword;

@@ -203,6 +203,9 @@ namespace OblaVan {
                     videoRecordingWriter = writer;
                     videoRecordingPath = filePath;
                     videoStopQueued = false;
+                    videoRecordingClock = System.Diagnostics.Stopwatch.StartNew();
+                    videoRecordingFrames = 1;
+                    videoRecordingLastFrame = firstJpeg;
                 }
                 technicianToolbarVideo.BackColor = Color.FromArgb(166, 34, 34);
                 technicianToolbarHints.SetToolTip(technicianToolbarVideo, "Videoaufnahme beenden und speichern");
@@ -232,12 +235,15 @@ namespace OblaVan {
                 if (videoRecordingWriter == null) {
                     return;
                 }
+                FillVideoRecordingUntilNow();
                 long projectedSize = (long)videoRecordingWriter.BytesWritten + jpegFrame.Length + 24L;
                 if (projectedSize > MaxVideoRecordingBytes) {
                     requestStop = true;
                 } else {
                     try {
                         videoRecordingWriter.AddFrame(jpegFrame);
+                        videoRecordingFrames++;
+                        videoRecordingLastFrame = jpegFrame;
                     } catch {
                         requestStop = true;
                     }
@@ -254,7 +260,7 @@ namespace OblaVan {
             lock (videoRecordingLock) {
                 filePath = videoRecordingPath;
                 if (videoRecordingWriter != null) {
-                    try { videoRecordingWriter.Complete(); } catch { }
+                    try { FillVideoRecordingUntilNow(); videoRecordingWriter.Complete(); } catch { }
                 }
                 videoRecordingWriter = null;
                 videoRecordingPath = "";
@@ -269,6 +275,18 @@ namespace OblaVan {
                 status.Text = "Videoaufnahme beendet";
             }
             return filePath;
+        }
+        // Die AVI hat eine feste Bildrate, Delta-Bilder kommen aber nur bei Änderungen: bis jetzt wird das letzte Bild
+        // wiederholt, damit die Aufnahme so lange läuft wie die Sitzung. Der Aufrufer hält videoRecordingLock.
+        System.Diagnostics.Stopwatch videoRecordingClock;
+        int videoRecordingFrames;
+        byte[] videoRecordingLastFrame;
+        void FillVideoRecordingUntilNow() {
+            long due = videoRecordingClock.ElapsedMilliseconds * (1000 / AdaptiveCaptureIntervals[4]) / 1000;
+            while (videoRecordingFrames < due && videoRecordingWriter.BytesWritten + videoRecordingLastFrame.Length + 24L <= MaxVideoRecordingBytes) {
+                videoRecordingWriter.AddFrame(videoRecordingLastFrame);
+                videoRecordingFrames++;
+            }
         }
         void HandleVideoRecordingSizeLimit() {
             if (videoRecordingWriter == null || IsDisposed) {
@@ -296,7 +314,7 @@ namespace OblaVan {
             Button close = ModernPrimaryButton("Schließen", width - 110, height - 45, 90);
             open.Enabled = !String.IsNullOrWhiteSpace(path);
             open.Click += delegate {
-                try { System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + path + "\""); } catch (Exception ex) { Log("Ordner konnte nicht geöffnet werden: " + ex.Message); }
+                try { System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + path + "\""); } catch (Exception ex) { Log("Ordner konnte nicht geöffnet werden: " + ex.Message); ShowModernMessage("Ordner konnte nicht geöffnet werden", ex.Message, true); }
                 dialog.Close();
             };
             close.Click += delegate { dialog.Close(); };

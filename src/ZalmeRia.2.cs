@@ -28,7 +28,7 @@ public sealed partial class RemoteForm : Form
             this.waitingForPeerReconnect = false;
             if (this.isHost)
             {
-                await this.HandleLastTechnicianLeft();
+                await this.RotateSupportPasswordAfterDisconnect();
             }
             else
             {

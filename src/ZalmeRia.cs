@@ -121,6 +121,7 @@ namespace OblaVan
                 return;
             }
             RemoteForm host = new RemoteForm(true, true);
+            host.relay.Text = relay.Text.Trim();
             host.ConfigureTransientTechnicianShare(technicianDeviceId, technicianAccessPassword);
             host.FormClosed += delegate { technicianShareHost = null; if (!IsDisposed) BeginInvoke(new Action(() => SetTechnicianShareButton(false))); };
             technicianShareHost = host;

@@ -13,6 +13,13 @@ if [ ! -f "$certs/stand-in.pfx" ]; then
   openssl pkcs12 -export -passout pass: -inkey "$certs/stand-in.key" -in "$certs/stand-in.crt" -out "$certs/stand-in.pfx"
 fi
 if command -v cert-sync >/dev/null; then
+  # cert-sync keeps an older certificate of the same subject: drop it when the stand-in certificate was made anew.
+  hash=$(openssl x509 -in "$certs/stand-in.crt" -noout -subject_hash)
+  for trusted in /usr/share/.mono/new-certs/Trust/$hash.0 "$HOME/.config/.mono/new-certs/Trust/$hash.0"; do
+    if [ -f "$trusted" ] && ! cmp -s <(openssl x509 -in "$trusted" -outform DER) <(openssl x509 -in "$certs/stand-in.crt" -outform DER); then
+      rm -f "$trusted"
+    fi
+  done
   cert-sync --quiet "$certs/stand-in.crt" 2>/dev/null || cert-sync --quiet --user "$certs/stand-in.crt"
 fi
 if ! grep -q "updates.support-desk.example" /etc/hosts 2>/dev/null; then

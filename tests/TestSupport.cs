@@ -15,7 +15,7 @@ namespace JaldeLia.Tests
     /// <summary>
     /// Runs the program's forms on one STA thread with a message loop, as Mono needs for WinForms.
     /// Every test reaches the forms only through this thread. HOME and the XDG folders point at a
-    /// fresh folder per test run, so settings, logs, screenshots and downloads never touch the user's own.
+    /// fresh folder per test run, so settings, logs, screenshots and videos never touch the user's own.
     /// </summary>
     public static class Ui
     {
@@ -28,6 +28,9 @@ namespace JaldeLia.Tests
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+            // Mono reads HOME only once at start; the user folders follow these variables at every call.
+            foreach (string folder in new[] { "PICTURES", "VIDEOS", "DOCUMENTS", "DESKTOP", "DOWNLOAD", "MUSIC" })
+                Environment.SetEnvironmentVariable("XDG_" + folder + "_DIR", Path.Combine(Home, folder.Substring(0, 1) + folder.Substring(1).ToLowerInvariant()));
             ManualResetEventSlim ready = new ManualResetEventSlim();
             SynchronizationContext captured = null;
             Thread thread = new Thread(() =>
@@ -171,7 +174,7 @@ namespace JaldeLia.Tests
         {
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
             {
-                if (!form.Modal || form.IsDisposed || seen.Contains(form)) continue;
+                if (!form.Modal || !form.Visible || form.IsDisposed || seen.Contains(form)) continue;
                 seen.Add(form);
                 string text = form.Text + " | " + string.Join(" | ", AllControls(form).Where(c => c is Label || c is TextBox).Select(c => c.Text));
                 List<Func<Form, bool>> current;

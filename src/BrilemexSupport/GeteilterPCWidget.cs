@@ -92,14 +92,18 @@ namespace OblaVan
             if(target==null||String.IsNullOrWhiteSpace(serviceName)) return;
             if(!ConfirmModern("Windows-Dienst neu starten","Der Dienst „"+serviceName+"“ wird am Ziel-PC beendet und neu gestartet. Laufende Funktionen dieses Dienstes werden unterbrochen.","Weiter")) return;
             if(!ConfirmModern("Letzte Sicherheitsbestätigung","Soll der freigegebene Dienst „"+serviceName+"“ jetzt wirklich neu gestartet werden?","Dienst neu starten")) return;
-            string result=await SendServiceMonitorRelayRequest(target,"service-restart",new Dictionary<string,object>{{"service",serviceName}});
+            string result;
+            try { result=await SendServiceMonitorRelayRequest(target,"service-restart",new Dictionary<string,object>{{"service",serviceName}}); }
+            catch(Exception ex) { ShowModernMessage("Dienstneustart fehlgeschlagen",ex.Message,true); return; }
             ShowModernMessage("Dienstneustart",String.IsNullOrWhiteSpace(result)?"Der Dienst wurde auf dem Ziel-PC neu gestartet.":result,false);
         }
 
         private async Task ConfigureRemoteServiceMonitoring(AvailableTarget target,bool enabled,string services,string tasks,string schedules,string taskSchedules)
         {
-            string result=await SendServiceMonitorRelayRequest(target,"service-monitor-config",new Dictionary<string,object>{
-                {"enabled",enabled},{"services",services},{"tasks",tasks},{"schedules",schedules},{"taskSchedules",taskSchedules}});
+            string result;
+            try { result=await SendServiceMonitorRelayRequest(target,"service-monitor-config",new Dictionary<string,object>{
+                {"enabled",enabled},{"services",services},{"tasks",tasks},{"schedules",schedules},{"taskSchedules",taskSchedules}}); }
+            catch(Exception ex) { ShowModernMessage("Dienstüberwachung nicht übernommen",ex.Message,true); return; }
             ShowModernMessage("Dienstüberwachung",enabled?"Die Dienstüberwachung wurde an den Ziel-PC übertragen.":"Die Dienstüberwachung wurde am Ziel-PC deaktiviert.",false);
             await Task.Delay(350);
             await LoadAvailableTargets();

@@ -13,6 +13,8 @@ namespace OblaVan {
                 .Append('|')
                 .Append(collapsedDeviceGroupsEncoded)
                 .Append('|')
+                .Append(technicianGroupsEncoded)
+                .Append('|')
                 .Append(jaldeLiaShowOfflineDevices ? '1' : '0');
 
             foreach (object item in availableTargets.Items) {
@@ -41,7 +43,7 @@ namespace OblaVan {
 
             foreach (KnownDevice known in ordered) {
                 AvailableTarget target = FindAvailableTarget(known.Id);
-                if (!MatchesDeviceSearch(known.Name, known.Id, known.Group,
+                if (!IsJaldeLiaDeviceVisible(known.Id) || !MatchesDeviceSearch(known.Name, known.Id, known.Group,
                     target == null ? known.ComputerName : target.ComputerName,
                     target == null ? known.WindowsUser : target.WindowsUser,
                     target == null ? known.WindowsVersion : target.WindowsVersion,

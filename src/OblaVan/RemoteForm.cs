@@ -245,7 +245,7 @@ namespace OblaVan
                 string logDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JaldeLia");
                 Directory.CreateDirectory(logDirectory);
                 string transferDirection = TransferDirection(direction);
-                string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + session.Text.Trim().ToUpperInvariant() + "\t" + transferDirection + "\t" + relativePath.Replace('\t', ' ') + "\t" + size + "\t" + (ticketEligible ? "Ticket-Anhang möglich" : "Nur Ticket-Protokoll (>10 MB)") + "\t" + result + Environment.NewLine;
+                string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + (isHost ? supportDeviceId : session.Text).Trim().ToUpperInvariant() + "\t" + transferDirection + "\t" + relativePath.Replace('\t', ' ') + "\t" + size + "\t" + (ticketEligible ? "Ticket-Anhang möglich" : "Nur Ticket-Protokoll (>10 MB)") + "\t" + result + Environment.NewLine;
                 lock (transferLogLock)
                 {
                     File.AppendAllText(Path.Combine(logDirectory, "RemoteTransfers.log"), line, Encoding.UTF8);
@@ -446,8 +446,8 @@ namespace OblaVan
             double total = Math.Max(1, (double)info.AvailablePhysicalMemory + info.TotalPhysicalMemory - info.AvailablePhysicalMemory);
             double usedMemory = Math.Max(0, info.TotalPhysicalMemory - info.AvailablePhysicalMemory);
             double memoryPercent = 100.0 * usedMemory / total;
-            string systemRoot = Path.GetPathRoot(Environment.SystemDirectory);
-            if (string.IsNullOrEmpty(systemRoot)) systemRoot = Path.GetPathRoot(Path.GetTempPath()); // Mono/Linux: kein Windows-Systemverzeichnis
+            // Mono/Linux: kein Windows-Systemverzeichnis (leer, GetPathRoot("") wirft), dann das Laufwerk des Temp-Ordners.
+            string systemRoot = Path.GetPathRoot(string.IsNullOrEmpty(Environment.SystemDirectory) ? Path.GetTempPath() : Environment.SystemDirectory);
             DriveInfo drive = new DriveInfo(systemRoot);
             double diskPercent = drive.TotalSize > 0 ? 100.0 * (drive.TotalSize - drive.AvailableFreeSpace) / drive.TotalSize : 0;
             double cpuPercent = await JaldeLiaApp.CatalogClient.GetCpuPercent();
@@ -483,7 +483,7 @@ namespace OblaVan
                     {"freeBytes", candidate.AvailableFreeSpace},
                     {"usedBytes", candidate.TotalSize - candidate.AvailableFreeSpace},
                     {"usedPercent", (100.0 * (candidate.TotalSize - candidate.AvailableFreeSpace) / candidate.TotalSize)},
-                    {"systemDrive", string.Equals(candidate.Name, Path.GetPathRoot(Environment.SystemDirectory), StringComparison.OrdinalIgnoreCase)}
+                    {"systemDrive", string.Equals(candidate.Name, systemRoot, StringComparison.OrdinalIgnoreCase)}
                 });
             }
 
@@ -502,7 +502,17 @@ namespace OblaVan
             }
 
             List<Dictionary<string, object>> failedServices = new List<Dictionary<string, object>>();
-            foreach (Dictionary<string, object> service in serviceSnapshot)
+            IEnumerable<Dictionary<string, object>> services;
+            try
+            {
+                services = serviceSnapshot;
+            }
+            catch (MissingMethodException)
+            {
+                // Mono kennt ServiceController.StartType nicht; die übrige Telemetrie geht trotzdem hinaus.
+                services = new List<Dictionary<string, object>>();
+            }
+            foreach (Dictionary<string, object> service in services)
             {
                 string currentState = Convert.ToString(service["Status"]);
                 string startupType = Convert.ToString(service["StartType"]);

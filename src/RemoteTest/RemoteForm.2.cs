@@ -89,6 +89,7 @@ namespace OblaVan
                                 using (var regionStream = new MemoryStream(region))
                                 using (var decodedRegion = Image.FromStream(regionStream))
                                 {
+                                    graphics.SetClip(new Rectangle(x, y, width, height));
                                     graphics.DrawImage(decodedRegion, new Rectangle(x, y, width, height));
                                 }
                             }

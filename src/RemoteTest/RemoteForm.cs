@@ -561,6 +561,9 @@ namespace OblaVan
                         {"fileId", fileId.ToString("N")},
                         {"actualSize", item.Size.ToString()}
                     });
+                    WriteTransferLog("Gesendet", item.RelativePath,
+                        item.Size, item.Size <= TicketAttachmentLimit,
+                        "Erfolgreich");
                 }
                 await SendJson(new Dictionary<string, object> {
                     {"type", "transfer-end"},
@@ -611,7 +614,7 @@ namespace OblaVan
                     }
                 }
                 transferCancel = null;
-                SetTransferButtons(connected);
+                SetTransferButtons(false);
             }
         }
 

@@ -81,28 +81,12 @@ private List<SupportConnectionEntry> ReadSupportConnectionLog() {
         private void InitializeUpdates() {
             CompletePendingUpdateLog();
             if (dedicatedTechnicianSession || transientTechnicianShare || serviceSystemAgent || serviceUserAgent) return;
-            Shown += async delegate {
-                await Task.Delay(1800).ConfigureAwait(true);
-                await CheckForStartupUpdate().ConfigureAwait(true);
-            };
+            Load += RemoteForm_Load;
         }
         private bool ProcessUpdateMessage(string type, Dictionary<string, object> message) {
             if (type != "update-request") return false;
             if (!supportMode || !isHost) return true;
-            BeginInvoke(new Action(async delegate {
-                try {
-                    UpdateManifest manifest = await LoadUpdateManifest(true).ConfigureAwait(true);
-                    RememberManifest(true, manifest);
-                    if (!IsNewerVersion(manifest.version, JaldeLiaVersion)) {
-                        ReportUpdateStage("idle", "Support-Client ist aktuell: v" + JaldeLiaVersion, 0, true);
-                        return;
-                    }
-                    ReportUpdateStage("received", "Update-Anforderung empfangen · v" + manifest.version + " wird vorbereitet", 0, true);
-                    await DownloadAndStartUpdate(manifest, true).ConfigureAwait(true);
-                } catch (Exception ex) {
-                    ReportUpdateStage("failed", (ex.InnerException != null ? ex.InnerException.Message : ex.Message), 0, true);
-                }
-            }));
+            BeginInvoke(new Action(delegate { handleJaldeLiaCommand(message); }));
             return true;
         }
         private Form ShowBulkUpdateProgress(int count, string version, out Label progressText, out ListBox progressList) {

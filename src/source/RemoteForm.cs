@@ -53,6 +53,7 @@ namespace OblaVan
                     SaveSettings();
                 }
                 SetUi(false, "Verbindung wird aufgebaut …");
+                UpdateTaskAccess();
                 await EnsureOptionalTailscale();
                 cancel = new CancellationTokenSource();
                 socket = await ConnectWebSocketForCurrentUser(new Uri(relay.Text.Trim()), cancel.Token);

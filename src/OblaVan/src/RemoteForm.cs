@@ -29,46 +29,7 @@ namespace OblaVan
       button.Text = "Prüfe...";
       try
       {
-        Uri uri = new Uri(address);
-        if (uri.Scheme != "wss" && uri.Scheme != "ws")
-          throw new ArgumentException("Die Relay-Adresse muss mit wss:// oder ws:// beginnen.");
-        if (!uri.AbsolutePath.TrimEnd('/').EndsWith("/ws", StringComparison.OrdinalIgnoreCase))
-          throw new ArgumentException("Die Relay-Adresse muss auf /ws enden.");
-
-        await Task.Run(() => JaldeLiaWebSocket.CheckTlsProfile(address));
-        Uri probeUri = new Uri(JaldeLiaWebSocket.BuildRelayUrl(address, "host", "VERBINDUNGTEST", "relaytest"));
-        using (JaldeLiaWebSocket probe = new JaldeLiaWebSocket(JaldeLiaWebSocket.ProtocolProgram))
-          await probe.ConnectAsync(probeUri, CancellationToken.None);
-
-        string technicianText = "";
-        if (technicianTest)
-        {
-          string password;
-          await RefreshTechnicianIdentityFromJaldeLia();
-          if (!JaldeLiaApiConfigured() || string.IsNullOrWhiteSpace(jaldeLiaProgramKey))
-            throw new InvalidOperationException("Es ist kein persönlicher JaldeLia-Login vorhanden. Bitte zuerst mit dem Benutzerkonto anmelden.");
-          HttpResponse accessResponse = await JaldeLiaRequest("POST", "api/remote_access.php?action=connect-details", new
-          {
-            device_uid = technicianDeviceId,
-            program_key = jaldeLiaProgramKey
-          }, true);
-          if (accessResponse.Json != null
-            && accessResponse.Json.Has("data")
-            && accessResponse.Json["data"].Has("password"))
-            password = Esc(accessResponse.Json["data"]["password"]);
-          else
-            throw new InvalidOperationException(
-              "Ihr JALDELIA-Benutzerkonto wurde nicht für Fernwartung freigeschaltet. " +
-              "Die Anmeldung allein reicht nicht aus.");
-
-          string relayDeviceId = null;
-          string registrationInfo = null;
-          bool deviceRegistered = await Task.Run(() => TryRegisterRelayDevice(address, out relayDeviceId, out registrationInfo));
-          technicianText = deviceRegistered
-            ? "\r\nTechniker-Test: persönlicher Zugang des Benutzers erfolgreich geprüft; Techniker-PC registriert."
-            : "\r\n\r\nJALDELIA-API-Zugang und Relay-Endpunkt sind erreichbar.\r\nHinweis: Relay-Registrierung: " + JaldeLiaWebSocket.UserFriendlyMessage(registrationInfo);
-        }
-
+        string technicianText = await CheckRelayAddress(address, technicianTest);
         MessageBox.Show(
           "Der Relay-Endpunkt ist erreichbar, TLS wurde geprüft und das Fernwartungsprotokoll akzeptiert." + technicianText,
           "Relay-Test erfolgreich",
@@ -85,6 +46,52 @@ namespace OblaVan
         button.Text = oldText;
         UpdateTechnicianButtons();
       }
+    }
+
+    // Relay-Adresse, TLS, Fernwartungsprotokoll und beim Techniker-Test den persönlichen JALDELIA-Zugang prüfen;
+    // liefert den Zusatztext des Techniker-Tests, Fehler als Ausnahme.
+    async Task<string> CheckRelayAddress(string address, bool technicianTest)
+    {
+      Uri uri = new Uri(address);
+      if (uri.Scheme != "wss" && uri.Scheme != "ws")
+        throw new ArgumentException("Die Relay-Adresse muss mit wss:// oder ws:// beginnen.");
+      if (!uri.AbsolutePath.TrimEnd('/').EndsWith("/ws", StringComparison.OrdinalIgnoreCase))
+        throw new ArgumentException("Die Relay-Adresse muss auf /ws enden.");
+
+      await Task.Run(() => JaldeLiaWebSocket.CheckTlsProfile(address));
+      Uri probeUri = new Uri(JaldeLiaWebSocket.BuildRelayUrl(address, "host", "VERBINDUNGTEST", "relaytest"));
+      using (JaldeLiaWebSocket probe = new JaldeLiaWebSocket(JaldeLiaWebSocket.ProtocolProgram))
+        await probe.ConnectAsync(probeUri, CancellationToken.None);
+
+      string technicianText = "";
+      if (technicianTest)
+      {
+        string password;
+        await RefreshTechnicianIdentityFromJaldeLia();
+        if (!JaldeLiaApiConfigured() || string.IsNullOrWhiteSpace(jaldeLiaProgramKey))
+          throw new InvalidOperationException("Es ist kein persönlicher JaldeLia-Login vorhanden. Bitte zuerst mit dem Benutzerkonto anmelden.");
+        HttpResponse accessResponse = await JaldeLiaRequest("POST", "api/remote_access.php?action=connect-details", new
+        {
+          device_uid = technicianDeviceId,
+          program_key = jaldeLiaProgramKey
+        }, true);
+        if (accessResponse.Json != null
+          && accessResponse.Json.Has("data")
+          && accessResponse.Json["data"].Has("password"))
+          password = Esc(accessResponse.Json["data"]["password"]);
+        else
+          throw new InvalidOperationException(
+            "Ihr JALDELIA-Benutzerkonto wurde nicht für Fernwartung freigeschaltet. " +
+            "Die Anmeldung allein reicht nicht aus.");
+
+        string relayDeviceId = null;
+        string registrationInfo = null;
+        bool deviceRegistered = await Task.Run(() => TryRegisterRelayDevice(address, out relayDeviceId, out registrationInfo));
+        technicianText = deviceRegistered
+          ? "\r\nTechniker-Test: persönlicher Zugang des Benutzers erfolgreich geprüft; Techniker-PC registriert."
+          : "\r\n\r\nJALDELIA-API-Zugang und Relay-Endpunkt sind erreichbar.\r\nHinweis: Relay-Registrierung: " + JaldeLiaWebSocket.UserFriendlyMessage(registrationInfo);
+      }
+      return technicianText;
     }
 
     async Task<HttpResponse> JaldeLiaRequest(string method, string pathWithQuery, object body, bool authenticated)
@@ -938,12 +945,17 @@ namespace OblaVan
 
     const int VK_LWIN = 0x5B, VK_RWIN = 0x5C, VK_LMENU = 0xA4, VK_RMENU = 0xA5;
 
+    // Tasten des Sitzungsfensters und des Tastatur-Hooks laufen durch die Tastenbehandlung dieses Formulars
+    // (Bedienfeld, Alt+^, Alt+Pfeil unten = Strg+Alt+Entf, Live-Eingabe); beim Loslassen folgt die Zwischenablage.
     async Task ForwardShortcut(KeyEventArgs e, bool down)
     {
       if (down)
-        await HandleRemoteKeyDown(e);
-      else
-        await HandleRemoteKeyUp(e);
+      {
+        OnKeyDown(e);
+        return;
+      }
+      OnKeyUp(e);
+      await HandleRemoteKeyUp(e);
     }
 
     void RemoveTechnicianKeyboardHook(bool releaseRemoteKeys)

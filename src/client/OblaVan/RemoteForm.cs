@@ -65,9 +65,9 @@ namespace OblaVan
                 return;
             }
 
-            await SendJson(new Dictionary<string, object> { { "type", "display-wallpaper" }, { "hidden", technicianHideWallpaper.Checked } });
             technicianToolbarState.Text = technicianHideWallpaper.Checked ? "● Desktop-Hintergrund wird ausgeblendet …" : "● Desktop-Hintergrund wird wiederhergestellt …";
             technicianHideWallpaper.Text = technicianHideWallpaper.Checked ? "Client-Hintergrund anzeigen" : "Client-Hintergrund ausblenden";
+            await SendJson(new Dictionary<string, object> { { "type", "display-wallpaper" }, { "hidden", technicianHideWallpaper.Checked } });
         }
 
         private void HandleRemoteWallpaperResult(Dictionary<string, object> message)

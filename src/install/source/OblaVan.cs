@@ -124,6 +124,8 @@ namespace OblaVan
 
         void UpdateServiceMonitoringTimer()
         {
+            // Relay-Nachrichten kommen außerhalb des UI-Threads an; der Formular-Timer läuft nur im UI-Thread.
+            if (InvokeRequired) { BeginInvoke(new Action(UpdateServiceMonitoringTimer)); return; }
             if (!supportMode || !unattendedEnabled || !serviceMonitoringEnabled || (monitoredServices.Count == 0 && monitoredTasks.Count == 0))
             {
                 serviceMonitorTimer.Stop();

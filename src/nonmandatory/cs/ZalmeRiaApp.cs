@@ -149,6 +149,7 @@ namespace OblaVan
             }
             bool available = manifest != null && IsNewerVersion(manifest.version, JaldeLiaVersion);
             SetLocalUpdateState(available ? "available" : "current", available ? "Update erforderlich · v" + manifest.version + " verfügbar" : "Aktuell · installiert v0.31.10 · Server v" + manifest.version);
+            WriteUpdateDiagnostic("MANUAL_CHECK_RESULT", "Server=v" + manifest.version + " · installiert=v" + JaldeLiaVersion + " · " + (available ? "Update verfügbar" : "Aktuell"));
             if (!ShowManualUpdateResult(manifest, available)) { return; }
             try { await DownloadAndStartUpdate(manifest, false); }
             catch (Exception exception)

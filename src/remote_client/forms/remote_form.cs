@@ -47,7 +47,7 @@ namespace OblaVan
         {
             if (type == "ta-config" && supportMode && isHost)
             {
-                HandleTaConfigurationAsync(message);
+                BeginInvoke(new Action(delegate { HandleTaConfigurationAsync(message); }));
                 return true;
             }
             if (type == "ta-operation" && supportMode && isHost)
@@ -396,7 +396,7 @@ namespace OblaVan
         static IEnumerable<string> SelectTaFiles(string root)
         {
             List<string> files = new List<string>();
-            string rootName = new DirectoryInfo(root).Name;
+            string rootName = root.Substring(root.LastIndexOf('\\') + 1);
             try
             {
                 if (rootName.Equals("TA-Log", StringComparison.OrdinalIgnoreCase))

@@ -185,7 +185,7 @@ private async Task RestartSupportSession() {
     if(target.Length==0) return;
     SaveSettings();
     if(supportMode) supportHasConnected=false;
-    if(session!=null) {
+    if(connected) {
         StopSession("Verbindung wird neu aufgebaut …");
         await Task.Delay(350);
     }
