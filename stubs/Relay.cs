@@ -1,5 +1,5 @@
 // Stand-in of the JaldeLia WebSocket relay (setting "relay", product default wss://relay.helpdesk.example/ws), reached
-// as ws://127.0.0.1:8780/ws. For the relay session jobs B1–B11 and the remote input jobs C1–C4, and for the one-shot
+// as ws://127.0.0.1:8780/ws (and as wss://relay.helpdesk.example/ws once run.sh has mapped that name). For the relay session jobs B1–B11 and the remote input jobs C1–C4, and for the one-shot
 // requests the programs send through the relay (target list, technician PC registration, service/task/TA/update requests,
 // TA operations over HTTP). Written from what the client code sends and expects; keeps its state in memory only.
 //   join (role host|technician, channel data|control) -> joined | error {code: wrong-pin, offline, locked, not-allowed}
@@ -63,12 +63,13 @@ namespace JaldeLiaStandIns
 
         public static void Map(WebApplication app)
         {
-            string port = "*:" + Ports.Relay;
-            app.Map("/ws", (RequestDelegate)Accept).RequireHost(port);
+            // Also under the product default wss://relay.helpdesk.example/ws, which run.sh maps to 127.0.0.1.
+            string[] hosts = { "*:" + Ports.Relay, "relay.helpdesk.example:" + Ports.UpdateHost };
+            app.Map("/ws", (RequestDelegate)Accept).RequireHost(hosts);
             foreach (string path in new[] { "/api/ta-operation", "/relay/api/ta-operation" })
             {
-                app.MapPost(path, (Func<HttpContext, Task<IResult>>)StartTaOperation).RequireHost(port);
-                app.MapGet(path + "/{id}", (string id) => ReadTaOperation(id)).RequireHost(port);
+                app.MapPost(path, (Func<HttpContext, Task<IResult>>)StartTaOperation).RequireHost(hosts);
+                app.MapGet(path + "/{id}", (string id) => ReadTaOperation(id)).RequireHost(hosts);
             }
         }
 

@@ -105,7 +105,10 @@ namespace JaldeLia.Tests
             try
             {
                 object[] devices = Ui.Run(() => Priv.Get<IEnumerable>(restarted, "knownDevices").Cast<object>().ToArray());
-                Assert.Equal(new[] { firstId + "|Kasse 2|Kasse|Geheim-123" }, devices.Select(d => string.Join("|", new[] { "Id", "Name", "Group", "Password" }.Select(n => Priv.Get<string>(d, n)))));
+                // Other test forms in this process may have saved their own devices meanwhile: only these two count.
+                string[] rows = devices.Select(d => string.Join("|", new[] { "Id", "Name", "Group", "Password" }.Select(n => Priv.Get<string>(d, n)))).ToArray();
+                Assert.Contains(firstId + "|Kasse 2|Kasse|Geheim-123", rows);
+                Assert.DoesNotContain(rows, row => row.StartsWith(secondId + "|"));
             }
             finally { Ui.Close(restarted); }
         }

@@ -102,7 +102,7 @@ namespace JaldeLia.Tests
                 Ui.Await(() => Priv.CallAsync(s.Technician, "ForwardTechnicianHookKey", true, 0x41, 0x1E, false));
                 // Verliert das Sitzungsfenster den Fokus, werden die noch gedrückten Tasten am Ziel-PC gelöst.
                 Ui.Run(() => Priv.Call(s.Technician, "RemoveTechnicianKeyboardHook", true));
-                Assert.True(Ui.WaitFor(() => HostReports(mark).Contains("{\"type\":\"key-up\",\"key\":91,") && HostReports(mark).Contains("{\"type\":\"key-up\",\"key\":65,"), 8000), HostReports(mark));
+                Assert.True(Ui.WaitFor(() => new[] { "key-down\",\"key\":65,", "key-up\",\"key\":91,", "key-up\",\"key\":65," }.All(HostReports(mark).Contains), 8000), HostReports(mark));
                 string reports = HostReports(mark);
                 Assert.Contains("{\"type\":\"key-down\",\"key\":91,\"scan\":91,\"extended\":true}", reports);
                 Assert.Contains("{\"type\":\"key-down\",\"key\":65,", reports);

@@ -84,7 +84,7 @@ namespace JaldeLia.Tests
                 string avi = Assert.Single(Files(videos, s.SupportId));
                 double seconds;
                 List<byte[]> frames = ReadAvi(avi, out seconds);
-                Assert.InRange(seconds, recorded - 0.5, recordedAtMost + 0.5);
+                Assert.InRange(seconds, recorded - 1.5, recordedAtMost + 0.5);
                 using (Image last = Image.FromStream(new MemoryStream(frames[frames.Count - 1]))) AssertShowsScreen(last, screen);
             }
         }

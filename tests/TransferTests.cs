@@ -268,8 +268,10 @@ namespace JaldeLia.Tests
                 PollOnly(s.Support, s.Technician);
                 Ui.Run(() => Clipboard.SetFileDropList(new StringCollection { copied }));
                 Assert.True(Ui.WaitFor(() => Status(s.Technician) == "Dateien sind in der lokalen Zwischenablage · mit Strg+V am gewünschten Ort einfügen.", 15000));
-                Assert.Equal(Received(Path.GetFileName(copied)), Ui.Run(() => Priv.Get<string>(s.Technician, "lastClipboardFiles")));
-                Assert.Equal(File.ReadAllBytes(copied), File.ReadAllBytes(Received(Path.GetFileName(copied))));
+                // Both programs share this process's clipboard, so the support side may see the pasted list and send it again.
+                string pasted = Ui.Run(() => Priv.Get<string>(s.Technician, "lastClipboardFiles"));
+                Assert.Contains(pasted, NewBatches().Select(batch => Path.Combine(batch, Path.GetFileName(copied))));
+                Assert.Equal(File.ReadAllBytes(copied), File.ReadAllBytes(pasted));
             }
         }
 
