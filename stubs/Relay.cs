@@ -1,7 +1,8 @@
 // Stand-in of the JaldeLia WebSocket relay (setting "relay", product default wss://relay.helpdesk.example/ws), reached
-// as ws://127.0.0.1:8780/ws (and as wss://relay.helpdesk.example/ws once run.sh has mapped that name). For the relay session jobs B1–B11 and the remote input jobs C1–C4, and for the one-shot
-// requests the programs send through the relay (target list, technician PC registration, service/task/TA/update requests,
-// TA operations over HTTP). Written from what the client code sends and expects; keeps its state in memory only.
+// as ws://127.0.0.1:8780/ws (and as wss://relay.helpdesk.example/ws once run.sh has mapped that name). For the relay
+// session jobs B1–B11 and the remote input jobs C1–C4, and for the one-shot requests the programs send through the relay
+// (target list, technician PC registration, service/task/TA/update requests, TA operations over HTTP). Written from what
+// the client code sends and expects; keeps its state in memory only.
 //   join (role host|technician, channel data|control) -> joined | error {code: wrong-pin, offline, locked, not-allowed}
 //   host: connection-approval, rotate-pin, remote-access-lock are consumed; host-telemetry and update-status are kept
 //   (for the target list) and forwarded; a host answer carrying the requestId of a pending one-shot answers that one-shot.

@@ -127,6 +127,7 @@ namespace JaldeLia.Tests
                     Later(() => Priv.Find<Button>(folder, "OK").PerformClick());
                     Assert.True(Ui.WaitFor(() => received("c.txt") != null), "Ordner angekommen");
                     Assert.Equal("Beleg C", File.ReadAllText(received("c.txt")));
+                    Assert.True(Ui.WaitFor(() => Priv.Get<Label>(s.Support, "transferStatus").Text.StartsWith("Dateiübertragung abgeschlossen")));
 
                     Click(s.Support, "supportDownloads");
                     Assert.StartsWith("Downloadordner konnte nicht geöffnet werden: ", Ui.Run(() => Priv.Get<Label>(s.Support, "transferStatus").Text));
