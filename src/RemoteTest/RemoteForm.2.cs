@@ -168,7 +168,7 @@ namespace OblaVan
             if (type == "frame-key-request" && isHost)
             {
                 ResetDeltaEncoder();
-                BeginInvoke((Action)(async () => await SendFrameAsync()));
+                BeginInvoke((Action)(async () => await SendFrame(false)));
                 return true;
             }
             return false;
