@@ -238,7 +238,7 @@ namespace OblaVan
         private Dictionary<Guid, IncomingFile> incomingFiles = new Dictionary<Guid, IncomingFile>();
         private Dictionary<Guid, TaskCompletionSource<bool>> fileReady = new Dictionary<Guid, TaskCompletionSource<bool>>();
         private object fileReadyLock = new object();
-        private object transferLogLock = new object();
+        private static readonly object transferLogLock = new object();
         private object transferPeerLock = new object();
         private object transferQueueLock = new object();
         private HashSet<Guid> clipboardPasteBatches = new HashSet<Guid>();
