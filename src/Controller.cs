@@ -681,19 +681,7 @@ namespace OblaVan
                 ShowModernMessage("JALDELIA API", "Bitte zuerst in den Einstellungen Web-Adresse und Programmschlüssel eintragen.", true);
                 return;
             }
-            try
-            {
-                string path = ticketId > 0 ? "index.php?action=ticket&id=" + ticketId : "index.php?action=tickets";
-                var payload = JaldeLiaPostJson("program-login.php", "", new Dictionary<string, object> { { "return", path } });
-                string url = Get(payload, "login_url");
-                Uri parsedUrl;
-                if (!Uri.TryCreate(url, UriKind.Absolute, out parsedUrl) || !String.Equals(parsedUrl.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("JALDELIA lieferte keine sichere Anmeldeadresse.");
-                Process.Start(url);
-            }
-            catch (Exception exception)
-            {
-                ShowModernMessage("JALDELIA Web konnte nicht geöffnet werden", exception.Message, true);
-            }
+            OpenJaldeLiaWebPath(ticketId > 0 ? "index.php?action=ticket&id=" + ticketId : "index.php?action=tickets");
         }
 
         void OpenJaldeLiaWebPath(string path)

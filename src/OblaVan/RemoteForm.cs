@@ -797,6 +797,8 @@ namespace OblaVan
             {
                 await LoadAvailableTargets();
             };
+            taCardBlinkTimer.Interval = 650;
+            taCardBlinkTimer.Tick += TaCardBlinkTimerTick;
             Shown += RemoteForm_Shown;
         }
     }

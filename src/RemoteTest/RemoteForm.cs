@@ -726,28 +726,12 @@ namespace OblaVan
 
         private async Task SendDataJson(object value)
         {
-            string canonical = json.Serialize(value);
-            await SendBytes(Encoding.UTF8.GetBytes(canonical));
+            await SendJson(value);
         }
 
         private async Task SendBinary(byte[] packet)
         {
-            if (!connected)
-            {
-                return;
-            }
-            try
-            {
-                await Send(packet, WebSocketMessageType.Binary);
-            }
-            catch (WebSocketException)
-            {
-                StopSession("Verbindung wurde beendet.");
-            }
-            catch (ObjectDisposedException)
-            {
-                StopSession("Verbindung wurde beendet.");
-            }
+            await SendBytes(packet, WebSocketMessageType.Binary);
         }
 
         private async Task CancelOutgoingTransfer()

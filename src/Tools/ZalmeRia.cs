@@ -24,32 +24,9 @@ Button login, enroll, test;
 // Wie JaldeLiaPostJson, meldet aber eine verlangte Zwei-Faktor-Anmeldung als JaldeLiaTwoFactorRequiredException.
 Dictionary<string, object> JaldeLiaRequest(string script, string action, Dictionary<string, object> body)
 {
-string response;
-try
-{
-using (JaldeLiaWebClient client = CreateJaldeLiaWebClient())
-{
-client.Headers[System.Net.HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
-client.Headers[System.Net.HttpRequestHeader.Accept] = "application/json";
-response = client.UploadString(JaldeLiaEndpoint(script, action), "POST", json.Serialize(body ?? new Dictionary<string, object>()));
-}
-}
-catch (System.Net.WebException exception)
-{
-string detail = ReadJaldeLiaWebError(exception);
-Dictionary<string, object> parsed = null;
-try { parsed = json.Deserialize<Dictionary<string, object>>(detail); } catch { }
-if (parsed != null && (string.Equals(Get(parsed, "error"), "two_factor_required", StringComparison.OrdinalIgnoreCase) || BoolValue(parsed, "needs_2fa")))
-throw new JaldeLiaTwoFactorRequiredException(string.IsNullOrWhiteSpace(Get(parsed, "message")) ? "Bitte den aktuellen 2FA-Code eingeben." : Get(parsed, "message"));
-throw new InvalidOperationException(JaldeLiaFriendlyError(exception, detail));
-}
-Dictionary<string, object> result = json.Deserialize<Dictionary<string, object>>(response);
-if (result == null)
-throw new InvalidOperationException("Das JALDELIA-System lieferte eine leere Antwort.");
+Dictionary<string, object> result = JaldeLiaPostJson(script, action, body);
 if (string.Equals(Get(result, "error"), "two_factor_required", StringComparison.OrdinalIgnoreCase) || BoolValue(result, "needs_2fa"))
 throw new JaldeLiaTwoFactorRequiredException(string.IsNullOrWhiteSpace(Get(result, "message")) ? "Bitte den aktuellen 2FA-Code eingeben." : Get(result, "message"));
-if (result.ContainsKey("ok") && !BoolValue(result, "ok"))
-throw new InvalidOperationException(Get(result, "message") == "" ? "Die JALDELIA-Aktion wurde abgelehnt." : Get(result, "message"));
 return result;
 }
 

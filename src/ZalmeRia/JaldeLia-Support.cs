@@ -21,9 +21,6 @@ namespace OblaVan
             Point previousScrollPosition = modernDeviceCards.AutoScrollPosition;
             int previousScroll = Math.Max(0, -previousScrollPosition.Y);
             taCardBlinkTimer.Stop();
-            taCardBlinkTimer.Interval = 650;
-            taCardBlinkTimer.Tick -= TaCardBlinkTimerTick;
-            taCardBlinkTimer.Tick += TaCardBlinkTimerTick;
             taBlinkCards.Clear();
             modernDeviceCardBindings.Clear();
             modernDeviceCards.SuspendLayout();

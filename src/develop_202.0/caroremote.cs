@@ -435,10 +435,10 @@ namespace OblaVan
             await SendBytes(Encoding.UTF8.GetBytes(json.Serialize(value)));
         }
 
-        private async Task SendBytes(byte[] value)
+        private async Task SendBytes(byte[] value, WebSocketMessageType type = WebSocketMessageType.Text)
         {
             if (!connected) return;
-            try { await Send(value, WebSocketMessageType.Text); }
+            try { await Send(value, type); }
             catch (WebSocketException) { StopSession("Verbindung wurde beendet."); }
             catch (ObjectDisposedException) { StopSession("Verbindung wurde beendet."); }
         }

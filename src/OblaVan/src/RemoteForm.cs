@@ -551,6 +551,12 @@ namespace OblaVan
       string executable = FindTailscale();
       if (executable.Length == 0)
         throw new FileNotFoundException("Tailscale ist auf diesem PC nicht installiert.");
+      string output = await RunTailscale(executable, arguments);
+      return captureOutput ? output : "";
+    }
+
+    static async Task<string> RunTailscale(string executable, string arguments)
+    {
       ProcessStartInfo info = new ProcessStartInfo
       {
         FileName = executable,
@@ -569,30 +575,7 @@ namespace OblaVan
           string error = process.StandardError.ReadToEnd();
           process.WaitForExit();
           Trace.WriteLine(output + error);
-          return captureOutput ? output : "";
-        }
-      });
-    }
-
-    static async Task RunTailscale(string executable, string arguments)
-    {
-      ProcessStartInfo info = new ProcessStartInfo
-      {
-        FileName = executable,
-        Arguments = arguments,
-        WindowStyle = ProcessWindowStyle.Hidden,
-        UseShellExecute = false,
-        CreateNoWindow = true,
-        RedirectStandardOutput = true,
-        RedirectStandardError = true
-      };
-      await Task.Run(delegate
-      {
-        using (Process process = Process.Start(info))
-        {
-          string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-          process.WaitForExit();
-          Trace.WriteLine(output);
+          return output;
         }
       });
     }

@@ -10,7 +10,9 @@ namespace OblaVan
     public sealed partial class RemoteForm : Form
     {
         private readonly object protocolLock = new object();
-        private readonly List<TechnicianConnectionEntry> entries = ReadTechnicianConnectionLog();
+        // Das Verbindungsprotokoll wird erst bei der ersten Verwendung gelesen, nicht bei jedem Programmstart.
+        private List<TechnicianConnectionEntry> loadedEntries;
+        private List<TechnicianConnectionEntry> entries { get { return loadedEntries ?? (loadedEntries = ReadTechnicianConnectionLog()); } }
         private TechnicianConnectionEntry currentConnection;
         private DataGridView technicianConnectionGrid;
         private TextBox technicianConnectionSearch;
