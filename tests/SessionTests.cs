@@ -260,6 +260,8 @@ namespace JaldeLia.Tests
                 Assert.True(Ui.WaitFor(() => Dialogs.Saw("PC-Passwort/PIN wurde abgelehnt")));
                 Assert.True(Dialogs.Saw("Erwartetes Protokoll: JALDELIA Relay 4 / WebSocket"));
                 Assert.False(Connected(Sessions.LastSession(main)));
+                // Its "OK" (not "Protokoll kopieren") ends the modal.
+                Assert.True(Ui.WaitFor(() => !Application.OpenForms.Cast<Form>().Any(f => f.Text == "Verbindung nicht möglich"), 5000));
             }
             finally { Dialogs.Clear(); Sessions.Stop(support); if (main != null) Sessions.Stop(main); }
         }

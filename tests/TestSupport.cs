@@ -21,6 +21,7 @@ namespace JaldeLia.Tests
     {
         public static readonly string Home = Path.Combine(Path.GetTempPath(), "jaldelia-tests-" + Process.GetCurrentProcess().Id);
         private static readonly SynchronizationContext context;
+        private static readonly Thread uiThread;
 
         static Ui()
         {
@@ -47,15 +48,25 @@ namespace JaldeLia.Tests
             thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            ready.Wait();
+            if (!ready.Wait(TimeSpan.FromMinutes(1))) throw new TimeoutException("Der UI-Thread der Tests ist nicht gestartet.");
             context = captured;
+            uiThread = thread;
         }
 
+        /// <summary>
+        /// Runs the work on the UI thread (at once when called there) and waits for it, at most two minutes: work that opens
+        /// a modal dialog nobody answers fails the test with the dialogs seen instead of holding the whole run.
+        /// </summary>
         public static T Run<T>(Func<T> work)
         {
             T result = default(T);
             Exception error = null;
-            context.Send(delegate { try { result = work(); } catch (Exception ex) { error = ex; } }, null);
+            ManualResetEventSlim done = new ManualResetEventSlim();
+            SendOrPostCallback call = delegate { try { result = work(); } catch (Exception ex) { error = ex; } finally { done.Set(); } };
+            if (Thread.CurrentThread == uiThread) call(null);
+            else context.Post(call, null);
+            if (!done.Wait(TimeSpan.FromMinutes(2)))
+                throw new TimeoutException("UI-Aufruf nicht beendet; zuletzt gesehene Dialoge: " + Dialogs.Seen());
             if (error != null) throw new TargetInvocationException(error);
             return result;
         }
@@ -136,15 +147,22 @@ namespace JaldeLia.Tests
             lock (handlers) { handlers.Clear(); Texts.Clear(); }
         }
 
+        public static string Seen()
+        {
+            lock (handlers) return string.Join(" || ", Texts);
+        }
+
         public static bool Saw(string part)
         {
             lock (handlers) return Texts.Any(t => t.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
-        /// <summary>Clicks the first button of the dialog whose text contains the given text.</summary>
+        /// <summary>Clicks the dialog's button with that text, else its first button whose text contains it ("OK" is not "Protokoll kopieren").</summary>
         public static bool Click(Form dialog, string buttonText)
         {
-            Button button = AllControls(dialog).OfType<Button>().FirstOrDefault(b => b.Visible && b.Text.IndexOf(buttonText, StringComparison.OrdinalIgnoreCase) >= 0);
+            Button[] buttons = AllControls(dialog).OfType<Button>().Where(b => b.Visible).ToArray();
+            Button button = buttons.FirstOrDefault(b => string.Equals(b.Text, buttonText, StringComparison.OrdinalIgnoreCase))
+                ?? buttons.FirstOrDefault(b => b.Text.IndexOf(buttonText, StringComparison.OrdinalIgnoreCase) >= 0);
             if (button == null) return false;
             button.PerformClick();
             return true;
