@@ -377,6 +377,11 @@ namespace OblaVan
             {
                 this.jaldeLiaRole = resolvedRole;
             }
+            string resolvedTechnician = Get(result, "display_name");
+            if (!string.IsNullOrWhiteSpace(resolvedTechnician))
+            {
+                this.jaldeLiaTechnician = resolvedTechnician;
+            }
             object settingsObject;
             Dictionary<string, object> settings = result.TryGetValue("remote_settings", out settingsObject) ? settingsObject as Dictionary<string, object> : null;
             if (settings != null)

@@ -91,6 +91,9 @@ namespace JaldeLia.Tests
                 string expected = Priv.Get<string>(form, "BaseTitle") + " - Paula Prüfer (Kassen-Fernwartung)";
                 Assert.True(Ui.WaitFor(() => form.Text == expected), Ui.Run(() => form.Text));
                 Assert.Equal("admin", Priv.Get<string>(form, "jaldeLiaRole"));
+                // program_version is Application.ProductVersion, which the program (the entry assembly) reads from this attribute.
+                Assert.Equal(Priv.Get<string>(typeof(RemoteForm), "JaldeLiaVersion"), typeof(RemoteForm).Assembly
+                    .GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false).Cast<System.Reflection.AssemblyInformationalVersionAttribute>().Single().InformationalVersion);
             }
             finally { CloseTechnician(form); }
         }
@@ -243,6 +246,18 @@ namespace JaldeLia.Tests
             string admin = NewUser("admin"), technician = NewUser("technician");
             string technicianKey = (string)Stand("/standin/program-key", new { email = technician, name = "Werkstatt-PC" })["program_key"];
             Api(technicianKey, "log-event", new { @event = "remote.file_transfer", message = "Dateiübertragung · Upload · kasse.log" });
+            // A technician-role user sees his own entries (scope "own") whatever his local technician name is.
+            RemoteForm own = Ui.NewForm(false);
+            try
+            {
+                Ui.Run(() => { Priv.Set(own, "jaldeLiaServerUrl", StandIns.JaldeLiaUrl); Priv.Set(own, "jaldeLiaProgramKey", technicianKey); Priv.Set(own, "technicianName", "Werkstatt"); });
+                Ui.Await(() => Priv.CallAsync(own, "RefreshTechnicianIdentityFromJaldeLia"));
+                Form ownLog = Open(own, "Techniker-Log", () => Priv.Call(own, "OpenTechnicianConnectionLog"));
+                DataGridView ownServer = Ui.Run(() => Dialogs.AllControls(ownLog).OfType<DataGridView>().Last());
+                Assert.True(Ui.WaitFor(() => ownServer.Rows.Cast<DataGridViewRow>().Any(r => (string)r.Cells[4].Value == "remote.file_transfer")));
+                Press(ownLog, "Schließen");
+            }
+            finally { CloseTechnician(own); }
             RemoteForm main = Technician(admin);
             try
             {

@@ -455,7 +455,7 @@ namespace OblaVan
                             if (value == null) continue;
                             string technician = ""+value["technicianUsername"];
                             if (!string.Equals(jaldeLiaRole, "admin", StringComparison.OrdinalIgnoreCase) &&
-                                !string.Equals(technician, technicianName, StringComparison.OrdinalIgnoreCase)) continue;
+                                !string.Equals(technician, jaldeLiaTechnician, StringComparison.OrdinalIgnoreCase)) continue;
                             string hidden = value["ticketId"] + " " + value["monitAnyIp"] + " " + technician + " " + value["event"] + " " + value["details"];
                             if (!WildcardMatch(hidden, search.Text)) continue;
                             DateTime at; string time = DateTime.TryParse(""+value["createdAt"], out at) ? at.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss") : ""+value["createdAt"];

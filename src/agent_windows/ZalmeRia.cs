@@ -414,6 +414,7 @@ namespace OblaVan
         private bool jaldeLiaAutoCreate = true;
         private bool jaldeLiaStartScreenshot = true;
         private string jaldeLiaRole = "technician";
+        private string jaldeLiaTechnician = "";
         private DateTime jaldeLiaCatalogLastAttemptUtc = DateTime.MinValue;
         private string activeJaldeLiaTicketNo = "";
         private string activeJaldeLiaSessionKey = "";
