@@ -660,6 +660,7 @@ namespace OblaVan
                         { "sync_mode", "known_devices" }
                     });
                 });
+                await this.NotifyCatalogNameRemote(device);
                 this.ActivityLogText("Gerät mit Bezeichnung und Gruppe wurde mit JALDELIA abgeglichen.");
             }
             catch (Exception exception)
@@ -734,6 +735,26 @@ namespace OblaVan
                             this.jaldeLiaVisibleDeviceIds.Add(value);
                         }
                     }
+                }
+                // Gruppen der bekannten Geräte, wie sie zuletzt mit JALDELIA abgeglichen wurden (NotifyCatalogNameRemote).
+                object devicesObject;
+                IList devices = result.TryGetValue("devices", out devicesObject) ? devicesObject as IList : null;
+                bool groupsChanged = false;
+                foreach (object item in devices ?? new object[0])
+                {
+                    Dictionary<string, object> entry = item as Dictionary<string, object>;
+                    KnownDevice known = entry == null || !entry.ContainsKey("group_name") ? null : this.FindKnownDevice(Get(entry, "device_id"));
+                    if (known == null || known.Group == Get(entry, "group_name"))
+                    {
+                        continue;
+                    }
+                    known.Group = Get(entry, "group_name");
+                    this.AddTechnicianGroupLocal(known.Group);
+                    groupsChanged = true;
+                }
+                if (groupsChanged)
+                {
+                    this.SaveKnownDevices();
                 }
                 this.jaldeLiaCatalogFilterActive = true;
                 this.RefreshModernDeviceCards();

@@ -314,12 +314,21 @@ namespace JaldeLiaStandIns
                     return new { ok = true, device_id = d.Id };
                 }
                 case "catalog-sync":
-                    return new { ok = true, role = u.Role, remote_settings = RemoteSettings, remote_device_ids = Devices.Keys.ToList(), groups = Groups.ToList() };
+                    return new { ok = true, role = u.Role, remote_settings = RemoteSettings, remote_device_ids = Devices.Keys.ToList(), groups = Groups.ToList(),
+                        devices = Devices.Values.Select(d => new { device_id = d.Id, group_name = d.Group }).ToList() };
                 case "catalog-update":
                 {
-                    string group = Required(b, "group_name"), old = S(b, "old_group_name");
+                    string group = S(b, "operation") == "save-device" ? S(b, "group_name") : Required(b, "group_name"), old = S(b, "old_group_name");
                     switch (S(b, "operation"))
                     {
+                        case "save-device":
+                        {
+                            Device d = DeviceFor(Required(b, "device_id"));
+                            if (S(b, "display_name") != "") d.Name = S(b, "display_name");
+                            d.Group = group;
+                            if (group != "" && !Groups.Contains(group, StringComparer.CurrentCultureIgnoreCase)) Groups.Add(group);
+                            break;
+                        }
                         case "create-group": if (!Groups.Contains(group, StringComparer.CurrentCultureIgnoreCase)) Groups.Add(group); break;
                         case "rename-group":
                             Groups.RemoveAll(g => string.Equals(g, old, StringComparison.CurrentCultureIgnoreCase));

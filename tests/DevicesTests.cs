@@ -96,6 +96,7 @@ namespace JaldeLia.Tests
 
                 Dictionary<string, object> saved = (Dictionary<string, object>)StandIn("GET", StandIns.JaldeLiaUrl + "/standin/device?id=" + firstId)["device"];
                 Assert.Equal("Kasse 2", saved["device_name"]);
+                Assert.Equal("Kasse", saved["group_name"]);
                 Assert.True((bool)saved["has_password"]);
                 Assert.True((bool)((Dictionary<string, object>)saved["alert"])["offline_alert_enabled"]);
             }
@@ -111,6 +112,16 @@ namespace JaldeLia.Tests
                 Assert.DoesNotContain(rows, row => row.StartsWith(secondId + "|"));
             }
             finally { Ui.Close(restarted); }
+
+            // A second technician install that knows the device (without a group) gets its group from the JALDELIA catalog sync.
+            RemoteForm install = Technician(true);
+            try
+            {
+                Ui.Run(() => Known(install, firstId, firstId, ""));
+                Ui.Await(() => Priv.CallAsync(install, "LoadAvailableTargets"));
+                Assert.True(Ui.WaitFor(() => Priv.Get<string>(Priv.Call(install, "FindKnownDevice", firstId), "Group") == "Kasse"));
+            }
+            finally { Ui.Close(install); File.Delete(SettingsFile); }
         }
 
         [Fact]

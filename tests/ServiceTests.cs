@@ -197,12 +197,12 @@ namespace JaldeLia.Tests
         }
     }
 
-    /// <summary>A support program registered at the relay stand-in (with its settings saved and restored) and a
-    /// technician program signed in at the JALDELIA stand-in, as the monitoring and TA tests need them.</summary>
+    /// <summary>A support program registered at the relay stand-in and a technician program signed in at the JALDELIA
+    /// stand-in, as the monitoring and TA tests need them; the settings of both programs are saved and restored.</summary>
     internal sealed class Host : IDisposable
     {
-        private static readonly string SettingsPath = Path.Combine(Ui.Home, ".local", "share", "JaldeLia", "Support.settings");
-        private readonly byte[] saved = File.Exists(SettingsPath) ? File.ReadAllBytes(SettingsPath) : null;
+        private static readonly string[] SettingsPaths = new[] { "Support.settings", "Fernwartung.settings" }.Select(name => Path.Combine(Ui.Home, ".local", "share", "JaldeLia", name)).ToArray();
+        private readonly byte[][] saved = SettingsPaths.Select(path => File.Exists(path) ? File.ReadAllBytes(path) : null).ToArray();
         private readonly List<RemoteForm> technicians = new List<RemoteForm>();
         public RemoteForm Support;
         public string Id;
@@ -324,7 +324,10 @@ namespace JaldeLia.Tests
             Dialogs.Clear();
             Ui.Close(technicians.ToArray());
             Sessions.Stop(Support);
-            if (saved != null) File.WriteAllBytes(SettingsPath, saved); else File.Delete(SettingsPath);
+            for (int i = 0; i < SettingsPaths.Length; i++)
+            {
+                if (saved[i] != null) File.WriteAllBytes(SettingsPaths[i], saved[i]); else File.Delete(SettingsPaths[i]);
+            }
         }
     }
 }

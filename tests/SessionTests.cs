@@ -82,6 +82,18 @@ namespace JaldeLia.Tests
                     Assert.True(Ui.WaitFor(() => Text(s.Support, "supportState").StartsWith("● TECHNIKER VERBUNDEN")));
                     // Der Haupt-Techniker bleibt frei für weitere Verbindungen.
                     Assert.False(Connected(s.Main));
+
+                    // Endet die Sitzung, hat das Hauptfenster das gemerkte Gerät mit seinem Passwort, auch nach einem Neustart.
+                    Ui.Run(() => Priv.Get<Button>(s.Technician, "technicianToolbarDisconnect").PerformClick());
+                    Func<RemoteForm, object> device = form => Priv.Call(form, "FindKnownDevice", s.SupportId);
+                    Assert.True(Ui.WaitFor(() => device(s.Main) != null));
+                    Assert.Equal(s.Password, Ui.Run(() => Priv.Get<string>(device(s.Main), "Password")));
+                    Ui.Await(() => Priv.CallAsync(s.Main, "LoadAvailableTargets"));
+                    Assert.True(Ui.Run(() => Priv.Get<System.Collections.IDictionary>(s.Main, "modernDeviceCardBindings").Contains("K:" + s.SupportId)));
+                    Ui.Run(() => Priv.Call(s.Main, "SaveSettings"));
+                    RemoteForm restarted = Ui.NewForm(false);
+                    try { Assert.NotNull(Ui.Run(() => device(restarted))); }
+                    finally { Ui.Close(restarted); }
                 }
             }
             finally { Dialogs.Clear(); }

@@ -45,8 +45,9 @@ namespace JaldeLia.Tests
         [Fact]
         public void K2_TechnicianSwitchesTheAnalysisAndOrdersARestartThatReachesTheTankService()
         {
-            using (Sessions session = Sessions.Connect())
+            Sessions session = Sessions.Connect();
             using (Host host = Host.Of(session))
+            using (session)
             using (TankConfig tank = new TankConfig(1, "grün", 2, "grau", 3, "grün"))
             {
                 host.Set(s => Priv.Set(s, "taAnalysisEnabled", true));

@@ -649,7 +649,16 @@ namespace OblaVan
       child.targetRefreshTimer.Stop();
       child.ShowInTaskbar = false;
       child.Opacity = 0;
-      child.FormClosed += delegate { parallelTechnicianSessions.Remove(child); };
+      child.FormClosed += delegate
+      {
+        parallelTechnicianSessions.Remove(child);
+        // Die Sitzungskopie merkt sich ein neues Gerät bzw. ein neues Passwort nur in ihrer eigenen Liste.
+        KnownDevice saved = child.FindKnownDevice(targetId), known = FindKnownDevice(targetId);
+        if (saved == null || (known != null && known.Password == saved.Password)) return;
+        if (known == null) knownDevices.Add(saved); else known.Password = saved.Password;
+        SaveKnownDevices();
+        RefreshModernDeviceCards();
+      };
       child.Shown += delegate { BeginInvoke(new Action(child.AttemptConnection)); };
       parallelTechnicianSessions.Add(child);
 
