@@ -281,7 +281,7 @@ namespace JaldeLia.Tests
         }
 
         [Fact]
-        public void D5_TransferPausesWhileThePeerIsAwayAndResumesAtTheLastPosition()
+        public void D5_TransferResumesAtTheLastPositionOrFailsWhenThePeerLostTheFile()
         {
             string large = Write("gross-" + tag + ".bin", 12 * 1024 * 1024);
             using (Sessions s = Sessions.Connect())
@@ -313,6 +313,26 @@ namespace JaldeLia.Tests
                 Assert.Equal("Dateiübertragung abgeschlossen · " + Path.GetFileName(large), Status(s.Technician));
                 Assert.True(Ui.WaitFor(() => Received(Path.GetFileName(large)) != null, 30000));
                 Assert.Equal(File.ReadAllBytes(large), File.ReadAllBytes(Received(Path.GetFileName(large))));
+
+                // A real drop: the support PC's data socket breaks in the middle of a file and it reconnects by itself without
+                // the partial file. The file cannot be continued: both sides say so and the log says "Fehlgeschlagen".
+                string broken = Path.GetFileName(Write("abbruch-" + tag + ".bin", 16 * 1024 * 1024));
+                IDisposable socket = Ui.Run(() => Priv.Get<IDisposable>(s.Support, "socket"));
+                dropOnce = delegate
+                {
+                    if (!status.Text.StartsWith("Sende " + broken)) return;
+                    status.TextChanged -= dropOnce;
+                    socket.Dispose();
+                };
+                Ui.Run(() => status.TextChanged += dropOnce);
+                Send(s.Technician, Path.Combine(source, broken));
+                Assert.True(Idle(s.Technician));
+                Assert.Equal("Dateiübertragung fehlgeschlagen: Gegenstelle hat die Datei nicht angenommen.", Status(s.Technician));
+                Assert.True(Ui.WaitFor(() => Status(s.Support) == "Gegenstelle hat die Dateiübertragung abgebrochen.", 10000), Status(s.Support));
+                Assert.Null(Received(broken));
+                string[] logged = TransferLog().Where(line => line.Contains(broken)).ToArray();
+                Assert.Contains(logged, line => line.EndsWith("\tFehlgeschlagen"));
+                Assert.DoesNotContain(logged, line => line.EndsWith("\tErfolgreich"));
             }
         }
     }

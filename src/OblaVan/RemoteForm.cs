@@ -37,13 +37,15 @@ namespace OblaVan
             }
 
             IncomingFile incoming;
-            if (!incomingFiles.TryGetValue(fileId, out incoming))
+            bool known = incomingFiles.TryGetValue(fileId, out incoming);
+            incomingFiles.Remove(fileId);
+            bool complete = known && incoming.Complete();
+            // Der Absender meldet die Datei erst nach dieser Antwort als übertragen.
+            SendJson(new Dictionary<string, object> { { "type", complete ? "file-ready" : "file-rejected" }, { "fileId", fileId.ToString("N") } });
+            if (!known)
             {
                 return;
             }
-
-            incomingFiles.Remove(fileId);
-            bool complete = incoming.Complete();
 
             IncomingBatch batch;
             if (complete && incomingBatches.TryGetValue(incoming.BatchId, out batch))

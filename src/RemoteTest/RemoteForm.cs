@@ -555,15 +555,36 @@ namespace OblaVan
                                 item.RelativePath);
                         }
                     }
+                    // Erst die Antwort des Empfängers auf file-end bestätigt,
+                    // dass die Datei vollständig angekommen ist.
+                    TaskCompletionSource<bool> arrived =
+                        new TaskCompletionSource<bool>();
+                    lock (fileReadyLock)
+                    {
+                        fileReady[fileId] = arrived;
+                    }
                     await SendJson(new Dictionary<string, object> {
                         {"type", "file-end"},
                         {"id", batchId.ToString("N")},
                         {"fileId", fileId.ToString("N")},
                         {"actualSize", item.Size.ToString()}
                     });
+                    bool whole = await Task.WhenAny(arrived.Task,
+                        Task.Delay(TimeSpan.FromSeconds(30), token))
+                        == arrived.Task && arrived.Task.Result;
+                    lock (fileReadyLock)
+                    {
+                        fileReady.Remove(fileId);
+                    }
+                    token.ThrowIfCancellationRequested();
                     WriteTransferLog("Gesendet", item.RelativePath,
                         item.Size, item.Size <= TicketAttachmentLimit,
-                        "Erfolgreich");
+                        whole ? "Erfolgreich" : "Fehlgeschlagen");
+                    if (!whole)
+                    {
+                        throw new InvalidOperationException(
+                            "Gegenstelle hat die Datei nicht angenommen.");
+                    }
                 }
                 await SendJson(new Dictionary<string, object> {
                     {"type", "transfer-end"},
