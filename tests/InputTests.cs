@@ -15,11 +15,20 @@ namespace JaldeLia.Tests
     {
         private static readonly string DiagnoseLog = Path.Combine(Ui.Home, ".local", "share", "JaldeLia", "Diagnose.log");
 
-        /// <summary>What the host has reported about the input messages since the given log length.</summary>
+        /// <summary>
+        /// What the host has reported about the input messages since the given log length. The log is read sharing
+        /// writes: under Mono, a plain read makes the program's append at that moment fail, and its line would be lost.
+        /// </summary>
         private static string HostReports(long since)
         {
             if (!File.Exists(DiagnoseLog)) return "";
-            byte[] all = File.ReadAllBytes(DiagnoseLog);
+            byte[] all;
+            using (FileStream log = new FileStream(DiagnoseLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (MemoryStream copy = new MemoryStream())
+            {
+                log.CopyTo(copy);
+                all = copy.ToArray();
+            }
             string text = Encoding.UTF8.GetString(all, (int)Math.Min(since, all.Length), (int)Math.Max(0, all.Length - since));
             return string.Join("\n", text.Split('\n').Where(line => line.Contains(" · Support · ")));
         }
