@@ -744,12 +744,13 @@ namespace OblaVan
                 {
                     Dictionary<string, object> entry = item as Dictionary<string, object>;
                     KnownDevice known = entry == null || !entry.ContainsKey("group_name") ? null : this.FindKnownDevice(Get(entry, "device_id"));
-                    if (known == null || known.Group == Get(entry, "group_name"))
+                    string group = known == null ? null : Get(entry, "group_name");
+                    if (known == null || known.Group == group)
                     {
                         continue;
                     }
-                    known.Group = Get(entry, "group_name");
-                    this.AddTechnicianGroupLocal(known.Group);
+                    known.Group = group;
+                    this.AddTechnicianGroupLocal(group);
                     groupsChanged = true;
                 }
                 if (groupsChanged)
