@@ -38,7 +38,7 @@ namespace JaldeLiaStandIns
             public string ConnectionId;
             public JsonObject Join;
             public Peer Data, Control;
-            public bool Accepted, Announced, LeftSent;
+            public bool Accepted, Announced, LeftSent, Denied;
             public readonly List<(string Channel, WebSocketMessageType Type, byte[] Data)> Held = new List<(string, WebSocketMessageType, byte[])>();
             public Peer On(string channel) { return channel == "control" ? Control : Data; }
         }
@@ -188,17 +188,18 @@ namespace JaldeLiaStandIns
             {
                 sessions.TryGetValue(id, out session);
                 if (session == null || session.HostData == null) { code = "offline"; reason = "Der Ziel-PC " + id + " ist nicht mit dem Relay verbunden."; }
-                else if (session.LockUntilUtc > DateTime.UtcNow) { code = "locked"; reason = "Der Ziel-PC hat neue Fernwartungen bis " + session.LockUntilUtc.ToLocalTime().ToString("HH:mm") + " Uhr gesperrt."; }
-                else if (!Allowed(session, Str(join, "companyHash"), Str(join, "technicianId"))) { code = "not-allowed"; reason = "supporter not allowed"; }
                 else
                 {
                     string connectionId = Str(join, "requestId").Length > 0 ? Str(join, "requestId") : Guid.NewGuid().ToString("N");
                     technician = session.Technicians.FirstOrDefault(t => t.ConnectionId == connectionId);
-                    if (technician != null && technician.LeftSent)
+                    if (technician != null && technician.LeftSent && !technician.Denied)
                     {
-                        // Abgelehnt oder schon abgemeldet: der zweite Kanal derselben Verbindung kommt nicht mehr hinein.
+                        // Schon abgemeldet: der zweite Kanal derselben Verbindung kommt nicht mehr hinein. Nach einer Ablehnung
+                        // kommt er noch hinein, denn erst danach liest der Techniker connection-denied auf dem Daten-Kanal.
                         code = "denied"; reason = "Der Benutzer hat die Fernwartung nicht freigegeben."; technician = null;
                     }
+                    else if (technician == null && session.LockUntilUtc > DateTime.UtcNow) { code = "locked"; reason = "Der Ziel-PC hat neue Fernwartungen bis " + session.LockUntilUtc.ToLocalTime().ToString("HH:mm") + " Uhr gesperrt."; }
+                    else if (technician == null && !Allowed(session, Str(join, "companyHash"), Str(join, "technicianId"))) { code = "not-allowed"; reason = "supporter not allowed"; }
                     else if (technician == null)
                     {
                         bool? access = CheckAccess(session, join);
@@ -359,7 +360,7 @@ namespace JaldeLiaStandIns
                 held = technician.Held.ToList();
                 technician.Held.Clear();
                 if (accepted) technician.Accepted = true;
-                else technician.LeftSent = true;
+                else technician.LeftSent = technician.Denied = true;
             }
             if (!accepted)
             {

@@ -75,7 +75,7 @@ namespace JaldeLia.Tests
             {
                 using (Sessions s = Sessions.Connect())
                 {
-                    Assert.True(Dialogs.Saw("Baue Verbindung zu Ziel-PC"));
+                    Assert.True(Dialogs.Saw("Baue Verbindung zu Ziel-PC"), Dialogs.Seen());
                     Form window = Ui.Run(() => Priv.Get<Form>(s.Technician, "technicianSessionWindow"));
                     Assert.True(Ui.Run(() => window.Visible));
                     Assert.Contains(s.SupportId, Ui.Run(() => window.Text + " " + Priv.Get<Control>(s.Technician, "technicianToolbarTarget").Text));
@@ -128,7 +128,7 @@ namespace JaldeLia.Tests
             {
                 string id = Ui.Run(() => Priv.Get<string>(support, "supportDeviceId"));
                 mains[0] = Sessions.Dial(id, "");
-                Assert.True(Ui.WaitFor(() => Dialogs.Saw("Der Benutzer am Zielgerät hat die Verbindung abgelehnt.")));
+                Assert.True(Ui.WaitFor(() => Dialogs.Saw("Der Benutzer am Zielgerät hat die Verbindung abgelehnt.")), Dialogs.Seen());
                 Assert.True(Ui.Run(() => (bool)Priv.Call(support, "IsSupportUserAccessLocked")));
                 // Auch mit dem richtigen Passwort lässt das Relay während der Sperre niemanden zu.
                 mains[1] = Sessions.Dial(id, Ui.Run(() => Priv.Get<string>(support, "supportAccessPassword")));

@@ -42,6 +42,8 @@ namespace JaldeLia.Tests
                 System.Windows.Forms.Timer dialogTimer = new System.Windows.Forms.Timer { Interval = 100 };
                 dialogTimer.Tick += delegate { Dialogs.Poll(); };
                 dialogTimer.Start();
+                // A dialog that opens and closes between two ticks (a quick connection's progress) is still seen when the loop idles.
+                Application.Idle += delegate { Dialogs.Poll(); };
                 ready.Set();
                 Application.Run(new ApplicationContext());
             });
