@@ -184,7 +184,8 @@ namespace OblaVan
                 {
                     try
                     {
-                        await PollJaldeLiaUpdateRequest();
+                        try { await Task.Run(() => JaldeLiaPostJson("remote-api.php", "app-logout", new Dictionary<string, object>())); }
+                        catch { }
                         jaldeLiaProgramKey = "";
                         jaldeLiaShowOfflineDevices = false;
                         key.Clear();
@@ -258,6 +259,7 @@ namespace OblaVan
                     if (pin.Length == 0) pin = entered;
                     touchedTicket = true;
                 }
+                ticket["pc_id"] = pc;
                 ticket["pc_pin"] = pin;
                 if (!JaldeLiaFillTicketRemote(ticket)) return;
                 if (ticketId > 0 && touchedTicket) await Task.Run(() => JaldeLiaPostJson("remote-api.php", "launch-touch", new Dictionary<string, object> { { "ticket_id", ticketId } }));

@@ -683,7 +683,10 @@ namespace OblaVan
                     { "group_name", groupName },
                     { "old_group_name", oldGroupName ?? "" }
                 });
-            });
+            }).ContinueWith(delegate(Task<Dictionary<string, object>> failed)
+            {
+                this.ActivityLogText("JALDELIA-Gruppe „" + groupName + "“ konnte nicht abgeglichen werden: " + this.FriendlyJaldeLiaError(failed.Exception.GetBaseException()));
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private void QueueJaldeLiaDeviceCatalogSync(bool force)

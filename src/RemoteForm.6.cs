@@ -385,8 +385,11 @@ namespace OblaVan
                 };
                 dlg.Controls.Add(serviceRestart);
             }
-            if (dlg.ShowDialog(this) == DialogResult.OK) return;
-            if (!string.Equals(device.Password ?? string.Empty, pendingPassword ?? string.Empty, StringComparison.Ordinal)) { storedPassword = pendingPassword; LoadSettings(); SaveKnownDevices(); }
+            DialogResult result = dlg.ShowDialog(this);
+            dlg.Dispose();
+            if (result == DialogResult.OK) return;
+            // Abgebrochen: ein nur im Dialog geändertes Passwort wird verworfen, gespeichert bleibt das des Geräts.
+            if (!string.Equals(device.Password ?? string.Empty, pendingPassword ?? string.Empty, StringComparison.Ordinal)) { storedPassword = device.Password ?? string.Empty; LoadSettings(); SaveKnownDevices(); }
         }
 
         private async void ShowJaldeLiaDeviceSettings(KnownDevice device)

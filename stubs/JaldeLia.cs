@@ -2,7 +2,7 @@
 // program's jobs H1–H11 (issue 10): program-login.php (e-mail + password, then a 2FA code; single sign-on links),
 // program-enroll.php (one-time enrollment tokens), program-heartbeat.php, remote-api.php?action=... (handshake,
 // authorisation, launch/update/alert pollers, tickets, sessions, screenshots, log events, device credentials,
-// device catalog, device tickets, server protocol, active technicians, block technician), api/remote_access.php
+// device catalog, device tickets, server protocol, active technicians, block technician, app-logout), api/remote_access.php
 // (relay test), api/ta-emergency-ticket.php (TA emergency tickets of support PCs), sso.php and index.php (the web
 // pages a single sign-on link opens). All state is in memory.
 // Every call but login/enroll needs "Authorization: Bearer <program key>"; keys are ct[ka]_<24hex>.<64hex>, random.
@@ -16,7 +16,9 @@
 //   POST /standin/program-key {email, name}                              -> program_key    (a ctk_ program key, as JALDELIA's admin page makes)
 //   POST /standin/enrollment {email}                                     -> token          (one-time enrollment token, 10 minutes)
 //   POST /standin/launch {email, pc_id, pc_pin, pc_user, company_name, subject, device_identifier, update_release, method, automatic}
-//                                                                        -> ticket_id, ticket_no (a ticket waiting for the launch poller)
+//                                                                        -> ticket_id, ticket_no (a ticket waiting for the launch poller;
+//                                                                        with without_ticket:true a launch without a ticket that carries
+//                                                                        pc_id, pc_pin and pc_user itself, ticket_id 0)
 //   POST /standin/update {email, target_release, computer_name, device_identifier, download_url, installer_asset_url,
 //                         installer_sha256, installer_stable_access_release, effective_at} -> request_id, device_identifier
 //   POST /standin/alert {email, ticket_id | pc_id, company_name, subject, body, source, priority_label} -> alert_id, ticket_id, ticket_no
@@ -42,7 +44,7 @@ namespace JaldeLiaStandIns
             public bool Emergency;
             public List<Note> Notes = new(); public List<Attachment> Attachments = new();
         }
-        sealed class Launch { public Ticket Ticket; public string Method = ""; public bool Automatic, Claimed; }
+        sealed class Launch { public Ticket Ticket; public User Owner; public string Method = "", PcId = "", PcPin = "", PcUser = ""; public bool Automatic, Claimed; }
         sealed class UpdateRequest { public long Id; public User User; public JsonObject Data; public string DeviceIdentifier = "", Status = "offen", ResultRelease = ""; public long Duration; public bool Claimed; }
         sealed class Alert { public long Id; public User User; public Ticket Ticket; public string Source = "", PriorityLabel = "", Subject = "", Body = ""; public bool Done; }
         sealed class Session { public string Key = "", PcId = "", ComputerName = "", WindowsUser = "", TechnicianName = "", ClientVersion = "", Started = "", Notes = ""; public Ticket Ticket; public User User; public bool Finished; public long Duration; }
@@ -199,10 +201,11 @@ namespace JaldeLiaStandIns
                 }
                 case "launch-poll":
                 {
-                    List<Launch> open = Launches.Where(l => l.Ticket.Owner == u && !l.Claimed).ToList();
+                    List<Launch> open = Launches.Where(l => l.Owner == u && !l.Claimed).ToList();
                     if (open.Count == 0) return new { ok = true, count = 0 };
                     Launch next = open[0];
                     next.Claimed = true;
+                    if (next.Ticket == null) return new { ok = true, count = open.Count, launch = new { id = 0L, pc_id = next.PcId, pc_pin = next.PcPin, pc_user = next.PcUser, method = next.Method, automatic = next.Automatic } };
                     return new { ok = true, count = open.Count, launch = new { id = next.Ticket.Id, pc_id = next.Ticket.PcId, pc_user = next.Ticket.PcUser, device_identifier = next.Ticket.DeviceIdentifier, update_release = next.Ticket.UpdateRelease, method = next.Method, automatic = next.Automatic } };
                 }
                 case "ticket":
@@ -373,6 +376,10 @@ namespace JaldeLiaStandIns
                     Log(u, c, "technician.block", "", new { user_id = target.Id, email = target.Email });
                     return new { ok = true };
                 }
+                case "app-logout":
+                    k.Revoked = true;
+                    Log(u, c, "program.logout", "", new { program_name = k.Name });
+                    return new { ok = true };
                 default:
                     throw new Refused(404, "Unbekannte Aktion: " + action);
             }
@@ -445,10 +452,15 @@ namespace JaldeLiaStandIns
 
         static object QueueLaunch(HttpContext c, JsonObject b)
         {
+            if (B(b, "without_ticket"))
+            {
+                Launches.Add(new Launch { Owner = UserByEmail(b), PcId = Required(b, "pc_id").ToUpperInvariant(), PcPin = S(b, "pc_pin"), PcUser = S(b, "pc_user"), Method = S(b, "method"), Automatic = B(b, "automatic") });
+                return new { ok = true, ticket_id = 0, ticket_no = "" };
+            }
             Ticket t = NewTicket(UserByEmail(b), Required(b, "pc_id").ToUpperInvariant(), S(b, "pc_pin"), S(b, "pc_user"), S(b, "company_name"), S(b, "subject") == "" ? "Fernwartung angefordert" : S(b, "subject"));
             t.DeviceIdentifier = S(b, "device_identifier");
             t.UpdateRelease = S(b, "update_release");
-            Launches.Add(new Launch { Ticket = t, Method = S(b, "method"), Automatic = B(b, "automatic") });
+            Launches.Add(new Launch { Ticket = t, Owner = t.Owner, Method = S(b, "method"), Automatic = B(b, "automatic") });
             return new { ok = true, ticket_id = t.Id, ticket_no = t.No };
         }
 

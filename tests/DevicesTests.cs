@@ -55,8 +55,11 @@ namespace JaldeLia.Tests
                 Assert.True(Ui.WaitFor(() => Priv.Get<bool>(form, "taCardBlinkState"), 5000));
                 Assert.True(Ui.WaitFor(() => !Priv.Get<bool>(form, "taCardBlinkState"), 5000));
 
+                Control onlineCard = Card(form, "K:" + onlineId);
                 Ui.Run(() => Priv.Get<TextBox>(form, "modernDeviceSearch").Text = "lager");
                 Assert.Equal(new[] { "K:CT-900-000-001" }, Ui.Run(() => Priv.Get<IDictionary>(form, "modernDeviceCardBindings").Keys.Cast<string>().Where(k => k.StartsWith("K:")).ToArray()));
+                // A card that the new list no longer holds is released with its window handle.
+                Assert.True(Ui.Run(() => onlineCard.IsDisposed));
                 Ui.Run(() => Priv.Get<TextBox>(form, "modernDeviceSearch").Text = "");
                 Ui.Run(() => Click(Priv.Get<FlowLayoutPanel>(form, "modernDeviceCards"), "KASSE"));
                 Assert.False(Ui.Run(() => Priv.Get<IDictionary>(form, "modernDeviceCardBindings").Contains("K:" + onlineId)));

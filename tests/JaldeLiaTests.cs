@@ -127,7 +127,7 @@ namespace JaldeLia.Tests
         {
             string email = NewUser("technician");
             RemoteForm support = Sessions.StartSupport();
-            RemoteForm main = Technician(email);
+            RemoteForm main = Technician(email), second = null;
             try
             {
                 string id = Ui.Run(() => Priv.Get<string>(support, "supportDeviceId"));
@@ -146,8 +146,15 @@ namespace JaldeLia.Tests
                 Ui.Run(() => SynchronizationContext.Current.Post(delegate { Priv.Call(Priv.Get<Button>(child, "technicianToolbarDisconnect"), "OnClick", EventArgs.Empty); }, null));
                 Assert.Contains("Ticket " + queued["ticket_no"] + " abschließen", Answer("Fernwartung beenden", "Ticket schließen", "Kasse neu gestartet"));
                 Assert.True(Ui.WaitFor(() => (string)Ticket(queued["ticket_id"])["status"] == "geschlossen"));
+
+                // A launch without a ticket carries the PC and its PIN itself; it connects as well.
+                second = Sessions.StartSupport();
+                string secondId = Ui.Run(() => Priv.Get<string>(second, "supportDeviceId"));
+                Stand("/standin/launch", new { email, pc_id = secondId, pc_pin = Ui.Run(() => Priv.Get<string>(second, "supportAccessPassword")), without_ticket = true });
+                Assert.Contains(secondId, Answer("JALDELIA-Ziel wartet", "Verbinden"));
+                Assert.True(Ui.WaitFor(() => (child = Priv.Get<List<RemoteForm>>(main, "parallelTechnicianSessions").LastOrDefault()) != null && Priv.Get<string>(child, "dedicatedTechnicianTargetId") == secondId && Priv.Get<bool>(child, "connected"), 30000), OpenForms());
             }
-            finally { Sessions.Stop(support); CloseTechnician(main); }
+            finally { Sessions.Stop(support); if (second != null) Sessions.Stop(second); CloseTechnician(main); }
         }
 
         [Fact]

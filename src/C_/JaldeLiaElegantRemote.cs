@@ -242,13 +242,14 @@ namespace OblaVan
             {
                 if (select.SelectedIndex < 0 || string.IsNullOrWhiteSpace(message.Text)) return;
                 Dictionary<string, object> summary = tickets[select.SelectedIndex];
+                string text = message.Text.Trim();
                 send.Enabled = false;
                 try
                 {
                     await System.Threading.Tasks.Task.Run(() =>
                         JaldeLiaPostJson("remote-api.php", "ticket-message", new Dictionary<string, object> {
                             { "ticket_id", LongValue(summary, "id") },
-                            { "message", message.Text.Trim() }
+                            { "message", text }
                         })).ConfigureAwait(true);
                     message.Clear();
                     await load().ConfigureAwait(true);

@@ -310,7 +310,8 @@ namespace OblaVan {
             return rows + 30;
         }
         private static void AddMonitoringActionSize(string textValue, int availableWidth, ref int used, ref int y) {
-            int width = Math.Max(145, Math.Min(270, TextRenderer.MeasureText(textValue, new Font("Segoe UI", 8F, FontStyle.Bold)).Width + 26));
+            int width;
+            using (Font measureFont = new Font("Segoe UI", 8F, FontStyle.Bold)) width = Math.Max(145, Math.Min(270, TextRenderer.MeasureText(textValue, measureFont).Width + 26));
             if (used > 0 && used + width > availableWidth) {
                 used = 0;
                 y += 32;
@@ -341,7 +342,8 @@ namespace OblaVan {
         }
         private void AddMonitoringCardActionButton(Panel card, AvailableTarget target, string name, bool isTask, int left, int availableWidth, ref int used, ref int y) {
             string textValue = (isTask ? "Aufgabe: " : "Dienst: ") + name + " neu starten";
-            int width = Math.Max(145, Math.Min(270, TextRenderer.MeasureText(textValue, new Font("Segoe UI", 8F, FontStyle.Bold)).Width + 26));
+            int width;
+            using (Font measureFont = new Font("Segoe UI", 8F, FontStyle.Bold)) width = Math.Max(145, Math.Min(270, TextRenderer.MeasureText(textValue, measureFont).Width + 26));
             if (used > 0 && used + width > availableWidth) {
                 used = 0;
                 y += 32;

@@ -24,7 +24,10 @@ namespace OblaVan
             taBlinkCards.Clear();
             modernDeviceCardBindings.Clear();
             modernDeviceCards.SuspendLayout();
+            Control[] previousCards = new Control[modernDeviceCards.Controls.Count];
+            modernDeviceCards.Controls.CopyTo(previousCards, 0);
             modernDeviceCards.Controls.Clear();
+            foreach (Control previousCard in previousCards) previousCard.Dispose();
             bool changedKnown = false;
             foreach (object raw in availableTargets.Items)
             {

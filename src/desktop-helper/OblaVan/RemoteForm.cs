@@ -18,7 +18,7 @@ namespace OblaVan
             using(var list=new DataGridView())
             {
                 form.Controls.Add(ModernDialogTitle("Angemeldete Windows- und Android-Clients"));
-                list.Location=new Point(22,JaldeLiaCatalogSyncIntervalSeconds);list.Size=new Size(886,430);ConfigureLogGrid(list);
+                list.Location=new Point(22,60);list.Size=new Size(886,430);ConfigureLogGrid(list);
                 list.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill;
                 list.Columns.Add("id","ID");list.Columns[0].Visible=false;list.Columns.Add("name","Techniker");list.Columns.Add("email","E-Mail");
                 list.Columns.Add("phone","Telefon");list.Columns.Add("client","Client");list.Columns.Add("device","Gerät");list.Columns.Add("seen","Letztes Signal");
@@ -28,7 +28,7 @@ namespace OblaVan
                 var block=ModernSecondaryButton("Ausgewählten sperren",22,510,190);
                 var close=ModernPrimaryButton("Schließen",788,510,120);close.DialogResult=DialogResult.Cancel;
                 form.Controls.Add(block);form.Controls.Add(close);form.CancelButton=close;
-                block.Click+=async delegate{if(list.SelectedRows.Count==0)return;long id;if(!long.TryParse(Convert.ToString(list.SelectedRows[0].Cells[0].Value),out id)||id<=0)return;if(MessageBox.Show(this,"Technikerzugang sofort sperren? Laufende App-Tokens werden widerrufen.","JALDELIA",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;block.Enabled=false;try{await Task.Run(()=>JaldeLiaPostJson("remote-api.php","block-technician",new Dictionary<string,object>{{"user_id",id}}));list.Rows.Remove(list.SelectedRows[0]);ShowModernMessage("Techniker gesperrt","Der Benutzer und seine Windows-/Android-Zugänge wurden widerrufen.",false);}catch(Exception ex){ShowModernMessage("Sperren fehlgeschlagen",ex.Message,true);}finally{block.Enabled=true;}};
+                block.Click+=async delegate{if(list.SelectedRows.Count==0)return;long id;if(!long.TryParse(Convert.ToString(list.SelectedRows[0].Cells[0].Value),out id)||id<=0)return;if(MessageBox.Show(this,"Technikerzugang sofort sperren? Laufende App-Tokens werden widerrufen.","JALDELIA",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;DataGridViewRow row=list.SelectedRows[0];block.Enabled=false;try{await Task.Run(()=>JaldeLiaPostJson("remote-api.php","block-technician",new Dictionary<string,object>{{"user_id",id}}));list.Rows.Remove(row);ShowModernMessage("Techniker gesperrt","Der Benutzer und seine Windows-/Android-Zugänge wurden widerrufen.",false);}catch(Exception ex){ShowModernMessage("Sperren fehlgeschlagen",ex.Message,true);}finally{block.Enabled=true;}};
                 form.ShowDialog(this);
             }
         }

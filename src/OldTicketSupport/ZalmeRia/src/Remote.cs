@@ -130,7 +130,7 @@ namespace OblaVan
                                 loaded = true; progress.Visible = false; status.Visible = false;
                             } catch(Exception ex){ loaded=true; progress.Visible=false; status.Text=SafeText(ex.Message,"Dienste konnten nicht ausgewertet werden."); }
                             else if (!loaded && ++elapsed > 80) { loaded=true; progress.Visible=false; status.Text="Der Client hat innerhalb von 28 Sekunden nicht geantwortet. Bitte Verbindung prüfen und erneut öffnen."; }
-                            else if (!loaded) status.Text="Dienste werden vom Client geladen … " + (elapsed/2) + " s";
+                            else if (!loaded) status.Text="Dienste werden vom Client geladen … " + (elapsed*350/1000) + " s";
                         };
                         Button saveSelection=ModernPrimaryButton("Auswahl speichern",378,350,156); Button closePicker=ModernSecondaryButton("Schließen",278,350,96);
                         saveSelection.Click+=delegate{ if(box.SelectedItems.Count==0 && MessageBox.Show("Ohne Auswahl wird die Dienstüberwachung für diesen Computer entfernt. Fortfahren?","Dienstauswahl",MessageBoxButtons.OKCancel,MessageBoxIcon.Question)!=DialogResult.OK) return; timer.Stop(); picker.DialogResult=DialogResult.OK; picker.Close();};
@@ -145,7 +145,7 @@ namespace OblaVan
                     if(settingsTarget==null || !settingsTarget.Unattended) return;
                     using(Form picker=ModernDialog("Dienst / Aufgabe neu starten",new Size(580,470)))
                     using(ComboBox kind=new ComboBox{Location=new Point(18,18),Width=160,DropDownStyle=ComboBoxStyle.DropDownList}) using(ComboBox item=new ComboBox{Location=new Point(18,54),Width=484,DropDownStyle=ComboBoxStyle.DropDownList}) using(ProgressBar progress=new ProgressBar{Location=new Point(18,90),Size=new Size(350,24),Style=ProgressBarStyle.Marquee}) using(Label status=new Label{Text="Überwachte Dienste und Aufgaben werden geladen …",Location=new Point(18,124),Size=new Size(350,20),ForeColor=ModernMuted}) using(Button restart=ModernSecondaryButton("Jetzt neu starten",376,88,160)) using(Button closePicker=ModernSecondaryButton("Schließen",178,150,112)){
-                        kind.Items.Add("Dienst"); kind.Items.Add("Aufgabe"); kind.SelectedIndex=0; picker.Controls.Add(kind); picker.Controls.Add(item);picker.Controls.Add(progress);picker.Controls.Add(status);picker.Controls.Add(restart);picker.Controls.Add(closePicker); picker.AcceptButton=restart;picker.CancelButton=closePicker;
+                        kind.Items.Add("Dienst"); kind.Items.Add("Aufgabe"); kind.SelectedIndex=0; restart.Enabled=false; picker.Controls.Add(kind); picker.Controls.Add(item);picker.Controls.Add(progress);picker.Controls.Add(status);picker.Controls.Add(restart);picker.Controls.Add(closePicker); picker.AcceptButton=restart;picker.CancelButton=closePicker;
                         ThreadPool.QueueUserWorkItem(delegate { SendJson("list_service_restart_targets", settingsTarget.Session, new Dictionary<string, object>()); });
                         System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer{Interval=350}; bool loaded=false; int elapsed=0;
                         timer.Tick += delegate {
@@ -158,7 +158,7 @@ namespace OblaVan
                                 fill(); kind.SelectedIndexChanged+=delegate{ fill(); }; loaded=true; progress.Visible=false; status.Visible=false;
                             } catch(Exception ex) {loaded=true;progress.Visible=false;status.Text=SafeText(ex.Message,"Ziele konnten nicht gelesen werden.");}
                             else if(!loaded && ++elapsed>80) {loaded=true;progress.Visible=false;status.Text="Der Client hat nicht geantwortet. Bitte Verbindung prüfen und erneut öffnen.";}
-                            else if(!loaded) status.Text="Überwachte Dienste/Aufgaben werden geladen … " + (elapsed/2) + " s";
+                            else if(!loaded) status.Text="Überwachte Dienste/Aufgaben werden geladen … " + (elapsed*350/1000) + " s";
                         };
                         restart.Click+=delegate{ if(!ReauthenticateAdmin("Dienst / Aufgabe neu starten",((DirectRestartTarget)item.SelectedItem).Display+" wird geändert und neu gestartet.")) return; timer.Stop(); picker.DialogResult=DialogResult.OK; picker.Close(); }; closePicker.Click+=delegate{ timer.Stop(); picker.DialogResult=DialogResult.Cancel; };
                         picker.FormClosing+=delegate{ timer.Stop(); }; timer.Start(); if(picker.ShowDialog(this)==DialogResult.OK){ timer.Stop(); DirectRestartTarget target=(DirectRestartTarget)item.SelectedItem; Dictionary<string,object> data=new Dictionary<string,object>(); data["target"]=target.Name; data["kind"]=target.Kind; if(!SendJson("restart_selected_service",settingsTarget.Session,data)) Notify("Neustart konnte nicht gesendet werden.",true); }
@@ -200,7 +200,7 @@ namespace OblaVan
                 save = ModernPrimaryButton("Speichern", 676, 588, 122);
                 dialog.Controls.Add(removeDevice); dialog.Controls.Add(close); dialog.Controls.Add(save);
                 removeDevice.Click += delegate(object sender, EventArgs e) { removedFromSettings = ConfirmModern("Gerät entfernen", "„" + device.Name + "“ wird digital treuhänderisch verwaltet. Wollen Sie den Computer aus Ihrer Liste entfernen?", "Gerät entfernen"); if (removedFromSettings) dialog.Close(); };
-                save.Click += async delegate(object sender, EventArgs e) { if (removedFromSettings) return; save.Enabled = false; try { await saveChanges().ConfigureAwait(false); dialog.Invoke((Action)delegate { dialog.Close(); }); } catch (Exception ex) { dialog.Invoke((Action)delegate { ShowModernMessage("Gerät konnte nicht gespeichert werden", ex.Message, true); }); } finally { dialog.Invoke((Action)delegate { save.Enabled = true; }); } };
+                save.Click += async delegate(object sender, EventArgs e) { if (removedFromSettings) return; save.Enabled = false; try { await saveChanges(); dialog.Invoke((Action)delegate { dialog.Close(); }); } catch (Exception ex) { dialog.Invoke((Action)delegate { ShowModernMessage("Gerät konnte nicht gespeichert werden", ex.Message, true); }); } finally { dialog.Invoke((Action)delegate { save.Enabled = true; }); } };
                 close.Click += async delegate(object sender, EventArgs e)
                 {
                     if (!changed) { dialog.Close(); return; }

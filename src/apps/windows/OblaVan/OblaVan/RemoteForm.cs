@@ -131,6 +131,7 @@ namespace OblaVan
                     try
                     {
                         jaldeLiaProgramKey = key.Text.Trim();
+                        jaldeLiaServerUrl = NormalizeJaldeLiaServer(server.Text);
                         Dictionary<string, object> response = await Task.Run(() => JaldeLiaApiPost("app-verify", new Dictionary<string, object>()));
                         jaldeLiaProgramKey = oldKey;
                         jaldeLiaServerUrl = oldUrl;
