@@ -36,11 +36,12 @@ namespace OblaVan
         private async Task Form_KeyDown(object sender, KeyEventArgs e)
         {
             if (isHost || !connected) return;
+            // Vor dem ersten await setzen: danach hat der Aufrufer das Ereignis schon lokal weiterverarbeitet.
+            e.Handled = true; e.SuppressKeyPress = true;
             if (e.Control && e.KeyCode == Keys.V && ClipboardContainsFiles())
             {
                 suppressClipboardPasteKeyUp = true;
                 await SendClipboardFilesForPaste();
-                e.Handled = true; e.SuppressKeyPress = true;
                 return;
             }
             if (e.Control && e.KeyCode == Keys.V)
@@ -48,7 +49,6 @@ namespace OblaVan
                 await SendClipboardNow(true);
             }
             await SendKey("key-down", e.KeyValue);
-            e.Handled = true; e.SuppressKeyPress = true;
         }
 
         private async Task Form_KeyUp(object sender, KeyEventArgs e)
@@ -61,8 +61,8 @@ namespace OblaVan
                     e.Handled = true; e.SuppressKeyPress = true;
                     return;
                 }
-                await SendKey("key-up", e.KeyValue);
                 e.Handled = true; e.SuppressKeyPress = true;
+                await SendKey("key-up", e.KeyValue);
             }
         }
 

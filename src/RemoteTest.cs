@@ -257,10 +257,11 @@ namespace OblaVan {
         }
         string StopVideoRecording(bool updateUi) {
             string filePath;
+            bool saved = true;
             lock (videoRecordingLock) {
                 filePath = videoRecordingPath;
                 if (videoRecordingWriter != null) {
-                    try { FillVideoRecordingUntilNow(); videoRecordingWriter.Complete(); } catch { }
+                    try { FillVideoRecordingUntilNow(); videoRecordingWriter.Complete(); } catch { saved = false; }
                 }
                 videoRecordingWriter = null;
                 videoRecordingPath = "";
@@ -274,7 +275,7 @@ namespace OblaVan {
                 qualityPreset.Enabled = true;
                 status.Text = "Videoaufnahme beendet";
             }
-            return filePath;
+            return saved ? filePath : "";
         }
         // Die AVI hat eine feste Bildrate, Delta-Bilder kommen aber nur bei Änderungen: bis jetzt wird das letzte Bild
         // wiederholt, damit die Aufnahme so lange läuft wie die Sitzung. Der Aufrufer hält videoRecordingLock.
@@ -294,6 +295,10 @@ namespace OblaVan {
             }
             string savedPath = StopVideoRecording(true);
             status.Text = "Videoaufnahme beendet · maximale Dateigröße erreicht";
+            if (String.IsNullOrWhiteSpace(savedPath)) {
+                ShowModernMessage("Videoaufnahme", "Die Videoaufnahme wurde beendet, konnte aber nicht vollständig gespeichert werden.", true);
+                return;
+            }
             ShowClosableTimedNativeMessage(
                 "Videoaufnahme beendet",
                 savedPath,
@@ -663,7 +668,7 @@ namespace OblaVan {
             if (!technicianSessionClockActive) { SetLabelText(technicianToolbarClock, DateTime.Now.ToString("HH:mm:ss")); return; }
             TimeSpan duration = DateTime.UtcNow - technicianSessionStartedUtc;
             if (duration < TimeSpan.Zero) duration = TimeSpan.Zero;
-            string durationText = duration.TotalHours >= 100 ? ((int)duration.TotalHours).ToString("00") + ":" + duration.Minutes.ToString("00") + ":" + duration.Seconds.ToString("00") : duration.ToString("hh\\:mm\\:ss");
+            string durationText = FormatSessionDuration(duration);
             SetLabelText(technicianToolbarClock, DateTime.Now.ToString("HH:mm:ss") + "\r\nSitzung " + durationText);
         }
     }

@@ -289,14 +289,14 @@ namespace OblaVan
                 Button allow = ModernPrimaryButton("Zulassen", 22, 204, 142);
                 Button reject = ModernSecondaryButton("Ablehnen · 5 Min. sperren", 176, 204, 214);
                 Button close = ModernSecondaryButton("Schließen", 402, 204, 116);
-                bool accepted = false;
+                bool accepted = false, rejected = false;
                 allow.Click += delegate { accepted = true; dialog.DialogResult = DialogResult.OK; dialog.Close(); };
-                reject.Click += delegate { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); };
+                reject.Click += delegate { rejected = true; dialog.DialogResult = DialogResult.Cancel; dialog.Close(); };
                 close.Click += delegate { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); };
                 dialog.Controls.Add(allow); dialog.Controls.Add(reject); dialog.Controls.Add(close);
                 dialog.AcceptButton = allow; dialog.CancelButton = close;
                 dialog.ShowDialog(this);
-                if (accepted) ClearSupportUserAccessLock(); else StartSupportUserAccessLock();
+                if (accepted) ClearSupportUserAccessLock(); else if (rejected) StartSupportUserAccessLock();
                 SendJson(new Dictionary<string, object>{ { "type", "connection-approval" }, { "connectionId", connectionId }, { "accepted", accepted } });
             }
         }

@@ -1,8 +1,10 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using OblaVan;
 using Xunit;
@@ -139,6 +141,18 @@ namespace JaldeLia.Tests
                     Ui.Run(() => Priv.Call(window, "OnKeyDown", new KeyEventArgs(Keys.Down | Keys.Alt)));
                     Assert.True(Ui.WaitFor(() => Dialogs.Saw("Strg+Alt+Entf nicht verfügbar"), 10000), "ALT " + string.Join(" || ", Dialogs.Texts));
                     Assert.True(Ui.Run(() => Priv.Get<bool>(s.Technician, "connected")));
+
+                    // With the support service's pipe answering OK, the technician hears that Windows has the sequence.
+                    using (NamedPipeServerStream service = new NamedPipeServerStream(Priv.Get<string>(typeof(RemoteForm), "SecureAttentionPipeName"), PipeDirection.InOut))
+                    {
+                        Task.Run(() =>
+                        {
+                            service.WaitForConnection();
+                            if (new StreamReader(service).ReadLine() == "SEND_SAS") new StreamWriter(service) { AutoFlush = true }.WriteLine("OK|Strg+Alt+Entf wurde an den Windows-Dienst übergeben.");
+                        });
+                        Ui.Run(() => Priv.Get<Button>(s.Technician, "technicianToolbarSecureAttention").PerformClick());
+                        Assert.True(Ui.WaitFor(() => Priv.Get<Label>(s.Technician, "technicianToolbarState").Text == "● Strg+Alt+Entf wurde gesendet", 10000), string.Join(" || ", Dialogs.Texts));
+                    }
                 }
             }
             finally { Dialogs.Clear(); }

@@ -247,15 +247,21 @@ namespace JaldeLia.Tests
             using (Sessions s = Sessions.Connect())
             {
                 PollOnly(s.Technician, s.Support);
-                Ui.Run(() => Clipboard.SetFileDropList(new StringCollection { copied }));
-                // Umschalt+Einfg in the session window (its KeyUp) sends the copied files for a paste at the remote focus.
                 Form window = Ui.Run(() => Priv.Get<Form>(s.Technician, "technicianSessionWindow"));
-                Ui.Run(() => Priv.Call(window, "OnKeyUp", new KeyEventArgs(Keys.Insert | Keys.Shift)));
+                // An uppercase V (Umschalt+V) is typing, not pasting: the copied files stay here.
+                string typed = Write("getippt-" + tag + ".txt", 5);
+                Ui.Run(() => Clipboard.SetFileDropList(new StringCollection { typed }));
+                Ui.Run(() => Priv.Call(window, "OnKeyUp", new KeyEventArgs(Keys.V | Keys.Shift)));
+                Assert.False(Ui.WaitFor(() => Received(Path.GetFileName(typed)) != null, 2000));
+                Ui.Run(() => Clipboard.SetFileDropList(new StringCollection { copied }));
+                // Strg+V in the session window (its KeyUp) sends the copied files for a paste at the remote focus (so does Umschalt+Einfg).
+                Ui.Run(() => Priv.Call(window, "OnKeyUp", new KeyEventArgs(Keys.V | Keys.Control)));
                 Assert.True(Ui.WaitFor(() => Received(Path.GetFileName(copied)) != null && Priv.Get<string>(s.Support, "lastClipboardFiles") == Received(Path.GetFileName(copied)), 15000));
                 Assert.Equal(File.ReadAllBytes(copied), File.ReadAllBytes(Received(Path.GetFileName(copied))));
                 // transfer-paste-ready back at the technician: Strg+V goes to the session, the support PC pastes at its focus.
                 Assert.True(Ui.WaitFor(() => Status(s.Technician) == "Dateien in das aktuelle Explorer-/Desktop-Ziel eingefügt.", 10000));
                 Assert.Equal(new[] { Received(Path.GetFileName(copied)) }, Ui.Run(() => Clipboard.GetFileDropList().Cast<string>().ToArray()));
+                Assert.Null(Received(Path.GetFileName(typed)));
             }
         }
 

@@ -27,7 +27,8 @@ namespace OblaVan
                 && (e.KeyCode == Keys.V || e.KeyCode == Keys.Insert))
             {
                 await Task.Delay(180);
-                if (!e.Control && !e.Alt && ClipboardContainsFiles())
+                // Einfügen ist Strg+V oder Umschalt+Einfg; Umschalt+V ist ein großes V.
+                if (!e.Alt && (e.Control ? e.KeyCode == Keys.V : e.KeyCode == Keys.Insert) && ClipboardContainsFiles())
                 {
                     await SendClipboardFilesForPaste();
                 }
@@ -162,7 +163,12 @@ namespace OblaVan
             {
                 return;
             }
-            if (!clipboardPasteBatches.Remove(id))
+            bool pasteBatch;
+            lock (fileReadyLock)
+            {
+                pasteBatch = clipboardPasteBatches.Remove(id);
+            }
+            if (!pasteBatch)
             {
                 return;
             }
@@ -507,6 +513,7 @@ namespace OblaVan
                         {
                             fileReady.Remove(fileId);
                         }
+                        token.ThrowIfCancellationRequested();
                         throw new TimeoutException(
                             "Keine Rückmeldung vom Empfangsprozess.");
                     }
@@ -995,6 +1002,12 @@ namespace OblaVan
         {
             return FormatBytes((long)Math.Max(0.0, bytesPerSecond))
                 + "/s";
+        }
+
+        // Sitzungsdauer als Stunden:Minuten:Sekunden; ab 24 Stunden zählen die Stunden weiter, kein Tag fällt weg.
+        private static string FormatSessionDuration(TimeSpan value)
+        {
+            return ((int)value.TotalHours).ToString("00") + value.ToString("\\:mm\\:ss");
         }
 
         private static string FormatDuration(TimeSpan value)

@@ -345,6 +345,7 @@ namespace OblaVan
             Dictionary<string, object> payload = new Dictionary<string, object>();
             payload["type"] = type;
             Rectangle imageBounds = GetDisplayedImageRectangle();
+            if (imageBounds.Width <= 0 || imageBounds.Height <= 0) return;
             payload["x"] = Math.Max(0.0, Math.Min(1.0, (e.X - imageBounds.Left) / (double)imageBounds.Width));
             payload["y"] = Math.Max(0.0, Math.Min(1.0, (e.Y - imageBounds.Top) / (double)imageBounds.Height));
             if (e.Button == MouseButtons.Right) payload["button"] = "right";

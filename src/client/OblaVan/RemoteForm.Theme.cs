@@ -111,7 +111,9 @@ namespace OblaVan
             technicianToolbarProduct.MouseLeave += delegate
             {
                 technicianToolbarProduct.ForeColor = CreamColor;
+                Image hoverImage = technicianToolbarProduct.BackgroundImage;
                 technicianToolbarProduct.BackgroundImage = null;
+                if (hoverImage != null) hoverImage.Dispose();
             };
 
             Panel activeBadge = new Panel { Left = 232, Top = 14, Width = 270, Height = 23, BackColor = Color.FromArgb(253,166,27) };
@@ -167,9 +169,11 @@ namespace OblaVan
             {
                 if (!connected || isHost) return;
                 SetQuickButtonDown(clientControlButton);
-                BrandConfirmForm confirm = new BrandConfirmForm { Text = "Maus- & Tastatursteuerung", Owner = this };
-                confirm.Prepare("Maus- & Tastatursteuerung zum Client starten", "Bestätigen Sie nur, wenn Maus- & Tastatursteuerung ausdrücklich benötigt wird. Das Fenster steuert direkt den aktuellen Kundenmonitor.");
-                if (confirm.ShowDialog(this) != DialogResult.Yes) return;
+                using (BrandConfirmForm confirm = new BrandConfirmForm { Text = "Maus- & Tastatursteuerung", Owner = this })
+                {
+                    confirm.Prepare("Maus- & Tastatursteuerung zum Client starten", "Bestätigen Sie nur, wenn Maus- & Tastatursteuerung ausdrücklich benötigt wird. Das Fenster steuert direkt den aktuellen Kundenmonitor.");
+                    if (confirm.ShowDialog(this) != DialogResult.Yes) return;
+                }
                 AssignTechnicianMouseKeyboardLevel(1);
                 OpenTechnicianMouseKeyboardWindow();
             };
@@ -266,7 +270,7 @@ namespace OblaVan
 
         private Label ToolbarLabel(string text)
         {
-            return new Label { Text = Branding.Product, Font = Heading(15f), ForeColor = DarkColor, TextAlign = ContentAlignment.MiddleLeft };
+            return new Label { Text = text, Font = Heading(15f), ForeColor = DarkColor, TextAlign = ContentAlignment.MiddleLeft };
         }
 
         private Label ToolbarProductTitle()
@@ -388,11 +392,12 @@ namespace OblaVan
                 TextRenderer.DrawText(e.Graphics, item.Text.TrimStart(), item.Font, new Rectangle(32, 0, Math.Max(0, e.ClipRectangle.Width - 42), e.ClipRectangle.Height), hovered ? Color.White : Color.FromArgb(8,32,56), TextFormatFlags.VerticalCenter | TextFormatFlags.Left);
             };
             bool performed = false;
-            Func<Task> performOnce = delegate
+            Func<Task> performOnce = async delegate
             {
-                if (performed || setupItem) return Task.FromResult(0);
+                if (performed || setupItem) return;
                 performed = true;
-                return Task.Run(action);
+                try { await Task.Run(action); }
+                finally { performed = false; }
             };
             item.Click += async delegate
             {
