@@ -1,12 +1,15 @@
 using System;
 using System.IO;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
 
 namespace OblaVan
 {
     // Systemweite Einstellungen des LocalSystem-Systemagenten. Ein Administrator spiegelt seine
     // Support-Einstellungen hierher (SaveSettings), der Systemagent liest und schreibt nur diese Ablage.
+    // Die Maschinen-DPAPI kann jeder Prozess des PCs entschlüsseln: die Datei lesen deshalb nur SYSTEM und Administratoren.
     internal static class JaldeLiaMachineSettings
     {
         private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("JaldeLia-Machine-Settings-v1");
@@ -23,9 +26,20 @@ namespace OblaVan
             string path = SettingsPath();
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             string temporary = path + ".tmp";
-            File.WriteAllText(temporary, Convert.ToBase64String(protectedData), Encoding.ASCII);
+            if (File.Exists(temporary)) File.Delete(temporary);
+            byte[] text = Encoding.ASCII.GetBytes(Convert.ToBase64String(protectedData));
+            using (FileStream stream = File.Create(temporary, 4096, FileOptions.None, AdministratorsOnly())) stream.Write(text, 0, text.Length);
             if (File.Exists(path)) File.Delete(path);
             File.Move(temporary, path);
+        }
+
+        private static FileSecurity AdministratorsOnly()
+        {
+            FileSecurity security = new FileSecurity();
+            security.SetAccessRuleProtection(true, false);
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), FileSystemRights.FullControl, AccessControlType.Allow));
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), FileSystemRights.FullControl, AccessControlType.Allow));
+            return security;
         }
 
         public static bool TryLoad(out byte[] clear, out string error)

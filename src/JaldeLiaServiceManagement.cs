@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;
@@ -110,6 +111,7 @@ namespace OblaVan
             try
             {
                 Directory.CreateDirectory(names.InstallDirectory);
+                ProtectInstallDirectory(names.InstallDirectory);
                 if (installed) StopService(ServiceName);
                 CopyProgramFile(program, Path.Combine(names.InstallDirectory, Path.GetFileName(program)));
                 CopyProgramFile(serviceSource, Path.Combine(names.InstallDirectory, ServiceExecutableName));
@@ -118,10 +120,12 @@ namespace OblaVan
             }
             catch (IOException)
             {
+                if (installed) StartServiceIfExists(ServiceName);
                 return false;
             }
             catch (UnauthorizedAccessException)
             {
+                if (installed) StartServiceIfExists(ServiceName);
                 return false;
             }
             string binary = "\"" + Path.Combine(names.InstallDirectory, ServiceExecutableName) + "\"";
@@ -129,6 +133,20 @@ namespace OblaVan
             else RunServiceControl("create", ServiceName, "binPath=", binary, "start=", "auto", "obj=", "LocalSystem", "DisplayName=", ServiceDisplayName);
             StartServiceIfExists(ServiceName);
             return true;
+        }
+
+        // Der LocalSystem-Dienst startet aus diesem Ordner: schreiben dürfen nur SYSTEM und Administratoren, Benutzer lesen
+        // und führen aus. Das gilt auch, wenn ein Benutzer den Ordner unter ProgramData vorher angelegt hat (Besitzer neu).
+        private static void ProtectInstallDirectory(string path)
+        {
+            DirectorySecurity security = new DirectorySecurity();
+            security.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
+            security.SetAccessRuleProtection(true, false);
+            InheritanceFlags inherit = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), FileSystemRights.FullControl, inherit, PropagationFlags.None, AccessControlType.Allow));
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), FileSystemRights.FullControl, inherit, PropagationFlags.None, AccessControlType.Allow));
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), FileSystemRights.ReadAndExecute, inherit, PropagationFlags.None, AccessControlType.Allow));
+            Directory.SetAccessControl(path, security);
         }
 
         public static bool Uninstall()
@@ -312,7 +330,7 @@ namespace OblaVan
             }
         }
 
-        private static string QuoteArgument(string value)
+        internal static string QuoteArgument(string value)
         {
             value = value ?? "";
             if (value.Length > 0 && value.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) return value;

@@ -20,8 +20,7 @@ namespace OblaVan
             List<string> quoted = new List<string>();
             foreach (string value in values)
             {
-                string text = value ?? "";
-                quoted.Add(text.IndexOfAny(new[] { ' ', '\t', '"' }) < 0 && text.Length > 0 ? text : "\"" + text.Replace("\"", "\\\"") + "\"");
+                quoted.Add(JaldeLiaServiceManagement.QuoteArgument(value));
             }
             Process.Start(new ProcessStartInfo(Application.ExecutablePath, String.Join(" ", quoted.ToArray())) { UseShellExecute = false });
             Application.Exit();

@@ -31,6 +31,7 @@ namespace OblaVan
             using (TextBox scheduleTime = new TextBox())
             using (ContextMenuStrip serviceMenu = new ContextMenuStrip())
             using (ContextMenuStrip taskMenu = new ContextMenuStrip())
+            using (Font listFont = new Font("Segoe UI", 8.25f))
             {
                 HashSet<string> selected = new HashSet<string>((selectedValue ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries), StringComparer.OrdinalIgnoreCase);
                 HashSet<string> selectedTasks = new HashSet<string>((selectedTasksValue ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries), StringComparer.OrdinalIgnoreCase);
@@ -62,13 +63,13 @@ namespace OblaVan
                 list.CheckOnClick = true;
                 list.Location = new Point(22, 195);
                 list.Size = new Size(390, 250);
-                list.Font = new Font("Segoe UI", 8.25f);
+                list.Font = listFont;
                 dialog.Controls.Add(list);
 
                 taskList.CheckOnClick = true;
                 taskList.Location = new Point(430, 195);
                 taskList.Size = new Size(442, 250);
-                taskList.Font = new Font("Segoe UI", 8.25f);
+                taskList.Font = listFont;
                 dialog.Controls.Add(taskList);
 
                 Action rebuildScheduleChoices = null;
@@ -249,6 +250,8 @@ namespace OblaVan
                     string scheduleType = selectedItemText.Substring(0, 2);
                     string scheduleName = selectedItemText.Substring(2);
                     string scheduleKey = editingScheduleKey;
+                    // Beim Bearbeiten kann ein anderer Dienst / eine andere Aufgabe gewählt werden: dann ersetzt ein neuer Eintrag den alten.
+                    if (!string.IsNullOrWhiteSpace(scheduleKey) && schedules.ContainsKey(scheduleKey) && !string.Equals(scheduleKey.Substring(0, 2) + ScheduleName(scheduleKey.Substring(2)), selectedItemText, StringComparison.Ordinal)) schedules.Remove(scheduleKey);
                     if (string.IsNullOrWhiteSpace(scheduleKey) || !schedules.ContainsKey(scheduleKey)) scheduleKey = scheduleType + CreateScheduleKey(scheduleName);
                     schedules[scheduleKey] = scheduleTime.Text.Trim();
                     editingScheduleKey = "";

@@ -121,7 +121,9 @@ namespace OblaVan
                             using (MemoryStream stream = new MemoryStream(bytes))
                             using (Image original = Image.FromStream(stream))
                             {
+                                Image previous = preview.Image;
                                 preview.Image = new Bitmap(original);
+                                if (previous != null) previous.Dispose();
                             }
                         }
                         save.Enabled = true;
@@ -167,6 +169,7 @@ namespace OblaVan
                     }
                 };
                 dialog.ShowDialog();
+                if (preview.Image != null) preview.Image.Dispose();
             }
             }
             finally

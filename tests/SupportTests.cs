@@ -220,6 +220,15 @@ namespace JaldeLia.Tests
                     Dismiss("Public-Hash ungültig", "Der Firmen-Public-Hash ist ungültig. Bitte den vollständigen P-Hash aus der Fernwartungs-EXE einfügen.");
                     Assert.Equal("", Priv.Get<string>(form, "allowedCompanyHashes"));
                     Assert.Equal("", Priv.Get<string>(form, "unattendedVerifier"));
+
+                    // "Dienst installieren" also saves the settings: it refuses the incomplete hash as well.
+                    Later(() => Priv.Call(form, "OpenSupportRelaySettings"));
+                    dialog = WaitFor("JaldeLia Support-Einstellungen");
+                    Ui.Run(() => { Next<TextBox>(dialog, "Erlaubter Firmen-Public-Hash").Text = "5f0c6a1b"; Dialogs.AllControls(dialog).OfType<TabControl>().First().SelectedIndex = 2; });
+                    Later(() => Priv.Find<Button>(dialog, "Dienst installieren").PerformClick());
+                    Dismiss("Public-Hash ungültig", "Der Firmen-Public-Hash ist ungültig. Bitte den vollständigen P-Hash aus der Fernwartungs-EXE einfügen.");
+                    Ui.Run(() => Priv.Find<Button>(dialog, "Schließen").PerformClick());
+                    Assert.Equal("", Priv.Get<string>(form, "allowedCompanyHashes"));
                 }
                 finally { Ui.Close(form); }
             }

@@ -429,7 +429,7 @@ namespace OblaVan
                         if (!WildcardMatch(hidden, search.Text)) continue;
                         grid.Rows.Add(value.StartedUtc == DateTime.MinValue ? "–" : value.StartedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"),
                             value.EndedUtc == DateTime.MinValue ? "–" : value.EndedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"),
-                            TimeSpan.FromSeconds(value.DurationSeconds).ToString("hh\\:mm\\:ss"), value.Alias, value.ComputerName,
+                            FormatSessionDuration(TimeSpan.FromSeconds(value.DurationSeconds)), value.Alias, value.ComputerName,
                             value.ClientId, value.WindowsUser, value.TechnicianName, value.CompanyName, value.ScreenshotCount,
                             value.Video ? "Ja" : "Nein", value.StartScreenshot ? "Ja" : "Nein", value.EndReason);
                     }
@@ -560,7 +560,7 @@ namespace OblaVan
                         if (duration < TimeSpan.Zero) duration = TimeSpan.Zero;
                         grid.Rows.Add(value.StartedUtc == DateTime.MinValue ? "–" : value.StartedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"),
                             value.Active || value.EndedUtc == DateTime.MinValue ? "–" : value.EndedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"),
-                            duration.ToString("hh\\:mm\\:ss"), value.TechnicianName, value.TechnicianId, value.CompanyName,
+                            FormatSessionDuration(duration), value.TechnicianName, value.TechnicianId, value.CompanyName,
                             value.ComputerName, value.WindowsUser, value.Active ? "Aktiv" : "Beendet");
                     }
                 };

@@ -103,7 +103,7 @@ namespace OblaVan
                     string searchText = string.Join(" ", new string[] { entry.ClientId, entry.Alias, entry.ComputerName, entry.WindowsUser, entry.TechnicianId, entry.TechnicianName, entry.CompanyName, entry.EndReason });
                     if (!WildcardMatch(searchText, filter)) continue;
                     TimeSpan duration = TimeSpan.FromSeconds(entry.DurationSeconds);
-                    grid.Rows.Add(entry.StartedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), entry.EndedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), duration.ToString("hh\\:mm\\:ss"), entry.Alias, entry.ComputerName, entry.ClientId, entry.WindowsUser, entry.TechnicianName + " · " + entry.TechnicianId, entry.CompanyName, entry.ScreenshotCount, entry.Video ? "Ja" : "Nein", entry.StartScreenshot ? "Ja" : "Nein", entry.EndReason);
+                    grid.Rows.Add(entry.StartedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), entry.EndedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), FormatSessionDuration(duration), entry.Alias, entry.ComputerName, entry.ClientId, entry.WindowsUser, entry.TechnicianName + " · " + entry.TechnicianId, entry.CompanyName, entry.ScreenshotCount, entry.Video ? "Ja" : "Nein", entry.StartScreenshot ? "Ja" : "Nein", entry.EndReason);
                 }
             };
 

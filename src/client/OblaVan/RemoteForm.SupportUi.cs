@@ -52,7 +52,7 @@ namespace OblaVan
                 string searchText = string.Join(" ", new string[] { entry.ClientId, entry.Alias, entry.ComputerName, entry.WindowsUser, entry.TechnicianId, entry.TechnicianName, entry.CompanyName, entry.EndReason });
                 if (!WildcardMatch(searchText, filter)) continue;
                 TimeSpan duration = TimeSpan.FromSeconds(entry.DurationSeconds);
-                technicianConnectionGrid.Rows.Add(entry.StartedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), entry.EndedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), duration.ToString("hh\\:mm\\:ss"), entry.Alias, entry.ComputerName, entry.ClientId, entry.WindowsUser, entry.TechnicianName + " · " + entry.TechnicianId, entry.CompanyName, entry.ScreenshotCount, entry.Video ? "Ja" : "Nein", entry.StartScreenshot ? "Ja" : "Nein", entry.EndReason);
+                technicianConnectionGrid.Rows.Add(entry.StartedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), entry.EndedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), FormatSessionDuration(duration), entry.Alias, entry.ComputerName, entry.ClientId, entry.WindowsUser, entry.TechnicianName + " · " + entry.TechnicianId, entry.CompanyName, entry.ScreenshotCount, entry.Video ? "Ja" : "Nein", entry.StartScreenshot ? "Ja" : "Nein", entry.EndReason);
             }
         }
 
@@ -105,10 +105,12 @@ namespace OblaVan
         private void FinalizeOpenTechnicianConnectionOnExit(string reason)
         {
             bool needsSave = false;
+            TechnicianConnectionEntry finished = null;
             lock (protocolLock)
             {
                 if (currentConnection != null)
                 {
+                    finished = currentConnection;
                     TimeSpan duration = DateTime.UtcNow - currentConnection.StartedUtc;
                     int totalSeconds = (int)Math.Round(duration.TotalSeconds);
                     if (totalSeconds < 0) totalSeconds = 0;
@@ -121,7 +123,7 @@ namespace OblaVan
             }
             if (needsSave)
             {
-                lock (protocolLock) { SaveTechnicianConnectionLog(entries[entries.Count - 1]); }
+                lock (protocolLock) { SaveTechnicianConnectionLog(finished); }
                 if (!isHost && !suppressFinalUpdateDiagnosticForExit) SendFinalUpdateDiagnosticSafe();
             }
         }

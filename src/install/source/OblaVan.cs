@@ -136,9 +136,15 @@ namespace OblaVan
             _ = RefreshServiceMonitoring();
         }
 
+        // Eine Prüfung (mit fälligen Neustarts) kann länger als ein Timertakt dauern; solange läuft keine zweite.
+        int serviceMonitorRefreshRunning;
+
         async Task RefreshServiceMonitoring()
         {
-            ServiceMonitorSnapshot snapshot = await Task.Run(delegate { return CheckMonitoredServices(); });
+            if (System.Threading.Interlocked.Exchange(ref serviceMonitorRefreshRunning, 1) == 1) return;
+            ServiceMonitorSnapshot snapshot;
+            try { snapshot = await Task.Run(delegate { return CheckMonitoredServices(); }); }
+            finally { System.Threading.Interlocked.Exchange(ref serviceMonitorRefreshRunning, 0); }
             if (IsDisposed || !IsHandleCreated) return;
             lock (serviceMonitorLock) { serviceMonitoringHealthy = snapshot.Healthy; failedMonitoredServices = snapshot.Failed; serviceMonitoringSummary = snapshot.Summary; }
             if (connected && isHost) SendHostTelemetry();
@@ -376,8 +382,10 @@ namespace OblaVan
             ProcessStartInfo info = new ProcessStartInfo { FileName = powershell, Arguments = "-NoLogo -NoProfile -NonInteractive -EncodedCommand " + encoded, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             using (Process process = Process.Start(info))
             {
-                string output = process.StandardOutput.ReadToEnd(); string errors = process.StandardError.ReadToEnd();
+                // Beide Ströme gleichzeitig lesen: sonst blockiert ein voller Fehlerstrom die Ausgabe, und die Zeitgrenze greift nie.
+                Task<string> outputRead = process.StandardOutput.ReadToEndAsync(); Task<string> errorsRead = process.StandardError.ReadToEndAsync();
                 if (!process.WaitForExit(timeoutMilliseconds)) { try { process.Kill(); } catch { } throw new System.TimeoutException("PowerShell hat nicht rechtzeitig geantwortet."); }
+                string output = outputRead.Result; string errors = errorsRead.Result;
                 if (process.ExitCode != 0) throw new InvalidOperationException(SafeServiceText(errors.Length > 0 ? errors : output));
                 return output;
             }

@@ -112,13 +112,18 @@ namespace OblaVan
                         acceptedTaSetting = true;
                         return;
                     }
+                    bool storedTaSetting = taAnalysisEnabled;
                     try
                     {
+                        taAnalysisEnabled = true;
+                        SaveSettings();
                         JaldeLiaServiceManagement.Restart();
                         acceptedTaSetting = true;
                     }
                     catch (Exception ex)
                     {
+                        taAnalysisEnabled = storedTaSetting;
+                        SaveSettings();
                         revertingTaSetting = true;
                         taAnalysis.Checked = acceptedTaSetting;
                         revertingTaSetting = false;
@@ -197,6 +202,8 @@ namespace OblaVan
                     try
                     {
                         if (unattended.Checked && string.IsNullOrWhiteSpace(pendingUnattendedPassword) && string.IsNullOrWhiteSpace(unattendedVerifier)) { ShowModernMessage("Passwort fehlt", "Unbeaufsichtigter Zugriff ist aktiviert, aber noch kein Passwort gespeichert. Bitte zuerst „Passwort setzen“ verwenden.", true); return; }
+                        string installCompanyHashes = enteredCompanies.Text.Trim().ToLowerInvariant();
+                        if (!string.IsNullOrWhiteSpace(installCompanyHashes) && !IsHash(installCompanyHashes)) { ShowModernMessage("Public-Hash ungültig", "Der Firmen-Public-Hash ist ungültig. Bitte den vollständigen P-Hash aus der Fernwartungs-EXE einfügen.", true); return; }
                         this.unattendedEnabled = unattended.Checked;
                         this.supportTrayEnabled = tray.Checked;
                         this.tailscaleEnabled = tailscale.Checked;
@@ -212,7 +219,7 @@ namespace OblaVan
                             if (modernSupportPassword != null) modernSupportPassword.Text = supportAccessPassword;
                         }
                         if (!string.IsNullOrWhiteSpace(pendingUnattendedPassword)) { unattendedSalt = Convert.ToBase64String(RandomBytes(32)); unattendedVerifier = Hex(DerivePassword(pendingUnattendedPassword, unattendedSalt)); }
-                        allowedCompanyHashes = enteredCompanies.Text.Trim().ToLowerInvariant();
+                        allowedCompanyHashes = installCompanyHashes;
                         allowedSupporterIds = NormalizeList(enteredSupporters.Text);
                         UpdateUnattendedAutostart();
                         UpdateTaAnalysisTimer();
@@ -256,15 +263,15 @@ namespace OblaVan
                 Button showUpdateLog = new Button { Text = "Update-Log öffnen", Location = new Point(164, 810), Size = new Size(150, 31), FlatStyle = FlatStyle.Flat };
                 checkUpdates.Click += async delegate { await CheckForUpdatesFromCardAsync(true); updateStatus.Text = LocalUpdateSummary(true); };
                 showUpdateLog.Click += delegate { OpenUpdateDiagnosticLog(); };
-                Button save = new Button { Text = "Speichern", Location = new Point(600, 578), Width = DeltaTileSize, DialogResult = DialogResult.OK };
-                Button cancel = new Button { Text = "Schließen", Location = new Point(704, 578), Width = DeltaTileSize, DialogResult = DialogResult.Cancel };
+                Button save = new Button { Text = "Speichern", Location = new Point(600, 578), Width = 96, DialogResult = DialogResult.OK };
+                Button cancel = new Button { Text = "Schließen", Location = new Point(704, 578), Width = 96, DialogResult = DialogResult.Cancel };
 
                 connectionTab.Controls.Add(relayLabel); connectionTab.Controls.Add(relayValue); connectionTab.Controls.Add(relayTest);
                 connectionTab.Controls.Add(unattended); connectionTab.Controls.Add(passwordLabel); connectionTab.Controls.Add(passwordStatus); connectionTab.Controls.Add(passwordSet);
                 connectionTab.Controls.Add(companyLabel); connectionTab.Controls.Add(enteredCompanies); connectionTab.Controls.Add(supporterLabel); connectionTab.Controls.Add(enteredSupporters);
                 connectionTab.Controls.Add(tailscale); connectionTab.Controls.Add(tailscaleToken); connectionTab.Controls.Add(tray);
                 tankTab.Controls.Add(taAnalysis); taAnalysis.Location = new Point(14, 18); taInfo.Location = new Point(34, 43);
-                tankTab.Controls.Add(taInfo); tankTab.Controls.Add(apiLabel); apiLabel.Location = new Point(14, DeltaTileSize);
+                tankTab.Controls.Add(taInfo); tankTab.Controls.Add(apiLabel); apiLabel.Location = new Point(14, 96);
                 tankTab.Controls.Add(apiUrl); apiUrl.Location = new Point(14, 120); tankTab.Controls.Add(apiKey); apiKey.Location = new Point(324, 120);
                 tankTab.Controls.Add(apiInfo); apiInfo.Location = new Point(14, 146); tankTab.Controls.Add(serviceMonitoring); serviceMonitoring.Location = new Point(14, 178);
                 tankTab.Controls.Add(installTankService); installTankService.Location = new Point(194, 178); tankTab.Controls.Add(restartTankService); restartTankService.Location = new Point(444, 178);

@@ -34,7 +34,7 @@ private void ConfigureSupportMode(Control hint) {
     ConfigureSupportButton(supportEnd,"Fernwartung beenden",126,Color.FromArgb(172,42,42),Color.White);
     ConfigureSupportButton(supportRestart,"Neu",58,Color.FromArgb(94,199,47),Color.FromArgb(20,30,22));
     ConfigureSupportButton(supportFiles,"Datei",57,Color.White,Color.FromArgb(25,33,28));
-    ConfigureSupportButton(supportFolder,"Ordner",JaldeLiaCatalogSyncIntervalSeconds,Color.White,Color.FromArgb(25,33,28));
+    ConfigureSupportButton(supportFolder,"Ordner",60,Color.White,Color.FromArgb(25,33,28));
     ConfigureSupportButton(supportDownloads,"Downloads",76,Color.White,Color.FromArgb(25,33,28));
     ConfigureSupportButton(supportTankReference,"Ref. Säulen",88,Color.FromArgb(237,244,255),Color.FromArgb(25,63,110));
     ConfigureSupportButton(supportSettings,"⚙",39,Color.White,Color.FromArgb(25,33,28));
