@@ -128,6 +128,8 @@ namespace JaldeLia.Tests
             string email = NewUser("technician");
             RemoteForm support = Sessions.StartSupport();
             RemoteForm main = Technician(email), second = null;
+            // The JALDELIA access that this program saves while it works does not stay for the tests after it.
+            using (new SupportTests.SavedSettings("Fernwartung.settings"))
             try
             {
                 string id = Ui.Run(() => Priv.Get<string>(support, "supportDeviceId"));
