@@ -110,7 +110,8 @@ namespace JaldeLia.Tests
                 Assert.Equal(IntPtr.Zero, Ui.Run(() => Priv.Get<IntPtr>(s.Technician, "technicianKeyboardHook")));
                 long mark = LogLength();
                 Ui.Await(() => Priv.CallAsync(s.Technician, "ForwardTechnicianHookKey", true, 0x5B, 0x5B, true));
-                Ui.Await(() => Priv.CallAsync(s.Technician, "ForwardTechnicianHookKey", true, 0x41, 0x1E, false));
+                // The A goes to the live image that has the focus (a closing window of another test may have taken it meanwhile).
+                Ui.Await(() => { Priv.Get<AspectRatioPictureBox>(s.Technician, "screen").Focus(); return Priv.CallAsync(s.Technician, "ForwardTechnicianHookKey", true, 0x41, 0x1E, false); });
                 // Verliert das Sitzungsfenster den Fokus, werden die noch gedrückten Tasten am Ziel-PC gelöst.
                 Ui.Run(() => Priv.Call(s.Technician, "RemoveTechnicianKeyboardHook", true));
                 Assert.True(Ui.WaitFor(() => new[] { "key-down\",\"key\":65,", "key-up\",\"key\":91,", "key-up\",\"key\":65," }.All(HostReports(mark).Contains), 8000), HostReports(mark));
@@ -138,7 +139,7 @@ namespace JaldeLia.Tests
                     Assert.Equal("● Strg+Alt+Entf nicht verfügbar", Ui.Run(() => Priv.Get<Label>(s.Technician, "technicianToolbarState").Text));
                     Dialogs.Texts.Clear();
                     window = SessionWindow(s);
-                    Ui.Run(() => Priv.Call(window, "OnKeyDown", new KeyEventArgs(Keys.Down | Keys.Alt)));
+                    Ui.Run(() => { Priv.Get<AspectRatioPictureBox>(s.Technician, "screen").Focus(); Priv.Call(window, "OnKeyDown", new KeyEventArgs(Keys.Down | Keys.Alt)); });
                     Assert.True(Ui.WaitFor(() => Dialogs.Saw("Strg+Alt+Entf nicht verfügbar"), 10000), "ALT " + string.Join(" || ", Dialogs.Texts));
                     Assert.True(Ui.Run(() => Priv.Get<bool>(s.Technician, "connected")));
 
