@@ -195,6 +195,13 @@ namespace OblaVan
                 };
                 Button installService = new Button { Text = JaldeLiaServiceManagement.IsInstalled() ? "Dienst aktualisieren" : "Dienst installieren", Location = new Point(14, 668), Size = new Size(150, 31), FlatStyle = FlatStyle.Flat };
                 Button uninstallService = new Button { Text = "Dienst deinstallieren", Location = new Point(174, 668), Size = new Size(160, 31), FlatStyle = FlatStyle.Flat };
+                // Speichern und „Dienst installieren“ übernehmen den Firmen-Public-Hash nur vollständig.
+                Func<string, bool> companyHashAccepted = hashes =>
+                {
+                    if (string.IsNullOrWhiteSpace(hashes) || IsHash(hashes)) return true;
+                    ShowModernMessage("Public-Hash ungültig", "Der Firmen-Public-Hash ist ungültig. Bitte den vollständigen P-Hash aus der Fernwartungs-EXE einfügen.", true);
+                    return false;
+                };
                 installService.Click += delegate
                 {
                     if (restrictedTerminalUser) { ShowModernMessage("Nicht verfügbar", "Als systemweiter Windows-Dienst kann JALDELIA Support nur von einem vollständigen Administratorkonto als LocalSystem installiert werden. Ein Terminalserver-Benutzer erhält dadurch keine Systemrechte auf dem Supporter-PC.", false); return; }
@@ -203,7 +210,7 @@ namespace OblaVan
                     {
                         if (unattended.Checked && string.IsNullOrWhiteSpace(pendingUnattendedPassword) && string.IsNullOrWhiteSpace(unattendedVerifier)) { ShowModernMessage("Passwort fehlt", "Unbeaufsichtigter Zugriff ist aktiviert, aber noch kein Passwort gespeichert. Bitte zuerst „Passwort setzen“ verwenden.", true); return; }
                         string installCompanyHashes = enteredCompanies.Text.Trim().ToLowerInvariant();
-                        if (!string.IsNullOrWhiteSpace(installCompanyHashes) && !IsHash(installCompanyHashes)) { ShowModernMessage("Public-Hash ungültig", "Der Firmen-Public-Hash ist ungültig. Bitte den vollständigen P-Hash aus der Fernwartungs-EXE einfügen.", true); return; }
+                        if (!companyHashAccepted(installCompanyHashes)) return;
                         this.unattendedEnabled = unattended.Checked;
                         this.supportTrayEnabled = tray.Checked;
                         this.tailscaleEnabled = tailscale.Checked;
@@ -302,11 +309,7 @@ namespace OblaVan
                     return;
                 }
                 string enteredCompanyHashes = enteredCompanies.Text.Trim().ToLowerInvariant();
-                if (!string.IsNullOrWhiteSpace(enteredCompanyHashes) && !IsHash(enteredCompanyHashes))
-                {
-                    ShowModernMessage("Public-Hash ungültig", "Der Firmen-Public-Hash ist ungültig. Bitte den vollständigen P-Hash aus der Fernwartungs-EXE einfügen.", true);
-                    return;
-                }
+                if (!companyHashAccepted(enteredCompanyHashes)) return;
                 bool wasConnected = connected;
                 if (wasConnected) StopSession("Einstellungen werden übernommen …");
                 relay.Text = relayValue.Text.Trim();
