@@ -146,6 +146,8 @@ namespace JaldeLia.Tests
                 // The client sets TA and then installs the ZalmerexTankstellenService, which needs Windows (PowerShell/UAC): its own answer comes back.
                 Assert.True(Ui.WaitFor(() => Dialogs.Saw("ZalmerexTankstellenService konnte nicht installiert werden"), 60000));
                 Assert.True(Ui.Run(() => Priv.Get<bool>(support, "taAnalysisEnabled")));
+                // The details dialog comes back after its action; it is closed before it is opened anew.
+                Ui.Run(() => { if (!details.IsDisposed) details.Close(); });
 
                 string offer = "https://updates.support-desk.example/stand-in/offer";
                 StandIn("POST", offer, "{\"product\":\"windows-support\",\"version\":\"0.32.0\"}");
@@ -265,7 +267,8 @@ namespace JaldeLia.Tests
                 Assert.Equal("Die Verbindung konnte erfolgreich hergestellt werden.", boxes[0]);
                 Ui.Run(() => Click(dialog, "Speichern"));
                 Assert.True(Ui.WaitFor(() => !dialog.Visible));
-                Assert.Equal("Gerät registriert: " + Environment.MachineName + " · " + Priv.Get<string>(form, "technicianDeviceId"), Ui.Run(() => Priv.Get<Label>(form, "status").Text));
+                // The status line keeps the connection kind and time of the save; nothing was registered by it.
+                Assert.Matches("^Geräteverbindung \\d\\d:\\d\\d:\\d\\d · Gerät: " + System.Text.RegularExpressions.Regex.Escape(Environment.MachineName + " · " + Priv.Get<string>(form, "technicianDeviceId")) + "$", Ui.Run(() => Priv.Get<Label>(form, "status").Text));
             }
             finally { Dialogs.Clear(); Ui.Close(form); }
 

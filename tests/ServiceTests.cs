@@ -137,12 +137,37 @@ namespace JaldeLia.Tests
         public void J5_HealthTimerRestartsOnScheduleAndAlertsTheTechnicianOncePerFailure()
         {
             using (Host host = Host.Start(true))
+            using (HttpListener tankApi = new HttpListener())
             {
+                // A tank API that takes a second for each restart and counts the restarts it is asked for.
+                System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+                probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+                int restarts = 0;
+                tankApi.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                tankApi.Start();
+                ThreadPool.QueueUserWorkItem(delegate
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            HttpListenerContext call = tankApi.GetContext();
+                            if (call.Request.Url.AbsolutePath == "/actions/restart-service") Interlocked.Increment(ref restarts);
+                            ThreadPool.QueueUserWorkItem(delegate { Thread.Sleep(1000); byte[] reply = Encoding.UTF8.GetBytes("{\"status\":\"ok\",\"message\":\"Dienst neu gestartet\"}"); call.Response.ContentType = "application/json"; call.Response.OutputStream.Write(reply, 0, reply.Length); call.Response.Close(); });
+                        }
+                    }
+                    catch (Exception) { }
+                });
+                host.Set(s => Priv.Set(s, "tankMaintenanceApiUrl", "http://127.0.0.1:" + port));
                 if (DateTime.Now.Second > 55) Thread.Sleep(5000);
                 string now = DateTime.Now.ToString("HH:mm");
                 host.Set(s => Priv.Call(s, "SetServiceMonitoringConfiguration", true, "Spooler", "", "Spooler=" + now, "", false));
                 Assert.True(Ui.Run(() => Priv.Get<System.Windows.Forms.Timer>(host.Support, "serviceMonitorTimer").Enabled));
+                // A second check (the next timer tick) while the first one still restarts: the due restart runs once.
+                Ui.Await(() => Priv.CallAsync(host.Support, "RefreshServiceMonitoring"));
                 Assert.True(Ui.WaitFor(() => Priv.Get<Dictionary<string, string>>(host.Support, "serviceLastScheduledRun").Values.Contains(DateTime.Now.ToString("yyyy-MM-dd"))));
+                Assert.False(Ui.WaitFor(() => restarts > 1, 3000), "Neustarts: " + restarts);
+                Assert.Equal(1, restarts);
                 RemoteForm main = host.Technician();
                 Ui.WaitFor(() => !Priv.Get<bool>(host.Support, "hostTelemetryBusy"));
                 Ui.Await(() => Priv.CallAsync(host.Support, "RefreshServiceMonitoring"));

@@ -461,6 +461,8 @@ namespace OblaVan
 
         private void StopSession(string message)
         {
+            // Ein fehlgeschlagenes Senden kann aus dem Empfangsthread kommen: das Formular wird nur im UI-Thread abgebaut.
+            if (InvokeRequired) { try { BeginInvoke((Action)(delegate() { StopSession(message); })); } catch (InvalidOperationException) { } return; }
             if (supportMode)
             {
                 FinishAllSupportTechnicianLogs();

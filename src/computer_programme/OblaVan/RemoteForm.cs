@@ -332,14 +332,15 @@ namespace OblaVan {
                 dialog.Controls.Add(taTable);
                 var taToggleButton = ModernSecondaryButton(taEnabled ? "TA-Analyse deaktivieren" : "TA-Analyse aktivieren", 22, 592, 176);
                 taToggleButton.Enabled = online && target != null;
+                // Verbergen beendet ShowDialog unten: dort läuft die Aktion bei verborgenem Dialog, danach erscheint er wieder.
+                Action hiddenAction = null;
                 taToggleButton.Click += delegate {
                     var actionName = taEnabled ? "disable-ta" : "enable-ta";
                     dialog.Hide();
                     var popupTarget = target;
-                    this.BeginInvoke((MethodInvoker)delegate {
+                    hiddenAction = delegate {
                         SendSupportAction(actionName, popupTarget, deviceId);
-                        this.BeginInvoke((MethodInvoker)delegate { if (!dialog.IsDisposed) dialog.ShowDialog(this); });
-                    });
+                    };
                 };
                 dialog.Controls.Add(taToggleButton);
                 var taResetButton = ModernSecondaryButton("Statusblinken zurücksetzen", 208, 592, 190);
@@ -347,10 +348,9 @@ namespace OblaVan {
                 taResetButton.Click += delegate {
                     dialog.Hide();
                     var popupTarget = target;
-                    this.BeginInvoke((MethodInvoker)delegate {
+                    hiddenAction = delegate {
                         SendSupportAction("reset-ta-counts", popupTarget, deviceId);
-                        this.BeginInvoke((MethodInvoker)delegate { if (!dialog.IsDisposed) dialog.ShowDialog(this); });
-                    });
+                    };
                 };
                 dialog.Controls.Add(taResetButton);
                 var clientUpdateAvailable = online && target != null && !string.IsNullOrWhiteSpace(latestSupportUpdateVersion) && IsNewerVersion(latestSupportUpdateVersion, target.ClientVersion);
@@ -382,6 +382,7 @@ namespace OblaVan {
                 closeButton.DialogResult = DialogResult.Cancel;
                 dialog.Controls.Add(connectButton); dialog.Controls.Add(closeButton); dialog.CancelButton = closeButton;
                 dialog.ShowDialog(this);
+                while (hiddenAction != null && !IsDisposed) { Action run = hiddenAction; hiddenAction = null; run(); dialog.ShowDialog(this); }
             }
         }
 
