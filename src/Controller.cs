@@ -212,7 +212,7 @@ namespace OblaVan
                 cancel.DialogResult = DialogResult.Cancel;
                 dialog.AcceptButton = save;
                 dialog.CancelButton = cancel;
-                dialog.ShowDialog(Form.ActiveForm ?? (technicianSessionWindow != null && !technicianSessionWindow.IsDisposed ? (IWin32Window)technicianSessionWindow : this));
+                dialog.ShowDialog(Form.ActiveForm ?? (technicianSessionWindow != null && !technicianSessionWindow.IsDisposed ? technicianSessionWindow : this));
             }
         }
 
@@ -377,8 +377,8 @@ namespace OblaVan
                     catch { accessMinimum = new Version("99.0"); }
                 }
                 bool criticalRecoveryPackage = accessMinimum != null && IsNewerVersion(accessMinimum.ToString(), JaldeLiaVersion);
-                string carotMutexName = criticalRecoveryPackage ? "Global\\JaldeLiaSupport.Native.v2" : "Local\\JaldeLiaSupport.Native.v2";
-                using (Mutex existing = new Mutex(false, carotMutexName))
+                string mutexName = criticalRecoveryPackage ? "Global\\JaldeLiaSupport.Native.v2" : "Local\\JaldeLiaSupport.Native.v2";
+                using (Mutex existing = new Mutex(false, mutexName))
                 {
                     string gate = Environment.GetEnvironmentVariable("BrareVioJaldeLiaSupportAcceptUpdateReleaseV2", EnvironmentVariableTarget.User);
                     if (string.IsNullOrWhiteSpace(gate)) gate = Guid.NewGuid().ToString("N");
@@ -432,7 +432,7 @@ namespace OblaVan
                     open.Click += delegate { dialog.DialogResult = DialogResult.Yes; dialog.Close(); };
                     later.Click += delegate { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); };
                     dialog.CancelButton = later;
-                    approved = dialog.ShowDialog(Form.ActiveForm ?? (technicianSessionWindow != null && !technicianSessionWindow.IsDisposed ? (IWin32Window)technicianSessionWindow : this));
+                    approved = dialog.ShowDialog(Form.ActiveForm ?? (technicianSessionWindow != null && !technicianSessionWindow.IsDisposed ? technicianSessionWindow : this));
                 }
                 if (approved != DialogResult.Yes) return;
                 long ticketId = Convert.ToInt64(alert["ticket_id"]);
@@ -448,8 +448,8 @@ namespace OblaVan
 
         void StartJaldeLiaSessionIntegration()
         {
-            KnownDevice kd = pendingKnownDevice ?? FindKnownDevice(session.Text.Trim());
-            bool plannedAutoTicket = kd == null || kd.AutoTicketEnabled;
+            KnownDevice knownDevice = pendingKnownDevice ?? FindKnownDevice(session.Text.Trim());
+            bool plannedAutoTicket = knownDevice == null || knownDevice.AutoTicketEnabled;
             if (supportMode || isHost || activeJaldeLiaSession || (!plannedAutoTicket && pendingJaldeLiaTicketId <= 0)) return;
             if (!JaldeLiaApiConfigured())
             {
@@ -457,8 +457,8 @@ namespace OblaVan
                 return;
             }
             AvailableTarget activeJaldeLiaTarget = dedicatedTechnicianTarget ?? FindAvailableTarget(session.Text.Trim());
-            string computerName = activeJaldeLiaTarget != null ? activeJaldeLiaTarget.ComputerName : (kd == null ? "" : kd.ComputerName);
-            string windowsUser = activeJaldeLiaTarget != null ? activeJaldeLiaTarget.WindowsUser : (kd == null ? "" : kd.WindowsUser);
+            string computerName = activeJaldeLiaTarget != null ? activeJaldeLiaTarget.ComputerName : (knownDevice == null ? "" : knownDevice.ComputerName);
+            string windowsUser = activeJaldeLiaTarget != null ? activeJaldeLiaTarget.WindowsUser : (knownDevice == null ? "" : knownDevice.WindowsUser);
             activeJaldeLiaSessionKey = Guid.NewGuid().ToString("N");
             activeJaldeLiaStartedUtc = DateTime.UtcNow;
             try
@@ -510,8 +510,7 @@ namespace OblaVan
 
         void StartJaldeLiaScreenshotUpload(string path, bool automatic)
         {
-            Task upload = UploadJaldeLiaScreenshot(path, automatic);
-            upload.ContinueWith(delegate { }, TaskScheduler.Default);
+            UploadJaldeLiaScreenshot(path, automatic).ContinueWith(delegate { }, TaskScheduler.Default);
         }
 
         async Task UploadJaldeLiaScreenshot(string path, bool automatic)
@@ -667,7 +666,7 @@ namespace OblaVan
                     }
                     dialog.DialogResult = DialogResult.Yes; dialog.Close();
                 };
-                DialogResult result = dialog.ShowDialog(technicianSessionWindow != null && !technicianSessionWindow.IsDisposed ? (IWin32Window)technicianSessionWindow : this);
+                DialogResult result = dialog.ShowDialog(technicianSessionWindow != null && !technicianSessionWindow.IsDisposed ? technicianSessionWindow : this);
                 if (result != DialogResult.Yes && result != DialogResult.No) return false;
                 closeTicket = result == DialogResult.Yes;
                 string selected = reason.SelectedIndex > 0 ? Convert.ToString(reason.SelectedItem) : "";

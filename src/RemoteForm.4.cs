@@ -270,8 +270,7 @@ namespace OblaVan
             }
             catch (WebException exception)
             {
-                string detail = ReadJaldeLiaWebError(exception);
-                throw new InvalidOperationException(JaldeLiaFriendlyError(exception, detail));
+                throw new InvalidOperationException(JaldeLiaFriendlyError(exception, ReadJaldeLiaWebError(exception)));
             }
             Dictionary<string, object> result;
             try
@@ -697,7 +696,7 @@ namespace OblaVan
             }
             if (!force)
             {
-                if ((DateTime.UtcNow - this.jaldeLiaCatalogLastAttemptUtc).TotalSeconds < 60.0)
+                if ((DateTime.UtcNow - this.jaldeLiaCatalogLastAttemptUtc).TotalSeconds < JaldeLiaCatalogSyncIntervalSeconds)
                 {
                     return;
                 }

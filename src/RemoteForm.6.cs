@@ -135,10 +135,10 @@ namespace OblaVan
             actions.dialog = dlg;
             ModernDeviceSettingsControls controls = new ModernDeviceSettingsControls();
 
-            int N = dlg.ScaleValue(24);
+            int margin = dlg.ScaleValue(24);
             int top = dlg.ActionTop + dlg.ScaleValue(14);
-            int panelWidth = dlg.ClientSize.Width - N * 2;
-            Panel panel = new Panel { Location = new Point(N, top), Size = new Size(panelWidth, dialogHeight - top - dlg.ScaleValue(30)), BackColor = Bg };
+            int panelWidth = dlg.ClientSize.Width - margin * 2;
+            Panel panel = new Panel { Location = new Point(margin, top), Size = new Size(panelWidth, dialogHeight - top - dlg.ScaleValue(30)), BackColor = Bg };
             Panel header = new Panel { Dock = DockStyle.Top, Height = dlg.ScaleValue(96), BackColor = Bg };
             panel.Controls.Add(header);
             Label nameLabel = Lbl("Anzeigename"); nameLabel.Font = new Font("Segoe UI", dlg.ScaleFloat(9.2f), FontStyle.Bold); nameLabel.Location = new Point(0, dlg.ScaleValue(18));

@@ -1,5 +1,5 @@
 // Stand-in of the JALDELIA web server (sign-in and ticket system) on https://127.0.0.1:8443, for the technician
-// program's jobs H1–H11 (issue 10): program-login.php (e-mail + password, then a 2FA code; single sign-on links),
+// program: program-login.php (e-mail + password, then a 2FA code; single sign-on links),
 // program-enroll.php (one-time enrollment tokens), program-heartbeat.php, remote-api.php?action=... (handshake,
 // authorisation, launch/update/alert pollers, tickets, sessions, screenshots, log events, device credentials,
 // device catalog, device tickets, server protocol, active technicians, block technician, app-logout), api/remote_access.php
@@ -357,7 +357,7 @@ namespace JaldeLiaStandIns
                 case "client-context":
                 {
                     Ticket t = Tickets.LastOrDefault(x => string.Equals(x.PcId, S(b, "session_id"), StringComparison.OrdinalIgnoreCase) && x.Status != "geschlossen");
-                    return t == null ? new { ok = true, found = false, ticket = (object)null } : new { ok = true, found = true, ticket = (object)TicketJson(t, false) };
+                    return t == null ? new { ok = true, found = false, ticket = (object)null } : new { ok = true, found = true, ticket = TicketJson(t, false) };
                 }
                 case "logs":
                 {

@@ -1,5 +1,5 @@
 // Stand-in of the update host https://updates.support-desk.example (UpdateHostName; stubs/run.sh maps the name to
-// 127.0.0.1, port 443 with the stand-in certificate that Mono trusts), for the update jobs L1-L3, G3 and the TA install.
+// 127.0.0.1, port 443 with the stand-in certificate that Mono trusts), for the program updates and the TA install.
 // It serves what the programs read (LoadUpdateManifest, DownloadVerifiedFile, the TA install):
 //   GET /updates/windows-support.json, /updates/windows-technician.json  the manifests (format of UpdateManifest), built
 //       on each request from the files actually served: sha256 is computed from the file; signerThumbprint is the

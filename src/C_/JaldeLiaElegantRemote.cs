@@ -63,8 +63,8 @@ namespace OblaVan
             {
                 foreach (object item in apiGroups)
                 {
-                    Dictionary<string, object> g = item as Dictionary<string, object>;
-                    if (g != null) AddTechnicianGroupLocal(Get(g, "group_name"));
+                    Dictionary<string, object> apiGroup = item as Dictionary<string, object>;
+                    if (apiGroup != null) AddTechnicianGroupLocal(Get(apiGroup, "group_name"));
                 }
             }
             System.Collections.IEnumerable apiDevices = data.ContainsKey("devices") ? data["devices"] as System.Collections.IEnumerable : null;
@@ -72,35 +72,35 @@ namespace OblaVan
             {
                 foreach (object item in apiDevices)
                 {
-                    Dictionary<string, object> d = item as Dictionary<string, object>;
-                    if (d == null) continue;
-                    string id = Get(d, "device_id");
+                    Dictionary<string, object> apiDevice = item as Dictionary<string, object>;
+                    if (apiDevice == null) continue;
+                    string id = Get(apiDevice, "device_id");
                     if (string.IsNullOrWhiteSpace(id)) continue;
                     jaldeLiaVisibleDeviceIds.Add(id);
                     KnownDevice known = FindKnownDevice(id);
                     if (known == null)
                     {
-                        known = new KnownDevice { Id = id, Name = string.IsNullOrWhiteSpace(Get(d, "display_name")) ? id : Get(d, "display_name") };
+                        known = new KnownDevice { Id = id, Name = string.IsNullOrWhiteSpace(Get(apiDevice, "display_name")) ? id : Get(apiDevice, "display_name") };
                         knownDevices.Add(known);
                     }
-                    if (!string.IsNullOrWhiteSpace(Get(d, "display_name"))) known.Name = Get(d, "display_name");
-                    known.Group = Get(d, "group_name");
+                    if (!string.IsNullOrWhiteSpace(Get(apiDevice, "display_name"))) known.Name = Get(apiDevice, "display_name");
+                    known.Group = Get(apiDevice, "group_name");
                     if (!string.IsNullOrWhiteSpace(known.Group)) AddTechnicianGroupLocal(known.Group);
-                    if (string.IsNullOrWhiteSpace(known.ComputerName)) known.ComputerName = Get(d, "computer_name");
-                    if (string.IsNullOrWhiteSpace(known.WindowsUser)) known.WindowsUser = Get(d, "windows_user");
-                    if (string.IsNullOrWhiteSpace(known.ClientVersion)) known.ClientVersion = Get(d, "client_version");
-                    known.AutoTicketEnabled = !d.ContainsKey("auto_ticket_enabled") || BoolValue(d, "auto_ticket_enabled");
-                    known.StartScreenshotEnabled = !d.ContainsKey("start_screenshot_enabled") || BoolValue(d, "start_screenshot_enabled");
-                    known.OfflineAlertEnabled = BoolValue(d, "offline_alert_enabled");
-                    known.OfflineAfterMinutes = Math.Max(1, (int)LongValue(d, "offline_after_minutes"));
-                    known.OfflineAlertEmail = Get(d, "offline_alert_email");
-                    known.OfflineAlertEmailEnabled = !d.ContainsKey("offline_alert_email_enabled") || BoolValue(d, "offline_alert_email_enabled");
-                    known.OfflineAlertEmergencyEnabled = BoolValue(d, "offline_alert_emergency_enabled");
-                    known.OpenTicketId = LongValue(d, "open_ticket_id");
-                    known.ActiveSessionTechnician = Get(d, "active_session_technician");
-                    known.ActiveSessionStartedUtc = Get(d, "active_session_started_at");
-                    known.LastRemoteTechnician = Get(d, "last_remote_technician");
-                    known.LastRemoteEndedUtc = Get(d, "last_remote_ended_at");
+                    if (string.IsNullOrWhiteSpace(known.ComputerName)) known.ComputerName = Get(apiDevice, "computer_name");
+                    if (string.IsNullOrWhiteSpace(known.WindowsUser)) known.WindowsUser = Get(apiDevice, "windows_user");
+                    if (string.IsNullOrWhiteSpace(known.ClientVersion)) known.ClientVersion = Get(apiDevice, "client_version");
+                    known.AutoTicketEnabled = !apiDevice.ContainsKey("auto_ticket_enabled") || BoolValue(apiDevice, "auto_ticket_enabled");
+                    known.StartScreenshotEnabled = !apiDevice.ContainsKey("start_screenshot_enabled") || BoolValue(apiDevice, "start_screenshot_enabled");
+                    known.OfflineAlertEnabled = BoolValue(apiDevice, "offline_alert_enabled");
+                    known.OfflineAfterMinutes = Math.Max(1, (int)LongValue(apiDevice, "offline_after_minutes"));
+                    known.OfflineAlertEmail = Get(apiDevice, "offline_alert_email");
+                    known.OfflineAlertEmailEnabled = !apiDevice.ContainsKey("offline_alert_email_enabled") || BoolValue(apiDevice, "offline_alert_email_enabled");
+                    known.OfflineAlertEmergencyEnabled = BoolValue(apiDevice, "offline_alert_emergency_enabled");
+                    known.OpenTicketId = LongValue(apiDevice, "open_ticket_id");
+                    known.ActiveSessionTechnician = Get(apiDevice, "active_session_technician");
+                    known.ActiveSessionStartedUtc = Get(apiDevice, "active_session_started_at");
+                    known.LastRemoteTechnician = Get(apiDevice, "last_remote_technician");
+                    known.LastRemoteEndedUtc = Get(apiDevice, "last_remote_ended_at");
                 }
             }
 
@@ -200,31 +200,31 @@ namespace OblaVan
                 Dictionary<string, object> result = await System.Threading.Tasks.Task.Run<Dictionary<string, object>>(() =>
                     JaldeLiaPostJson("remote-api.php", "ticket-detail", new Dictionary<string, object> { { "ticket_id", LongValue(summary, "id") } })).ConfigureAwait(true);
                 object rawTicket;
-                Dictionary<string, object> t = result.TryGetValue("ticket", out rawTicket) ? rawTicket as Dictionary<string, object> : null;
-                if (t == null) return;
-                System.Text.StringBuilder b = new System.Text.StringBuilder();
-                b.AppendLine(Get(t, "ticket_no") + " · " + Get(t, "status") + " · Priorität " + Get(t, "priority"));
-                b.AppendLine(Get(t, "created_at") + " · " + Get(t, "customer_name"));
-                b.AppendLine();
-                b.AppendLine(Get(t, "reason"));
-                b.AppendLine();
-                b.AppendLine("Beschreibung:");
-                b.AppendLine(Get(t, "description"));
-                b.AppendLine();
-                b.AppendLine("Verlauf & Kommunikation:");
-                System.Collections.IEnumerable messages = t.ContainsKey("messages") ? t["messages"] as System.Collections.IEnumerable : null;
+                Dictionary<string, object> ticket = result.TryGetValue("ticket", out rawTicket) ? rawTicket as Dictionary<string, object> : null;
+                if (ticket == null) return;
+                System.Text.StringBuilder text = new System.Text.StringBuilder();
+                text.AppendLine(Get(ticket, "ticket_no") + " · " + Get(ticket, "status") + " · Priorität " + Get(ticket, "priority"));
+                text.AppendLine(Get(ticket, "created_at") + " · " + Get(ticket, "customer_name"));
+                text.AppendLine();
+                text.AppendLine(Get(ticket, "reason"));
+                text.AppendLine();
+                text.AppendLine("Beschreibung:");
+                text.AppendLine(Get(ticket, "description"));
+                text.AppendLine();
+                text.AppendLine("Verlauf & Kommunikation:");
+                System.Collections.IEnumerable messages = ticket.ContainsKey("messages") ? ticket["messages"] as System.Collections.IEnumerable : null;
                 if (messages != null)
                 {
                     foreach (object item in messages)
                     {
                         Dictionary<string, object> m = item as Dictionary<string, object>;
                         if (m == null) continue;
-                        b.AppendLine();
-                        b.AppendLine(Get(m, "created_at") + " · " + Get(m, "author"));
-                        b.AppendLine(Get(m, "message"));
+                        text.AppendLine();
+                        text.AppendLine(Get(m, "created_at") + " · " + Get(m, "author"));
+                        text.AppendLine(Get(m, "message"));
                     }
                 }
-                detail.Text = b.ToString();
+                detail.Text = text.ToString();
             }
             catch (Exception ex)
             {

@@ -72,7 +72,7 @@ namespace OblaVan {
                     if (target == null) {
                         continue;
                     }
-                    bool taCall = target.TaEnabled && target.TaNullToday > 8 &&
+                    bool taCall = target.TaEnabled && target.TaNullToday > TaNullWarningLimit &&
                         !IsTaAlertAcknowledged(target.Session, null, target.TaNullToday);
                     bool supportTaError = target.TaEnabled && target.TaErrorActive;
                     bool serviceDown = target.ServiceMonitoringEnabled && !target.ServiceMonitoringHealthy;
@@ -99,8 +99,8 @@ namespace OblaVan {
                     SetLabelColor(binding.TaState, supportTaError ? ModernRed : ModernDark);
                     SetLabelVisible(binding.TaState, target.TaEnabled);
                     SetLabelText(binding.TaNull, "Nulltankungen: heute " + target.TaNullToday + " · Vortag " + target.TaNullYesterday);
-                    SetLabelColor(binding.TaNull, target.TaNullToday > 8 ? ModernRed : ModernMuted);
-                    SetLabelStyle(binding.TaNull, target.TaNullToday > 8 ? FontStyle.Bold : FontStyle.Regular);
+                    SetLabelColor(binding.TaNull, target.TaNullToday > TaNullWarningLimit ? ModernRed : ModernMuted);
+                    SetLabelStyle(binding.TaNull, target.TaNullToday > TaNullWarningLimit ? FontStyle.Bold : FontStyle.Regular);
                     SetLabelVisible(binding.TaNull, target.TaEnabled);
                     if (binding.ServiceState != null) {
                         binding.ServiceState.Location = new Point(43, target.TaEnabled ? 171 : 127);
@@ -146,7 +146,7 @@ namespace OblaVan {
                 int diskPercent = online ? target.FreeDiskPercent : device.LastFreeDiskPercent;
                 string windowsVersion = online ? target.WindowsVersion : device.WindowsVersion;
                 bool diskLow = diskPercent > 0 && diskPercent < device.DiskWarningPercent;
-                bool deviceTaCall = device.TaEnabled && device.TaNullToday > 8 && !IsTaAlertAcknowledged(device.Id, device, device.TaNullToday);
+                bool deviceTaCall = device.TaEnabled && device.TaNullToday > TaNullWarningLimit && !IsTaAlertAcknowledged(device.Id, device, device.TaNullToday);
                 bool taError = device.TaEnabled && device.TaErrorActive;
                 bool fixedServiceDown = target != null && target.ServiceMonitoringEnabled && !target.ServiceMonitoringHealthy;
                 int cardBaseHeight = device.TaEnabled ? 238 : (target != null && target.ServiceMonitoringEnabled ? 186 : 142);
@@ -175,8 +175,8 @@ namespace OblaVan {
                 SetLabelColor(binding.TaState, taError ? ModernRed : ModernDark);
                 SetLabelVisible(binding.TaState, device.TaEnabled);
                 SetLabelText(binding.TaNull, "Nulltankungen: heute " + device.TaNullToday + " · Vortag " + device.TaNullYesterday);
-                SetLabelColor(binding.TaNull, device.TaNullToday > 8 ? ModernRed : ModernMuted);
-                SetLabelStyle(binding.TaNull, device.TaNullToday > 8 ? FontStyle.Bold : FontStyle.Regular);
+                SetLabelColor(binding.TaNull, device.TaNullToday > TaNullWarningLimit ? ModernRed : ModernMuted);
+                SetLabelStyle(binding.TaNull, device.TaNullToday > TaNullWarningLimit ? FontStyle.Bold : FontStyle.Regular);
                 SetLabelVisible(binding.TaNull, device.TaEnabled);
                 if (binding.ServiceState != null) {
                     binding.ServiceState.Location = new Point(43, device.TaEnabled ? 173 : 129);
@@ -299,15 +299,15 @@ namespace OblaVan {
                 return 0;
             }
             int used = 0;
-            int rows = 20;
+            int height = 20;
             int width = Math.Max(160, availableWidth);
             foreach (string item in MonitoringNames(target.ServiceMonitoredServices)) {
-                AddMonitoringActionSize("Dienst: " + item + " neu starten", width, ref used, ref rows);
+                AddMonitoringActionSize("Dienst: " + item + " neu starten", width, ref used, ref height);
             }
             foreach (string item in MonitoringNames(target.ServiceMonitoredTasks)) {
-                AddMonitoringActionSize("Aufgabe: " + item + " neu starten", width, ref used, ref rows);
+                AddMonitoringActionSize("Aufgabe: " + item + " neu starten", width, ref used, ref height);
             }
-            return rows + 30;
+            return height + 30;
         }
         private static void AddMonitoringActionSize(string textValue, int availableWidth, ref int used, ref int y) {
             int width;

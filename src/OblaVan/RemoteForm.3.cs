@@ -165,14 +165,14 @@ namespace OblaVan
                 save.Click += async delegate
                 {
                     if (!RequireOnlineAdmin()) return;
-                    int groupTimeout = adminSettings ? (int)offlineMinutes.Value : device.OfflineAfterMinutes;
-                    if ((offlineAlert.Checked || emailAction.Checked || emergencyAction.Checked) && groupTimeout < 1)
+                    int offlineAfterMinutes = adminSettings ? (int)offlineMinutes.Value : device.OfflineAfterMinutes;
+                    if ((offlineAlert.Checked || emailAction.Checked || emergencyAction.Checked) && offlineAfterMinutes < 1)
                     {
                         MessageBox.Show("Der Alarmzeitraum muss mindestens eine Minute betragen.", "Offline-Warnung", MessageBoxButtons.OK, MessageBoxIcon.Warning); return;
                     }
                     lock (deviceLock)
                     {
-                        device.Name = name.Text.Trim(); device.Group = (group.SelectedItem as string ?? "").Trim(); device.OfflineAlertEnabled = adminSettings && offlineAlert.Checked; device.OfflineAfterMinutes = Math.Max(1, groupTimeout); device.OfflineAlertEmailEnabled = adminSettings && emailAction.Checked; device.OfflineAlertEmergencyEnabled = adminSettings && emergencyAction.Checked; device.OfflineAlertEmail = offlineEmail.Text.Trim(); device.DiskWarningPercent = (int)diskWarning.Value; device.AutoRecording = automatic.Checked; device.AutoTicketEnabled = adminSettings && autoTicket.Checked; device.StartScreenshotEnabled = adminSettings && startScreenshot.Checked;
+                        device.Name = name.Text.Trim(); device.Group = (group.SelectedItem as string ?? "").Trim(); device.OfflineAlertEnabled = adminSettings && offlineAlert.Checked; device.OfflineAfterMinutes = Math.Max(1, offlineAfterMinutes); device.OfflineAlertEmailEnabled = adminSettings && emailAction.Checked; device.OfflineAlertEmergencyEnabled = adminSettings && emergencyAction.Checked; device.OfflineAlertEmail = offlineEmail.Text.Trim(); device.DiskWarningPercent = (int)diskWarning.Value; device.AutoRecording = automatic.Checked; device.AutoTicketEnabled = adminSettings && autoTicket.Checked; device.StartScreenshotEnabled = adminSettings && startScreenshot.Checked;
                         device.Password = pendingPassword;
                         device.ServiceMonitorProfile = "OFF";
                         device.ServiceMonitoredServices = ""; device.ServiceMonitoredTasks = "";

@@ -18,8 +18,7 @@ namespace OblaVan
                 return;
             }
 
-            Point previousScrollPosition = modernDeviceCards.AutoScrollPosition;
-            int previousScroll = Math.Max(0, -previousScrollPosition.Y);
+            int previousScroll = Math.Max(0, -modernDeviceCards.AutoScrollPosition.Y);
             taCardBlinkTimer.Stop();
             taBlinkCards.Clear();
             modernDeviceCardBindings.Clear();
@@ -72,7 +71,7 @@ namespace OblaVan
                 }
                 if (collapsedDeviceGroups.Contains(SupportClientsGroupKey)) continue;
                 Panel card = ModernCard();
-                bool supportTaAlert = online.TaEnabled && online.TaNullToday > 8 && !IsTaAlertAcknowledged(online.Session, null, online.TaNullToday);
+                bool supportTaAlert = online.TaEnabled && online.TaNullToday > TaNullWarningLimit && !IsTaAlertAcknowledged(online.Session, null, online.TaNullToday);
                 bool supportTaError = online.TaEnabled && online.TaErrorActive;
                 bool supportServiceAlert = online.ServiceMonitoringEnabled && !online.ServiceMonitoringHealthy;
                 SetModernCardBorder(card, supportTaError || supportTaAlert || supportServiceAlert ? ModernRed : Color.FromArgb(48, 181, 68));
@@ -87,7 +86,7 @@ namespace OblaVan
                 Label supportUpdateState = new Label { Text = TargetUpdateText(online), Location = new Point(43, 82), Size = new Size(supportTextWidth, 19), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true, Font = new Font("Segoe UI", 8.0f, FontStyle.Bold), ForeColor = TargetUpdateColor(online) };
                 Label supportActivity = new Label { Text = TankServiceCardText(online) + " · Letzter Status: " + FormatDeviceTimestamp(online.LastStatusUtc, "keine Meldung"), Location = new Point(43, 104), Size = new Size(supportTextWidth, 19), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true, Font = new Font("Segoe UI", 8.0f), ForeColor = online.TankServiceActive ? Color.FromArgb(45, 145, 49) : ModernMuted };
                 Label taCard = new Label { Text = TaSummary(online.TaEnabled, online.TaStatus, online.TaLastFuelingAtUtc, online.TaProduct, online.TaLiters, online.TaAmount), Location = new Point(43, 127), Size = new Size(supportTextWidth, 20), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true, Font = new Font("Segoe UI", 8.0f), ForeColor = supportTaError ? ModernRed : ModernDark, Visible = online.TaEnabled };
-                Label supportTaNull = new Label { Text = "Nulltankungen: heute " + online.TaNullToday + " · Vortag " + online.TaNullYesterday, Location = new Point(43, 149), Size = new Size(supportTextWidth, 20), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true, Font = new Font("Segoe UI", 8.0f, online.TaNullToday > 8 ? FontStyle.Bold : FontStyle.Regular), ForeColor = online.TaNullToday > 8 ? ModernRed : ModernMuted, Visible = online.TaEnabled };
+                Label supportTaNull = new Label { Text = "Nulltankungen: heute " + online.TaNullToday + " · Vortag " + online.TaNullYesterday, Location = new Point(43, 149), Size = new Size(supportTextWidth, 20), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true, Font = new Font("Segoe UI", 8.0f, online.TaNullToday > TaNullWarningLimit ? FontStyle.Bold : FontStyle.Regular), ForeColor = online.TaNullToday > TaNullWarningLimit ? ModernRed : ModernMuted, Visible = online.TaEnabled };
                 Label supportServiceCard = new Label { Text = ServiceMonitoringText(online.ServiceMonitoringEnabled, online.ServiceMonitoringHealthy, online.ServiceMonitoringSummary, online.ServiceFailedServices, online.ServiceMonitoredServices, online.ServiceMonitoredTasks, online.ServiceRestartSchedule, online.ServiceTaskRestartSchedule), Location = new Point(43, online.TaEnabled ? 171 : 127), Size = new Size(supportTextWidth, 48), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = false, Font = new Font("Segoe UI", 8.0f, supportServiceAlert ? FontStyle.Bold : FontStyle.Regular), ForeColor = supportServiceAlert ? ModernRed : ModernMuted, Visible = online.ServiceMonitoringEnabled };
                 Button details = ModernSecondaryButton("Details", card.Width - 92, 29, 74);
                 details.Anchor = AnchorStyles.Top | AnchorStyles.Right;
@@ -136,9 +135,9 @@ namespace OblaVan
                 if (!IsJaldeLiaDeviceVisible(device.Id)) continue;
                 AvailableTarget live = FindAvailableTarget(device.Id);
                 if (!MatchesDeviceSearch(device.Name, device.Id, device.Group, live == null ? device.ComputerName : live.ComputerName, live == null ? device.WindowsUser : live.WindowsUser, live == null ? device.WindowsVersion : live.WindowsVersion, modernDeviceSearch.Text)) continue;
-                bool connected = IsDeviceOnline(device.Id);
-                bool waiting = IsDeviceRecentlyOffline(device.Id);
-                if (!connected && !waiting && !jaldeLiaShowOfflineDevices) continue;
+                bool deviceOnline = IsDeviceOnline(device.Id);
+                bool recentlyOffline = IsDeviceRecentlyOffline(device.Id);
+                if (!deviceOnline && !recentlyOffline && !jaldeLiaShowOfflineDevices) continue;
                 string groupName = string.IsNullOrWhiteSpace(device.Group) ? "Computer ohne Gruppe" : device.Group;
                 if (!string.Equals(currentGroup, groupName, StringComparison.OrdinalIgnoreCase))
                 {
@@ -150,7 +149,7 @@ namespace OblaVan
                 Panel card = ModernCard();
                 card.Width = ModernDeviceRowWidth();
                 card.Margin = new Padding(0, 0, 0, 10);
-                Label dot = new Label { Text = "●", Location = new Point(16, 25), Size = new Size(20, 24), Font = new Font("Segoe UI", 12.0f), ForeColor = connected ? Color.FromArgb(48, 181, 68) : Color.FromArgb(160, 170, 164) };
+                Label dot = new Label { Text = "●", Location = new Point(16, 25), Size = new Size(20, 24), Font = new Font("Segoe UI", 12.0f), ForeColor = deviceOnline ? Color.FromArgb(48, 181, 68) : Color.FromArgb(160, 170, 164) };
                 int displayTextWidth = Math.Max(80, card.ClientSize.Width - 205);
                 Label name = new Label { Text = device.Name, Location = new Point(43, 11), Size = new Size(displayTextWidth, 25), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true, Font = new Font("Segoe UI", 10.0f, FontStyle.Bold), ForeColor = ModernDark };
                 AvailableTarget liveTarget = FindAvailableTarget(device.Id);
@@ -173,20 +172,20 @@ namespace OblaVan
                     UpdateKnownTaFromTarget(device, liveTarget);
                 }
                 bool lowDisk = freeDisk > 0 && freeDisk < device.DiskWarningPercent;
-                bool taAlert = device.TaEnabled && device.TaNullToday > 8 && !IsTaAlertAcknowledged(device.Id, device, device.TaNullToday);
+                bool taAlert = device.TaEnabled && device.TaNullToday > TaNullWarningLimit && !IsTaAlertAcknowledged(device.Id, device, device.TaNullToday);
                 bool taError = device.TaEnabled && device.TaErrorActive;
                 bool serviceAlert = liveTarget != null && liveTarget.ServiceMonitoringEnabled && !liveTarget.ServiceMonitoringHealthy;
                 int dynamicCardHeight = modernDeviceInitialDataLoading ? 142 : (device.TaEnabled ? 238 : (liveTarget != null && liveTarget.ServiceMonitoringEnabled ? 186 : 142));
                 card.Height = dynamicCardHeight + MonitoringCardActionHeight(liveTarget, card.Width - 64);
-                SetModernCardBorder(card, lowDisk || taError || taAlert || serviceAlert ? ModernRed : (waiting ? Color.FromArgb(232, 64, 142) : (connected ? Color.FromArgb(48, 181, 68) : Color.FromArgb(38, 43, 40))));
+                SetModernCardBorder(card, lowDisk || taError || taAlert || serviceAlert ? ModernRed : (recentlyOffline ? Color.FromArgb(232, 64, 142) : (deviceOnline ? Color.FromArgb(48, 181, 68) : Color.FromArgb(38, 43, 40))));
                 if (taAlert || serviceAlert) taBlinkCards.Add((StatusBorderPanel)card);
                 if (serviceAlert) ShowServiceMonitoringAlert(liveTarget);
                 string liveComputer = liveTarget == null ? device.ComputerName : liveTarget.ComputerName;
-                Label detail = new Label { Text = modernDeviceInitialDataLoading ? "Live-Status wird geladen …" : ((string.IsNullOrWhiteSpace(liveComputer) ? "" : "PC: " + liveComputer + " · ") + device.Id + ClientVersionSuffix(device.ClientVersion) + " · " + (connected ? "online" : (waiting ? "Verbindung kurz unterbrochen / möglicher Neustart" : "offline")) + (string.IsNullOrWhiteSpace(device.WindowsUser) ? "" : " · " + device.WindowsUser) + (freeDisk > 0 ? " · Speicher frei: " + freeDisk + " %" : "") + (device.AutoRecording ? " · automatische Aufzeichnung" : "") + "\r\nWindows: " + (string.IsNullOrWhiteSpace(liveWindowsVersion) ? "Version unbekannt" : liveWindowsVersion) + " · Ticketautomatik: " + (device.AutoTicketEnabled ? "aktiv" : "aus") + " · Start-Screenshot: " + (device.StartScreenshotEnabled ? "aktiv" : "aus")), Location = new Point(43, 37), Size = new Size(displayTextWidth, 40), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true, Font = new Font("Segoe UI", 7.8f), ForeColor = lowDisk ? ModernRed : (waiting ? Color.FromArgb(197, 39, 113) : ModernMuted) };
+                Label detail = new Label { Text = modernDeviceInitialDataLoading ? "Live-Status wird geladen …" : ((string.IsNullOrWhiteSpace(liveComputer) ? "" : "PC: " + liveComputer + " · ") + device.Id + ClientVersionSuffix(device.ClientVersion) + " · " + (deviceOnline ? "online" : (recentlyOffline ? "Verbindung kurz unterbrochen / möglicher Neustart" : "offline")) + (string.IsNullOrWhiteSpace(device.WindowsUser) ? "" : " · " + device.WindowsUser) + (freeDisk > 0 ? " · Speicher frei: " + freeDisk + " %" : "") + (device.AutoRecording ? " · automatische Aufzeichnung" : "") + "\r\nWindows: " + (string.IsNullOrWhiteSpace(liveWindowsVersion) ? "Version unbekannt" : liveWindowsVersion) + " · Ticketautomatik: " + (device.AutoTicketEnabled ? "aktiv" : "aus") + " · Start-Screenshot: " + (device.StartScreenshotEnabled ? "aktiv" : "aus")), Location = new Point(43, 37), Size = new Size(displayTextWidth, 40), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true, Font = new Font("Segoe UI", 7.8f), ForeColor = lowDisk ? ModernRed : (recentlyOffline ? Color.FromArgb(197, 39, 113) : ModernMuted) };
                 Label updateState = new Label { Text = modernDeviceInitialDataLoading ? "Gerätedaten werden abgerufen …" : TargetUpdateText(liveTarget), Location = new Point(43, 85), Size = new Size(displayTextWidth, 19), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true, Font = new Font("Segoe UI", 8.0f, FontStyle.Bold), ForeColor = modernDeviceInitialDataLoading ? ModernMuted : TargetUpdateColor(liveTarget) };
                 Label activity = new Label { Text = modernDeviceInitialDataLoading ? "" : ((liveTarget == null ? "ZalmerexTankstellenService: Status unbekannt" : TankServiceCardText(liveTarget))) + " · Letzte Verbindung: " + FormatDeviceTimestamp(device.LastConnectedUtc, "noch nie"), Location = new Point(43, 107), Size = new Size(displayTextWidth, 19), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true, Font = new Font("Segoe UI", 8.0f), ForeColor = HasActiveRemoteSession(device) ? ModernRed : (liveTarget != null && liveTarget.TankServiceActive ? Color.FromArgb(45, 145, 49) : ModernMuted) };
                 Label taCard = new Label { Text = TaSummary(device.TaEnabled, device.TaStatus, device.TaLastFuelingAtUtc, device.TaProduct, device.TaLiters, device.TaAmount), Location = new Point(43, 129), Size = new Size(displayTextWidth, 20), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true, Font = new Font("Segoe UI", 8.0f), ForeColor = taError ? ModernRed : ModernDark, Visible = !modernDeviceInitialDataLoading && device.TaEnabled };
-                Label taNull = new Label { Text = "Nulltankungen: heute " + device.TaNullToday + " · Vortag " + device.TaNullYesterday, Location = new Point(43, 151), Size = new Size(displayTextWidth, 20), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true, Font = new Font("Segoe UI", 8.0f, device.TaNullToday > 8 ? FontStyle.Bold : FontStyle.Regular), ForeColor = device.TaNullToday > 8 ? ModernRed : ModernMuted, Visible = !modernDeviceInitialDataLoading && device.TaEnabled };
+                Label taNull = new Label { Text = "Nulltankungen: heute " + device.TaNullToday + " · Vortag " + device.TaNullYesterday, Location = new Point(43, 151), Size = new Size(displayTextWidth, 20), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true, Font = new Font("Segoe UI", 8.0f, device.TaNullToday > TaNullWarningLimit ? FontStyle.Bold : FontStyle.Regular), ForeColor = device.TaNullToday > TaNullWarningLimit ? ModernRed : ModernMuted, Visible = !modernDeviceInitialDataLoading && device.TaEnabled };
                 Label serviceCard = new Label { Text = liveTarget == null ? "" : ServiceMonitoringText(liveTarget.ServiceMonitoringEnabled, liveTarget.ServiceMonitoringHealthy, liveTarget.ServiceMonitoringSummary, liveTarget.ServiceFailedServices, liveTarget.ServiceMonitoredServices, liveTarget.ServiceMonitoredTasks, liveTarget.ServiceRestartSchedule, liveTarget.ServiceTaskRestartSchedule), Location = new Point(43, device.TaEnabled ? 173 : 129), Size = new Size(displayTextWidth, 48), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = false, Font = new Font("Segoe UI", 8.0f, serviceAlert ? FontStyle.Bold : FontStyle.Regular), ForeColor = serviceAlert ? ModernRed : ModernMuted, Visible = !modernDeviceInitialDataLoading && liveTarget != null && liveTarget.ServiceMonitoringEnabled };
                 AddMonitoringCardActionButtons(card, liveTarget, device.TaEnabled ? 220 : 176);
                 Button details = ModernSecondaryButton("Details", card.Width - 138, 20, 74);
@@ -202,7 +201,7 @@ namespace OblaVan
                 openTicketButton.Visible = device.OpenTicketId > 0;
                 settings.Click += delegate { ShowDeviceSettings(device); };
                 details.Click += delegate { ShowDeviceDetails(device); };
-                update.Click += delegate(object updateSender, EventArgs updateEvent) { AvailableTarget onlineForUpdate = FindAvailableTarget(device.Id); if (RunTargetUpdate(onlineForUpdate)) RefreshModernDeviceCards(); };
+                update.Click += delegate(object updateSender, EventArgs updateEvent) { if (RunTargetUpdate(FindAvailableTarget(device.Id))) RefreshModernDeviceCards(); };
                 openTicketButton.Click += delegate(object ticketSender, EventArgs ticketEvent) { if (!IsDisposed && !Disposing) { BeginInvoke(new Action(delegate { OpenJaldeLiaWeb(device.OpenTicketId); })); } };
                 EventHandler openDeviceDetails = delegate { ShowDeviceDetails(device); };
                 card.DoubleClick += openDeviceDetails; dot.DoubleClick += openDeviceDetails; name.DoubleClick += openDeviceDetails;

@@ -64,15 +64,15 @@ private List<SupportConnectionEntry> ReadSupportConnectionLog() {
                 string path = TechnicianConnectionLogPath();
                 if (!File.Exists(path)) return entries;
                 foreach (string line in File.ReadAllLines(path, Encoding.UTF8)) {
-                    string[] p = line.Split(new[] { '\t' });
+                    string[] parts = line.Split(new[] { '\t' });
                     DateTime start;
                     DateTime end;
-                    if (p.Length < 14 || !DateTime.TryParse(p[0], null, DateTimeStyles.RoundtripKind, out start) || !DateTime.TryParse(p[1], null, DateTimeStyles.RoundtripKind, out end)) continue;
+                    if (parts.Length < 14 || !DateTime.TryParse(parts[0], null, DateTimeStyles.RoundtripKind, out start) || !DateTime.TryParse(parts[1], null, DateTimeStyles.RoundtripKind, out end)) continue;
                     int duration;
                     int shots;
-                    int.TryParse(p[2], out duration);
-                    int.TryParse(p[10], out shots);
-                    entries.Add(new TechnicianConnectionEntry { StartedUtc = start, EndedUtc = end, DurationSeconds = duration, ClientId = p[3], Alias = p[4], ComputerName = p[5], WindowsUser = p[6], TechnicianId = p[7], TechnicianName = p[8], CompanyName = p[9], ScreenshotCount = shots, Video = p[11] == "1", StartScreenshot = p[12] == "1", EndReason = p[13] });
+                    int.TryParse(parts[2], out duration);
+                    int.TryParse(parts[10], out shots);
+                    entries.Add(new TechnicianConnectionEntry { StartedUtc = start, EndedUtc = end, DurationSeconds = duration, ClientId = parts[3], Alias = parts[4], ComputerName = parts[5], WindowsUser = parts[6], TechnicianId = parts[7], TechnicianName = parts[8], CompanyName = parts[9], ScreenshotCount = shots, Video = parts[11] == "1", StartScreenshot = parts[12] == "1", EndReason = parts[13] });
                 }
             } catch { }
             return entries;

@@ -57,7 +57,7 @@ namespace OblaVan {
             } catch (Exception ex) { ShowModernMessage("Technikerzugang nicht freigegeben", "Die Verbindung zum Client wurde nicht aufgebaut. Der Technikerzugang wurde gelöscht, gesperrt oder der App-Zugang ist nicht mehr gültig.\r\n\r\n" + ex.Message, true); return false; }
         }
 
-        // JALDELIA 1.0.0.3: Optionales serverseitig gespeichertes Gerätepasswort synchronisieren.
+        // Optionales serverseitig gespeichertes Gerätepasswort synchronisieren.
         private async Task StoreRemoteDevicePasswordIfConfigured(string deviceId, string deviceNameValue, string passwordValue) {
             if (!JaldeLiaApiConfigured() || supportMode || string.IsNullOrWhiteSpace(deviceId)) return;
             try {
@@ -95,7 +95,7 @@ namespace OblaVan {
                     observed.Add(new Dictionary<string, object> { { "agent_id", technicianDeviceId }, { "native_id", device.Id ?? "" }, { "name", device.Name }, { "type", device.Type }, { "detail", device.Detail ?? "" }, { "status", device.Status ?? "" }, { "product", device.Product ?? "" }, { "serial", device.Serial ?? "" }, { "mac", device.Hardware ?? "" }, { "port", device.Port ?? "" }, { "monitored", true } });
                     if (observed.Count >= 1000) break;
                 }
-                Dictionary<string, object> result = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "catalog-sync", new Dictionary<string, object> { { "devices", observed } }));
+                await Task.Run(() => JaldeLiaPostJson("remote-api.php", "catalog-sync", new Dictionary<string, object> { { "devices", observed } }));
                 BeginInvoke(new MethodInvoker(RefreshModernDeviceCards));
             } catch (Exception ex) { ShowModernMessage("Katalog nur lokal gespeichert", "Die zentrale Geräteerfassung ist fehlgeschlagen. Der lokale klickbare Katalog bleibt verfügbar.\r\n\r\n" + ex.Message, true); }
         }

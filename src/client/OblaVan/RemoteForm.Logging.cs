@@ -199,10 +199,10 @@ namespace OblaVan
                 string dateText = DateTime.UtcNow.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss").Replace("|", "/").Replace("\r", " ").Replace("\n", " ");
                 string triggerText = (trigger ?? "").Replace("|", "/").Replace("\r", " ").Replace("\n", " ");
                 string resultText = (repair == 0 ? "OK" : repair == 2 ? "In Arbeit" : repair == 3 ? "Eingriff erforderlich" : repair == 1 ? "Nacharbeit erledigt" : "Nicht bestätigt").Replace("|", "/").Replace("\r", " ").Replace("\n", " ");
-                string repairOneText = (repairText ?? "keine Nacharbeit erforderlich").Replace("|", "/").Replace("\r", " ").Replace("\n", " ");
+                string repairDetailText = (repairText ?? "keine Nacharbeit erforderlich").Replace("|", "/").Replace("\r", " ").Replace("\n", " ");
                 string halfPlusText = (halfPlus ?? "unbekannt").Replace("|", "/").Replace("\r", " ").Replace("\n", " ");
                 string summaryText = (summary ?? "Diagnose ohne Zusammenfassung").Replace("|", "/").Replace("\r", " ").Replace("\n", " ");
-                File.AppendAllText(logPath, dateText + " | " + triggerText + " | " + resultText + " | " + repairOneText + " | " + halfPlusText + " | " + summaryText + Environment.NewLine, new UTF8Encoding(false));
+                File.AppendAllText(logPath, dateText + " | " + triggerText + " | " + resultText + " | " + repairDetailText + " | " + halfPlusText + " | " + summaryText + Environment.NewLine, new UTF8Encoding(false));
             }
             catch
             {

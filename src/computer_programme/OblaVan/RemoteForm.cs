@@ -238,8 +238,7 @@ namespace OblaVan {
         private void FormatModernClientId(TextBox box) {
             if (formattingClientId) return;
             formattingClientId = true;
-            var normalized = NormalizeClientId(box.Text);
-            box.Text = normalized;
+            box.Text = NormalizeClientId(box.Text);
             box.SelectionStart = box.Text.Length;
             formattingClientId = false;
         }
@@ -363,11 +362,11 @@ namespace OblaVan {
                         var confirmUpdate = ModernPrimaryButton("Jetzt updaten", 238, 122, 120);
                         confirmUpdate.DialogResult = DialogResult.OK;
                         updateConfirm.Controls.Add(confirmUpdate);
-                        var keepUpdate = ModernSecondaryButton("Abbrechen", 368, 122, 95);
-                        keepUpdate.DialogResult = DialogResult.Cancel;
-                        updateConfirm.Controls.Add(keepUpdate);
+                        var cancelUpdate = ModernSecondaryButton("Abbrechen", 368, 122, 95);
+                        cancelUpdate.DialogResult = DialogResult.Cancel;
+                        updateConfirm.Controls.Add(cancelUpdate);
                         updateConfirm.AcceptButton = confirmUpdate;
-                        updateConfirm.CancelButton = keepUpdate;
+                        updateConfirm.CancelButton = cancelUpdate;
                         if (updateConfirm.ShowDialog(this) != DialogResult.OK) return;
                     }
                     dialog.Close();

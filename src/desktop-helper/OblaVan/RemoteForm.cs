@@ -59,7 +59,7 @@ namespace OblaVan
             }
             if (manifest == null || !IsNewerVersion(manifest.version, JaldeLiaVersion))
             {
-                SetLocalUpdateState("current", "Aktuell · installiert v0.31.10 · Server v" + (manifest == null ? "unbekannt" : manifest.version));
+                SetLocalUpdateState("current", "Aktuell · installiert v" + JaldeLiaVersion + " · Server v" + (manifest == null ? "unbekannt" : manifest.version));
                 return;
             }
 
@@ -92,7 +92,7 @@ namespace OblaVan
                 await ReportUpdateStage("checking","Serverversion wird geprüft …",0,true);
                 UpdateManifest manifest=await LoadUpdateManifest(true);
                 RememberManifest(true,manifest);
-                if(manifest==null||!IsNewerVersion(manifest.version,JaldeLiaVersion)){ShowSupportActivity("JALDELIA ist bereits aktuell (Version 0.31.10).");await ReportUpdateStage("current","Bereits aktuell · installiert v0.31.10 · Server v"+(manifest==null?"unbekannt":manifest.version),100,true);return;}
+                if(manifest==null||!IsNewerVersion(manifest.version,JaldeLiaVersion)){ShowSupportActivity("JALDELIA ist bereits aktuell (Version "+JaldeLiaVersion+").");await ReportUpdateStage("current","Bereits aktuell · installiert v"+JaldeLiaVersion+" · Server v"+(manifest==null?"unbekannt":manifest.version),100,true);return;}
                 await DownloadAndStartUpdate(manifest,true);
             }
             catch(Exception ex)

@@ -38,7 +38,7 @@ namespace OblaVan
                 string tankServiceActionsPackagePath = updateTankMaintenance ? Path.Combine(dir, "zalmerex-tankstellen-actions-" + stamp + ".ps1") : "";
                 string updaterPath = string.IsNullOrWhiteSpace(manifest.updaterUrl) ? "" : Path.Combine(dir, "updater-" + stamp + ".exe");
                 lastRemoteUpdateProgress = -10;
-                WriteUpdateDiagnostic("UPDATE_START", "Installiert=v0.31.10 · Ziel=v" + manifest.version + " · Fernauftrag=" + remoteRequest);
+                WriteUpdateDiagnostic("UPDATE_START", "Installiert=v" + JaldeLiaVersion + " · Ziel=v" + manifest.version + " · Fernauftrag=" + remoteRequest);
                 await ReportUpdateStage("downloading", "Programmupdate v" + manifest.version + " wird geladen …", 0, remoteRequest);
                 await DownloadVerifiedFile(manifest.url, manifest.sha256, manifest.signerThumbprint, packagePath, "Programm", remoteRequest);
                 if (!String.IsNullOrWhiteSpace(servicePackagePath))
@@ -144,11 +144,11 @@ namespace OblaVan
             {
                 SetLocalUpdateState("error", "Updateprüfung nicht möglich: " + exception.Message);
                 WriteUpdateDiagnostic("MANUAL_CHECK_FAILED", exception.ToString());
-                ShowModernMessage("Updateprüfung fehlgeschlagen", "Installiert: v0.31.10\r\nServerversion: nicht abrufbar\r\n\r\n" + exception.Message + "\r\n\r\nDiagnoseprotokoll:\r\n" + UpdateDiagnosticLogPath(), true);
+                ShowModernMessage("Updateprüfung fehlgeschlagen", "Installiert: v" + JaldeLiaVersion + "\r\nServerversion: nicht abrufbar\r\n\r\n" + exception.Message + "\r\n\r\nDiagnoseprotokoll:\r\n" + UpdateDiagnosticLogPath(), true);
                 return;
             }
             bool available = manifest != null && IsNewerVersion(manifest.version, JaldeLiaVersion);
-            SetLocalUpdateState(available ? "available" : "current", available ? "Update erforderlich · v" + manifest.version + " verfügbar" : "Aktuell · installiert v0.31.10 · Server v" + manifest.version);
+            SetLocalUpdateState(available ? "available" : "current", available ? "Update erforderlich · v" + manifest.version + " verfügbar" : "Aktuell · installiert v" + JaldeLiaVersion + " · Server v" + manifest.version);
             WriteUpdateDiagnostic("MANUAL_CHECK_RESULT", "Server=v" + manifest.version + " · installiert=v" + JaldeLiaVersion + " · " + (available ? "Update verfügbar" : "Aktuell"));
             if (!ShowManualUpdateResult(manifest, available)) { return; }
             try { await DownloadAndStartUpdate(manifest, false); }

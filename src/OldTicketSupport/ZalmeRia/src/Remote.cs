@@ -153,7 +153,7 @@ namespace OblaVan
                             PendingAction pending; List<Dictionary<string,object>> rows;
                             if (!loaded && actions.TryRemove("list_service_restart_targets", out pending) && VerifyResponse(pending)) try {
                                 object value; accessLock.EnterReadLock(); try { value = lastControlPayload; } finally { accessLock.ExitReadLock(); }
-                                Dictionary<string,object> message=new JavaScriptSerializer{MaxJsonLength=Int32.MaxValue}.Deserialize<Dictionary<string,object>>(Convert.ToString(value)); message=Get(message,"message",new Dictionary<string,object>()); rows=(List<Dictionary<string,object>>)Get(message,"targets",new List<Dictionary<string,object>>());
+                                Dictionary<string,object> message=new JavaScriptSerializer{MaxJsonLength=Int32.MaxValue}.Deserialize<Dictionary<string,object>>(Convert.ToString(value)); message=Get(message,"message",new Dictionary<string,object>()); rows=Get(message,"targets",new List<Dictionary<string,object>>());
                                 Action fill=delegate{ item.Items.Clear(); string wanted=kind.SelectedIndex==0?"service":"task"; Array.ForEach(rows.Where(row=>Convert.ToString(Get(row,"kind",""))==wanted).ToArray(),row=>item.Items.Add(new DirectRestartTarget{Name=Convert.ToString(Get(row,"name","")),Kind=wanted,Display=Convert.ToString(Get(row,"name",""))})); if(item.Items.Count<=0) item.Items.Add(new DirectRestartTarget{Name="keine",Display="Keine überwacht"}); item.SelectedIndex=0; item.Enabled=restart.Enabled=Convert.ToString(((DirectRestartTarget)item.SelectedItem).Name)!="keine"; };
                                 fill(); kind.SelectedIndexChanged+=delegate{ fill(); }; loaded=true; progress.Visible=false; status.Visible=false;
                             } catch(Exception ex) {loaded=true;progress.Visible=false;status.Text=SafeText(ex.Message,"Ziele konnten nicht gelesen werden.");}
@@ -354,11 +354,11 @@ namespace OblaVan
                 }
                 else if (type == "restart_selected_service")
                 {
-                    bool task = Get(payload, "kind", "") == "task";
+                    bool isTask = Get(payload, "kind", "") == "task";
                     string name = Get(payload, "target", "");
-                    answer = await SendServiceMonitorRelayRequest(target, task ? "task-restart" : "service-restart", new Dictionary<string, object> { { task ? "task" : "service", name }, { "requestId", Guid.NewGuid().ToString("N") } });
+                    answer = await SendServiceMonitorRelayRequest(target, isTask ? "task-restart" : "service-restart", new Dictionary<string, object> { { isTask ? "task" : "service", name }, { "requestId", Guid.NewGuid().ToString("N") } });
                     pending.Ok = true;
-                    Notify(SafeText(answer, task ? "Die Aufgabe wurde auf dem Ziel-PC neu gestartet." : "Der Dienst wurde auf dem Ziel-PC neu gestartet."), false);
+                    Notify(SafeText(answer, isTask ? "Die Aufgabe wurde auf dem Ziel-PC neu gestartet." : "Der Dienst wurde auf dem Ziel-PC neu gestartet."), false);
                 }
                 else if (type == "set_ta_enabled")
                 {

@@ -51,24 +51,24 @@ namespace OblaVan {
             int accepted = 0;
             int failed = 0;
             Form progress = null;
-            Label status = null;
-            ListBox result = null;
+            Label progressText = null;
+            ListBox progressList = null;
             suppressModernDeviceCardRefresh = true;
             try {
-                progress = ShowBulkUpdateProgress(targets.Count, offered.version, out status, out result);
+                progress = ShowBulkUpdateProgress(targets.Count, offered.version, out progressText, out progressList);
                 WriteUpdateDiagnostic("BULK_UPDATE_START", "Anzahl=" + targets.Count + " · Zielversion=" + offered.version);
                 for (int i = 0; i < targets.Count; i++) {
                     AvailableTarget target = targets[i];
                     string name = string.IsNullOrWhiteSpace(target.ComputerName) ? target.Name : target.ComputerName;
-                    if (status != null) status.Text = "Sende Auftrag " + (i + 1) + " von " + targets.Count + " an „" + name + "“ …";
-                    if (result != null) result.Items.Add("⟳  " + name);
+                    if (progressText != null) progressText.Text = "Sende Auftrag " + (i + 1) + " von " + targets.Count + " an „" + name + "“ …";
+                    if (progressList != null) progressList.Items.Add("⟳  " + name);
                     bool ok = await RequestRemoteSupportUpdate(target, offered, false, false);
                     if (ok) {
                         accepted++;
-                        if (result != null) result.Items[result.Items.Count - 1] = "✓  " + name + " · Auftrag angenommen";
+                        if (progressList != null) progressList.Items[progressList.Items.Count - 1] = "✓  " + name + " · Auftrag angenommen";
                     } else {
                         failed++;
-                        if (result != null) result.Items[result.Items.Count - 1] = "!  " + name + " · Übertragung fehlgeschlagen";
+                        if (progressList != null) progressList.Items[progressList.Items.Count - 1] = "!  " + name + " · Übertragung fehlgeschlagen";
                     }
                 }
                 WriteUpdateDiagnostic("BULK_UPDATE_SENT", "Angenommen=" + accepted + " · Fehlgeschlagen=" + failed + " · Zielversion=" + offered.version);

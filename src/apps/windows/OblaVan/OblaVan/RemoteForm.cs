@@ -296,8 +296,8 @@ namespace OblaVan
                         Dictionary<string, object> ticket = detailResponse.ContainsKey("item") ? detailResponse["item"] as Dictionary<string, object> : null;
                         WriteJaldeLiaHistory(detail, ticket);
                     };
-                    EventHandler selectDevice = async delegate { try { await load(); } catch (Exception exception) { detail.Text = exception.Message; } };
-                    select.SelectedIndexChanged += selectDevice;
+                    EventHandler loadSelectedTicket = async delegate { try { await load(); } catch (Exception exception) { detail.Text = exception.Message; } };
+                    select.SelectedIndexChanged += loadSelectedTicket;
                     int selectedIndex = 0;
                     if (preferredTicketId > 0)
                     {
