@@ -127,12 +127,12 @@ namespace OblaVan
             if (knownDevice != null)
             {
                 knownDevice.LastConnectedUtc = DateTime.UtcNow.ToString("o");
-                AvailableTarget availableTarget2 = FindAvailableTarget(sessionId);
-                if (availableTarget2 != null)
+                AvailableTarget availableTarget = FindAvailableTarget(sessionId);
+                if (availableTarget != null)
                 {
-                    UpdateKnownTaFromTarget(knownDevice, availableTarget2);
+                    UpdateKnownTaFromTarget(knownDevice, availableTarget);
                     knownDevice.TaAcknowledgedDate = DateTime.Today.ToString("yyyy-MM-dd");
-                    knownDevice.TaAcknowledgedCount = availableTarget2.TaNullToday;
+                    knownDevice.TaAcknowledgedCount = availableTarget.TaNullToday;
                 }
                 if (pendingModernRemember)
                 {
@@ -143,10 +143,10 @@ namespace OblaVan
             }
             else
             {
-                AvailableTarget availableTarget3 = FindAvailableTarget(sessionId);
-                if (availableTarget3 != null)
+                AvailableTarget availableTarget = FindAvailableTarget(sessionId);
+                if (availableTarget != null)
                 {
-                    transientTaAcknowledgements[sessionId] = availableTarget3.TaNullToday;
+                    transientTaAcknowledgements[sessionId] = availableTarget.TaNullToday;
                     transientTaAcknowledgementDates[sessionId] = DateTime.Today.ToString("yyyy-MM-dd");
                 }
             }

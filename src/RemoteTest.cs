@@ -163,9 +163,9 @@ namespace OblaVan {
                 return;
             }
             bool canStart = false;
-            string filter = session.Text.Trim().ToUpperInvariant();
+            string sessionId = session.Text.Trim().ToUpperInvariant();
             lock (controlSendLock) {
-                if (technicianLogActive && filter == technicianLogClientId && connected) {
+                if (technicianLogActive && sessionId == technicianLogClientId && connected) {
                     canStart = true;
                 }
             }
@@ -236,7 +236,7 @@ namespace OblaVan {
                     return;
                 }
                 FillVideoRecordingUntilNow();
-                long projectedSize = (long)videoRecordingWriter.BytesWritten + jpegFrame.Length + 24L;
+                long projectedSize = videoRecordingWriter.BytesWritten + jpegFrame.Length + 24L;
                 if (projectedSize > MaxVideoRecordingBytes) {
                     requestStop = true;
                 } else {
@@ -342,16 +342,16 @@ namespace OblaVan {
             if (supportMode || !connected) {
                 return;
             }
-            string sessionPassword = session.Text.Trim().ToUpperInvariant();
+            string sessionId = session.Text.Trim().ToUpperInvariant();
             int previousMonitor = selectedMonitorIndex;
             int availableMonitors = Math.Max(1, remoteMonitorCount);
             int nextMonitor = availableMonitors <= 1 ? 0 : (previousMonitor + 1) % availableMonitors;
             technicianToolbarMonitor.Enabled = false;
             status.Text = "Wechsle zum Bildschirm " + (nextMonitor + 1) + " …";
             try {
-                RemoteScreenPayload payload = await QueueRemoteMonitorRequest(sessionPassword, nextMonitor);
+                RemoteScreenPayload payload = await QueueRemoteMonitorRequest(sessionId, nextMonitor);
                 if (payload == null) {
-                    payload = await RequestRemoteScreenshotForTextInput(sessionPassword);
+                    payload = await RequestRemoteScreenshotForTextInput(sessionId);
                 }
                 if (payload == null || !payload.IsMonitorResponse || payload.MonitorIndex != nextMonitor) {
                     throw new InvalidOperationException("Der Zielbildschirm konnte nicht geändert werden.");
@@ -367,9 +367,9 @@ namespace OblaVan {
                 status.Text = "Bildschirm " + (selectedMonitorIndex + 1) + " von " + availableMonitors + " wird angezeigt";
             } catch (Exception ex) {
                 Log("Monitorwechsel fehlgeschlagen: " + ex);
-                if (selectedMonitorIndex != previousMonitor && previousMonitor >= 0 && sessionPassword.Length > 0) {
+                if (selectedMonitorIndex != previousMonitor && previousMonitor >= 0 && sessionId.Length > 0) {
                     try {
-                        await QueueRemoteMonitorRequest(sessionPassword, previousMonitor);
+                        await QueueRemoteMonitorRequest(sessionId, previousMonitor);
                     } catch (Exception rollbackEx) {
                         Log("Monitorwechsel-Zurückschaltung fehlgeschlagen: " + rollbackEx);
                     }
@@ -433,10 +433,10 @@ namespace OblaVan {
             if (supportMode) {
                 return;
             }
-            string sessionPassword = session.Text.Trim().ToUpperInvariant();
+            string sessionId = session.Text.Trim().ToUpperInvariant();
             bool canOperateRemoteSession = false;
             lock (controlSendLock) {
-                if (technicianLogActive && sessionPassword == technicianLogClientId && connected) {
+                if (technicianLogActive && sessionId == technicianLogClientId && connected) {
                     canOperateRemoteSession = true;
                 }
             }
@@ -449,7 +449,7 @@ namespace OblaVan {
                 status.Text = "Screenshot wird gespeichert …";
                 RemoteScreenPayload payload = ReadRemoteScreenPayload();
                 if (payload == null) {
-                    payload = await RequestRemoteScreenshotForTextInput(sessionPassword);
+                    payload = await RequestRemoteScreenshotForTextInput(sessionId);
                 }
                 if (payload == null || payload.ScreenWidth <= 0 || payload.ScreenHeight <= 0) {
                     throw new InvalidOperationException("Der Screenshot konnte vom Ziel-PC nicht abgerufen werden.");
@@ -630,9 +630,9 @@ namespace OblaVan {
             bool taButtonAllowed = false;
             if (active) {
                 string activeDeviceId = session.Text.Trim().ToUpperInvariant();
-                AvailableTarget incomingTarget = FindAvailableTarget(activeDeviceId);
+                AvailableTarget availableTarget = FindAvailableTarget(activeDeviceId);
                 KnownDevice knownTarget = FindKnownDevice(activeDeviceId);
-                taButtonAllowed = (incomingTarget != null && incomingTarget.TaEnabled) || (incomingTarget == null && knownTarget != null && knownTarget.TaEnabled);
+                taButtonAllowed = (availableTarget != null && availableTarget.TaEnabled) || (availableTarget == null && knownTarget != null && knownTarget.TaEnabled);
             }
             technicianToolbarTa.Visible = taButtonAllowed;
             technicianToolbarTa.Enabled = taButtonAllowed;
@@ -661,9 +661,9 @@ namespace OblaVan {
             UpdateInterfaceClock();
         }
         void UpdateInterfaceClock() {
-            DateTime local = DateTime.Now; string dateTime = local.ToString("dd.MM.yyyy HH:mm:ss");
-            SetLabelText(modernSupportBrandInfo, "Version 0.31.10 · " + dateTime);
-            SetLabelText(modernTechnicianBrandInfo, "Version 0.31.10 · " + dateTime);
+            string dateTime = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
+            SetLabelText(modernSupportBrandInfo, "Version " + JaldeLiaVersion + " · " + dateTime);
+            SetLabelText(modernTechnicianBrandInfo, "Version " + JaldeLiaVersion + " · " + dateTime);
             if (technicianToolbarClock == null || technicianToolbarClock.IsDisposed) return;
             if (!technicianSessionClockActive) { SetLabelText(technicianToolbarClock, DateTime.Now.ToString("HH:mm:ss")); return; }
             TimeSpan duration = DateTime.UtcNow - technicianSessionStartedUtc;

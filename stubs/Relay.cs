@@ -1,6 +1,6 @@
 // Stand-in of the JaldeLia WebSocket relay (setting "relay", product default wss://relay.helpdesk.example/ws), reached
-// as ws://127.0.0.1:8780/ws (and as wss://relay.helpdesk.example/ws once run.sh has mapped that name). For the relay
-// session jobs B1–B11 and the remote input jobs C1–C4, and for the one-shot requests the programs send through the relay
+// as ws://127.0.0.1:8780/ws (and as wss://relay.helpdesk.example/ws once run.sh has mapped that name). It carries the
+// relay sessions with the remote input, and the one-shot requests the programs send through the relay
 // (target list, technician PC registration, service/task/TA/update requests, TA operations over HTTP). Written from what
 // the client code sends and expects; keeps its state in memory only.
 //   join (role host|technician, channel data|control) -> joined | error {code: wrong-pin, offline, locked, not-allowed}

@@ -673,7 +673,7 @@ namespace OblaVan
 
         private void ConfigureTechnicianMode(Control hint)
         {
-            Text = "JaldeLia Fernwartung v0.31.10";
+            Text = "JaldeLia Fernwartung v" + JaldeLiaVersion;
             TopMost = false;
             topmost.Checked = false;
             hint.Visible = false;

@@ -252,13 +252,13 @@ namespace OblaVan
         {
             if (!supportMode || string.IsNullOrWhiteSpace(connectionId)) return;
             bool restoring = waitingForPeerReconnect && modernPeerWasPresent;
-            ActiveSupportTechnician value;
-            if (!activeSupportTechnicians.TryGetValue(connectionId, out value))
+            ActiveSupportTechnician technician;
+            if (!activeSupportTechnicians.TryGetValue(connectionId, out technician))
             {
-                value = new ActiveSupportTechnician{ConnectionId = connectionId, TechnicianId = technicianId,
+                technician = new ActiveSupportTechnician{ConnectionId = connectionId, TechnicianId = technicianId,
                     TechnicianName = name, CompanyName = company, StartedUtc = DateTime.UtcNow};
-                activeSupportTechnicians[connectionId] = value;
-                AppendConnectionLog(SupportConnectionLogPath(), new[]{value.StartedUtc.ToString("o"),
+                activeSupportTechnicians[connectionId] = technician;
+                AppendConnectionLog(SupportConnectionLogPath(), new[]{technician.StartedUtc.ToString("o"),
                     "START", connectionId, technicianId, name, company, "0",
                     Environment.MachineName, CurrentSupportUserName()},
                     new[]{"ZeitUtc", "Ereignis", "VerbindungsId", "TechnikerId", "TechnikerName", "Firma",
@@ -280,13 +280,13 @@ namespace OblaVan
         private void OnSupportTechnicianLeft(string connectionId)
         {
             if (!supportMode || string.IsNullOrWhiteSpace(connectionId)) return;
-            ActiveSupportTechnician value;
-            if (activeSupportTechnicians.TryGetValue(connectionId, out value))
+            ActiveSupportTechnician technician;
+            if (activeSupportTechnicians.TryGetValue(connectionId, out technician))
             {
                 DateTime ended = DateTime.UtcNow;
                 AppendConnectionLog(SupportConnectionLogPath(), new[]{ended.ToString("o"), "ENDE",
-                    connectionId, value.TechnicianId, value.TechnicianName, value.CompanyName,
-                    Math.Max(0, (int)(ended - value.StartedUtc).TotalSeconds).ToString(),
+                    connectionId, technician.TechnicianId, technician.TechnicianName, technician.CompanyName,
+                    Math.Max(0, (int)(ended - technician.StartedUtc).TotalSeconds).ToString(),
                     Environment.MachineName, CurrentSupportUserName()},
                     new[]{"ZeitUtc", "Ereignis", "VerbindungsId", "TechnikerId", "TechnikerName", "Firma",
                         "DauerSekunden", "ComputerName", "WindowsUser"});
@@ -495,16 +495,16 @@ namespace OblaVan
             return response;
         }
 
-        private static void ConfigureLogGrid(DataGridView value)
+        private static void ConfigureLogGrid(DataGridView grid)
         {
-            value.ReadOnly = true;
-            value.AllowUserToAddRows = false;
-            value.AllowUserToDeleteRows = false;
-            value.RowHeadersVisible = false;
-            value.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-            value.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells;
-            value.BackgroundColor = Color.White;
-            value.BorderStyle = BorderStyle.FixedSingle;
+            grid.ReadOnly = true;
+            grid.AllowUserToAddRows = false;
+            grid.AllowUserToDeleteRows = false;
+            grid.RowHeadersVisible = false;
+            grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+            grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells;
+            grid.BackgroundColor = Color.White;
+            grid.BorderStyle = BorderStyle.FixedSingle;
         }
 
         private List<string[]> ReadUpdateDiagnosticEntries()

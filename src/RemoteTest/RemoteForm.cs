@@ -108,12 +108,12 @@ namespace OblaVan
 
         private static string ClipboardFileKey(StringCollection files)
         {
-            List<string> sorted = new List<string>();
+            List<string> paths = new List<string>();
             foreach (string item in files)
             {
-                sorted.Add(item);
+                paths.Add(item);
             }
-            return String.Join("\n", sorted.ToArray());
+            return String.Join("\n", paths.ToArray());
         }
 
         private bool ProcessFeatureMessage(
@@ -555,9 +555,9 @@ namespace OblaVan
                             await SendBinary(packet);
                             offset += count;
                             done = checked(done + count);
-                            int value = total <= 0 ? 1000
+                            int permille = total <= 0 ? 1000
                                 : (int)Math.Min(1000L, done * 1000L / total);
-                            transferProgress.Value = value;
+                            transferProgress.Value = permille;
                             UpdateOutgoingProgress(done, total,
                                 item.RelativePath);
                         }
@@ -1166,16 +1166,16 @@ namespace OblaVan
                 if (incomingBatches.TryGetValue(incoming.BatchId, out batch))
                 {
                     batch.Received += count;
-                    int value = batch.TotalBytes <= 0 ? 1000
+                    int permille = batch.TotalBytes <= 0 ? 1000
                         : (int)Math.Min(1000L, batch.Received * 1000L
                             / batch.TotalBytes);
                     BeginInvoke((Action)(() => {
-                        transferProgress.Value = value;
+                        transferProgress.Value = permille;
                         transferStatus.Text = "Empfange "
                             + incoming.RelativePath + " · "
                             + FormatBytes(batch.Received) + " von "
                             + FormatBytes(batch.TotalBytes) + " · "
-                            + (value / 10.0).ToString("0.0") + " %";
+                            + (permille / 10.0).ToString("0.0") + " %";
                     }));
                 }
             }

@@ -167,7 +167,7 @@ namespace OblaVan
             }
             if (type == "secure-attention" && isHost)
             {
-                this.BeginInvoke((Action)(async delegate() { string sasMessage = await RunWindowsSecureAttentionAsync(); status.Text = sasMessage; }));
+                this.BeginInvoke((Action)(async delegate() { status.Text = await RunWindowsSecureAttentionAsync(); }));
                 return;
             }
             if (type == "secure-attention-result" && !isHost)
@@ -237,10 +237,10 @@ namespace OblaVan
             {
                 SetCursorPos(x, y);
                 string button = Get(m, "button");
-                if (button == "back") { mouse_event((uint)(type == "down" ? 0x0080 : 0x0100), 0, 0, 1u, UIntPtr.Zero); return; }
-                if (button == "forward") { mouse_event((uint)(type == "down" ? 0x0080 : 0x0100), 0, 0, 2u, UIntPtr.Zero); return; }
-                if (type == "down") mouse_event((uint)(button == "right" ? 0x0008 : 0x0002), 0, 0, 0, UIntPtr.Zero);
-                else if (type == "up") mouse_event((uint)(button == "right" ? 0x0010 : 0x0004), 0, 0, 0, UIntPtr.Zero);
+                if (button == "back") { mouse_event(type == "down" ? XDOWN : XUP, 0, 0, 1u, UIntPtr.Zero); return; }
+                if (button == "forward") { mouse_event(type == "down" ? XDOWN : XUP, 0, 0, 2u, UIntPtr.Zero); return; }
+                if (type == "down") mouse_event(button == "right" ? RIGHTDOWN : LEFTDOWN, 0, 0, 0, UIntPtr.Zero);
+                else if (type == "up") mouse_event(button == "right" ? RIGHTUP : LEFTUP, 0, 0, 0, UIntPtr.Zero);
             };
             // Normale Fernsteuerung liegt im Sitzungsprozess, auf dem sicheren Desktop aber im
             // SYSTEM-Agenten, der die Eingabe dort ausführt.
@@ -253,8 +253,8 @@ namespace OblaVan
             int vk = (int)Num(m, "key");
             if (vk < 1 || vk > 255) return;
             int scanCode = Math.Max(0, Math.Min(255, (int)Num(m, "scan")));
-            uint flags = (uint)(BoolValue(m, "extended") ? 1 : 0);
-            if (type == "key-up") flags |= 2u;
+            uint flags = BoolValue(m, "extended") ? EXTENDEDKEY : 0;
+            if (type == "key-up") flags |= KEYUP;
             Action action = delegate() { keybd_event(unchecked((byte)vk), unchecked((byte)scanCode), flags, UIntPtr.Zero); };
             if (serviceSystemAgent && secureDesktop != null) secureDesktop.Invoke(action);
             else action();
@@ -269,7 +269,7 @@ namespace OblaVan
 
             if (m.ContainsKey("x") && m.ContainsKey("y")) ApplyPointer("move", m);
 
-            Action action = delegate() { mouse_event(0x0800u, 0, 0, (uint)delta, UIntPtr.Zero); };
+            Action action = delegate() { mouse_event(MOUSEWHEEL, 0, 0, (uint)delta, UIntPtr.Zero); };
             if (serviceSystemAgent && secureDesktop != null) secureDesktop.Invoke(action);
             else action();
         }

@@ -96,16 +96,16 @@ namespace OblaVan
                 }
                 banner.Text = isHost ? "● BILDSCHIRM WIRD LIVE ÜBERTRAGEN" : "● TECHNIKERANSICHT VERBUNDEN";
                 banner.BackColor = isHost ? Color.FromArgb(135, 35, 35) : Color.FromArgb(35, 43, 38);
-                var status = isHost
+                var statusMessage = isHost
                     ? "Freigabe aktiv. Fernsteuerung ist standardmäßig erlaubt."
                     : waitingForUserApproval
                         ? "Fernwartungsanfrage gesendet. Bestätigung am Zielgerät abwarten …"
                         : "Verbunden. Warte auf Livebild …";
                 if (!string.IsNullOrWhiteSpace(tailscaleConnectionNotice))
                 {
-                    status += " Direkte Relay-Verbindung aktiv; Tailscale ist im Benutzerkontext nicht verfügbar.";
+                    statusMessage += " Direkte Relay-Verbindung aktiv; Tailscale ist im Benutzerkontext nicht verfügbar.";
                 }
-                SetUi(true, status);
+                SetUi(true, statusMessage);
                 StartConnectedFeatures();
                 ReceiveLoop();
                 ReceiveControlLoop();

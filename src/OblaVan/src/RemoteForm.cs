@@ -204,32 +204,32 @@ namespace OblaVan
     string FriendlyRelayError(string raw)
     {
       string original = raw ?? "Unbekannter Fehler";
-      string v = original.ToLowerInvariant();
-      if (v.Contains("app-anmeldung") || v.Contains("login required"))
+      string value = original.ToLowerInvariant();
+      if (value.Contains("app-anmeldung") || value.Contains("login required"))
         return "Für die Techniker-Fernwartung ist ein persönlicher, aktiver JALDELIA-App-Zugang erforderlich.";
-      if (v.Contains("404"))
+      if (value.Contains("404"))
         return "Der WebSocket-Pfad wurde nicht gefunden. Für den Plesk-Relay muss die Adresse auf /ws enden.";
-      if (v.Contains("401") || v.Contains("403") || v.Contains("unauthorized"))
+      if (value.Contains("401") || value.Contains("403") || value.Contains("unauthorized"))
         return "Der Relay hat die Anmeldung abgelehnt. Technikerschlüssel oder Berechtigung prüfen.";
-      if (v.Contains("platformnotsupported")
-        || v.Contains("betriebssystem nicht unterstützt"))
+      if (value.Contains("platformnotsupported")
+        || value.Contains("betriebssystem nicht unterstützt"))
         return JaldeLiaWebSocket.UnsupportedWindowsMessage();
-      if (v.Contains("sspi")
-        || v.Contains("schannel")
-        || v.Contains("0x800903")
-        || v.Contains("0x80090331"))
+      if (value.Contains("sspi")
+        || value.Contains("schannel")
+        || value.Contains("0x800903")
+        || value.Contains("0x80090331"))
         return "Windows konnte die sichere TLS-Verbindung nicht herstellen. Windows-Updates, Systemzeit, Zertifikatskette und Schannel-Einstellungen prüfen.";
-      if (v.Contains("certificate") || v.Contains("zertifikat") || v.Contains("ssl") || v.Contains("tls"))
+      if (value.Contains("certificate") || value.Contains("zertifikat") || value.Contains("ssl") || value.Contains("tls"))
         return "TLS-/Zertifikatsfehler. Zertifikat und vollständige Zertifikatskette von remote.relay-service.example prüfen.";
-      if (v.Contains("name") && (v.Contains("resolve") || v.Contains("host")))
+      if (value.Contains("name") && (value.Contains("resolve") || value.Contains("host")))
         return "Der Servername konnte nicht aufgelöst werden. DNS und Internetverbindung prüfen.";
-      if (v.Contains("timed out") || v.Contains("timeout") || v.Contains("abgebrochen"))
+      if (value.Contains("timed out") || value.Contains("timeout") || value.Contains("abgebrochen"))
         return "Zeitüberschreitung. Server, Firewall oder WebSocket-Weiterleitung antwortet nicht.";
-      if (v.Contains("wrong pin") || v.Contains("password"))
+      if (value.Contains("wrong pin") || value.Contains("password"))
         return "PC-Passwort/PIN wurde abgelehnt oder der Ziel-PC ist nicht mehr unter dieser ID angemeldet.";
-      if (v.Contains("support company") || v.Contains("supporter not allowed"))
+      if (value.Contains("support company") || value.Contains("supporter not allowed"))
         return "Der Ziel-PC erlaubt diese Support-Firma bzw. Supporter-ID nicht.";
-      if (v.Contains("101"))
+      if (value.Contains("101"))
         return "Der Server hat den WebSocket-Upgrade nicht korrekt beantwortet.";
       return original;
     }
@@ -433,12 +433,12 @@ namespace OblaVan
         if (end > start) login = output.Substring(start, end - start).Replace("\\/", "/");
       }
 
-      DialogResult r = ShowModernChoice(
+      DialogResult choice = ShowModernChoice(
         "Optional: Tailscale-APN aktivieren",
         "Für einzelne Netzwerkgeräte kann ein privater Tailscale-APN hergestellt werden.\r\n\r\nIst diese Funktion nicht freigeschaltet oder möchten Sie nur die Remote-Sitzung an einem PC verwenden, wählen Sie „Nur Remote-Sitzung“. JALDELIA bleibt verbunden; ein NETZ-freigegebener PC wird dabei trotzdem nicht als Tailscale-Subnetz-Router veröffentlicht.",
         "Jetzt mit Tailscale anmelden",
         "Nur Remote-Sitzung");
-      if (r == DialogResult.Yes)
+      if (choice == DialogResult.Yes)
       {
         status.Text = "Optionaler Tailscale-APN wird vorbereitet…";
         await RunTailscale("up --accept-routes");
@@ -777,7 +777,7 @@ namespace OblaVan
 
       Form window = new Form
       {
-        Text = "JaldeLia Fernwartung v0.31.10 · " + TechnicianTargetName(null, session.Text.Trim()),
+        Text = "JaldeLia Fernwartung v" + JaldeLiaVersion + " · " + TechnicianTargetName(null, session.Text.Trim()),
         StartPosition = FormStartPosition.Manual,
         Size = technicianSessionSize,
         MinimumSize = new Size(820, 560),
@@ -931,8 +931,7 @@ namespace OblaVan
         return;
       }
 
-      KeyEventArgs e = new KeyEventArgs((Keys)key);
-      await ForwardShortcut(e, down);
+      await ForwardShortcut(new KeyEventArgs((Keys)key), down);
     }
 
     const int VK_LWIN = 0x5B, VK_RWIN = 0x5C, VK_LMENU = 0xA4, VK_RMENU = 0xA5;

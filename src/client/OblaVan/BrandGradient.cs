@@ -16,7 +16,7 @@ namespace OblaVan
         public static Image Gradient(int width, int height, int offset, int startShade, int glowShade, int fromX, int midShade, int midX, int toX, int endShade, float alpha)
         {
             int w = Math.Max(1, width), h = Math.Max(1, height);
-            int a = Math.Max(0, Math.Min(255, (int)Math.Round(alpha * 255)));
+            int alphaByte = Math.Max(0, Math.Min(255, (int)Math.Round(alpha * 255)));
             Bitmap image = new Bitmap(w, h);
             using (Graphics g = Graphics.FromImage(image))
             {
@@ -32,13 +32,13 @@ namespace OblaVan
                     using (LinearGradientBrush brush = new LinearGradientBrush(band, Color.Black, Color.Black, LinearGradientMode.Horizontal))
                     {
                         ColorBlend blend = new ColorBlend();
-                        blend.Colors = new Color[] { Shade(Brand, startShade, a), Shade(Color.White, midShade, a), Shade(Brand, endShade, a) };
+                        blend.Colors = new Color[] { Shade(Brand, startShade, alphaByte), Shade(Color.White, midShade, alphaByte), Shade(Brand, endShade, alphaByte) };
                         blend.Positions = new float[] { 0f, Math.Max(0.01f, Math.Min(0.99f, mid)), 1f };
                         brush.InterpolationColors = blend;
                         g.FillRectangle(brush, band);
                     }
                 }
-                using (LinearGradientBrush glow = new LinearGradientBrush(new Rectangle(0, 0, w, h), Color.FromArgb(0, Brand), Shade(Brand, glowShade, a / 2), LinearGradientMode.Vertical))
+                using (LinearGradientBrush glow = new LinearGradientBrush(new Rectangle(0, 0, w, h), Color.FromArgb(0, Brand), Shade(Brand, glowShade, alphaByte / 2), LinearGradientMode.Vertical))
                     g.FillRectangle(glow, 0, 0, w, h);
             }
             return image;

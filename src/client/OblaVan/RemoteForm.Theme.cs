@@ -65,8 +65,7 @@ namespace OblaVan
 
         private static Control FormatTextComment(string text)
         {
-            Label comment = new Label { Text = text, ForeColor = Color.FromArgb(85,85,92), Font = Body(8.6f), AutoSize = false, Width = 210, Height = 42 };
-            return comment;
+            return new Label { Text = text, ForeColor = Color.FromArgb(85,85,92), Font = Body(8.6f), AutoSize = false, Width = 210, Height = 42 };
         }
 
         private Panel CreateBrandedToolbar(string role)
@@ -211,7 +210,7 @@ namespace OblaVan
                 }
                 UpdateTechnicianQualityMenuChecks();
                 technicianQualityMenu.Tag = qualityButton;
-                ToolStripItem anchor = technicianQualityButtonItem != null ? (ToolStripItem)technicianQualityButtonItem : (ToolStripItem)technicianActionsItem;
+                ToolStripItem anchor = technicianQualityButtonItem != null ? technicianQualityButtonItem : technicianActionsItem;
                 showTechnicianMonitorMenu(qualityButton, anchor, 0, qualityButton.Height + 6);
             };
             technicianQualityButton = qualityButton;
@@ -230,11 +229,11 @@ namespace OblaVan
                 catch { }
             };
             technicianActionsMenu.Closing += delegate { animateTechnicianMonitorMenu(liveVideoButton, false, delegate { technicianActionsMenu.Close(ToolStripDropDownCloseReason.ItemClicked); }); };
-            ToolStripButton toolbarCopyButton = (ToolStripButton)ToolbarAction(technicianToolbarMenu, "Erneute Übertragung der SupportAgent-Sitzung erzwingen", "59510", false, delegate { return Task.FromResult(0); });
-            toolbarCopyButton.Click += delegate { TechnicianRefreshScreen_Click(technicianRetransmitLinkButton, EventArgs.Empty); };
-            technicianRetransmitLinkButton = toolbarCopyButton;
-            technicianToolbarMenu.Items.Remove(toolbarCopyButton);
-            technicianActionsMenu.Items.Add(toolbarCopyButton);
+            ToolStripButton retransmitButton = (ToolStripButton)ToolbarAction(technicianToolbarMenu, "Erneute Übertragung der SupportAgent-Sitzung erzwingen", "59510", false, delegate { return Task.FromResult(0); });
+            retransmitButton.Click += delegate { TechnicianRefreshScreen_Click(technicianRetransmitLinkButton, EventArgs.Empty); };
+            technicianRetransmitLinkButton = retransmitButton;
+            technicianToolbarMenu.Items.Remove(retransmitButton);
+            technicianActionsMenu.Items.Add(retransmitButton);
             technicianActionsMenu.Items.Add("-");
             technicianActionsMenu.Items.Add(actionsButton);
             technicianActionsButton = technicianActionsMenu;
@@ -317,8 +316,7 @@ namespace OblaVan
             Color hover = ButtonHoverColor(role);
             Color textColor = ButtonTextColor(role);
             int width = Math.Max(70, button.Width);
-            int baseDx = Math.Abs(Path.GetFileName(button.Name ?? role).GetStableHashCode() % (width * 4));
-            int dx = baseDx;
+            int dx = Math.Abs(Path.GetFileName(button.Name ?? role).GetStableHashCode() % (width * 4));
             button.Paint += delegate (object sender, PaintEventArgs e)
             {
                 Color currentNormal = ButtonColor(role);
@@ -370,7 +368,7 @@ namespace OblaVan
             return (role == "Geschwindigkeit" || role == "Adaptiv" || role == "Schrift & Grafik" || role == "Info" || role == "Warnung") ? ColorTranslator.FromHtml("#F7FBFE") : ColorTranslator.FromHtml("#082038");
         }
 
-        private ToolStripItem ToolbarAction(ContextMenuStrip menu, string text, string iconBase36, bool setupItem, Func<Task> action)
+        private ToolStripItem ToolbarAction(ContextMenuStrip menu, string text, string iconCode, bool setupItem, Func<Task> action)
         {
             AvoidFocus item = new AvoidFocus { Text = "  " + text, Width = 156, Height = 43, Tag = setupItem };
             item.Padding = new Padding(12, 0, 8, 0);
@@ -484,7 +482,7 @@ namespace OblaVan
         {
             int width = 460;
             int height = 560;
-            Panel p = new Panel { Width = width, Height = height, BackColor = PanelColor2 };
+            Panel panel = new Panel { Width = width, Height = height, BackColor = PanelColor2 };
 
             string[] icons = new string[] { "TeamView.png", "Selbstheilung.png", "Updatediagnose.png", "Update.png", "Software.png", "System.png", "Hardware.png", "Hardware.png", "System.png", "System.png", "System.png", "Hardware.png", "Hardware.png", "Hardware.png", "WLAN.png", "WLAN.png", "Software.png", "EDR.png", "EDR.png", "Firewall.png", "Antivirus.png", "Antivirus.png", "Antivirus.png", "Antivirus.png", "SCCM.png", "Netzwerk.png", "Netzwerk.png", "OptimaleVerbindung.png", "Temp.png", "Windows.png", "Office.png", "Chrome.png" };
             string[] titles = new string[] { "Kunden-ID", "Selbstheilung", "Updatediagnose", "Update", "Software", "Betriebssystem", "Computer", "Manufacturer", "Lizenz", "Aktivierung", "Programme", "Modell", "Seriennummer", "CPU", "WiFi", "WiFi", "Windows Update", "EDR", "EDR", "Fire", "Antiviren-Programm", "Aktiv/Inaktiv", "Antivirus SW", "Antivirus DE", "SCCM Client", "IP-Adresse", "RAM", "Letzter Kontakt", "Temporäre Dateien", "Windows Version", "Office", "Chrome" };
@@ -493,17 +491,17 @@ namespace OblaVan
             int top = 34;
             for (int row = 0; row < icons.Length; top += 41, row++)
             {
-                if (row > 0) p.Controls.Add(new Panel { Left = 24, Top = top - 7, Width = width - 48, Height = 1, BackColor = PanelColor });
+                if (row > 0) panel.Controls.Add(new Panel { Left = 24, Top = top - 7, Width = width - 48, Height = 1, BackColor = PanelColor });
                 PictureBox icon = new PictureBox { Left = 24, Top = top + 2, Width = 24, Height = 24, BackColor = PanelColor2, SizeMode = PictureBoxSizeMode.Zoom };
                 icon.Image = HeroIconImage(icons[row], 24, 24);
-                p.Controls.Add(icon);
-                p.Controls.Add(new Label { Left = 64, Top = top, Width = 172, Height = 28, ForeColor = MutedColor, Font = Body(8.6f), Text = titles[row], TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true });
+                panel.Controls.Add(icon);
+                panel.Controls.Add(new Label { Left = 64, Top = top, Width = 172, Height = 28, ForeColor = MutedColor, Font = Body(8.6f), Text = titles[row], TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true });
                 Label value = new Label { Left = 240, Top = top, Width = 196, Height = 28, ForeColor = CreamColor, Font = Body(8.6f), Text = values[row], TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
                 if (row == 1) value.ForeColor = Color.FromArgb(253, 166, 27);
                 if (row == 10) value.Text = "installiert"; if (row == 11) value.Text = "aktiviert"; if (row == 12) value.Text = "aktiviert"; if (row == 15) value.Text = "Enabled"; if (row == 16) value.Text = "Setup Complete"; if (row == 17) value.Text = "Unbekannt";
-                p.Controls.Add(value);
+                panel.Controls.Add(value);
             }
-            return p;
+            return panel;
         }
 
         private void ShowStatusMenu() { if (statusMenu != null && !statusMenu.Visible) statusMenu.Show(roleBadge, 0, 40); }
