@@ -29,7 +29,7 @@ namespace OblaVan
             try
             {
             using (Form dialog = ModernDialog("Tankplatz-Referenz", new Size(500, 565)))
-            using (Button start = ModernPrimaryButton("Tankplätze erkennen", 22, 138, 220))
+            using (Button detect = ModernPrimaryButton("Tankplätze erkennen", 22, 138, 220))
             using (Button save = ModernSecondaryButton("Referenz speichern", 250, 138, 220))
             using (FlowLayoutPanel result = new FlowLayoutPanel { Location = new Point(22, 184), Size = new Size(448, 142), FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, BackColor = Color.FromArgb(248, 250, 252), Padding = new Padding(10) })
             using (PictureBox preview = new PictureBox { Location = new Point(22, 338), Size = new Size(448, 132), SizeMode = PictureBoxSizeMode.Zoom, BorderStyle = BorderStyle.FixedSingle, BackColor = Color.White })
@@ -44,11 +44,11 @@ namespace OblaVan
                 dialog.Controls.Add(ModernDialogTitle("Tankplätze für die Neustartprüfung"));
                 dialog.Controls.Add(new Label { Text = "Der Support-Client ist eingeklappt, damit die Kacheln sichtbar bleiben. Klicke auf 'Tankplätze erkennen' und bestätige anschließend nur die Säulen, die künftig geprüft werden sollen. Grau und gesperrt sind zulässig; Gelb, Rot und Pink sperren einen Neustart.", Location = new Point(22, 58), Size = new Size(450, 48), ForeColor = ModernMuted });
                 storedReference.Text = "Gespeichert: wird geladen ...";
-                start.Location = new Point(22, 138);
+                detect.Location = new Point(22, 138);
                 save.Location = new Point(250, 138);
                 save.Enabled = false;
                 dialog.Controls.Add(storedReference);
-                dialog.Controls.Add(start);
+                dialog.Controls.Add(detect);
                 dialog.Controls.Add(save);
                 dialog.Controls.Add(result);
                 dialog.Controls.Add(preview);
@@ -87,9 +87,9 @@ namespace OblaVan
                     }
                 };
 
-                start.Click += async delegate(object s, EventArgs e)
+                detect.Click += async delegate(object s, EventArgs e)
                 {
-                    start.Enabled = false;
+                    detect.Enabled = false;
                     save.Enabled = false;
                     result.Controls.Clear();
                     checks.Clear();
@@ -134,7 +134,7 @@ namespace OblaVan
                     }
                     finally
                     {
-                        if (!start.IsDisposed) start.Enabled = true;
+                        if (!detect.IsDisposed) detect.Enabled = true;
                     }
                 };
 

@@ -1,7 +1,7 @@
 // Stand-in of the ZalmerexTankstellenService HTTP API, the local service on a filling-station PC that restarts
 // Windows services, scheduled tasks and the tank system (TMaster/TServer) and keeps the tank place reference.
-// For the jobs J2/J4 (RestartManagedService/RestartManagedTask through the tank API), K2 (TA restart ordered by the
-// technician), K3 (the API and its key) and K4 (tank place reference). It listens on 127.0.0.1:8765, the address of
+// For RestartManagedService/RestartManagedTask (through the tank API), the TA restart ordered by the
+// technician, the API and its key, and the tank place reference. It listens on 127.0.0.1:8765, the address of
 // the setting tankMaintenanceApiUrl, and serves the calls of CallTankMaintenanceApiJson:
 //   POST /actions/restart-service {name}, POST /actions/restart-scheduled-task {name}
 //   POST /actions/restart-tank-system/start {confirmation:"NEUSTART AUSFUEHREN", confirm_program_error} -> job_id

@@ -280,7 +280,7 @@ namespace OblaVan
                 writer.Write((short)Math.Min(short.MaxValue, width)); writer.Write((short)Math.Min(short.MaxValue, height));
                 WriteFourCc("strf"); writer.Write(40U);
                 writer.Write(40U); writer.Write(width); writer.Write(height); writer.Write((ushort)1); writer.Write((ushort)24);
-                WriteFourCc("MJPG"); writer.Write((uint)Math.Min(uint.MaxValue, (long)width * (long)height * 3L)); writer.Write(0); writer.Write(0); writer.Write(0U); writer.Write(0U);
+                WriteFourCc("MJPG"); writer.Write((uint)Math.Min(uint.MaxValue, (long)width * height * 3L)); writer.Write(0); writer.Write(0); writer.Write(0U); writer.Write(0U);
                 PatchUInt32(strlSizePosition, stream.Position - strlDataStart);
                 PatchUInt32(hdrlSizePosition, stream.Position - hdrlDataStart);
 

@@ -40,7 +40,7 @@ namespace OblaVan
                 client.Headers[HttpRequestHeader.Authorization] = "Bearer " + jaldeLiaProgramKey.Trim();
                 client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
                 client.Headers[HttpRequestHeader.Accept] = "application/json";
-                client.Headers[HttpRequestHeader.UserAgent] = "JALDELIA-Fernwartung/0.31.10";
+                client.Headers[HttpRequestHeader.UserAgent] = "JALDELIA-Fernwartung/" + JaldeLiaVersion;
 
                 Dictionary<string, object> response = json.Deserialize<Dictionary<string, object>>(await client.UploadStringTaskAsync(operationUri, "POST", json.Serialize(request)));
                 if (!BoolValue(response, "ok"))

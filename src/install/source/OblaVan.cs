@@ -21,21 +21,21 @@ namespace OblaVan
     {
         static DateTime ExtractTaDate(string line, DateTime fallback)
         {
-            Match dm = Regex.Match(line, @"\b(\d{1,2})[\.\-/](\d{1,2})[\.\-/](\d{2,4})\b");
-            Match tm = Regex.Match(line, @"\b(\d{1,2}):(\d{2})(?::(\d{2}))?\b");
+            Match dateMatch = Regex.Match(line, @"\b(\d{1,2})[\.\-/](\d{1,2})[\.\-/](\d{2,4})\b");
+            Match timeMatch = Regex.Match(line, @"\b(\d{1,2}):(\d{2})(?::(\d{2}))?\b");
             DateTime value = fallback;
             int day, month, year;
-            if (dm.Success && int.TryParse(dm.Groups[1].Value, out day) && int.TryParse(dm.Groups[2].Value, out month) && int.TryParse(dm.Groups[3].Value, out year))
+            if (dateMatch.Success && int.TryParse(dateMatch.Groups[1].Value, out day) && int.TryParse(dateMatch.Groups[2].Value, out month) && int.TryParse(dateMatch.Groups[3].Value, out year))
             {
                 if (year < 100) year += 2000;
                 try { value = new DateTime(year, month, day); } catch { }
             }
-            if (tm.Success)
+            if (timeMatch.Success)
             {
                 int hour, minute; int second = 0;
-                if (int.TryParse(tm.Groups[1].Value, out hour) && int.TryParse(tm.Groups[2].Value, out minute))
+                if (int.TryParse(timeMatch.Groups[1].Value, out hour) && int.TryParse(timeMatch.Groups[2].Value, out minute))
                 {
-                    int.TryParse(tm.Groups[3].Value, out second);
+                    int.TryParse(timeMatch.Groups[3].Value, out second);
                     try { value = value.Date.Add(new TimeSpan(hour, minute, second)); } catch { }
                 }
             }
@@ -105,14 +105,14 @@ namespace OblaVan
         static string ScheduleName(string storageKey)
         {
             string key = (storageKey ?? "").Trim();
-            int separator = key.IndexOf('\u001F');
+            int separator = key.IndexOf(ScheduleKeySeparator);
             return separator >= 0 ? key.Substring(0, separator).Trim() : key;
         }
         // Mehrere geplante Neustarts für denselben Dienst können nacheinander eingetragen werden.
         // Der gemeinsame Namensanteil ist deshalb nur der sichtbare Dienstname; der angehängte
         // interne Schlüssel macht den zugehörigen Zeitplan eindeutig.
-        static string CreateScheduleKey(string name) { return ScheduleName(name) + "\u001F" + Guid.NewGuid().ToString("N"); }
-        static string NormalizeScheduleKey(string key) { string value = (key ?? "").Trim(); return value.IndexOf('\u001F') >= 0 ? value : CreateScheduleKey(value); }
+        static string CreateScheduleKey(string name) { return ScheduleName(name) + ScheduleKeySeparator + Guid.NewGuid().ToString("N"); }
+        static string NormalizeScheduleKey(string key) { string value = (key ?? "").Trim(); return value.IndexOf(ScheduleKeySeparator) >= 0 ? value : CreateScheduleKey(value); }
 
         void InitializeServiceMonitoring()
         {
@@ -195,7 +195,7 @@ namespace OblaVan
             return new ServiceMonitorSnapshot { Healthy = failures.Count == 0, Failed = string.Join("; ", failures.ToArray()), Summary = failures.Count == 0 ? watched + " Dienst(e)/Aufgabe(n) überwacht · OK" : failures.Count + " Eintrag/Einträge mit Fehler: " + string.Join("; ", failures.ToArray()) };
         }
 
-        bool IsScheduledRestartDue(string serviceName, string timeValue)
+        bool IsScheduledRestartDue(string restartKey, string timeValue)
         {
             DateTime target;
             // Der Schlüssel enthält Dienstname + stabilen Zeitplan-Identifier. Dadurch lösen mehrere
@@ -205,13 +205,13 @@ namespace OblaVan
             if (now.Hour != target.Hour || now.Minute != target.Minute) return false;
             string today = now.ToString("yyyy-MM-dd");
             string last;
-            lock (serviceMonitorLock) { if (serviceLastScheduledRun.TryGetValue(serviceName, out last) && last == today) return false; }
+            lock (serviceMonitorLock) { if (serviceLastScheduledRun.TryGetValue(restartKey, out last) && last == today) return false; }
             return true;
         }
 
-        void MarkScheduledRestart(string serviceName)
+        void MarkScheduledRestart(string restartKey)
         {
-            lock (serviceMonitorLock) { serviceLastScheduledRun[serviceName] = DateTime.Now.ToString("yyyy-MM-dd"); }
+            lock (serviceMonitorLock) { serviceLastScheduledRun[restartKey] = DateTime.Now.ToString("yyyy-MM-dd"); }
             SaveSettings();
         }
 

@@ -87,7 +87,7 @@ namespace OblaVan
             if (!locked) { return; }
             Action releaseMouse = () =>
             {
-                mouse_event(0x0004, 0, 0, 0, UIntPtr.Zero);
+                mouse_event(LEFTUP, 0, 0, 0, UIntPtr.Zero);
                 mouse_event(RIGHTUP, 0, 0, 0, UIntPtr.Zero);
             };
             try

@@ -379,12 +379,12 @@ namespace OblaVan
 
             using (JaldeLiaWebClient web = new JaldeLiaWebClient())
             {
-                Dictionary<string, object> statusBody = new Dictionary<string, object>();
-                statusBody.Add("deviceId", supportDeviceId);
-                statusBody.Add("sessionCode", target.Session);
-                statusBody.Add("programErrorConfirmed", programErrorConfirmed);
+                Dictionary<string, object> requestBody = new Dictionary<string, object>();
+                requestBody.Add("deviceId", supportDeviceId);
+                requestBody.Add("sessionCode", target.Session);
+                requestBody.Add("programErrorConfirmed", programErrorConfirmed);
                 web.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
-                string response = await web.UploadStringTaskAsync(endpoint, "POST", json.Serialize(statusBody));
+                string response = await web.UploadStringTaskAsync(endpoint, "POST", json.Serialize(requestBody));
                 if (onProgress != null) onProgress("TA-Neustart wurde angewiesen. Der Techniker sieht hier den aktuellen Arbeitsschritt.");
                 string operationId = TaSimpleJsonValue(response, "operationId");
                 if (string.IsNullOrWhiteSpace(operationId))

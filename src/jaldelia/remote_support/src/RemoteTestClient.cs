@@ -13,7 +13,7 @@ using System.Windows.Forms;
 namespace OblaVan {
     public sealed partial class RemoteForm : Form {
 private void ConfigureSupportMode(Control hint) {
-    Text = "JaldeLia Support v" + "0.31.10"; FormBorderStyle=FormBorderStyle.None; MaximizeBox=false; MinimizeBox=false; MinimumSize=Size.Empty; MaximumSize=Size.Empty; Size=supportExpandedSize; TopMost=false;
+    Text = "JaldeLia Support v" + JaldeLiaVersion; FormBorderStyle=FormBorderStyle.None; MaximizeBox=false; MinimizeBox=false; MinimumSize=Size.Empty; MaximumSize=Size.Empty; Size=supportExpandedSize; TopMost=false;
     bannerPanel.Visible=false; config.Visible=false; screen.Visible=false; hint.Visible=false; transferPanel.Visible=false; BackColor=Color.FromArgb(27,34,30);
     supportPanel.Dock=DockStyle.Fill; supportPanel.Padding=new Padding(12,8,8,8); supportPanel.BackColor=Color.FromArgb(242,247,243);
     Panel logoPanel=new Panel{Dock=DockStyle.Top,Height=58,BackColor=Color.White,Padding=new Padding(8,3,8,3)};
@@ -87,8 +87,8 @@ private void ConfigureSupportMode(Control hint) {
     };
     UpdateSupportModeState(false,"Bereit zum Aufbau der Support-Sitzung.");
 }
-private bool HasCommandLineArgument(string value) { foreach(string a in Environment.GetCommandLineArgs()) if(string.Equals(a,value,StringComparison.OrdinalIgnoreCase)) return true; return false; }
-private static string DecodeCommandLineValue(string prefix) { try { foreach(string a in Environment.GetCommandLineArgs()) if(a.StartsWith(prefix,StringComparison.OrdinalIgnoreCase)) return Encoding.UTF8.GetString(Convert.FromBase64String(a.Substring(prefix.Length))); } catch { } return ""; }
+private bool HasCommandLineArgument(string value) { foreach(string argument in Environment.GetCommandLineArgs()) if(string.Equals(argument,value,StringComparison.OrdinalIgnoreCase)) return true; return false; }
+private static string DecodeCommandLineValue(string prefix) { try { foreach(string argument in Environment.GetCommandLineArgs()) if(argument.StartsWith(prefix,StringComparison.OrdinalIgnoreCase)) return Encoding.UTF8.GetString(Convert.FromBase64String(argument.Substring(prefix.Length))); } catch { } return ""; }
 private string CurrentSupportUserName() { if(!String.IsNullOrWhiteSpace(serviceSessionUser)) return serviceSessionUser; try { return Environment.UserDomainName+"\\"+Environment.UserName; } catch { return Environment.UserName; } }
 private bool IsRestrictedTerminalUser() { return serviceUserAgent || (SystemInformation.TerminalServerSession && !JaldeLiaServiceManagement.IsAdministrator()); }
 private bool ShouldUseSupportTray() { return supportMode && supportTrayEnabled && (serviceSystemAgent || serviceUserAgent || unattendedEnabled || HasCommandLineArgument("--tray") || HasCommandLineArgument("--autostart") || HasCommandLineArgument("--service-agent")); }
