@@ -423,7 +423,7 @@ namespace OblaVan
                 {
                     dialog.Controls.Add(ModernDialogTitle("Dieses JALDELIA-Ticket ist bei Ihnen gemeint"));
                     string source = Get(alert, "source");
-                    dialog.Controls.Add(new Label { Text = "Von " + (source.Length == 0 ? "JALDELIA" : source) + "          Ticket " + (ticketNo.Length == 0 ? "#" + alert["ticket_id"] : ticketNo) + " · " + ModernPublicPrefix(Get(alert, "priority_label")), Location = new Point(22, 66), Size = new Size(560, 22), ForeColor = ModernMuted });
+                    dialog.Controls.Add(new Label { Text = "Von " + (source.Length == 0 ? "JALDELIA" : source) + "          Ticket " + (ticketNo.Length == 0 ? "#" + alert["ticket_id"] : ticketNo) + " · " + PriorityDisplayText(Get(alert, "priority_label")), Location = new Point(22, 66), Size = new Size(560, 22), ForeColor = ModernMuted });
                     dialog.Controls.Add(new Label { Text = Get(alert, "subject"), Location = new Point(22, 94), Size = new Size(560, 30), ForeColor = ModernDark, Font = new Font("Segoe UI", 10.3f, FontStyle.Bold) });
                     dialog.Controls.Add(new Label { Text = Get(alert, "body"), Location = new Point(22, 130), Size = new Size(560, 72), ForeColor = ModernMuted });
                     Button open = ModernPrimaryButton("Ticket öffnen", 22, 236, 126);
@@ -438,7 +438,7 @@ namespace OblaVan
                 long ticketId = Convert.ToInt64(alert["ticket_id"]);
                 var completed = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "alert-complete", new Dictionary<string, object> { { "alert_id", alertId }, { "ticket_id", ticketId } }));
                 var ticketResponse = await Task.Run(() => JaldeLiaPostJson("remote-api.php", "ticket", new Dictionary<string, object> { { "ticket_id", ticketId } }));
-                JaldeLiaPublishAlertLocally(ticketResponse, JaldeLiaScanLocal(), "");
+                JaldeLiaPublishAlertLocally(ticketResponse, ListedAvailableTargets(), "");
             }
             catch (Exception exception)
             {
@@ -866,13 +866,13 @@ namespace OblaVan
                 return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(source))).Replace("-", "").ToLowerInvariant();
         }
 
-        static string ModernPublicPrefix(string priorityLabel)
+        static string PriorityDisplayText(string priorityLabel)
         {
             string label = (priorityLabel ?? "").Trim();
             return label.Length == 0 ? "Priorität normal" : "Priorität " + label;
         }
 
-        List<AvailableTarget> JaldeLiaScanLocal()
+        List<AvailableTarget> ListedAvailableTargets()
         {
             var online = new List<AvailableTarget>();
             foreach (object item in availableTargets.Items)

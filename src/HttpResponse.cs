@@ -14,7 +14,7 @@ namespace OblaVan
         }
 
         // Ein Knoten der JSON-Antwort: Has(...) prüft ein Feld, der Indexer liefert den Unterknoten.
-        // Esc(...) gibt den Wert eines Knotens als Text zurück.
+        // NodeText(...) gibt den Wert eines Knotens als Text zurück.
         private sealed class JsonNode
         {
             public readonly object Value;

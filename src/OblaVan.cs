@@ -256,7 +256,7 @@ namespace OblaVan
             {
                 session.Text = target.Trim();
             }
-            await connect();
+            await Connect();
         }
 
         // Zufälliges Sitzungspasswort aus 12 Zeichen ohne leicht verwechselbare Zeichen; Groß- und

@@ -761,7 +761,7 @@ namespace OblaVan
                 }
                 this.jaldeLiaCatalogFilterActive = true;
                 this.RefreshModernDeviceCards();
-                this.UpdateSessionState();
+                this.UpdateAvailableTargetsStatus();
                 this.ActivityLogText("Erlaubte JALDELIA-Fernwartungsgeräte wurden synchronisiert.");
             }
             catch (Exception exception)
@@ -774,7 +774,7 @@ namespace OblaVan
             }
         }
 
-        private void UpdateSessionState()
+        private void UpdateAvailableTargetsStatus()
         {
             if (this.supportMode || this.connected)
             {

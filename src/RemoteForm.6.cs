@@ -120,13 +120,13 @@ namespace OblaVan
 
         private void ShowModernDeviceSettings(KnownDevice device)
         {
-            const int clientDeviceHeight = 1228;
+            const int adminSettingsHeight = 1228;
             const int compactDeviceHeight = 1084;
             const int standardClientHeight = 860;
-            const int containerDeviceHeight = 1178;
+            const int dedicatedSessionHeight = 1178;
             const int remoteDeviceHeight = 1086;
             bool adminSettings = string.Equals((jaldeLiaRole ?? "").Trim(), "ADMIN", StringComparison.OrdinalIgnoreCase);
-            int dialogHeight = adminSettings ? clientDeviceHeight : (isContainer && !isTicketCenterMode ? containerDeviceHeight : (isContainer || isJaldeLiaMode ? remoteDeviceHeight : (withCredentials ? standardClientHeight : compactDeviceHeight)));
+            int dialogHeight = adminSettings ? adminSettingsHeight : (isDedicatedSession && !jaldeLiaTicketSessionActive ? dedicatedSessionHeight : (isDedicatedSession || jaldeLiaConfigured ? remoteDeviceHeight : (hasJaldeLiaProgramKey ? standardClientHeight : compactDeviceHeight)));
             ModernMessageDialog dlg = new ModernMessageDialog("device-settings", "Gerät bearbeiten", "Anzeigename, Organisationseinheit und Sicherheitsoptionen.", dialogHeight, new Size(1040, dialogHeight));
             dlg.BackColor = ModernBackground;
             ModernDeviceSettingsActions actions = new ModernDeviceSettingsActions();
@@ -146,7 +146,7 @@ namespace OblaVan
             controls.name = new TextBox { Location = new Point(dlg.ScaleValue(172), dlg.ScaleValue(12)), Size = new Size(panel.Width - dlg.ScaleValue(196), dlg.ScaleValue(46)), Text = string.IsNullOrWhiteSpace(device.Name) ? device.Id : device.Name, Font = new Font("Segoe UI", dlg.ScaleFloat(15f)), BorderStyle = BorderStyle.FixedSingle, BackColor = Bg };
             dlg.AddStandardCloseButton();
             dlg.AddStandardCloseButton();
-            CleanClientSelection(controls.name);
+            KeepCaretAtEnd(controls.name);
             header.Controls.Add(controls.name);
             header.Controls.Add(dlg.MakeLabel("Bezeichnung der Organisationseinheit (OE), unter der dieses Gerät ausgewählt werden kann.", new Rectangle(dlg.ScaleValue(172), dlg.ScaleValue(62), panel.Width - dlg.ScaleValue(196), dlg.ScaleValue(24)), 8.8f, true));
             dlg.AddStandardCloseButton();
@@ -442,10 +442,10 @@ namespace OblaVan
         }
 
         // Betriebsarten, nach denen sich die Höhe des Gerätedialogs richtet.
-        private bool isContainer { get { return dedicatedTechnicianSession; } }
-        private bool isTicketCenterMode { get { return activeJaldeLiaSession; } }
-        private bool isJaldeLiaMode { get { return JaldeLiaApiConfigured(); } }
-        private bool withCredentials { get { return !string.IsNullOrWhiteSpace(jaldeLiaProgramKey); } }
+        private bool isDedicatedSession { get { return dedicatedTechnicianSession; } }
+        private bool jaldeLiaTicketSessionActive { get { return activeJaldeLiaSession; } }
+        private bool jaldeLiaConfigured { get { return JaldeLiaApiConfigured(); } }
+        private bool hasJaldeLiaProgramKey { get { return !string.IsNullOrWhiteSpace(jaldeLiaProgramKey); } }
 
         private static readonly Color Bg = Color.White;
         private string storedPassword = "";
@@ -455,7 +455,7 @@ namespace OblaVan
             return new Label { Text = textValue, AutoSize = true, ForeColor = ModernDark, BackColor = Color.Transparent, Font = new Font("Segoe UI", 9f) };
         }
 
-        private static void CleanClientSelection(TextBox box)
+        private static void KeepCaretAtEnd(TextBox box)
         {
             if (box == null)
                 return;

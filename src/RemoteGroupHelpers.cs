@@ -13,7 +13,7 @@ namespace OblaVan
             return string.Equals((groupName ?? "").Trim(), NoGroupName, StringComparison.CurrentCultureIgnoreCase);
         }
 
-        public static bool StartsWithIc(string value, string prefix)
+        public static bool StartsWithIgnoreCase(string value, string prefix)
         {
             return (value ?? "").StartsWith(prefix ?? "", StringComparison.OrdinalIgnoreCase);
         }

@@ -151,7 +151,7 @@ namespace OblaVan {
                 if (String.IsNullOrWhiteSpace(savedPath)) {
                     ShowModernMessage("Videoaufnahme", "Die Videoaufnahme wurde beendet, konnte aber nicht vollständig gespeichert werden.", true);
                 } else if (!IsDisposed) {
-                    ShowClosableTimedNativeMessage(
+                    ShowTimedFileSavedDialog(
                         "Videoaufnahme gespeichert",
                         savedPath,
                         "Die Aufnahme wurde als AVI gespeichert:\r\n\r\n" + savedPath,
@@ -299,7 +299,7 @@ namespace OblaVan {
                 ShowModernMessage("Videoaufnahme", "Die Videoaufnahme wurde beendet, konnte aber nicht vollständig gespeichert werden.", true);
                 return;
             }
-            ShowClosableTimedNativeMessage(
+            ShowTimedFileSavedDialog(
                 "Videoaufnahme beendet",
                 savedPath,
                 "Die Aufnahme hat die maximale Größe von " + (MaxVideoRecordingBytes / (1024L * 1024L)) + " MB erreicht und wurde als AVI gespeichert:\r\n\r\n" + savedPath,
@@ -308,7 +308,7 @@ namespace OblaVan {
                 480,
                 190);
         }
-        void ShowClosableTimedNativeMessage(string title, string path, string text, bool error, int timeoutMs, int width, int height) {
+        void ShowTimedFileSavedDialog(string title, string path, string text, bool error, int timeoutMs, int width, int height) {
             if (IsDisposed) {
                 return;
             }
@@ -349,9 +349,9 @@ namespace OblaVan {
             technicianToolbarMonitor.Enabled = false;
             status.Text = "Wechsle zum Bildschirm " + (nextMonitor + 1) + " …";
             try {
-                RemoteScreenPayload payload = await QueueRemoteMonitorRequest(sessionId, nextMonitor);
+                RemoteScreenPayload payload = await RequestRemoteMonitor(sessionId, nextMonitor);
                 if (payload == null) {
-                    payload = await RequestRemoteScreenshotForTextInput(sessionId);
+                    payload = await RequestFreshRemoteScreen(sessionId);
                 }
                 if (payload == null || !payload.IsMonitorResponse || payload.MonitorIndex != nextMonitor) {
                     throw new InvalidOperationException("Der Zielbildschirm konnte nicht geändert werden.");
@@ -369,7 +369,7 @@ namespace OblaVan {
                 Log("Monitorwechsel fehlgeschlagen: " + ex);
                 if (selectedMonitorIndex != previousMonitor && previousMonitor >= 0 && sessionId.Length > 0) {
                     try {
-                        await QueueRemoteMonitorRequest(sessionId, previousMonitor);
+                        await RequestRemoteMonitor(sessionId, previousMonitor);
                     } catch (Exception rollbackEx) {
                         Log("Monitorwechsel-Zurückschaltung fehlgeschlagen: " + rollbackEx);
                     }
@@ -388,7 +388,7 @@ namespace OblaVan {
         }
         // Wartet auf die Antwort "monitor-list" des Ziel-PCs, die UpdateMonitorToolbarHint meldet.
         TaskCompletionSource<bool> remoteMonitorResponse;
-        async Task<RemoteScreenPayload> QueueRemoteMonitorRequest(string sessionId, int monitorIndex) {
+        async Task<RemoteScreenPayload> RequestRemoteMonitor(string sessionId, int monitorIndex) {
             if (supportMode || isHost || !connected || sessionId != technicianLogClientId) {
                 return null;
             }
@@ -414,7 +414,7 @@ namespace OblaVan {
             }
             return new RemoteScreenPayload { Image = current, ScreenWidth = current.Width, ScreenHeight = current.Height, MonitorIndex = selectedMonitorIndex, MonitorCount = remoteMonitorCount };
         }
-        async Task<RemoteScreenPayload> RequestRemoteScreenshotForTextInput(string sessionId) {
+        async Task<RemoteScreenPayload> RequestFreshRemoteScreen(string sessionId) {
             if (supportMode || isHost || !connected || sessionId != technicianLogClientId) {
                 return null;
             }
@@ -449,7 +449,7 @@ namespace OblaVan {
                 status.Text = "Screenshot wird gespeichert …";
                 RemoteScreenPayload payload = ReadRemoteScreenPayload();
                 if (payload == null) {
-                    payload = await RequestRemoteScreenshotForTextInput(sessionId);
+                    payload = await RequestFreshRemoteScreen(sessionId);
                 }
                 if (payload == null || payload.ScreenWidth <= 0 || payload.ScreenHeight <= 0) {
                     throw new InvalidOperationException("Der Screenshot konnte vom Ziel-PC nicht abgerufen werden.");
@@ -476,7 +476,7 @@ namespace OblaVan {
                 MarkTechnicianScreenshot(automatic);
                 QueueJaldeLiaScreenshot(filePath, automatic);
                 await SendJson(new Dictionary<string, object> { { "type", "screenshot-notice" }, { "automatic", automatic } });
-                ShowClosableTimedNativeMessage(
+                ShowTimedFileSavedDialog(
                     "Screenshot gespeichert",
                     filePath,
                     "Der Screenshot wurde im 96-dpi-Bildformat gespeichert:\r\n\r\n" + filePath,

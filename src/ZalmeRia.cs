@@ -65,7 +65,7 @@ namespace OblaVan
             connectionLogNav.Click += delegate { OpenTechnicianConnectionLog(); };
             webNav.Click += delegate { OpenJaldeLiaWeb(0); };
             settingsNav.Click += delegate { OpenTechnicianConnectionSettings(); };
-            technicianUpdateIndicator.Click += async delegate { await CheckForUpdatesFromCardAsync(false); };
+            technicianUpdateIndicator.Click += async delegate { await CheckForUpdatesManuallyAsync(false); };
             sidebar.Controls.Add(technicianUpdateIndicator);
             sidebar.Controls.Add(settingsNav); sidebar.Controls.Add(webNav); sidebar.Controls.Add(connectionLogNav); sidebar.Controls.Add(startScreenshotsNav); sidebar.Controls.Add(videosNav); sidebar.Controls.Add(screenshotsNav); sidebar.Controls.Add(devicesNav); sidebar.Controls.Add(connectNav); sidebar.Controls.Add(logoPanel);
 
@@ -179,7 +179,7 @@ namespace OblaVan
             WarnModern("Ungültige ID", "Die ID „" + id + "“ ist unvollständig. Bitte die ID des Clients vollständig eingeben, z. B. CT-123-456-789.", modernConnectId);
             return false;
         }
-        private bool IsJaldeLiaFormRemoteTarget(string id)
+        private bool IsAutoRecordingTarget(string id)
         {
             KnownDevice device = FindKnownDevice(Clean(id).ToUpperInvariant()) ?? pendingKnownDevice;
             return device != null && device.AutoRecording;
@@ -191,7 +191,7 @@ namespace OblaVan
         }
         private async Task OnModernConnectionEstablished()
         {
-            pendingModernAutoRecording = !isHost && IsJaldeLiaFormRemoteTarget(session.Text);
+            pendingModernAutoRecording = !isHost && IsAutoRecordingTarget(session.Text);
             SetModernTechnicianSessionState(true);
             SetUi(true, status.Text);
             SaveSettings();

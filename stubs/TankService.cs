@@ -27,7 +27,7 @@ namespace JaldeLiaStandIns
 {
     public static class TankServiceStandIn
     {
-        private sealed class Job { public DateTime Started; public bool ProgramErrorConfirmed; public int[] Required; public string OldMaster, OldServer; public int Master, Server; }
+        private sealed class Job { public DateTime Started; public bool ProgramErrorConfirmed; public int[] Required; public string OldMasterPid, OldServerPid; public int MasterPid, ServerPid; }
 
         private static readonly object sync = new object();
         private static readonly Dictionary<string, Job> jobs = new Dictionary<string, Job>();
@@ -79,12 +79,12 @@ namespace JaldeLiaStandIns
                 if (step < Steps.Length) return Results.Json(new { status = "ok", job_id = id, state = "running", message = (job.ProgramErrorConfirmed && step == 0 ? "TMaster-Fehlerfenster wird mit ESC bestätigt. " : "") + Steps[step] });
                 lock (sync)
                 {
-                    if (job.Master == 0) { job.OldMaster = tmasterPid.ToString(); job.OldServer = tserverPid.ToString(); job.Master = tmasterPid += 7; job.Server = tserverPid += 7; }
+                    if (job.MasterPid == 0) { job.OldMasterPid = tmasterPid.ToString(); job.OldServerPid = tserverPid.ToString(); job.MasterPid = tmasterPid += 7; job.ServerPid = tserverPid += 7; }
                 }
                 return Results.Json(new
                 {
                     status = "ok", job_id = id, state = "completed", message = "Tankautomatenbetrieb wurde neu gestartet.",
-                    details = new { tmaster_old_pids = job.OldMaster, tserver_old_pids = job.OldServer, tmaster_pid = job.Master, tserver_pid = job.Server, tankplaces_before_restart = places, tankplaces_after_start = places, tankplaces_before_all_green = true, tankplaces_after_all_green = true, epsi_status = "verbunden" }
+                    details = new { tmaster_old_pids = job.OldMasterPid, tserver_old_pids = job.OldServerPid, tmaster_pid = job.MasterPid, tserver_pid = job.ServerPid, tankplaces_before_restart = places, tankplaces_after_start = places, tankplaces_before_all_green = true, tankplaces_after_all_green = true, epsi_status = "verbunden" }
                 });
             });
             api.MapGet("/tankplace-reference", () => Results.Json(new { status = "ok", required_pumps = requiredPumps }));

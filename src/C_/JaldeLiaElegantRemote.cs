@@ -134,7 +134,7 @@ namespace OblaVan
         }
 
         // Loads the server-side, shared device credential.
-        private async System.Threading.Tasks.Task<string> JaldeLiaElegantSavedPasswordAsync(string deviceId, bool showFailure)
+        private async System.Threading.Tasks.Task<string> LoadSharedDeviceCredentialAsync(string deviceId, bool showFailure)
         {
             if (!JaldeLiaApiConfigured() || supportMode || string.IsNullOrWhiteSpace(deviceId)) return "";
             try
@@ -152,7 +152,7 @@ namespace OblaVan
             }
         }
 
-        private async System.Threading.Tasks.Task ElegantSyncDeviceAlertWithJaldeLiaAsync(KnownDevice device)
+        private async System.Threading.Tasks.Task SyncDeviceAlertSettingsWithJaldeLiaAsync(KnownDevice device)
         {
             if (device == null || jaldeLiaRole != "admin" || !JaldeLiaApiConfigured()) return;
             await System.Threading.Tasks.Task.Run(() => JaldeLiaPostJson("remote-api.php", "device-alert-settings", new Dictionary<string, object> {
@@ -167,7 +167,7 @@ namespace OblaVan
             })).ConfigureAwait(true);
         }
 
-        private async System.Threading.Tasks.Task ElegantLoadTicketsAsync(List<Dictionary<string, object>> tickets, string deviceId)
+        private async System.Threading.Tasks.Task LoadDeviceTicketsAsync(List<Dictionary<string, object>> tickets, string deviceId)
         {
             Dictionary<string, object> result = await System.Threading.Tasks.Task.Run<Dictionary<string, object>>(() =>
                 JaldeLiaPostJson("remote-api.php", "device-tickets", new Dictionary<string, object> { { "device_id", deviceId } })).ConfigureAwait(true);
@@ -180,7 +180,7 @@ namespace OblaVan
             }
         }
 
-        private void ElegantPopulateTicketPicker(System.Windows.Forms.ComboBox select, System.Windows.Forms.TextBox detail, List<Dictionary<string, object>> tickets)
+        private void PopulateTicketPicker(System.Windows.Forms.ComboBox select, System.Windows.Forms.TextBox detail, List<Dictionary<string, object>> tickets)
         {
             select.Items.Clear();
             foreach (Dictionary<string, object> ticket in tickets)
@@ -191,7 +191,7 @@ namespace OblaVan
             else detail.Text = "Für diesen verbundenen Computer liegt noch kein JALDELIA vor.";
         }
 
-        private async System.Threading.Tasks.Task ElegantShowTicketDetailAsync(System.Windows.Forms.ComboBox select, System.Windows.Forms.TextBox detail, List<Dictionary<string, object>> tickets)
+        private async System.Threading.Tasks.Task ShowTicketDetailAsync(System.Windows.Forms.ComboBox select, System.Windows.Forms.TextBox detail, List<Dictionary<string, object>> tickets)
         {
             if (select.SelectedIndex < 0) return;
             Dictionary<string, object> summary = tickets[select.SelectedIndex];
@@ -232,7 +232,7 @@ namespace OblaVan
             }
         }
 
-        private void ElegantWireTicketPicker(System.Windows.Forms.ComboBox select, System.Windows.Forms.TextBox detail, System.Windows.Forms.TextBox message, System.Windows.Forms.Button send, List<Dictionary<string, object>> tickets, Func<System.Threading.Tasks.Task> load)
+        private void WireTicketPicker(System.Windows.Forms.ComboBox select, System.Windows.Forms.TextBox detail, System.Windows.Forms.TextBox message, System.Windows.Forms.Button send, List<Dictionary<string, object>> tickets, Func<System.Threading.Tasks.Task> load)
         {
             select.SelectedIndexChanged += (_, __) =>
             {

@@ -357,7 +357,7 @@ namespace OblaVan {
                 if (!confirmed) {
                     return;
                 }
-                int beforeId = LoadLastTechnicianLogId();
+                int beforeId = ComponentResultLogCount();
                 string result = SendTargetCommand(target, isTask ? "monitor-restart-task " + name : "monitor-restart-service " + name);
                 string summary = textValue + "\r\n\r\nAntwort:\r\n" + result;
                 List<string> results = await WaitForComponentResultLog(beforeId, name, "neu starten", TimeSpan.FromSeconds(55));
@@ -504,7 +504,7 @@ namespace OblaVan {
             return value.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss");
         }
         private readonly List<string> componentResultLog = new List<string>();
-        private int LoadLastTechnicianLogId() {
+        private int ComponentResultLogCount() {
             lock (componentResultLog) {
                 return componentResultLog.Count;
             }

@@ -255,7 +255,7 @@ namespace OblaVan
 
             public MjpegAviWriter(string path, int width, int height, int framesPerSecond)
             {
-                stream = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read, MaxClipboardBytes);
+                stream = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read, 1024 * 1024);
                 writer = new BinaryWriter(stream, Encoding.ASCII);
 
                 WriteFourCc("RIFF"); riffSizePosition = stream.Position; writer.Write(0U); WriteFourCc("AVI ");

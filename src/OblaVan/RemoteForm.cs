@@ -274,7 +274,7 @@ namespace OblaVan
 
         private static string FormatBytes(long bytes)
         {
-            if (bytes >= MaxVideoRecordingBytes)
+            if (bytes >= 1024L * 1024L * 1024L)
             {
                 return (bytes / (1024.0 * 1024.0 * 1024.0)).ToString("0.00") + " GB";
             }
@@ -407,7 +407,7 @@ namespace OblaVan
             supportUpdateIndicator.Font = new Font("Segoe UI", 8f, FontStyle.Bold);
             supportUpdateIndicator.Cursor = Cursors.Hand;
             supportUpdateIndicator.Margin = new Padding(0);
-            supportUpdateIndicator.Click += async delegate { await CheckForUpdatesFromCardAsync(true); };
+            supportUpdateIndicator.Click += async delegate { await CheckForUpdatesManuallyAsync(true); };
             FlowLayoutPanel technicianRow = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 28, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Padding = new Padding(3, 0, 3, 0) };
             technicianRow.Controls.Add(modernSupportTechnicians);
             technicianRow.Controls.Add(supportUpdateIndicator);

@@ -456,7 +456,7 @@ namespace OblaVan
                             string technician = ""+value["technicianUsername"];
                             if (!string.Equals(jaldeLiaRole, "admin", StringComparison.OrdinalIgnoreCase) &&
                                 !string.Equals(technician, jaldeLiaTechnician, StringComparison.OrdinalIgnoreCase)) continue;
-                            string hidden = value["ticketId"] + " " + value["monitAnyIp"] + " " + technician + " " + value["event"] + " " + value["details"];
+                            string hidden = value["ticketId"] + " " + value["ipAddress"] + " " + technician + " " + value["event"] + " " + value["details"];
                             if (!WildcardMatch(hidden, search.Text)) continue;
                             DateTime at; string time = DateTime.TryParse(""+value["createdAt"], out at) ? at.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss") : ""+value["createdAt"];
                             serverGrid.Rows.Add(time, technician, value["technicianRole"], value["ticketId"], value["event"], value["details"]);
@@ -467,7 +467,7 @@ namespace OblaVan
                 search.TextChanged += (s, e) => { refresh(); refreshUpdates(); };
                 openFolder.Click += (s, e) => { try { string folder = Path.GetDirectoryName(TechnicianConnectionLogPath()); Directory.CreateDirectory(folder); System.Diagnostics.Process.Start("explorer.exe", "\"" + folder + "\""); } catch (Exception error) { ShowModernMessage("Logverzeichnis konnte nicht geöffnet werden", error.Message, true); } };
                 reload.Click += async (s, e) => await refreshServer();
-                technicians.Click += (s, e) => openActiveTechnicians();
+                technicians.Click += (s, e) => OpenActiveTechnicians();
                 refresh(); refreshUpdates(); dialog.Shown += async (s, e) => await refreshServer();
                 dialog.ShowDialog(this);
             }
@@ -487,7 +487,7 @@ namespace OblaVan
                     var log = raw as Dictionary<string, object>;
                     if (log == null) continue;
                     technicianLog.Add(new Dictionary<string, object>(){{"technicianUsername", Get(log, "technician")}, {"technicianRole", Get(log, "role")},
-                        {"ticketId", Get(log, "ticket_no")}, {"monitAnyIp", Get(log, "ip_address")}, {"event", Get(log, "action")},
+                        {"ticketId", Get(log, "ticket_no")}, {"ipAddress", Get(log, "ip_address")}, {"event", Get(log, "action")},
                         {"details", Get(log, "details_json")}, {"createdAt", Get(log, "created_at")}});
                 }
             }

@@ -151,7 +151,7 @@ namespace OblaVan
         private AvailableTarget dedicatedTechnicianTarget;
 
         private LowLevelKeyboardProc technicianKeyboardHookCallback;
-        private bool technicianHookControlDown;
+        private bool technicianHookAltDown;
 
         private bool taAnalysisEnabled, taAnalysisBusy, taEmergencyAlertBusy, taEmergencyErrorWasActive;
         private volatile bool taRemotePointerLocked;

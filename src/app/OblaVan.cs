@@ -86,7 +86,7 @@ private List<SupportConnectionEntry> ReadSupportConnectionLog() {
         private bool ProcessUpdateMessage(string type, Dictionary<string, object> message) {
             if (type != "update-request") return false;
             if (!supportMode || !isHost) return true;
-            BeginInvoke(new Action(delegate { handleJaldeLiaCommand(message); }));
+            BeginInvoke(new Action(delegate { HandleRemoteUpdateRequest(message); }));
             return true;
         }
         private Form ShowBulkUpdateProgress(int count, string version, out Label progressText, out ListBox progressList) {

@@ -632,7 +632,7 @@ namespace OblaVan
         // führenden Tasten unverändert zum Ziel gesendet werden.
         private async Task HandleRemoteKeyDown(KeyEventArgs e)
         {
-            if (!KeyShouldSuppress(e))
+            if (!IsLocalTextFieldShortcut(e))
             {
                 e.SuppressKeyPress = true;
                 int key = ResolveKeyboardKey(e);
@@ -646,7 +646,7 @@ namespace OblaVan
 
         // true, wenn ein lokales Textfeld den Fokus hat und es sich um eines seiner eigenen
         // Tastenkürzel handelt (Kopieren, Einfügen, Ausschneiden, Alles markieren, Rückgängig).
-        private bool KeyShouldSuppress(KeyEventArgs e)
+        private bool IsLocalTextFieldShortcut(KeyEventArgs e)
         {
             Form active = Form.ActiveForm;
             Control focused = active == null ? null : active.ActiveControl;

@@ -12,7 +12,7 @@ namespace OblaVan
 {
     public sealed partial class RemoteForm : Form
     {
-        async Task connect()
+        async Task Connect()
         {
             if (connected || connectionAttemptInProgress)
             {
@@ -53,7 +53,7 @@ namespace OblaVan
                     SaveSettings();
                 }
                 SetUi(false, "Verbindung wird aufgebaut …");
-                UpdateTaskAccess();
+                UpdateTailscaleConnectionNotice();
                 await EnsureOptionalTailscale();
                 cancel = new CancellationTokenSource();
                 socket = await ConnectWebSocketForCurrentUser(new Uri(relay.Text.Trim()), cancel.Token);

@@ -1,5 +1,5 @@
-// Stand-in (see Microsoft.VisualBasic.csproj): the two ComputerInfo members that JaldeLia's host telemetry reads,
-// taken from the Linux kernel's /proc/meminfo.
+// Stand-in (see Microsoft.VisualBasic.csproj): the three ComputerInfo members that JaldeLia's host telemetry reads,
+// taken from the Linux kernel's /proc/meminfo and from /etc/os-release.
 using System;
 using System.IO;
 

@@ -78,7 +78,7 @@ namespace OblaVan
         if (accessResponse.Json != null
           && accessResponse.Json.Has("data")
           && accessResponse.Json["data"].Has("password"))
-          password = Esc(accessResponse.Json["data"]["password"]);
+          password = NodeText(accessResponse.Json["data"]["password"]);
         else
           throw new InvalidOperationException(
             "Ihr JALDELIA-Benutzerkonto wurde nicht für Fernwartung freigeschaltet. " +
@@ -128,7 +128,7 @@ namespace OblaVan
       }
     }
 
-    static string Esc(JsonNode node)
+    static string NodeText(JsonNode node)
     {
       return node == null || node.Value == null ? "" : Convert.ToString(node.Value, CultureInfo.InvariantCulture);
     }
@@ -418,7 +418,7 @@ namespace OblaVan
       {
         tailscaleConnectedByJaldeLia = true;
         ShowSupportActivity("Optionales Tailscale-APN aktiv: " + GetTailscaleIpv4());
-        UpdateTaskAccess();
+        UpdateTailscaleConnectionNotice();
         return;
       }
 
@@ -445,7 +445,7 @@ namespace OblaVan
         if (GetTailscaleIpv4().Length > 0)
         {
           tailscaleConnectedByJaldeLia = true;
-          UpdateTaskAccess();
+          UpdateTailscaleConnectionNotice();
           return;
         }
         if (login.Length > 0)
@@ -465,14 +465,14 @@ namespace OblaVan
             if (GetTailscaleIpv4().Length > 0)
             {
               tailscaleConnectedByJaldeLia = true;
-              UpdateTaskAccess();
+              UpdateTailscaleConnectionNotice();
               return;
             }
           }
         }
       }
       status.Text = "Tailscale-APN optional – Remote-Sitzung hat Vorrang";
-      UpdateTaskAccess();
+      UpdateTailscaleConnectionNotice();
     }
 
     void ReleaseOptionalTailscale()
@@ -509,7 +509,7 @@ namespace OblaVan
 
     // Hält fest, ob die Fernwartung über das optionale Tailscale-APN oder direkt über das Relay läuft
     // (tailscaleConnectionNotice erscheint im Verbindungsstatus und in Fehlermeldungen).
-    void UpdateTaskAccess()
+    void UpdateTailscaleConnectionNotice()
     {
       tailscaleConnectionNotice = !tailscaleEnabled || GetTailscaleIpv4().Length > 0
         ? ""
@@ -922,7 +922,7 @@ namespace OblaVan
         technicianPressedKeys.Remove(key);
 
       if (key == VK_LMENU || key == VK_RMENU)
-        technicianHookControlDown = down;
+        technicianHookAltDown = down;
 
       if (key == VK_LWIN || key == VK_RWIN)
       {
@@ -964,7 +964,7 @@ namespace OblaVan
         int[] pressed = new int[technicianPressedKeys.Count];
         technicianPressedKeys.CopyTo(pressed);
         technicianPressedKeys.Clear();
-        technicianHookControlDown = false;
+        technicianHookAltDown = false;
         foreach (int releaseKey in pressed)
         {
           try
@@ -981,7 +981,7 @@ namespace OblaVan
       else
       {
         technicianPressedKeys.Clear();
-        technicianHookControlDown = false;
+        technicianHookAltDown = false;
       }
     }
 

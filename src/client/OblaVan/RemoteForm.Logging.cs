@@ -97,9 +97,9 @@ namespace OblaVan
             {
                 grid.Rows.Clear();
                 string filter = search.Text;
-                for (int index = entries.Count - 1; index >= 0; index--)
+                for (int index = technicianConnectionEntries.Count - 1; index >= 0; index--)
                 {
-                    TechnicianConnectionEntry entry = entries[index];
+                    TechnicianConnectionEntry entry = technicianConnectionEntries[index];
                     string searchText = string.Join(" ", new string[] { entry.ClientId, entry.Alias, entry.ComputerName, entry.WindowsUser, entry.TechnicianId, entry.TechnicianName, entry.CompanyName, entry.EndReason });
                     if (!WildcardMatch(searchText, filter)) continue;
                     TimeSpan duration = TimeSpan.FromSeconds(entry.DurationSeconds);

@@ -9,10 +9,10 @@ namespace OblaVan
 {
     public sealed partial class RemoteForm : Form
     {
-        private readonly object protocolLock = new object();
+        private readonly object technicianConnectionLogLock = new object();
         // Das Verbindungsprotokoll wird erst bei der ersten Verwendung gelesen, nicht bei jedem Programmstart.
-        private List<TechnicianConnectionEntry> loadedEntries;
-        private List<TechnicianConnectionEntry> entries { get { return loadedEntries ?? (loadedEntries = ReadTechnicianConnectionLog()); } }
+        private List<TechnicianConnectionEntry> loadedTechnicianConnectionEntries;
+        private List<TechnicianConnectionEntry> technicianConnectionEntries { get { return loadedTechnicianConnectionEntries ?? (loadedTechnicianConnectionEntries = ReadTechnicianConnectionLog()); } }
         private TechnicianConnectionEntry currentConnection;
         private DataGridView technicianConnectionGrid;
         private TextBox technicianConnectionSearch;
@@ -26,9 +26,9 @@ namespace OblaVan
                 if (latest == null || item.StartedUtc > latest.StartedUtc) latest = item;
             return latest;
         }
-        private string targetTechnicianUsername { get { ActiveSupportTechnician item = CurrentSupportTechnician(); return item == null ? "" : item.TechnicianId; } }
-        private string targetTechnicianDisplayName { get { ActiveSupportTechnician item = CurrentSupportTechnician(); return item == null ? "" : item.TechnicianName; } }
-        private string targetTechnicianCompanyName { get { ActiveSupportTechnician item = CurrentSupportTechnician(); return item == null ? "" : item.CompanyName; } }
+        private string connectedTechnicianId { get { ActiveSupportTechnician item = CurrentSupportTechnician(); return item == null ? "" : item.TechnicianId; } }
+        private string connectedTechnicianName { get { ActiveSupportTechnician item = CurrentSupportTechnician(); return item == null ? "" : item.TechnicianName; } }
+        private string connectedTechnicianCompanyName { get { ActiveSupportTechnician item = CurrentSupportTechnician(); return item == null ? "" : item.CompanyName; } }
 
         private void SendFinalUpdateDiagnosticSafe()
         {
@@ -46,9 +46,9 @@ namespace OblaVan
             if (technicianConnectionGrid == null) return;
             technicianConnectionGrid.Rows.Clear();
             string filter = technicianConnectionSearch == null ? "" : technicianConnectionSearch.Text;
-            for (int index = entries.Count - 1; index >= 0; index--)
+            for (int index = technicianConnectionEntries.Count - 1; index >= 0; index--)
             {
-                TechnicianConnectionEntry entry = entries[index];
+                TechnicianConnectionEntry entry = technicianConnectionEntries[index];
                 string searchText = string.Join(" ", new string[] { entry.ClientId, entry.Alias, entry.ComputerName, entry.WindowsUser, entry.TechnicianId, entry.TechnicianName, entry.CompanyName, entry.EndReason });
                 if (!WildcardMatch(searchText, filter)) continue;
                 TimeSpan duration = TimeSpan.FromSeconds(entry.DurationSeconds);
@@ -58,7 +58,7 @@ namespace OblaVan
 
         private TechnicianConnectionEntry GetOrCreateTechnicianConnectionEntry()
         {
-            lock (protocolLock)
+            lock (technicianConnectionLogLock)
             {
                 if (currentConnection != null) return currentConnection;
                 currentConnection = new TechnicianConnectionEntry();
@@ -70,12 +70,12 @@ namespace OblaVan
                 currentConnection.EndReason = "Verbindung noch offen";
                 if (isHost)
                 {
-                    currentConnection.TechnicianId = targetTechnicianUsername;
-                    currentConnection.TechnicianName = targetTechnicianDisplayName;
-                    currentConnection.CompanyName = targetTechnicianCompanyName + " · Ticket " + activeJaldeLiaTicketNo;
+                    currentConnection.TechnicianId = connectedTechnicianId;
+                    currentConnection.TechnicianName = connectedTechnicianName;
+                    currentConnection.CompanyName = connectedTechnicianCompanyName + " · Ticket " + activeJaldeLiaTicketNo;
                 }
-                entries.Add(currentConnection);
-                while (entries.Count > 500) entries.RemoveAt(0);
+                technicianConnectionEntries.Add(currentConnection);
+                while (technicianConnectionEntries.Count > 500) technicianConnectionEntries.RemoveAt(0);
                 return currentConnection;
             }
         }
@@ -83,7 +83,7 @@ namespace OblaVan
         private void FinishTechnicianConnectionEntry(string reason)
         {
             TechnicianConnectionEntry entry;
-            lock (protocolLock)
+            lock (technicianConnectionLogLock)
             {
                 entry = GetOrCreateTechnicianConnectionEntry();
                 TimeSpan duration = DateTime.UtcNow - entry.StartedUtc;
@@ -93,9 +93,9 @@ namespace OblaVan
                 entry.DurationSeconds = totalSeconds;
                 entry.EndReason = reason;
                 entry.Alias = technicianLogAlias;
-                entry.TechnicianId = isHost ? targetTechnicianUsername : "";
-                entry.TechnicianName = isHost ? targetTechnicianDisplayName : "";
-                entry.CompanyName = isHost ? targetTechnicianCompanyName + " · Ticket " + activeJaldeLiaTicketNo : "";
+                entry.TechnicianId = isHost ? connectedTechnicianId : "";
+                entry.TechnicianName = isHost ? connectedTechnicianName : "";
+                entry.CompanyName = isHost ? connectedTechnicianCompanyName + " · Ticket " + activeJaldeLiaTicketNo : "";
                 currentConnection = null;
             }
             SaveTechnicianConnectionLog(entry);
@@ -106,7 +106,7 @@ namespace OblaVan
         {
             bool needsSave = false;
             TechnicianConnectionEntry finished = null;
-            lock (protocolLock)
+            lock (technicianConnectionLogLock)
             {
                 if (currentConnection != null)
                 {
@@ -123,7 +123,7 @@ namespace OblaVan
             }
             if (needsSave)
             {
-                lock (protocolLock) { SaveTechnicianConnectionLog(finished); }
+                lock (technicianConnectionLogLock) { SaveTechnicianConnectionLog(finished); }
                 if (!isHost && !suppressFinalUpdateDiagnosticForExit) SendFinalUpdateDiagnosticSafe();
             }
         }

@@ -28,7 +28,7 @@ namespace OblaVan
         private static Color PanelColor { get { return Color.FromArgb(14,44,70); } }
         private static Color PanelColor2 { get { return Color.FromArgb(16,52,80); } }
         private static Color CreamColor { get { return Color.FromArgb(238,244,248); } }
-        private static Color RedColor { get { return Color.FromArgb(253,166,27); } }
+        private static Color OrangeColor { get { return Color.FromArgb(253,166,27); } }
         private static Color GreenColor { get { return Color.FromArgb(46,139,40); } }
         private static Color YellowColor { get { return Color.FromArgb(253,166,27); } }
         private static Color BlueColor { get { return Color.FromArgb(38,143,196); } }
@@ -206,12 +206,12 @@ namespace OblaVan
                         }
                         catch { }
                     };
-                    technicianQualityMenu.Closing += delegate { animateTechnicianMonitorMenu(qualityButton, false, delegate { technicianQualityMenu.Close(ToolStripDropDownCloseReason.ItemClicked); }); };
+                    technicianQualityMenu.Closing += delegate { AnimateTechnicianToolbarMenu(qualityButton, false, delegate { technicianQualityMenu.Close(ToolStripDropDownCloseReason.ItemClicked); }); };
                 }
                 UpdateTechnicianQualityMenuChecks();
                 technicianQualityMenu.Tag = qualityButton;
                 ToolStripItem anchor = technicianQualityButtonItem != null ? technicianQualityButtonItem : technicianActionsItem;
-                showTechnicianMonitorMenu(qualityButton, anchor, 0, qualityButton.Height + 6);
+                ShowTechnicianToolbarMenu(qualityButton, anchor, 0, qualityButton.Height + 6);
             };
             technicianQualityButton = qualityButton;
             ToolStripButton actionsButton = (ToolStripButton)ToolbarAction(technicianToolbarMenu, "Aktionen", "59536", false, async delegate { await CaptureAndSend(); });
@@ -228,7 +228,7 @@ namespace OblaVan
                 }
                 catch { }
             };
-            technicianActionsMenu.Closing += delegate { animateTechnicianMonitorMenu(liveVideoButton, false, delegate { technicianActionsMenu.Close(ToolStripDropDownCloseReason.ItemClicked); }); };
+            technicianActionsMenu.Closing += delegate { AnimateTechnicianToolbarMenu(liveVideoButton, false, delegate { technicianActionsMenu.Close(ToolStripDropDownCloseReason.ItemClicked); }); };
             ToolStripButton retransmitButton = (ToolStripButton)ToolbarAction(technicianToolbarMenu, "Erneute Übertragung der SupportAgent-Sitzung erzwingen", "59510", false, delegate { return Task.FromResult(0); });
             retransmitButton.Click += delegate { TechnicianRefreshScreen_Click(technicianRetransmitLinkButton, EventArgs.Empty); };
             technicianRetransmitLinkButton = retransmitButton;
@@ -244,7 +244,7 @@ namespace OblaVan
             tabTechnicianConnections.Dock = DockStyle.Fill;
             technicianConnectionMenu.Items.Add(new ToolStripControlHost(tabTechnicianConnections));
             Button technicianLogsButton = StableToolbarButton("Lokale Verbindungsprotokolle öffnen", Color.FromArgb(253,166,27), 338, 48);
-            technicianConnectionMenu.Closing += delegate { animateTechnicianMonitorMenu(technicianLogsButton, false, delegate { technicianConnectionMenu.Close(ToolStripDropDownCloseReason.ItemClicked); }); };
+            technicianConnectionMenu.Closing += delegate { AnimateTechnicianToolbarMenu(technicianLogsButton, false, delegate { technicianConnectionMenu.Close(ToolStripDropDownCloseReason.ItemClicked); }); };
             technicianLogsButton.Text = "";
             technicianLogsButton.Image = LoadToolbarArtImage("SystemDiagnose.png", 17, 10);
             technicianLogsButton.TextAlign = ContentAlignment.MiddleCenter;
@@ -252,7 +252,7 @@ namespace OblaVan
             StyleRoundedButton(technicianLogsButton, Color.FromArgb(253,166,27), 8);
             SetButtonTheme(technicianLogsButton, "Violett");
             technicianLogsButton.Visible = false;
-            Button quitButton = StableToolbarButton("Sitzung beenden", RedColor, 722, 43);
+            Button quitButton = StableToolbarButton("Sitzung beenden", OrangeColor, 722, 43);
             quitButton.Text = "Beenden";
             quitButton.Image = LoadToolbarArtImage("Sitzung-beenden.png", 15, 12);
             quitButton.TextAlign = ContentAlignment.MiddleCenter;
@@ -702,18 +702,18 @@ namespace OblaVan
             return null;
         }
 
-        private void showTechnicianMonitorMenu(Button anchor, ToolStripItem item, int x, int y)
+        private void ShowTechnicianToolbarMenu(Button anchor, ToolStripItem item, int x, int y)
         {
             ContextMenuStrip menu = TechnicianToolbarMenuFor(anchor);
             if (menu == null || anchor == null || anchor.IsDisposed) return;
             menu.Opacity = 0;
             menu.Show(anchor, x, y);
             if (item != null && menu.Items.Contains(item)) item.Select();
-            animateTechnicianMonitorMenu(anchor, true, delegate { });
+            AnimateTechnicianToolbarMenu(anchor, true, delegate { });
         }
 
         // Blendet das zur Schaltfläche gehörende Aufklappmenü weich ein oder aus und ruft danach done auf.
-        private void animateTechnicianMonitorMenu(Button anchor, bool show, Action done)
+        private void AnimateTechnicianToolbarMenu(Button anchor, bool show, Action done)
         {
             if (!show && technicianMenuAnimating) return;
             ContextMenuStrip menu = TechnicianToolbarMenuFor(anchor);

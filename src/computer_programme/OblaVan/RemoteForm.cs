@@ -371,7 +371,7 @@ namespace OblaVan {
                     }
                     dialog.Close();
                     SendSupportAction("update-client-latest", target, deviceId);
-                    PollEvents();
+                    PollTargetsAfterUpdate();
                 };
                 dialog.Controls.Add(updateButton);
                 var connectButton = ModernPrimaryButton("Verbinden", 482, 642, 120);
@@ -429,7 +429,7 @@ namespace OblaVan {
         }
 
         // Nach einem Updateauftrag die Zielliste öfter abrufen, bis der Client die neue Version meldet (höchstens zwei Minuten).
-        private async void PollEvents() {
+        private async void PollTargetsAfterUpdate() {
             if (supportEventPollRunning || supportMode) return;
             supportEventPollRunning = true;
             try {

@@ -9,7 +9,7 @@ namespace OblaVan
 {
     public sealed partial class RemoteForm : Form
     {
-        private async void openActiveTechnicians()
+        private async void OpenActiveTechnicians()
         {
             Dictionary<string,object> result;
             try { result=await Task.Run(()=>JaldeLiaPostJson("remote-api.php","list-clients",new Dictionary<string,object>())); }
@@ -74,7 +74,7 @@ namespace OblaVan
             }
         }
 
-        private async void handleJaldeLiaCommand(Dictionary<string,object> message)
+        private async void HandleRemoteUpdateRequest(Dictionary<string,object> message)
         {
             string technicianName=Get(message,"technicianName");
             string technicianId=Get(message,"technicianId");

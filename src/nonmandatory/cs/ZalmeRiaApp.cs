@@ -130,7 +130,7 @@ namespace OblaVan
             catch (Exception exception) { WriteUpdateDiagnostic("SUPPORT_MANIFEST_CHECK_FAILED", exception.Message); }
         }
 
-        async Task CheckForUpdatesFromCardAsync(bool support)
+        async Task CheckForUpdatesManuallyAsync(bool support)
         {
             if (updateInProgress) { ShowModernMessage("Update läuft", localUpdateMessage, false); return; }
             SetLocalUpdateState("checking", "Serverversion wird geprüft …");

@@ -268,7 +268,7 @@ namespace OblaVan
                 Label updateStatus = new Label { Text = LocalUpdateSummary(true), AutoSize = false, Location = new Point(14, 782), Size = new Size(610, 22), ForeColor = Color.DimGray };
                 Button checkUpdates = new Button { Text = "Updates prüfen", Location = new Point(14, 810), Size = new Size(140, 31), FlatStyle = FlatStyle.Flat };
                 Button showUpdateLog = new Button { Text = "Update-Log öffnen", Location = new Point(164, 810), Size = new Size(150, 31), FlatStyle = FlatStyle.Flat };
-                checkUpdates.Click += async delegate { await CheckForUpdatesFromCardAsync(true); updateStatus.Text = LocalUpdateSummary(true); };
+                checkUpdates.Click += async delegate { await CheckForUpdatesManuallyAsync(true); updateStatus.Text = LocalUpdateSummary(true); };
                 showUpdateLog.Click += delegate { OpenUpdateDiagnosticLog(); };
                 Button save = new Button { Text = "Speichern", Location = new Point(600, 578), Width = 96, DialogResult = DialogResult.OK };
                 Button cancel = new Button { Text = "Schließen", Location = new Point(704, 578), Width = 96, DialogResult = DialogResult.Cancel };

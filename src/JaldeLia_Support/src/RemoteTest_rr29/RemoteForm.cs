@@ -18,7 +18,7 @@ namespace OblaVan
 {
     public sealed partial class RemoteForm : Form
     {
-        private async void TimerTick(object sender, EventArgs e)
+        private async void TaAnalysisTimerTick(object sender, EventArgs e)
         {
             await RefreshTaAnalysis();
         }

@@ -115,13 +115,13 @@ namespace OblaVan
                     {
                         picker.Controls.Add(box); picker.Controls.Add(progress); picker.Controls.Add(status);
                         string[] current = (settingsTarget.ServiceMonitoredServices ?? "").Split(new[]{";"}, StringSplitOptions.RemoveEmptyEntries);
-                        ThreadPool.QueueUserWorkItem(delegate { SendJson("list_services", settingsTarget.Session, new Dictionary<string, object>()); });
+                        ThreadPool.QueueUserWorkItem(delegate { StartControlRequest("list_services", settingsTarget.Session, new Dictionary<string, object>()); });
                         System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 350 }; bool loaded = false; int elapsed = 0;
                         timer.Tick += delegate {
                             if (picker.IsDisposed) return;
                             PendingAction listAction; List<Dictionary<string,object>> decoded;
-                            if (!loaded && actions.TryRemove("list_services", out listAction) && VerifyResponse(listAction)) try {
-                                object value; accessLock.EnterReadLock(); try { value = lastControlPayload; } finally { accessLock.ExitReadLock(); }
+                            if (!loaded && controlResponses.TryRemove("list_services", out listAction) && VerifyResponse(listAction)) try {
+                                object value; controlPayloadLock.EnterReadLock(); try { value = lastControlPayload; } finally { controlPayloadLock.ExitReadLock(); }
                                 string text = Convert.ToString(value, CultureInfo.InvariantCulture);
                                 Match m=Regex.Match(text,"\\\"type\\\"\\s*:\\s*\\\"list_services\\\".*?\\\"message\\\"\\s*:\\s*\\\"(.*?)\\\"\\s*\\}\\s*$"); if(m.Success) text=Encoding.UTF8.GetString(FromBase64Url(m.Groups[1].Value)); 
                                 decoded=new JavaScriptSerializer{MaxJsonLength=Int32.MaxValue}.Deserialize<List<Dictionary<string,object>>>(text);
@@ -138,7 +138,7 @@ namespace OblaVan
                         closePicker.Click+=delegate{ timer.Stop(); picker.DialogResult=DialogResult.Cancel; };
                         picker.Controls.Add(saveSelection); picker.Controls.Add(closePicker); picker.AcceptButton=saveSelection; picker.CancelButton=closePicker;
                         timer.Start();
-                        if (picker.ShowDialog(this)==DialogResult.OK) { timer.Stop(); queuedMonitoredServices[settingsTarget.Session]=string.Join(";", box.SelectedItems.Cast<object>().Select(item => Convert.ToString(item).Split(new[]{"\t"},StringSplitOptions.None)[0])); SaveKnownDevices(); if(IsDeviceOnline(settingsTarget.Session)) QueuePresence(settingsTarget.Session); markChanged(); selectRestart.Enabled=settingsTarget.Unattended && (!string.IsNullOrWhiteSpace(settingsTarget.ServiceMonitoredServices) || !string.IsNullOrWhiteSpace(settingsTarget.ServiceMonitoredTasks));}
+                        if (picker.ShowDialog(this)==DialogResult.OK) { timer.Stop(); queuedMonitoredServices[settingsTarget.Session]=string.Join(";", box.SelectedItems.Cast<object>().Select(item => Convert.ToString(item).Split(new[]{"\t"},StringSplitOptions.None)[0])); SaveKnownDevices(); if(IsDeviceOnline(settingsTarget.Session)) SendQueuedMonitoredServices(settingsTarget.Session); markChanged(); selectRestart.Enabled=settingsTarget.Unattended && (!string.IsNullOrWhiteSpace(settingsTarget.ServiceMonitoredServices) || !string.IsNullOrWhiteSpace(settingsTarget.ServiceMonitoredTasks));}
                     }
                 };
                 selectRestart.Click+=delegate{
@@ -146,13 +146,13 @@ namespace OblaVan
                     using(Form picker=ModernDialog("Dienst / Aufgabe neu starten",new Size(580,470)))
                     using(ComboBox kind=new ComboBox{Location=new Point(18,18),Width=160,DropDownStyle=ComboBoxStyle.DropDownList}) using(ComboBox item=new ComboBox{Location=new Point(18,54),Width=484,DropDownStyle=ComboBoxStyle.DropDownList}) using(ProgressBar progress=new ProgressBar{Location=new Point(18,90),Size=new Size(350,24),Style=ProgressBarStyle.Marquee}) using(Label status=new Label{Text="Überwachte Dienste und Aufgaben werden geladen …",Location=new Point(18,124),Size=new Size(350,20),ForeColor=ModernMuted}) using(Button restart=ModernSecondaryButton("Jetzt neu starten",376,88,160)) using(Button closePicker=ModernSecondaryButton("Schließen",178,150,112)){
                         kind.Items.Add("Dienst"); kind.Items.Add("Aufgabe"); kind.SelectedIndex=0; restart.Enabled=false; picker.Controls.Add(kind); picker.Controls.Add(item);picker.Controls.Add(progress);picker.Controls.Add(status);picker.Controls.Add(restart);picker.Controls.Add(closePicker); picker.AcceptButton=restart;picker.CancelButton=closePicker;
-                        ThreadPool.QueueUserWorkItem(delegate { SendJson("list_service_restart_targets", settingsTarget.Session, new Dictionary<string, object>()); });
+                        ThreadPool.QueueUserWorkItem(delegate { StartControlRequest("list_service_restart_targets", settingsTarget.Session, new Dictionary<string, object>()); });
                         System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer{Interval=350}; bool loaded=false; int elapsed=0;
                         timer.Tick += delegate {
                             if (picker.IsDisposed) return;
                             PendingAction pending; List<Dictionary<string,object>> rows;
-                            if (!loaded && actions.TryRemove("list_service_restart_targets", out pending) && VerifyResponse(pending)) try {
-                                object value; accessLock.EnterReadLock(); try { value = lastControlPayload; } finally { accessLock.ExitReadLock(); }
+                            if (!loaded && controlResponses.TryRemove("list_service_restart_targets", out pending) && VerifyResponse(pending)) try {
+                                object value; controlPayloadLock.EnterReadLock(); try { value = lastControlPayload; } finally { controlPayloadLock.ExitReadLock(); }
                                 Dictionary<string,object> message=new JavaScriptSerializer{MaxJsonLength=Int32.MaxValue}.Deserialize<Dictionary<string,object>>(Convert.ToString(value)); message=Get(message,"message",new Dictionary<string,object>()); rows=Get(message,"targets",new List<Dictionary<string,object>>());
                                 Action fill=delegate{ item.Items.Clear(); string wanted=kind.SelectedIndex==0?"service":"task"; Array.ForEach(rows.Where(row=>Convert.ToString(Get(row,"kind",""))==wanted).ToArray(),row=>item.Items.Add(new DirectRestartTarget{Name=Convert.ToString(Get(row,"name","")),Kind=wanted,Display=Convert.ToString(Get(row,"name",""))})); if(item.Items.Count<=0) item.Items.Add(new DirectRestartTarget{Name="keine",Display="Keine überwacht"}); item.SelectedIndex=0; item.Enabled=restart.Enabled=Convert.ToString(((DirectRestartTarget)item.SelectedItem).Name)!="keine"; };
                                 fill(); kind.SelectedIndexChanged+=delegate{ fill(); }; loaded=true; progress.Visible=false; status.Visible=false;
@@ -161,7 +161,7 @@ namespace OblaVan
                             else if(!loaded) status.Text="Überwachte Dienste/Aufgaben werden geladen … " + (elapsed*350/1000) + " s";
                         };
                         restart.Click+=delegate{ if(!ReauthenticateAdmin("Dienst / Aufgabe neu starten",((DirectRestartTarget)item.SelectedItem).Display+" wird geändert und neu gestartet.")) return; timer.Stop(); picker.DialogResult=DialogResult.OK; picker.Close(); }; closePicker.Click+=delegate{ timer.Stop(); picker.DialogResult=DialogResult.Cancel; };
-                        picker.FormClosing+=delegate{ timer.Stop(); }; timer.Start(); if(picker.ShowDialog(this)==DialogResult.OK){ timer.Stop(); DirectRestartTarget target=(DirectRestartTarget)item.SelectedItem; Dictionary<string,object> data=new Dictionary<string,object>(); data["target"]=target.Name; data["kind"]=target.Kind; if(!SendJson("restart_selected_service",settingsTarget.Session,data)) Notify("Neustart konnte nicht gesendet werden.",true); }
+                        picker.FormClosing+=delegate{ timer.Stop(); }; timer.Start(); if(picker.ShowDialog(this)==DialogResult.OK){ timer.Stop(); DirectRestartTarget target=(DirectRestartTarget)item.SelectedItem; Dictionary<string,object> data=new Dictionary<string,object>(); data["target"]=target.Name; data["kind"]=target.Kind; if(!StartControlRequest("restart_selected_service",settingsTarget.Session,data)) Notify("Neustart konnte nicht gesendet werden.",true); }
                     }
                 };
                 bool revertingTaSetting = false;
@@ -184,13 +184,13 @@ namespace OblaVan
                     bool newTaSetting = taAnalysis.Checked; AvailableTarget onlineForSetting = FindAvailableTarget(device.Id); bool taSettingChanged = onlineForSetting != null ? onlineForSetting.TaEnabled != newTaSetting : device.TaEnabled != newTaSetting; device.TaEnabled = newTaSetting;
                     SaveKnownDevices(); RefreshModernDeviceCards();
                     if (!string.IsNullOrWhiteSpace(pendingPassword) || taSettingChanged) await SaveJaldeLiaDeviceCredential(device.Id, device.Name, device.Password).ConfigureAwait(false);
-                    if (taSettingChanged && onlineForSetting != null && !Disposing && !IsDisposed && !SendJson("set_ta_enabled", onlineForSetting.Session, newTaSetting ? FreshSignonPayload() : new Dictionary<string, object>())) Notify("TA-Einstellung konnte nicht an den verbundenen Client gesendet werden.", true);
+                    if (taSettingChanged && onlineForSetting != null && !Disposing && !IsDisposed && !StartControlRequest("set_ta_enabled", onlineForSetting.Session, newTaSetting ? TaEnablePayload() : new Dictionary<string, object>())) Notify("TA-Einstellung konnte nicht an den verbundenen Client gesendet werden.", true);
                     AvailableTarget online = FindAvailableTarget(device.Id);
                     if (online == null) return;
                     BeginInvoke((Action)RefreshModernDeviceCards);
                     if (IsDeviceOnline(online.Session))
                     {
-                        QueuePresence(online.Session);
+                        SendQueuedMonitoredServices(online.Session);
                         if (device.AutoRecording) EnsureDesktopRecording(online.Session);
                         RequestRemoteClipboardContent(online.Session);
                     }
@@ -307,13 +307,13 @@ namespace OblaVan
             return false;
         }
 
-        // Steuerkanal je Ziel-PC: Aufträge laufen über die Relay-Aufträge dieser Klasse, die Antwort liegt danach in actions/lastControlPayload.
-        private readonly ConcurrentDictionary<string, PendingAction> actions = new ConcurrentDictionary<string, PendingAction>(StringComparer.Ordinal);
-        private readonly ReaderWriterLockSlim accessLock = new ReaderWriterLockSlim();
+        // Steuerkanal je Ziel-PC: Aufträge laufen über die Relay-Aufträge dieser Klasse, die Antwort liegt danach in controlResponses/lastControlPayload.
+        private readonly ConcurrentDictionary<string, PendingAction> controlResponses = new ConcurrentDictionary<string, PendingAction>(StringComparer.Ordinal);
+        private readonly ReaderWriterLockSlim controlPayloadLock = new ReaderWriterLockSlim();
         private object lastControlPayload;
         private readonly ConcurrentDictionary<string, string> queuedMonitoredServices = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        private bool SendJson(string type, string sessionId, Dictionary<string, object> payload)
+        private bool StartControlRequest(string type, string sessionId, Dictionary<string, object> payload)
         {
             if (string.IsNullOrWhiteSpace(type) || string.IsNullOrWhiteSpace(sessionId) || IsDisposed || !IsHandleCreated) return false;
             Dictionary<string, object> values = payload == null ? new Dictionary<string, object>() : new Dictionary<string, object>(payload);
@@ -374,10 +374,10 @@ namespace OblaVan
                 pending.Ok = false;
                 Notify(answer, true);
             }
-            accessLock.EnterWriteLock();
-            try { lastControlPayload = answer; } finally { accessLock.ExitWriteLock(); }
+            controlPayloadLock.EnterWriteLock();
+            try { lastControlPayload = answer; } finally { controlPayloadLock.ExitWriteLock(); }
             pending.ReceivedUtc = DateTime.UtcNow;
-            actions[type] = pending;
+            controlResponses[type] = pending;
         }
 
         private static bool VerifyResponse(PendingAction action)
@@ -441,17 +441,17 @@ namespace OblaVan
         }
 
         // Auftrag zum Einschalten des TA-Betriebs am Ziel-PC.
-        private Dictionary<string, object> FreshSignonPayload()
+        private Dictionary<string, object> TaEnablePayload()
         {
             return new Dictionary<string, object> { { "enabled", true } };
         }
 
         // Überträgt eine vorgemerkte Dienstauswahl als Überwachungskonfiguration an den Ziel-PC.
-        private async void QueuePresence(string sessionId)
+        private async void SendQueuedMonitoredServices(string sessionId)
         {
             if (InvokeRequired)
             {
-                try { BeginInvoke((Action)delegate { QueuePresence(sessionId); }); } catch (InvalidOperationException) { }
+                try { BeginInvoke((Action)delegate { SendQueuedMonitoredServices(sessionId); }); } catch (InvalidOperationException) { }
                 return;
             }
             string services;
