@@ -2,7 +2,7 @@ using System;
 
 namespace OblaVan
 {
-    // Hilfen für die Gerätegruppen des Einstellungsdialogs (RemoteForm.cs).
+    // Hilfen für die Gerätegruppen des Einstellungsdialogs (RemoteForm.TechnicianSettings.cs).
     internal static class RemoteGroupHelpers
     {
         // Sammelgruppe der Gerätekarten für Geräte ohne eigene Gruppe; sie ist keine anlegbare Gruppe.
