@@ -253,7 +253,7 @@ namespace OblaVan
             JaldeLiaWebClient client = new JaldeLiaWebClient();
             client.Encoding = System.Text.Encoding.UTF8;
             client.Headers[HttpRequestHeader.Authorization] = "Bearer " + this.jaldeLiaProgramKey.Trim();
-            client.Headers[HttpRequestHeader.UserAgent] = "JALDELIA-Fernwartung/0.31.10";
+            client.Headers[HttpRequestHeader.UserAgent] = "JALDELIA-Fernwartung/" + JaldeLiaVersion;
             return client;
         }
 
@@ -514,7 +514,7 @@ namespace OblaVan
                     client.Encoding = System.Text.Encoding.UTF8;
                     client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
                     client.Headers[HttpRequestHeader.Accept] = "application/json";
-                    client.Headers[HttpRequestHeader.UserAgent] = "JALDELIA-Fernwartung/0.31.10";
+                    client.Headers[HttpRequestHeader.UserAgent] = "JALDELIA-Fernwartung/" + JaldeLiaVersion;
                     string target = NormalizeJaldeLiaServer(server) + "/app-auth.php?action=login";
                     byte[] response = client.UploadData(target, "POST", System.Text.Encoding.UTF8.GetBytes(this.json.Serialize(new Dictionary<string, object>
                     {
@@ -574,7 +574,7 @@ namespace OblaVan
                 client.Encoding = System.Text.Encoding.UTF8;
                 client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
                 client.Headers[HttpRequestHeader.Accept] = "application/json";
-                client.Headers[HttpRequestHeader.UserAgent] = "JALDELIA-Fernwartung/0.31.10";
+                client.Headers[HttpRequestHeader.UserAgent] = "JALDELIA-Fernwartung/" + JaldeLiaVersion;
                 string target = NormalizeJaldeLiaServer(server) + "/app-auth.php?action=enroll";
                 byte[] response = client.UploadData(target, "POST", System.Text.Encoding.UTF8.GetBytes(this.json.Serialize(new Dictionary<string, object>
                 {
