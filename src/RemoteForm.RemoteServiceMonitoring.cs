@@ -12,7 +12,7 @@ namespace OblaVan
 {
     public sealed partial class RemoteForm : Form
     {
-        private async Task ServiceHealthLoopAsync()
+        private async Task RunServiceHealthCheckAsync()
         {
             if (!supportMode || !unattendedEnabled || !serviceMonitoringEnabled || serviceMonitoringBusy) return;
             serviceMonitoringBusy = true;
